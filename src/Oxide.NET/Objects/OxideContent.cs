@@ -1,0 +1,7 @@
+namespace Snarl50.Objects
+{
+  public abstract class OxideContent
+  {
+    protected OxideContent() { }
+  }
+}

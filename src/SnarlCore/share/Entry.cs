@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+
+using Melon;
+
+using SnarlSupport;
+
+namespace Snarl50
+{
+	public class Entry
+	{
+		string _key = "";
+		string _value = "";
+
+		public Entry(string key, string value)
+		{
+			_key = key;
+			_value = value;
+		}
+
+		public Entry(KeyValuePair<string, string> keyValuePair) : this(keyValuePair.Key, keyValuePair.Value)
+		{
+		}
+
+		// converts an HTTP Headeritem in the format "x-foo: y-bar"
+		public Entry(string headerItem, bool useFirst)
+		{
+			var br = headerItem.IndexOf(": ");
+			if(br > 0)
+			{
+				_key = headerItem.Substring(0, br);
+				_value = headerItem.Substring(br + 2);
+			}
+		}
+
+		public Entry(string keyAndValue)
+		{
+			var p = Lists.SplitEntry(keyAndValue);
+			_key = p.Key.Replace("%3d", "=");
+			_value = p.Value.Replace("%3d", "=");
+		}
+
+		public string Key { get { return _key; } }
+
+		public string Value
+		{
+			get { return _value; }
+			set { _value = value; }
+		}
+
+	}
+}

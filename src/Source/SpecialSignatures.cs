@@ -1,0 +1,21 @@
+namespace Snarl50
+{
+    public static class SpecialSignatures
+    {
+        public static string Snarl
+        {
+            get
+            {
+                return "application/x-vnd.syvodex-snarl";
+            }
+        }
+
+        public static string SubscriptonManager
+        {
+            get
+            {
+                return "int/subscription_manager";
+            }
+        }
+    }
+}
