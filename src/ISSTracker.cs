@@ -154,6 +154,10 @@ namespace Snarl50.Extensions
             _currentLocationTimer.Elapsed += checkLocation;
             _currentLocationTimer.Start();
 
+            // reverse-geocoding service (defaults to the public one)
+            string geoHost = _config.Read("geo_host", "general");
+            if (geoHost != "") Melon.JSON.Geo.Host = geoHost;
+
             return true;
         }
         public override void ReadyToRun()

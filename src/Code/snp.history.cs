@@ -27,12 +27,12 @@ namespace Snarl50
 		}
 
 		// generates a list of the history for Oxide
-		public List<NotificationInfo> AsOxideList
+		public List<syvodex.Oxide.NotificationInfo> AsOxideList
 		{
 			get
 			{
-				List<NotificationInfo> notifications = new List<NotificationInfo>();
-				foreach( HistoryItem item in this.Items ) if( item.Notification.App.IsProtected == false ) notifications.Add( new NotificationInfo( item ) );
+				List<syvodex.Oxide.NotificationInfo> notifications = new List<syvodex.Oxide.NotificationInfo>();
+				foreach( HistoryItem item in this.Items ) if( item.Notification.App.IsProtected == false ) notifications.Add( new syvodex.Oxide.NotificationInfo( item ) );
 
 				return notifications;
 			}

@@ -12,7 +12,7 @@ namespace SnarlSupport
 		public SnarlStatusCodes StatusCode = SnarlStatusCodes.NotInitialised;
 		public string Message = "";
 		public int Token;
-		public NotificationInfo Notification;
+		public syvodex.Oxide.NotificationInfo Notification;
 
 		public SnarlResult(SnarlStatusCodes statusCode) : this(statusCode, "", 0) { }
 		public SnarlResult() : this(SnarlStatusCodes.NotInitialised, "") { }
@@ -51,7 +51,7 @@ namespace SnarlSupport
 			this.StatusCode = statusCode;
 			this.Message = message;
 			this.Token = notification.Token;
-			this.Notification = new NotificationInfo(notification);
+			this.Notification = new syvodex.Oxide.NotificationInfo(notification);
 		}
 
 		/// <summary>

@@ -1,5 +1,5 @@
 using Melon;
-using Melon.Win32;
+using static Melon.Win32;
 using System;
 using System.Collections.Generic;
 using System.Threading;

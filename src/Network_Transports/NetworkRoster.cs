@@ -908,7 +908,7 @@ namespace Snarl50
                     consoleDoNetListeners(args);
                     break;
                 default:
-                    SnarlGlobals.Con.Error(ConsoleEngine.ConsoleErrors.InvalidArgument);
+                    SnarlGlobals.Con.Error(SnarlGlobals.Con.ConsoleErrors.InvalidArgument);
                     break;
             }
         }
@@ -941,7 +941,7 @@ namespace Snarl50
             }
             if (r == null)
             {
-                SnarlGlobals .Con.Error (ConsoleEngine.ConsoleErrors.NotFound);
+                SnarlGlobals .Con.Error (SnarlGlobals.Con.ConsoleErrors.NotFound);
                 return;
             }
             r.DoConsole(args);
@@ -975,7 +975,7 @@ namespace Snarl50
             }
             if (r == null)
             {
-                SnarlGlobals.Con.Error(ConsoleEngine.ConsoleErrors.NotFound);
+                SnarlGlobals.Con.Error(SnarlGlobals.Con.ConsoleErrors.NotFound);
                 return;
             }
             r.DoConsole(args);

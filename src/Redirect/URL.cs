@@ -243,7 +243,7 @@ namespace Snarl50.Redirects
       return userAgent + "/" + infoVersion.FileMajorPart + "/" + infoVersion.FileMinorPart;
     }
 
-    public override SnarlSupport.HtmlContent HandleWebAdminRequest(WebAdminRequest request)
+    public override HtmlContent HandleWebAdminRequest(WebAdminRequest request)
     {
       switch ( request.Command )
       {

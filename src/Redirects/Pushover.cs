@@ -7,7 +7,6 @@ using System.Web;
 
 using Newtonsoft.Json;
 
-using Snarl.Interop;
 
 
 namespace Snarl50.Redirects

@@ -166,7 +166,7 @@ namespace Snarl50 {
                 } else {
                     for (int i = SnarlGlobals.NotificationHistory.Items.Count - 1;i >= 0;i--) {
                         Notification      n = SnarlGlobals.NotificationHistory.Items[i].Notification;
-                        content.AppendFormat("<tr><th colspan='2'><img src='/imx/{0}' width=24px height=24px>&nbsp;{1}</th></tr>",HttpUtility.HtmlEncode(n.App.Icon),n.App.AdminURL,n.AdminEventUrl);
+                        content.AppendFormat("<tr><th colspan='2'><img src='/imx/{0}' width=24px height=24px>&nbsp;{1}&nbsp;{2}</th></tr>",HttpUtility.HtmlEncode(n.App.Icon),n.App.AdminURL,n.AdminEventUrl);
                         content.AppendFormat("<tr><td align='center' width='28'>{0}</td><td>{1}</td></tr>",n.AdminIconSmall,n.AdminContent);
                         if (!string.IsNullOrEmpty(n.Source)) content.AppendFormat("<tr><td></td><td><b>Source: </b>{0}</td></tr>",HttpUtility.HtmlEncode(n.Source));
                         content.AppendFormat("<tr><td></td><td align='right'>{0}<br>",Goodies.DateTimeToTodayOrYesterday(SnarlGlobals.NotificationHistory.Items[i].TimeStamp,false));

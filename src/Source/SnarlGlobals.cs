@@ -10,7 +10,6 @@ using Snarl.CoreServices;
 using SnarlSupport;
 
 using Melon;
-using Melon.Extensions;
 
 namespace Snarl50
 {
@@ -314,7 +313,7 @@ namespace Snarl50
                 text = "Test body text";
             }
 
-            Request request = new Request("notify?title=Test Message&text=" + text, System.Diagnostics.Process.GetCurrentProcess().Id, SnarlGlobals.Win32Transport);
+            Request request = new Request("notify?title=Test Message&text=" + text, System.Diagnostics.Process.GetCurrentProcess().Id, SnarlGlobals.Version.Win32IPCVersion);
             return new Notification(SnarlApp, SnarlApp.Events[0], request);
         }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 
 using syvodex.Oxide;
-using syvodex.Birdtray.UI;
 
 
 
@@ -93,7 +92,7 @@ namespace Snarl50.Transports
 
                 case MessageTypes.Forward:
                     sb.Append("SNP/3.0 FORWARD\r\n");
-                    sb.Append(message.ToString() + "\r\n");
+                    sb.Append(ForwardedNotification.AsRequest(message.NotificationInfo) + "\r\n");
                     sb.Append("END\r\n");
 
                     break;

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
-using Microsoft.VisualBasic;
 using Melon;
 using Snarl50.Extensions;
 using Snarl50.Redirects;
@@ -58,6 +57,10 @@ namespace Snarl50 {
             _redirects.Sort(delegate(LoadedRedirect x, LoadedRedirect y) {
                 return x.Info.Name.CompareTo(y.Info.Name);
             });
+
+            foreach (LoadedExtension e in _extensions) {
+                e.ReadyToRun();
+            }
         }
 
         public void Stop() {

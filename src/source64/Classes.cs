@@ -60,7 +60,7 @@ namespace Snarl50
                 this._eventName = notification.Event.Name;
                 this._appName = notification.App.Title;
                 this._icons = new Dictionary<IconTypes, string>();
-                IconSet icons = notification.Icons;
+                OxideIconContent icons = notification.Icons;
                 if (notification.Icons.File != null)
                 {
                     this._icons[IconTypes.File] = notification.Icons.File;

@@ -1,6 +1,7 @@
 namespace syvodex.Snarl
 {
     using System;
+    using Snarl50;
     using System.Collections.Generic;
     using System.Runtime.CompilerServices;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Snarl50.ExtensionHelpers;
 using Snarl50.Objects;
-using syvodex.Extensions;
 using SoundBlart;
 
 namespace Snarl50.Extensions
@@ -78,7 +76,7 @@ namespace Snarl50.Extensions
 			_speaker = null;
 		}
 
-		public override void ArgsReceived(string[] argv, syvodex.Extensions.StdOut stdOut)
+		public override void ArgsReceived(string[] argv, Snarl50.StdOut stdOut)
 		{
 			if (argv.Length == 0)
 			{

@@ -1,6 +1,4 @@
 using System;
-using SnarlCommon;
-using SnarlInterface;
 using SnarlSupport;
 using Newtonsoft.Json;
 using System.Xml.Serialization;

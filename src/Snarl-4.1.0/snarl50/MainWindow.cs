@@ -1,13 +1,11 @@
 using Melon;
 using Melon.Crypto;
+using syvodex.libSnarl;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Web;
-using SnarlSupport = Snarl.SnarlSupport;
-using SnarlGlobals = Snarl.V44.SnarlGlobals;
-using SnarlOSD = Snarl.V44.SnarlOSD;
 
 namespace Snarl50
 {

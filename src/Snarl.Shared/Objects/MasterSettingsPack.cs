@@ -1,5 +1,4 @@
 using Snarl50.Objects;
-using Snarl50.Rule;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;

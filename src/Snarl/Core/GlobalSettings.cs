@@ -145,7 +145,7 @@ namespace Snarl50
         private void update(string pageName, string queryString)
         {
             queryString = queryString.TrimStart('?');
-            string[] entries = queryString.Split('&');
+            string[] entries = queryString.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
             if (0 == entries.Length) return;
 
             object o = null;
@@ -210,10 +210,10 @@ namespace Snarl50
                     case "update":
                         if (2 < path.Length)
                         {
-                            var index = path[2].IndexOf('?');
+                            var pageAndQuery = path[2].Split(new char[] { '?' }, 2);
 
-                            string page = path[2].Substring(0, index);
-                            string queryString = path[2].Substring(index + 1);
+                            string page = pageAndQuery[0];
+                            string queryString = pageAndQuery.Length > 1 ? pageAndQuery[1] : "";
 
                             response = new HtmlContent("<h2>Saving settings...</h2>", "/settings/" + page, 200);
 

@@ -5,7 +5,6 @@ using Melon;
 
 using Snarl50;
 using Snarl50.Objects;
-using Snarl50.SPCDefinitions;
 
 namespace Snarl50.TestExtensions
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SnarlSupport;
 using syvodex.libSnarl;
-using Snarl50.Ipc;
 
 namespace Snarl50
 {

@@ -1,5 +1,4 @@
 using Melon;
-using Melon.Extn;
 using Snarl50.Objects;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ using System.Windows.Forms;
 
 namespace Snarl50.Extensions
 {
-    public class ExternalIP : Melon.Extn.Extension
+    public class ExternalIP : Extension
     {
         #region Constants
 
@@ -52,7 +51,7 @@ namespace Snarl50.Extensions
             _info.Copyright     = "Copyright © 2017 full pellario products";
             _info.Date          = new System.DateTime(2017, 2, 25);
             _info.Description   = "Tells you what your external IP address is";
-            _info.Flags         = Melon.Extn.ExtensionFlags.SupportsConsole;
+            _info.Flags         = ExtensionFlags.SupportsConsole;
             _info.IconPath      = FilesAndFolders.GetCurrentDirectory() + @"\ext\external_ip.png";
             _info.Name          = "External IP";
             _info.SupportContact = "info@syvodex.net";

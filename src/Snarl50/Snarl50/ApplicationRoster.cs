@@ -9,10 +9,7 @@ using Newtonsoft.Json;
 using System.Drawing;
 using System.Diagnostics;
 using Melon;
-using SnarlCoreServices.Win32;
-using Snarl50.Settings;
 using System.Reflection;
-using Melon.WebHttpUtility;
 using Melon.Encoders;
 using SnarlSupport;
 using Melon.Crypto;
@@ -559,7 +556,7 @@ namespace Snarl50
             if (ar == null)
             {
 
-                SnarlGlobals.Con.Error(Melon.Console.ConsoleErrors.NotFound);
+                SnarlGlobals.Con.Error(SnarlGlobals.Con.ConsoleErrors.NotFound);
             }
             else
             {

@@ -340,7 +340,7 @@ namespace Snarl50
 					break;
 
 				default:
-					SnarlGlobals.Con.Error(Melon.Win9x.ConsoleEx.ConsoleErrors.InvalidArgument);
+					SnarlGlobals.Con.Error(SnarlGlobals.Con.ConsoleErrors.InvalidArgument);
 					break;
 			}
 		}

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Snarl50.Properties;
-using syvodex.Utilities;
 
 namespace Snarl50 {
 	public partial class Form1 : Form {

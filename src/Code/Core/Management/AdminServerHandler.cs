@@ -1,5 +1,4 @@
 using Melon;
-using Melon.WebHttpUtility;
 using Newtonsoft.Json;
 
 using SnarlOSD;
@@ -232,7 +231,7 @@ namespace Snarl50
 			// Send its
 			byte[] byte_response = ms.ToArray();
 			context.Response.ContentLength64 = byte_response.Length;
-			context.Response.ContentType = "img/png";
+			context.Response.ContentType = "image/png";
 			context.Response.OutputStream.Write( byte_response, 0, byte_response.Length );
 		}
 

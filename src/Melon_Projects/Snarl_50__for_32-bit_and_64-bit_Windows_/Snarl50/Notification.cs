@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using Snarl50.Objects;
-using Snarl50.HttpListener;
 
 using SnarlSupport;
 

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using SnarlShared;
 using Melon;
 using Melon.Crypto;
-using Melon.WebHttpUtility;
 
 using SnarlSupport;
 

@@ -23,7 +23,7 @@ namespace Snarl50.Extensions
 
         // Extension object methods --------------------------------------------
 
-        public override void Initialise(Snarl50.Extensions.ExtensionInfo extensionInfo)
+        public override void Initialise(Snarl50.ExtensionInfo extensionInfo)
         {
             // most of the values of ExtensionInfo automatically get updated by the Snarl infrastructure and the values 
             // for the extension registration you will have entered on the Snarl development website

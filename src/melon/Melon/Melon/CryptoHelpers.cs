@@ -5,6 +5,7 @@ using System.Text;
 using System.Security.Cryptography;
 using System.IO;
 using System.Web.Security;
+using syvodex.libSnarl;
 
 namespace Melon.Crypto
 {

@@ -1,0 +1,122 @@
+using System;
+using System.Globalization;
+using Newtonsoft.Json.Linq;
+
+namespace Melon.JSON
+{
+    /// <summary>
+    /// Reverse geocoding: what place is at a latitude and longitude.  Uses the Nominatim
+    /// (OpenStreetMap) reverse-geocoding API at <see cref="Host"/>.
+    /// </summary>
+    public static class Geo
+    {
+        /// <summary>
+        /// Base URL of the reverse-geocoding service (scheme, host and optional port).
+        /// </summary>
+        public static string Host = "https://nominatim.openstreetmap.org";
+
+        /// <summary>
+        /// A place on Earth.  <see cref="Name"/> is "" if there's nothing there (e.g. open sea).
+        /// </summary>
+        public class Place
+        {
+            public string Name { get; set; }
+            public string Country { get; set; }
+            public string CountryCode { get; set; }
+            public double Latitude { get; set; }
+            public double Longitude { get; set; }
+
+            public Place()
+            {
+                Name = "";
+                Country = "";
+                CountryCode = "";
+            }
+
+            /// <summary>
+            /// The latitude as text, e.g. "51.5074° N".
+            /// </summary>
+            public string FormattedLatitude
+            {
+                get { return formatCoordinate(Latitude, "N", "S"); }
+            }
+
+            /// <summary>
+            /// The longitude as text, e.g. "0.1278° W".
+            /// </summary>
+            public string FormattedLongitude
+            {
+                get { return formatCoordinate(Longitude, "E", "W"); }
+            }
+
+            private static string formatCoordinate(double value, string positive, string negative)
+            {
+                return Math.Abs(value).ToString("0.0000", CultureInfo.InvariantCulture) + "° " + (value < 0 ? negative : positive);
+            }
+        }
+
+        /// <summary>
+        /// Asks the service what is at the coordinates.  Returns the service's reply as it came
+        /// (<paramref name="raw"/> true; the error text if the request failed) or the place name
+        /// ("" if there's none).
+        /// </summary>
+        public static string PlaceFromCoordinates(double latitude, double longitude, bool raw)
+        {
+            Web.HttpResponse response = query(latitude, longitude);
+
+            if (raw)
+                return response.Success ? response.Content : response.Error;
+
+            return placeFromReply(latitude, longitude, response).Name;
+        }
+
+        /// <summary>
+        /// Asks the service what is at the coordinates.  The place always carries the coordinates;
+        /// its name and country are "" if nothing is there or the service can't be reached.
+        /// </summary>
+        public static Place PlaceFromCoordinates2(double latitude, double longitude)
+        {
+            return placeFromReply(latitude, longitude, query(latitude, longitude));
+        }
+
+        private static Web.HttpResponse query(double latitude, double longitude)
+        {
+            string url = string.Format(CultureInfo.InvariantCulture,
+                "{0}/reverse?format=json&lat={1}&lon={2}&zoom=10&accept-language=en",
+                Host.TrimEnd('/'), latitude, longitude);
+
+            // the service asks callers to identify themselves
+            return Web.SynchronousGetRequest(url, 5000, "Snarl/5.0");
+        }
+
+        private static Place placeFromReply(double latitude, double longitude, Web.HttpResponse response)
+        {
+            Place place = new Place();
+            place.Latitude = latitude;
+            place.Longitude = longitude;
+
+            if (!response.Success)
+                return place;
+
+            try
+            {
+                // {"display_name": "...", "address": {"country": "...", "country_code": "gb", ...}, ...}
+                // or {"error": "Unable to geocode"} when there's nothing there
+                JObject jo = JObject.Parse(response.Content);
+                place.Name = JsonHelpers.JObjectSafeGetString(jo, "display_name");
+
+                JObject address = jo["address"] as JObject;
+                if (address != null)
+                {
+                    place.Country = JsonHelpers.JObjectSafeGetString(address, "country");
+                    place.CountryCode = JsonHelpers.JObjectSafeGetString(address, "country_code").ToUpperInvariant();
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return place;
+        }
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Snarl50;
+using Xunit;
+
+namespace Snarl.Tests
+{
+    /// <summary>
+    /// Starts the program once, as Program.Main does (BootStrap.Go, then the tray form's message loop),
+    /// with its settings in the XDG_CONFIG_HOME that test.sh points at a temporary folder, and its own
+    /// management port.  SnarlOSD is the native stand-in, which logs each verb to $SNARLOSD_LOG.
+    /// </summary>
+    public class SnarlFixture : IDisposable
+    {
+        public readonly int AdminPort = FreePort();
+        public readonly string SettingsFolder;
+        public readonly string OsdLog = Environment.GetEnvironmentVariable("SNARLOSD_LOG");
+        private readonly BootStrap _boot = new BootStrap();
+        private readonly Thread _ui;
+
+        public SnarlFixture()
+        {
+            SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "full pellario", "snarl 5.0", "etc");
+            Directory.CreateDirectory(SettingsFolder);
+            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
+
+            var started = new ManualResetEvent(false);
+            _ui = new Thread(() =>
+            {
+                _boot.Go();
+                started.Set();
+                Application.Run(SnarlGlobals.form);
+                _boot.Quit();
+            });
+            _ui.SetApartmentState(ApartmentState.STA);
+            _ui.IsBackground = true;
+            _ui.Start();
+            Assert.True(started.WaitOne(60000), "BootStrap.Go did not finish");
+        }
+
+        public string Get(string path)
+        {
+            using (var web = new WebClient())
+                return web.DownloadString("http://localhost:" + AdminPort + path);
+        }
+
+        public string ReadOsdLog()
+        {
+            return File.Exists(OsdLog) ? File.ReadAllText(OsdLog) : "";
+        }
+
+        public void Dispose()
+        {
+            SnarlGlobals.form.BeginInvoke(new MethodInvoker(Application.Exit));
+            _ui.Join(30000);
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+
+    [CollectionDefinition("snarl")]
+    public class SnarlCollection : ICollectionFixture<SnarlFixture> { }
+}
