@@ -28,6 +28,8 @@ namespace Snarl50 {
             AddExtension(new Snarl50.Extensions.Eject_a_tron());
             AddExtension(new Snarl50.Extensions.VolumeOMatic());
             AddExtension(new Snarl50.Extensions.AudioBlart());
+            AddExtension(new Snarl50.Extensions.ISSTracker());
+            AddExtension(new Snarl50.Extensions.TMinus());
 
             //add-ons within the Redirect page of options
             AddPlugin(new Prowl());
