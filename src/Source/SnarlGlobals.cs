@@ -236,7 +236,7 @@ namespace Snarl50
                 // if here the ap sig was not set which probably means it was a
                 // V0 notification, or a new anonymous notification
 
-                if (MasterSettings.Config.General.AppsMustRegister) {
+                if (MasterSettings.Config.Security.AppsMustRegister) {
                     subResult = new SnarlResult(SnarlStatusCodes.AccessDenied, "Anonymous notifications have been blocked");
                 }
                 else {
@@ -249,6 +249,9 @@ namespace Snarl50
             }
             else {
                 subResult = SnarlGlobals.AppRoster.FindByAppId(meta.AppId, meta.Password, out app);
+                if (!subResult.Success) {
+                    app = null;
+                }
             }
 
             if (app != null) {
@@ -268,8 +271,8 @@ namespace Snarl50
 
             string e = request.EventId;
 
-            if (request.AppIdMissing) {
-                if (MasterSettings.Config.General.AppsMustRegister) {
+            if (request.AppIdMissing && request.Token == 0) {
+                if (MasterSettings.Config.Security.AppsMustRegister) {
                     return new SnarlResult(SnarlStatusCodes.AccessDenied, "Anonymous notifications have been blocked");
                 }
 
@@ -354,7 +357,7 @@ namespace Snarl50
         public static SnarlStatusCodes DoSnarlNotification(string title, string text, string icon, string eventId, string callback, string callbackLabel)
         {
             Request request = RequestBuilder.EZNotifyRequest(title, text, icon, "", callback, "");
-            request.Add("callback-label", "Block");
+            request.Add("callback-label", callbackLabel);
 
             return DoSnarlNotification(request, eventId);
         }

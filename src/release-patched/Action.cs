@@ -14,6 +14,7 @@ namespace Snarl50 {
             _label = label;
             _customIcon = icon;
             _args = args;
+            setCallback(callback);
 
             getIcon();
         }
@@ -30,6 +31,11 @@ namespace Snarl50 {
                 specBuf = packed;
             }
 
+            setCallback(specBuf);
+            getIcon();
+        }
+
+        private void setCallback(string specBuf) {
             if (specBuf.StartsWith("@")) {
                 _callbackPrefix = "uid";
                 _callbackData = specBuf.Substring(1);
@@ -42,8 +48,6 @@ namespace Snarl50 {
                 _callbackPrefix = "file";
                 _callbackData = specBuf;
             }
-
-            getIcon();
         }
 
         private void getIcon() {

@@ -23,7 +23,7 @@
  * query are written as \r and \n).  WM_CLOSE is accepted and logged as the line
  * "WM_CLOSE"; the window stays findable.  It sends no callbacks.  Windows made with
  * CreateWindowEx are found by FindWindow; SendMessage to them returns 0 (no call across
- * processes can happen here).
+ * processes can happen here); PostMessage to them calls their window procedure.
  *
  * GetLastInputInfo and SPI_GETSCREENSAVERRUNNING ask the X display through the
  * XScreenSaver extension (libX11/libXss loaded with dlopen when there; otherwise the user
@@ -806,11 +806,13 @@ typedef struct {
 	char *title;
 	RECT rect;
 	int visible;
+	void *proc;
 } window_t;
 
 typedef struct {
 	uint16_t atom;
 	char *name;
+	void *proc;
 } class_t;
 
 static pthread_mutex_t win_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -842,7 +844,7 @@ static const char *class_name(const char *name)
 }
 
 /* returns the atom, or 0 with errno = ERROR_CLASS_ALREADY_EXISTS (Mono reads errno as the last error) */
-static uint16_t register_class(const char *name)
+static uint16_t register_class(const char *name, void *proc)
 {
 	uint16_t atom = 0;
 	pthread_mutex_lock(&win_lock);
@@ -855,6 +857,7 @@ static uint16_t register_class(const char *name)
 	classes = realloc(classes, sizeof(class_t) * (class_count + 1));
 	classes[class_count].atom = atom = next_atom++;
 	classes[class_count].name = strdup(name);
+	classes[class_count].proc = proc;
 	class_count++;
 	pthread_mutex_unlock(&win_lock);
 	return atom;
@@ -898,6 +901,10 @@ static HWND create_window(const char *cls, const char *title, DWORD style, int x
 	win->rect.right = win->rect.left + (w == (int)0x80000000 ? 0 : w);
 	win->rect.bottom = win->rect.top + (h == (int)0x80000000 ? 0 : h);
 	win->visible = (style & 0x10000000) != 0;  /* WS_VISIBLE */
+	win->proc = NULL;
+	for (int i = 0; i < class_count; i++)
+		if (strcasecmp(classes[i].name, cls) == 0)
+			win->proc = classes[i].proc;
 	r = (HWND)win->handle;
 	pthread_mutex_unlock(&win_lock);
 	return r;
@@ -920,13 +927,13 @@ typedef struct {
 
 EXPORT uint16_t RegisterClassExA(const WNDCLASSEX *wc)
 {
-	return register_class((const char *)wc->lpszClassName);
+	return register_class((const char *)wc->lpszClassName, wc->lpfnWndProc);
 }
 
 EXPORT uint16_t RegisterClassExW(const WNDCLASSEX *wc)
 {
 	char *n = w2u(wc->lpszClassName);
-	uint16_t r = register_class(n);
+	uint16_t r = register_class(n, wc->lpfnWndProc);
 	int e = errno;
 	free(n);
 	errno = e;
@@ -1244,7 +1251,19 @@ EXPORT LRESULT SendMessage(HWND h, UINT m, WPARAM w, LPARAM l) { return send_mes
 EXPORT LRESULT SendMessageA(HWND h, UINT m, WPARAM w, LPARAM l) { return send_message(h, m, w, l); }
 EXPORT LRESULT SendMessageW(HWND h, UINT m, WPARAM w, LPARAM l) { return send_message(h, m, w, l); }
 
-/* posted messages are dropped: nothing here reads them; success when the window exists */
-EXPORT BOOL PostMessage(HWND h, UINT m, WPARAM w, LPARAM l) { return IsWindow(h); }
-EXPORT BOOL PostMessageA(HWND h, UINT m, WPARAM w, LPARAM l) { return IsWindow(h); }
-EXPORT BOOL PostMessageW(HWND h, UINT m, WPARAM w, LPARAM l) { return IsWindow(h); }
+/* a message posted to a window made here goes to its window procedure at once (there is no
+   message queue); to SnarlOSD it is dropped; success when the window exists */
+static BOOL post_message(HWND h, UINT m, WPARAM w, LPARAM l)
+{
+	pthread_mutex_lock(&win_lock);
+	window_t *win = find_handle(h);
+	LRESULT (*proc)(HWND, UINT, WPARAM, LPARAM) = win ? (LRESULT (*)(HWND, UINT, WPARAM, LPARAM))win->proc : NULL;
+	pthread_mutex_unlock(&win_lock);
+	if (proc)
+		proc(h, m, w, l);
+	return IsWindow(h);
+}
+
+EXPORT BOOL PostMessage(HWND h, UINT m, WPARAM w, LPARAM l) { return post_message(h, m, w, l); }
+EXPORT BOOL PostMessageA(HWND h, UINT m, WPARAM w, LPARAM l) { return post_message(h, m, w, l); }
+EXPORT BOOL PostMessageW(HWND h, UINT m, WPARAM w, LPARAM l) { return post_message(h, m, w, l); }

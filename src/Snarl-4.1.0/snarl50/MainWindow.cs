@@ -133,7 +133,7 @@ namespace Snarl50
             // Check authentication
             if (SnarlGlobals.Settings.IsWin32TransportSecured)
             {
-                var authResult = CryptoHelpers.Authenticate("PASSWORD_PLACEHOLDER", request.AuthTypeKeyAndSalt);
+                var authResult = CryptoHelpers.Authenticate(SnarlGlobals.Settings.Win32TransportPassword, request.AuthTypeKeyAndSalt);
 				switch (authResult)
 				{
                     case AuthenticationResults.Success:

@@ -39,7 +39,7 @@ namespace Snarl50
 
         public bool OnlyAllowSecureApps
         {
-            get { return (this.GetValue("only_allow_secure_apps") == "1"); }
+            get { return SnarlGlobals.MasterSettings.Config.Security.OnlyAllowSecureApps; }
         }
 
         public bool RequireNetworkPassword

@@ -276,6 +276,8 @@ namespace Snarl50
                 app.UpdateRegistrationInfo(content, meta);
             }
 
+            output.Token = app.Token;
+
             //  sort the list of registrations
 
 
