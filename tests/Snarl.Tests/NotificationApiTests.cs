@@ -69,6 +69,7 @@ namespace Snarl.Tests
             Assert.Equal("red", n.Data["colour"]);
             Assert.Equal("me", n.Headers["mailer"]);
             Assert.Contains(SnarlGlobals.NotificationHistory.Items, i => i.Notification == n);
+            Assert.Contains("\"Signature\": \"" + sig + "\"", File.ReadAllText(Path.Combine(_snarl.SettingsFolder, "settings.json")));
         }
 
         [Fact]

@@ -761,7 +761,7 @@ namespace Snarl50
             }
             else
             {
-                switch (SnarlGlobals.MasterSettings.Config.Display.Sound)
+                switch (SnarlGlobals.MasterSettings.Config.Display.Sound.ToLower())
                 {
                     case "asterisk": SystemSounds.Asterisk.Play(); break;
                     case "exclamation": SystemSounds.Exclamation.Play(); break;
