@@ -157,7 +157,7 @@ namespace Snarl50
                 AsyncWebServer oldServer = BootStrap.ManagementServer;
 
                 if (BootStrap.StartManagementServer()) {
-                    oldServer.Stop();
+                    if (oldServer != null) oldServer.Stop();
                     WriteSettings();
                     DoSnarlNotification(
                         "Management Server Updated",

@@ -59,7 +59,7 @@ namespace Snarl.Tests
             _ui.Join(30000);
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -265,6 +265,7 @@ namespace Snarl50
 
         private HtmlContent updateSecuritySettings(Dictionary<string, string> values)
         {
+            if (SnarlGlobals.Env.Admin.HideSecurityPage) return ManagementServer.ErrorResponse(AdminServerErrors.NotAuthorised);
             foreach (var p in values)
             {
                 switch (p.Key)
@@ -355,6 +356,8 @@ namespace Snarl50
 
         private HtmlContent getSettingSubPage(string name)
         {
+            if (name == "security" && SnarlGlobals.Env.Admin.HideSecurityPage) return ManagementServer.ErrorResponse(AdminServerErrors.NotAuthorised);
+
             var title = "";
             var content = "";
 

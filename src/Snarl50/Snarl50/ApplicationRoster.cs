@@ -475,6 +475,7 @@ namespace Snarl50
                     ar.Quit();
                     return new HtmlContent("<h2>Asking " + System.Net.WebUtility.HtmlEncode(ar.Title) + " to close...</h2>", "/apps");
                 case "delete":
+                    if (SnarlGlobals.Env.Admin.InhibitDeletingRegistrations) return ManagementServer.ErrorResponse(AdminServerErrors.NotAuthorised);
                     SnarlGlobals.AppRoster.DeleteRegistration(ar);
                     return new HtmlContent("<h2>Deleting " + System.Net.WebUtility.HtmlEncode(ar.Title) + " registration...</h2>", "/apps");
 

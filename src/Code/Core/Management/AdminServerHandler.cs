@@ -74,6 +74,12 @@ namespace Snarl50
 					break;
 
 				case "addons":
+					if ( SnarlGlobals.Env.Admin.HidePluginsPage )
+					{
+						response = ManagementServer.ErrorResponse( AdminServerErrors.NotAuthorised, "", "" );
+						break;
+					}
+
 					response = SnarlGlobals.AddOnsRoster.MgmtExtensionsPage;
 					break;
 
@@ -90,6 +96,12 @@ namespace Snarl50
 					break;
 
 				case "quit":
+					if ( SnarlGlobals.Env.Admin.InhibitQuit )
+					{
+						response = ManagementServer.ErrorResponse( AdminServerErrors.NotAuthorised, "", "" );
+						break;
+					}
+
 					Application.Exit();
 					return;
 
@@ -104,6 +116,12 @@ namespace Snarl50
 					break;
 
 				case "extension":
+					if ( SnarlGlobals.Env.Admin.HidePluginsPage )
+					{
+						response = ManagementServer.ErrorResponse( AdminServerErrors.NotAuthorised, "", "" );
+						break;
+					}
+
 					response = SnarlGlobals.AddOnsRoster.EndPointExtension( u );
 					break;
 
@@ -193,7 +211,7 @@ namespace Snarl50
 			MemoryStream ms = new MemoryStream();
 			if ( url.StartsWith( "img/" ) )
 			{
-				using ( Image imgToReturn = Image.FromFile( FilesAndFolders.GetCurrentDirectory() + "webserver\\" + url.Substring( 4 ) ) )
+				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "webserver\\" + url.Substring( 4 ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
@@ -201,28 +219,28 @@ namespace Snarl50
 			else if ( url.StartsWith( "imx/" ) )
 			{
 				string file = File.Exists( url.Substring( 4 ) ) ? url.Substring( 4 ) : FilesAndFolders.GetCurrentDirectory() + "webserver\\missing.png";
-				using ( Image imgToReturn = Image.FromFile( file ) )
+				using ( Image imgToReturn = loadImage( file ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
 			}
 			else if ( url.StartsWith( "img:ext/" ) )
 			{
-				using ( Image imgToReturn = Image.FromFile( FilesAndFolders.GetCurrentDirectory() + "ext\\" + url.Substring( 8 ) ) )
+				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "ext\\" + url.Substring( 8 ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
 			}
 			else if ( url.StartsWith( "img:svc/" ) )
 			{
-				using ( Image imgToReturn = Image.FromFile( FilesAndFolders.GetCurrentDirectory() + "redirect\\" + url.Substring( 8 ) ) )
+				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "redirect\\" + url.Substring( 8 ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
 			}
 			else if ( url.StartsWith( "img:stk/" ) )
 			{
-				using ( Image imgToReturn = Image.FromFile( FilesAndFolders.GetCurrentDirectory() + "etc\\icons\\stock\\" + url.Substring( 8 ) + ".png" ) )
+				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "etc\\icons\\stock\\" + url.Substring( 8 ) + ".png" ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
@@ -233,6 +251,14 @@ namespace Snarl50
 			context.Response.ContentLength64 = byte_response.Length;
 			context.Response.ContentType = "image/png";
 			context.Response.OutputStream.Write( byte_response, 0, byte_response.Length );
+		}
+
+
+
+		private static Image loadImage( string path )
+		{
+			// Read through the managed file calls: GDI+ opens a path itself, which (off Windows) no path mapping reaches
+			return Image.FromStream( new MemoryStream( File.ReadAllBytes( path ) ) );
 		}
 
 
@@ -248,7 +274,7 @@ namespace Snarl50
 				sb.Append( "<table><tr><th colspan='3'>Navigation</th></tr>" );
 				sb.AppendFormat( "<tr><td class='s' width='33%'>{0}</td><td class='s' width='33%'>{1}</td><td class='s' width='33%'>{2}</td></tr>",
 					buildLink( SnarlGlobals.Env.Admin.HideAppsPage, "Registrations", "/apps" ),
-					buildLink( SnarlGlobals.Env.Admin.HidePluginsPage, "Network", "/network/listeners" ),
+					buildLink( SnarlGlobals.Env.Admin.HideNetworkPage, "Network", "/network/listeners" ),
 					buildLink( false, "Notification History", "/history" ) );
 				sb.AppendFormat( "<tr><td class='s' width='33%'>{0}</td><td class='s' width='33%'>{1}</td><td class='s' width='33%'>{2}</td></tr>",
 					buildLink( SnarlGlobals.Env.Admin.HideRulesPage, "Rules", "/rules" ),
