@@ -254,14 +254,35 @@ namespace Snarl50
         public void GuiUpdateOSD(string args)
         {
             var parameters = new Dictionary<string, string>();
+            var fonts = new Dictionary<string, List<string>>();
             string[] args2 = args.Split(new char[] { '&' });
             foreach (string arg in args2)
             {
                 KeyValuePair<string,string> kv = Formatting.SplitPair(arg, '=');
-                if (!String.IsNullOrEmpty(kv.Key))
+                if (kv.Key == "title-font" || kv.Key == "text-font")
+                {
+                    // the font picker posts all its controls under one name, in order
+                    if (!fonts.ContainsKey(kv.Key)) fonts[kv.Key] = new List<string>();
+                    fonts[kv.Key].Add(HttpUtility.UrlDecode(kv.Value));
+                }
+                else if (!String.IsNullOrEmpty(kv.Key))
                 {
                     parameters[kv.Key] = HttpUtility.UrlDecode(kv.Value);
                 }
+            }
+
+            foreach (KeyValuePair<string, List<string>> f in fonts)
+            {
+                // name, point size, then "0" for each checkbox (bold, italic, all caps) followed by "1" when it's ticked
+                List<string> v = f.Value;
+                if (v.Count < 2) continue;
+                string ticks = String.Join("", v.GetRange(2, v.Count - 2)).Replace("01", "1").PadRight(3, '0');
+                OsdContentFontPack font = (f.Key == "title-font") ? SnarlGlobals.MasterSettings.OsdContent.TitleFont : SnarlGlobals.MasterSettings.OsdContent.TextFont;
+                font.Name = v[0];
+                font.PointSize = Goodies.StringToNumber(v[1], font.PointSize);
+                font.Bold = (ticks[0] == '1');
+                font.Italic = (ticks[1] == '1');
+                font.AllCaps = (ticks[2] == '1');
             }
 
             foreach(KeyValuePair<string, string> kv in parameters)

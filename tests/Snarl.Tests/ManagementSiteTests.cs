@@ -92,6 +92,7 @@ namespace Snarl.Tests
         [InlineData("security", "no_callback_urls=0&no_callback_urls=1", "Config.Security.NoCallbackUrls", "True", "name='no_callback_urls' value='1' checked")]
         [InlineData("admin", "UseFancyFont=0&UseFancyFont=1", "Config.Admin.UseFancyFont", "True", "name='UseFancyFont' value='1' checked")]
         [InlineData("osd", "notification_width=420&glass=small", "Osd.NotificationWidth", "420", "name='notification_width' value='420'")]
+        [InlineData("osd", "title-font=dejavu+sans&title-font=11&title-font=0&title-font=0&title-font=1&title-font=0", "OsdContent.TitleFont.Italic", "True", "name='title-font' value='11'")]
         public void EachSettingsFormSavesAndIsReadBack(string page, string query, string setting, string saved, string shown)
         {
             var before = JObject.Parse(File.ReadAllText(Path.Combine(_snarl.SettingsFolder, "settings.json")));
@@ -106,6 +107,7 @@ namespace Snarl.Tests
             {
                 SnarlGlobals.MasterSettings.Config = before["Config"].ToObject<SnarlShared.ConfigPack>();
                 SnarlGlobals.MasterSettings.Osd = before["Osd"].ToObject<SnarlShared.OsdSettingsPack>();
+                SnarlGlobals.MasterSettings.OsdContent = before["OsdContent"].ToObject<SnarlShared.OsdContentPack>();
                 SnarlGlobals.WriteSettings();
             }
         }
