@@ -7,8 +7,10 @@ dotnet build Snarl.slnx -nologo -v:q
 out=tests/Snarl.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 work=$(mktemp -d)
+mkdir -p $work/speech
 set +e
 (cd $out && MONO_IOMAP=all XDG_CONFIG_HOME=$work/config SNARLOSD_LOG=$work/snarlosd.log \
+  MONO_EVENTLOG_TYPE=local:$work/eventlog SPEECH_WAV_DIR=$work/speech \
   xvfb-run -a mono "$runner" Snarl.Tests.dll -noshadow -parallel none -xml $work/results.xml)
 rc=$?
 set -e

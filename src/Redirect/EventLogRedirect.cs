@@ -282,7 +282,7 @@ namespace Snarl50.Redirects
 						return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 					}
 
-					if (eventSource.Name == "") {
+					if ((eventSource.Name == "") || (!eventSource.Register())) {
 						return ManagementServer.ErrorResponse(AdminServerErrors.GeneralFailure, "", "");
 					}
 
@@ -457,7 +457,8 @@ namespace Snarl50.Redirects
 				startInfo.Verb = "runas";
 
 				try {
-					Process.Start(startInfo);
+					//	the elevating helper is Windows' own: where it can't be started, the first entry registers the source
+					try { Process.Start(startInfo); } catch (Exception) { }
 					EventLog log = new EventLog("Application");
 					log.Source = this.Name;
 					log.WriteEntry("New source " + Melon.Formatting.Quotify(this.Name) + " registered", EventLogEntryType.Information);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Speech.Synthesis;
 using syvodex;
 
@@ -54,6 +55,14 @@ namespace Snarl50.Redirects
     public override RedirectInfo Info
     {
       get { return _info; }
+    }
+
+    /// <summary>
+    /// The one way we speak: rules and tests pick it.
+    /// </summary>
+    public override List<Scheme> Schemes
+    {
+      get { return new List<Scheme> { new Scheme( "say", "Speak", "Speak the notification" ) }; }
     }
 
     /// <summary>

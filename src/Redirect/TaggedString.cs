@@ -17,7 +17,7 @@ namespace Snarl50.Redirects
       int end = 0;
 
       start = content.IndexOf( '{', end );
-      while ( start > 0 )
+      while ( start >= 0 )
       {
         end = content.IndexOf( '}', start );
         if ( end > 0 )

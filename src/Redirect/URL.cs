@@ -199,16 +199,16 @@ namespace Snarl50.Redirects
       }
 
       //  OK, do it
-      HttpWebRequest client = WebRequest.Create( proc ) as HttpWebRequest;
-      client.Method = "GET";
-      client.UserAgent = _userAgentString( Assembly.GetExecutingAssembly(), "snarl5.0-url-redirect" );
-      client.Headers.Add( "X-Clacks-Overhead: GNU Terry Pratchett" );
-      client.ContentLength = 0;  // We don't have a request body, just the header
-
       // Send the request, don't do anything with the body
       WebResponse resp = null;
       try
       {
+        HttpWebRequest client = WebRequest.Create( proc ) as HttpWebRequest;
+        client.Method = "GET";
+        client.UserAgent = _userAgentString( Assembly.GetExecutingAssembly(), "snarl5.0-url-redirect" );
+        client.Headers.Add( "X-Clacks-Overhead: GNU Terry Pratchett" );
+        client.ContentLength = 0;  // We don't have a request body, just the header
+
         resp = client.GetResponse();
       }
       catch ( Exception e )

@@ -1,7 +1,8 @@
 // Stand-in for System.Speech.Synthesis from System.Speech.dll, which Mono doesn't have.
 // SpeakAsync queues the text and speaks it with the espeak-ng program (Debian package
 // espeak-ng), one prompt after another; SpeakCompleted is raised as each one ends, with
-// Error set when espeak-ng could not be run or failed.
+// Error set when espeak-ng could not be run or failed.  Where SPEECH_WAV_DIR names a folder,
+// each prompt is written there as speech-<n>.wav instead of being played.
 
 using System;
 using System.Collections.Generic;
@@ -45,6 +46,7 @@ namespace System.Speech.Synthesis
 
 		private readonly Queue<Prompt> _queue = new Queue<Prompt>();
 		private bool _speaking;
+		private static int _spoken;
 
 		public event EventHandler<SpeakCompletedEventArgs> SpeakCompleted;
 
@@ -102,7 +104,12 @@ namespace System.Speech.Synthesis
 		// runs espeak-ng with the text (UTF-8) on its standard input and waits for it
 		private static void speak(string text)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo(SPEAKER, "-b 1 --stdin");
+			string args = "-b 1 --stdin";
+			string dir = Environment.GetEnvironmentVariable("SPEECH_WAV_DIR");
+			if (!String.IsNullOrEmpty(dir))
+				args += " -w \"" + IO.Path.Combine(dir, "speech-" + Interlocked.Increment(ref _spoken) + ".wav") + "\"";
+
+			ProcessStartInfo psi = new ProcessStartInfo(SPEAKER, args);
 			psi.UseShellExecute = false;
 			psi.RedirectStandardInput = true;
 			psi.RedirectStandardOutput = true;

@@ -68,6 +68,7 @@ namespace Melon
                 Strb.Append("\nfromDisplay:" + fromDisplay);
                 Strb.Append("\ncredentialUser:" + credentialUser);
                 Strb.Append("\nHost:" + host);
+                throw new Exception(ex.Message + Strb.ToString(), ex);
             }
 
         }

@@ -18,6 +18,7 @@ namespace Snarl50.Redirects
         private List<MailScheme> _schemes;
         private IniFile _hostConfig;
         private List<MailHost> _hosts;
+        private string _lastError = "";
 
         public override bool Open()
         {
@@ -101,14 +102,24 @@ namespace Snarl50.Redirects
             MailHost host = _hosts.Find(r => r.Guid == scheme.HostGuid);
             if ((!scheme.IsValid) || (host == null))
             {
+                _lastError = "Check the scheme's recipient, sender and SMTP server";
                 return SnarlStatusCodes.Failed;
             }
 
             string subject = notification.DecodeTagTemplate(scheme.SubjectTemplate == "" ? "{title}" : scheme.SubjectTemplate);
             string body = notification.DecodeTagTemplate(scheme.BodyTemplate == "" ? "{text}" : scheme.BodyTemplate);
 
-            Melon.MailHelpers.SendEmail(scheme.Recipient, body, subject, scheme.SenderEmail, scheme.SenderFriendly,
-                host.Host, host.Username, host.Password, notification.Priority, null);
+            try
+            {
+                Melon.MailHelpers.SendEmail(scheme.Recipient, body, subject, scheme.SenderEmail, scheme.SenderFriendly,
+                    host.Host, host.Username, host.Password, notification.Priority, null);
+            }
+            catch (Exception e)
+            {
+                _lastError = e.GetBaseException().Message;
+                System.Diagnostics.Trace.WriteLine("Mail: " + e.Message + " (" + _lastError + ")");
+                return SnarlStatusCodes.Failed;
+            }
 
             return SnarlStatusCodes.Success;
         }
@@ -188,7 +199,7 @@ namespace Snarl50.Redirects
                     {
                         return new HtmlContent(204);
                     }
-                    return ManagementServer.ErrorResponse(AdminServerErrors.RedirectFailure, "Check the scheme's recipient, sender and SMTP server", "");
+                    return ManagementServer.ErrorResponse(AdminServerErrors.RedirectFailure, _lastError, "");
                 }
 
                 case "addhost":
