@@ -36,10 +36,21 @@ namespace Snarl50.Redirects
 			List<string> sections = _config.GetSections();
 			foreach(string s in sections)
 			{
-				_addScheme(s);
+				if(s != "service") _addScheme(s);
 			}
 
 			return true;
+		}
+
+		//	The service's address: base_url in the [service] section of nma.conf, else the real one
+
+		private string _baseUrl
+		{
+			get
+			{
+				string s = _config.Read("base_url", "service");
+				return s != "" ? s : "https://www.notifymyandroid.com/";
+			}
 		}
 
 		private void _addScheme(string guid)
@@ -97,7 +108,7 @@ namespace Snarl50.Redirects
 		{
 			SnarlSupport.SnarlStatusCodes r = SnarlSupport.SnarlStatusCodes.Success;
 
-			string url = "https://www.notifymyandroid.com/publicapi/notify";
+			string url = _baseUrl + "publicapi/notify";
 				
 			StringBuilder sb = new StringBuilder();
 			sb.AppendFormat("apikey={0}&application={1}&event={2}&description={3}&priority={4}",
@@ -158,8 +169,7 @@ namespace Snarl50.Redirects
 				if(response != null)
 				{
 					Stream responseStream = response.GetResponseStream();
-					byte[] data = new byte[response.ContentLength];
-					responseStream.Read(data, 0, data.Length);
+					responseStream.CopyTo(Stream.Null);
 					responseStream.Close();
 					response.Close();
 				}

@@ -40,7 +40,7 @@ namespace Snarl50.Redirects
 		    var sections = _config.GetSections();
 		    foreach (var section in sections)
 		    {
-                _addScheme(section);
+                if (section != "service") _addScheme(section);
 		    }
 		    return true;
 		}
@@ -94,6 +94,16 @@ namespace Snarl50.Redirects
 		}
 		#endregion
 
+		// the service's address: base_url in the [service] section of pushbullet.rc, else the real one
+		private string _baseUrl
+		{
+			get
+			{
+				var s = _config.Read("base_url", "service");
+				return s != "" ? s : "https://api.pushbullet.com/";
+			}
+		}
+
 		private void _addScheme(string guid)
 		{
 			_schemes.Add(new RedirectScheme(_config, guid));
@@ -102,7 +112,7 @@ namespace Snarl50.Redirects
 		private SnarlSupport.SnarlStatusCodes	_send(string apiKey, string title, string text, int priority, string callback, string icon)
 		{
 			var ret = SnarlSupport.SnarlStatusCodes.Success;
-			var apiUrl = "https://api.pushbullet.com/v2/";
+			var apiUrl = _baseUrl + "v2/";
 			var json = new JObject
 			{
 				{"type", "link"},
@@ -157,7 +167,7 @@ namespace Snarl50.Redirects
 		private SnarlSupport.SnarlStatusCodes	_getDevices(string apiKey)
 		{
 			var ret = SnarlSupport.SnarlStatusCodes.Success;
-			var apiUrl = "https://api.pushbullet.com/v2/";
+			var apiUrl = _baseUrl + "v2/";
 			var request = WebRequest.Create(apiUrl + "devices") as HttpWebRequest;
 			request.Method = "GET";
 			request.UserAgent = _userAgentString(Assembly.GetExecutingAssembly(), "snarl_47_pushbullet_service");

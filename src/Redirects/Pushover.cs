@@ -114,7 +114,8 @@ namespace Snarl50.Redirects
                 catch { }
 
 
-                result = scheme.Send(scheme.AppToken,
+                result = scheme.Send(_settings.BaseUrl,
+                                     scheme.AppToken,
                                      scheme.UserKey,
                                      notification.Title,
                                      notification.Text,
@@ -184,15 +185,15 @@ namespace Snarl50.Redirects
                 switch (p.Key)
                 {
                     case "name":
-                        scheme.Name = HttpUtility.HtmlDecode(p.Value);
+                        scheme.Name = HttpUtility.UrlDecode(p.Value);
                         break;
 
                     case "appToken":
-                        scheme.AppToken = HttpUtility.HtmlDecode(p.Value);
+                        scheme.AppToken = HttpUtility.UrlDecode(p.Value);
                         break;
 
                     case "userKey":
-                        scheme.UserKey = HttpUtility.HtmlDecode(p.Value);
+                        scheme.UserKey = HttpUtility.UrlDecode(p.Value);
                         break;
 
                     case "sourceFormat":
@@ -220,7 +221,8 @@ namespace Snarl50.Redirects
             if (scheme != null)
             {
                 SnarlGlobals.Debug("sending test...");
-                SnarlSupport.SnarlStatusCodes i = scheme.Send(scheme.AppToken,
+                SnarlSupport.SnarlStatusCodes i = scheme.Send(_settings.BaseUrl,
+                                  scheme.AppToken,
                                   scheme.UserKey,
                                   "Scheme test",
                                   "This is a test of the " + scheme.Name + " scheme",

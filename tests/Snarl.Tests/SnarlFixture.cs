@@ -19,6 +19,7 @@ namespace Snarl.Tests
         public readonly int AdminPort = FreePort();
         public readonly string SettingsFolder;
         public readonly string OsdLog = Environment.GetEnvironmentVariable("SNARLOSD_LOG");
+        public readonly WebServices.Server Services;
         private readonly BootStrap _boot = new BootStrap();
         private readonly Thread _ui;
 
@@ -27,6 +28,7 @@ namespace Snarl.Tests
             SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "full pellario", "snarl 5.0", "etc");
             Directory.CreateDirectory(SettingsFolder);
             File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
+            Services = WebServiceRedirectTests.PointRedirectsAt(SettingsFolder);
 
             var started = new ManualResetEvent(false);
             _ui = new Thread(() =>
@@ -59,7 +61,7 @@ namespace Snarl.Tests
             _ui.Join(30000);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

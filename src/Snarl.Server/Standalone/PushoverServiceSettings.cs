@@ -32,9 +32,9 @@ namespace Snarl50.Redirects {
             return "(no name)";
         }
 
-        public SnarlStatusCodes Send(string appToken, string userKey, string title, string text, int priority, string callback, string icon, string source) {
+        public SnarlStatusCodes Send(string baseUrl, string appToken, string userKey, string title, string text, int priority, string callback, string icon, string source) {
             SnarlStatusCodes result = SnarlStatusCodes.Success;
-            string url = "https://api.pushover.net/1/messages.json";
+            string url = baseUrl + "1/messages.json";
             System.Collections.Specialized.NameValueCollection reqparm = new System.Collections.Specialized.NameValueCollection();
             reqparm.Add("token", appToken);
             reqparm.Add("user", userKey);
@@ -68,6 +68,7 @@ namespace Snarl50.Redirects {
                 }
                 catch (WebException we) {
                     SnarlGlobals.Debug("PUSHOVER: " + we.Message);
+                    result = SnarlStatusCodes.Failed;
                 }
             }
             return result;
@@ -76,6 +77,7 @@ namespace Snarl50.Redirects {
 
     class PushoverSettings {
         public List<PushoverSchemeSettings> Schemes;
+        public string BaseUrl = "https://api.pushover.net/";
 
         public PushoverSettings() {
             this.Schemes = new List<PushoverSchemeSettings>();

@@ -29,10 +29,18 @@ namespace Snarl50.Redirects {
 			// load in any schemes and for each then add a scheme structure
 			var v = _config.GetSections();
 			foreach (var item in v) {
-				_addScheme(item);
+				if (item != "service") _addScheme(item);
 			}
 
 			return true;
+		}
+
+		// the service's address: base_url in the [service] section of boxcar.rc, else the real one
+		private string _baseUrl {
+			get {
+				var s = _config.Read("base_url", "service");
+				return s != "" ? s : "https://new.boxcar.io/";
+			}
 		}
 
 		private void _addScheme(string guid) {
@@ -132,7 +140,7 @@ namespace Snarl50.Redirects {
 
 				try {
 					http.UploadData(
-						"https://new.boxcar.io/api/notifications",
+						_baseUrl + "api/notifications",
 						"POST",
 						Encoding.UTF8.GetBytes(data.ToString())
 					);

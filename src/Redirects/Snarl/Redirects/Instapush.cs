@@ -13,7 +13,15 @@ namespace Snarl50.Redirects
 {
     public class Instapush : Redirect
     {
-        const string API_BASE = "https://api.instapush.im/v1/";
+        // the service's address: base_url in the [service] section of instapush2.rc, else the real one
+        private string API_BASE
+        {
+            get
+            {
+                string s = _config.Read("base_url", "service");
+                return (s != "" ? s : "https://api.instapush.im/") + "v1/";
+            }
+        }
 
         const string LIST_APPS = "apps/list";
         const string ADD_APP = "apps/add";
@@ -60,7 +68,7 @@ namespace Snarl50.Redirects
             List<string> entries = _config.GetSections();
             foreach (string s in entries)
             {
-                addScheme(s);
+                if (s != "service") addScheme(s);
             }
 
 			return true;

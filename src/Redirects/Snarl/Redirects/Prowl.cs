@@ -46,11 +46,21 @@ namespace Snarl50.Redirects
             List<string> schemes = _config.GetSections();
             foreach(string s in schemes)
             {
-                _addScheme(s);
+                if (s != "service") _addScheme(s);
             }
 
 			return true;
 		}
+
+        // the service's address: base_url in the [service] section of prowl.rc, else the real one
+        private string _baseUrl
+        {
+            get
+            {
+                string s = _config.Read("base_url", "service");
+                return s != "" ? s : "https://api.prowlapp.com/";
+            }
+        }
 
         private void _addScheme(string guid)
         {
@@ -121,7 +131,7 @@ namespace Snarl50.Redirects
         {
             Content info = (Content)data;
             // prepare the web page we will be asking for
-            string BASE_URL = "https://api.prowlapp.com/publicapi/";
+            string BASE_URL = _baseUrl + "publicapi/";
             string API_METHOD = "add";
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("apikey={0}&application={1}&event={2}&description={3}&priority={4}", info.apiKey, HttpUtility.UrlEncode(info.sender), HttpUtility.UrlEncode(info.title).Replace("\r", ""), HttpUtility.UrlEncode(info.text).Replace("\r", ""), info.priority.ToString());
