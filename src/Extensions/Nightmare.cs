@@ -28,9 +28,9 @@ namespace Snarl50.Extensions
 
     public Nightmare()
     {
-      _addLocation(new Location(1, "Clearing", ".", new int[] { 0, 4, 2, 0, 5, 0, 0, 0, 0, 0 }));
+      _addLocation(new Location(1, "Clearing", ".", new int[] { 0, 4, 2, 0, 0, 5, 0, 0, 0, 0 }));
       _addLocation(new Location(2, "North Wood", ".", new int[] { 0, 5, 3, 1, 0, 6, 4, 0, 0, 0 }));
-      _addLocation(new Location(3, "Tree", ".", new int[] { 0, 6, 0, 5, 0, 0, 5, 0, 0, 0 }));
+      _addLocation(new Location(3, "Tree", ".", new int[] { 0, 6, 0, 2, 0, 0, 5, 0, 0, 0 }));
       _addLocation(new Location(4, "West Wood", ".", new int[] { 1, 7, 5, 0, 2, 8, 0, 0, 0, 0 }));
       _addLocation(new Location(5, "Dank Wood", "This part of the wood is particularly gloomy, although the stream that runs from the North to the South at least breaks the monotony of the endless trees.\r\nThe wood stretches out as far as the eye can see in all directions.", new int[] { 2, 8, 6, 4, 3, 9, 7, 1, 0, 0 }));
       _addLocation(new Location(6, "East Wood", ".", new int[] { 3, 9, 0, 5, 0, 0, 8, 2, 0, 0 }));

@@ -44,7 +44,9 @@ namespace Snarl50.Extensions
             _volumes = new List<SimpleVolume>();
             _scan(null);
 
-            _timer = new Timer();
+            _timer = new Timer(60000);
+            _timer.Elapsed += (sender, e) => _refresh(null);
+            _timer.Start();
 
             return true;
         }
@@ -98,7 +100,7 @@ namespace Snarl50.Extensions
                     }
                     else
                     {
-                        string name = argv[1].ToUpper() + ":\\";
+                        string name = argv[1].StartsWith("/") ? argv[1] : argv[1].ToUpper() + ":\\";
                         SimpleVolume vol = _volumes.Find(r => r.Name == name);
                         if (vol == null)
                         {
@@ -132,7 +134,7 @@ namespace Snarl50.Extensions
                             _error(stdOut, "usage: set <drive letter> <lowspace|verylowspace|changed>");
                             break;
                         }
-                        string name = argv[1].ToUpper() + ":\\";
+                        string name = argv[1].StartsWith("/") ? argv[1] : argv[1].ToUpper() + ":\\";
                         SimpleVolume vol = _volumes.Find(r => r.Name == name);
                         if (vol == null)
                         {
@@ -197,7 +199,7 @@ namespace Snarl50.Extensions
                             _error(stdOut, "usage: unset <drive letter> <lowspace|verylowspace|changed>");
                             break;
                         }
-                        string name = argv[1].ToUpper() + ":\\";
+                        string name = argv[1].StartsWith("/") ? argv[1] : argv[1].ToUpper() + ":\\";
                         SimpleVolume vol = _volumes.Find(r => r.Name == name);
                         if (vol == null)
                         {

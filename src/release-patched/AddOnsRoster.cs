@@ -197,7 +197,8 @@ namespace Snarl50 {
                     return le.MgmtSaveSettings(uri);
                 case "configure":
                     if (uri.Path.Count >= 4) {
-                        HtmlContent content = le.DoWebAdminRequest(new WebAdminRequest(uri.Path[3]));
+                        // the command takes the page's query with it (e.g. "edit?guid=...")
+                        HtmlContent content = le.DoWebAdminRequest(new WebAdminRequest(uri.Path[3] + "?" + string.Join("&", uri.Query.Select(q => q.Key + "=" + q.Value))));
                         content.DereferenceLinks("/extension/" + le.Guid + "/configure/");
                         return content;
                     }

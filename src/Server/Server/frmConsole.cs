@@ -266,6 +266,7 @@ namespace Snarl50
             if (args[0] == "nightmare")
             {
                 _handler = new LoadedExtension(new Nightmare());
+                _handler.ArgsReceived(new string[] { }, _stdOut);
                 return;
             }
 

@@ -89,11 +89,11 @@ namespace Snarl50.Extensions
                             o = string.Format("{0}:{1} on {2}", hour.ToString("00"), minute.ToString("00"), dow);
                             break;
                         case ScheduledTaskRecurrence.Monthly:
-                            o = string.Format("{0}:{1} every {2} of the month", hour.ToString("00"), minute.ToString("00"), dayOfMonth.ToString() + addDateSuffix(dayOfMonth));
+                            o = string.Format("{0}:{1} every {2} of the month", hour.ToString("00"), minute.ToString("00"), addDateSuffix(dayOfMonth));
                             break;
                         case ScheduledTaskRecurrence.Yearly:
                             string monthName = (new System.Globalization.DateTimeFormatInfo()).GetMonthName(month);
-                            o = string.Format("{0}:{1} every {2} of {3}", hour.ToString("00"), minute.ToString("00"), dayOfMonth.ToString() + addDateSuffix(dayOfMonth), monthName);
+                            o = string.Format("{0}:{1} every {2} of {3}", hour.ToString("00"), minute.ToString("00"), addDateSuffix(dayOfMonth), monthName);
                             break;
                         default:
                             break;
@@ -381,7 +381,8 @@ namespace Snarl50.Extensions
             double secondsSoFar = (_nextDue - now).TotalSeconds;
 
             bool due = (secondsSoFar == 0d);
-            if (due) calcNextDue();
+            if (due && _recurrence == ScheduledTaskRecurrence.OneOff) _nextDue = DateTime.MinValue;     // done: not due again
+            else if (due) calcNextDue();
             return due;
         }
 
@@ -452,18 +453,22 @@ namespace Snarl50.Extensions
                     if (_nextDue < now) _nextDue = _nextDue.AddDays(7);
                     break;
                 case ScheduledTaskRecurrence.Monthly:
-                    _nextDue = new DateTime(now.Year, now.Month, DoM, hh, mm, 0);
-                    if (_nextDue < now) _nextDue = _nextDue.AddMonths(1);
+                    // the next month that has the day (the 31st skips the short months)
+                    _nextDue = DateTime.MinValue;
+                    for (DateTime m = new DateTime(now.Year, now.Month, 1); _nextDue < now; m = m.AddMonths(1))
+                        if (DoM <= DateTime.DaysInMonth(m.Year, m.Month)) _nextDue = new DateTime(m.Year, m.Month, DoM, hh, mm, 0);
                     break;
                 case ScheduledTaskRecurrence.Yearly:
+                    // the next year that has the day (29 February: the next leap year); never for a day the month lacks
                     int MM = getAsNumber(elements[3], -1);
-                    _nextDue = new DateTime(now.Year, MM, DoM, hh, mm, 0);
-                    if (_nextDue < now) _nextDue = _nextDue.AddYears(1);
+                    _nextDue = DateTime.MinValue;
+                    for (int y = now.Year; y <= now.Year + 8 && _nextDue < now; y++)
+                        if (DoM <= DateTime.DaysInMonth(y, MM)) _nextDue = new DateTime(y, MM, DoM, hh, mm, 0);
                     break;
                 case ScheduledTaskRecurrence.OneOff:
                     int YYYY = getAsNumber(elements[5], -1);
                     MM = getAsNumber(elements[3], -1);
-                    _nextDue = new DateTime(YYYY, MM, DoM, hh, mm, 0);
+                    _nextDue = (DoM <= DateTime.DaysInMonth(YYYY, MM)) ? new DateTime(YYYY, MM, DoM, hh, mm, 0) : DateTime.MinValue;
                     break;
             }
         }
@@ -518,6 +523,7 @@ namespace Snarl50.Extensions
             {
                 case 1:
                 case 21:
+                case 31:
                     s = dayOfMonth.ToString() + "st";
                     break;
                 case 2:
