@@ -29,7 +29,12 @@ namespace Snarl.Tests
             return SnarlGlobals.AddOnsRoster.Extensions.Find(e => e.Info.Name == name);
         }
 
-        private static void UI(MethodInvoker a) { SnarlGlobals.form.Invoke(a); }
+        private static void UI(MethodInvoker a)
+        {
+            while (!SnarlGlobals.form.IsHandleCreated)      // the fixture may not be in its message loop yet
+                Thread.Sleep(50);
+            SnarlGlobals.form.Invoke(a);
+        }
 
         /// <summary>Types each line into the console and presses Enter; returns what it printed.</summary>
         private static string Console(params string[] lines)
