@@ -16,6 +16,8 @@ namespace Snarl50.Extensions
         public DateTime LastChecked { get { return _lastLocationCheck; } }
         public string LastResponse { get { return _lastReply; } }
         public Thread Worker { get { return _thread; } }
+        public string Host = "http://api.open-notify.org";
+        public event Action<ISSLocation> LocationChanged;
 
         public void Start()
         {
@@ -39,7 +41,11 @@ namespace Snarl50.Extensions
                     _lastReply = hr.Content;
                     ISSLocation iss = parseData(hr.Content, _currentLocation.Text);
                     if (iss.IsValid)
+                    {
                         _currentLocation = iss;
+                        if (iss.HasChanged && LocationChanged != null)
+                            LocationChanged(iss);
+                    }
                 }
                 else
                 {
@@ -51,7 +57,7 @@ namespace Snarl50.Extensions
         }
         public Melon.Web.HttpResponse ISSQueryLocation()
         {
-            return Melon.Web.SynchronousGetRequest("http://api.open-notify.org/iss-now.json", 1000, "Snarl/5.0");
+            return Melon.Web.SynchronousGetRequest(Host.TrimEnd('/') + "/iss-now.json", 1000, "Snarl/5.0");
         }
         private ISSLocation parseData(string receivedJson, string currentPlace)
         {

@@ -158,6 +158,11 @@ namespace Snarl50.Extensions
             string geoHost = _config.Read("geo_host", "general");
             if (geoHost != "") Melon.JSON.Geo.Host = geoHost;
 
+            // ISS position service (defaults to the public one)
+            string issHost = _config.Read("iss_host", "general");
+            if (issHost != "") _worker.Host = issHost;
+            _worker.LocationChanged += checkWatchList;
+
             return true;
         }
         public override void ReadyToRun()
@@ -166,7 +171,7 @@ namespace Snarl50.Extensions
             PlaceToWatch ps2w;
             foreach (string section in sections)
             {
-                if (section != "general")
+                if (section != "general" && section != "debug")
                 {
                         ps2w = new PlaceToWatch(section, _config.Read("name", section), _config.Read("matches", section));
                         _watchList.Add(ps2w);
@@ -189,7 +194,7 @@ namespace Snarl50.Extensions
                     _watchList.Add(ps2w);
                     _config.Write("name", ps2w.Name, ps2w.guid);
                     _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
-                    return new HtmlContent(@"<h2>Creating new entry...", @"~/edit?entry=" + ps2w.guid, 200);
+                    return new HtmlContent(@"<h2>Creating new entry...", @"~edit?entry=" + ps2w.guid, 200);
                 // edit
                 case "edit":
                     if (!request.Parameters.ContainsKey("entry"))
@@ -210,6 +215,7 @@ namespace Snarl50.Extensions
                         ps2w.MatchCriteria = request.Parameters["matches"];
                         _config.Write("name", ps2w.Name, ps2w.guid);
                         _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
+                        _addEvent(ps2w);
                         return new HtmlContent(@"<h2>Saving...</h2>", @"~", 200);
                     }
                     return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
@@ -229,8 +235,13 @@ namespace Snarl50.Extensions
             }
             return new HtmlContent("<h2>" + System.Web.HttpUtility.HtmlEncode(request.Command) + "</h2>", @"", 200);
         }
-        private void checkWatchList()
+        private void checkWatchList(ISSLocation location)
         {
+            foreach (PlaceToWatch p2w in _watchList.ToArray())
+            {
+                if (p2w.Compare(location.Text.ToLower()))
+                    notify(location, p2w.EventName, p2w.EventId);
+            }
         }
         public override void Close()
         {
@@ -320,6 +331,7 @@ worker_info");
                                     _watchList.Add(ps2w);
                                     _config.Write("name", ps2w.Name, ps2w.guid);
                                     _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
+                                    _addEvent(ps2w);
                                     stdOut.Print(@"
 Place added.  Grudgingly.");
                                     break;
@@ -435,9 +447,9 @@ Well human, seems you've broken it.  I hope you're satisfied now.");
                         break;
                     case "get_country_info":
                         if (argv.Length != 2) break;
-                        ISSLocation l = new ISSLocation(argv[1].Replace('_', ' '));
+                        Melon.JSON.Geo.Place l = Melon.JSON.Geo.PlaceFromName(argv[1].Replace('_', ' '));
                         stdOut.Print(string.Format(@"
-{0} ({1})", l.Country, l.CountryISOCode));
+{0} ({1})", l.Country, l.CountryCode));
                         break;
                     case "":
                         shouldAddHr = false;
@@ -550,7 +562,7 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
                 notify(_worker.CurrentLocation, "International Space Station update");
         }
 
-        private SnarlStatusCodes notify(ISSLocation location, string title)
+        private SnarlStatusCodes notify(ISSLocation location, string title, string eventId = LOCATION_CHANGED_EVENT)
         {
             string iconPath = "http://www.vendor.example/callback/icons/sauce_station/iss.png";
             if (location.CountryISOCode != "")
@@ -570,7 +582,7 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             registry.Add("place", location.Text);
             registry.Add("country", location.Country);
             registry.Add("country-iso-3166", location.CountryISOCode);
-            return _info.ShowNotification(LOCATION_CHANGED_EVENT, title, sb.ToString(), iconPath, "", registry);
+            return _info.ShowNotification(eventId, title, sb.ToString(), iconPath, "", registry);
         }
         private SnarlStatusCodes _addEvent(PlaceToWatch p2w)
         {

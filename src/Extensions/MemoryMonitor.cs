@@ -95,12 +95,12 @@ namespace Snarl50.TestExtensions
                         if (pfOk && physOk && virtOk)
                         {
                             text = string.Format("Physical: {0} available, {1} installed\nPage file: {2} available, {3} configured\nVirtual: {4} available, {5} configured",
-                                Formatting.BytesToString(totPhys, 0, "", "0 bytes"),
                                 Formatting.BytesToString(availPhys, 0, "", "0 bytes"),
+                                Formatting.BytesToString(totPhys, 0, "", "0 bytes"),
                                 Formatting.BytesToString(availPagefile, 0, "", "0 bytes"),
                                 Formatting.BytesToString(totalPagefile, 0, "", "0 bytes"),
-                                Formatting.BytesToString(totVirtual, 0, "", "0 bytes"),
-                                Formatting.BytesToString(availVirt, 0, "", "0 bytes")
+                                Formatting.BytesToString(availVirt, 0, "", "0 bytes"),
+                                Formatting.BytesToString(totVirtual, 0, "", "0 bytes")
                                 );
                         }
                         else
@@ -125,7 +125,7 @@ namespace Snarl50.TestExtensions
 
         private void checkRam()
         {
-            int pct = Memory.UsedPhysicalPercent;
+            int pct = 100 - Memory.UsedPhysicalPercent;
             if(pct <=0 && !_notifiedNoMemory)
             {
                 _notifiedNoMemory = true;

@@ -1,8 +1,10 @@
 // Stand-in for SoundBlart.SpeakerMax303, the default Windows speaker (master volume and mute
-// of the default audio endpoint).  Here it is a plain device whose volume and mute a caller
-// sets; every change is reported through OnNotify(isMuted, volumePercent).
+// of the default audio endpoint).  Here it is a plain device, one for the whole process as the
+// default speaker is one for the machine: any caller sets its volume and mute (as the volume
+// keys would), and every change is reported to each instance through OnNotify(isMuted, volumePercent).
 
 using System;
+using System.Collections.Generic;
 
 namespace SoundBlart
 {
@@ -10,14 +12,21 @@ namespace SoundBlart
 
 	public class SpeakerMax303
 	{
-		private readonly object _lock = new object();
-		private bool _muted = false;
-		private float _volume = 100f;
+		private static readonly object _lock = new object();
+		private static readonly List<SpeakerMax303> _instances = new List<SpeakerMax303>();
+		private static bool _muted = false;
+		private static float _volume = 100f;
 
 		/// <summary>
 		/// Raised when the mute state or the volume changes
 		/// </summary>
 		public event SpeakerNotifyDelegate OnNotify;
+
+		public SpeakerMax303()
+		{
+			lock (_lock)
+				_instances.Add(this);
+		}
 
 		public void GetMuteStatus(out bool isMuted)
 		{
@@ -61,25 +70,32 @@ namespace SoundBlart
 		}
 
 		/// <summary>
-		/// Stop reporting changes
+		/// Stop reporting changes to this instance
 		/// </summary>
 		public void Tidyup()
 		{
+			lock (_lock)
+				_instances.Remove(this);
 			OnNotify = null;
 		}
 
-		private void notify()
+		private static void notify()
 		{
 			bool muted;
 			float volume;
+			SpeakerMax303[] instances;
 			lock (_lock)
 			{
 				muted = _muted;
 				volume = _volume;
+				instances = _instances.ToArray();
 			}
-			SpeakerNotifyDelegate handler = OnNotify;
-			if (handler != null)
-				handler(muted, volume);
+			foreach (SpeakerMax303 speaker in instances)
+			{
+				SpeakerNotifyDelegate handler = speaker.OnNotify;
+				if (handler != null)
+					handler(muted, volume);
+			}
 		}
 	}
 }

@@ -17,6 +17,7 @@ namespace Snarl.Tests
     public class SnarlFixture : IDisposable
     {
         public readonly int AdminPort = FreePort();
+        public readonly int LookupsPort = FreePort();
         public readonly string SettingsFolder;
         public readonly string OsdLog = Environment.GetEnvironmentVariable("SNARLOSD_LOG");
         private readonly BootStrap _boot = new BootStrap();
@@ -27,6 +28,10 @@ namespace Snarl.Tests
             SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "full pellario", "snarl 5.0", "etc");
             Directory.CreateDirectory(SettingsFolder);
             File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
+            // the extensions' web look-ups go to the local stand-in (stubs/WebLookups), never outside
+            new WebLookups.Lookups(LookupsPort).Start();
+            File.WriteAllText(Path.Combine(SettingsFolder, "external_ip.rc"), "[service]\r\nurl=http://127.0.0.1:" + LookupsPort + "/ip\r\n");
+            File.WriteAllText(Path.Combine(SettingsFolder, "iss_tracker.rc"), "[general]\r\niss_host=http://127.0.0.1:" + LookupsPort + "\r\ngeo_host=http://127.0.0.1:" + LookupsPort + "\r\n[debug]\r\nshow_country_code=1\r\n");
 
             var started = new ManualResetEvent(false);
             _ui = new Thread(() =>

@@ -75,6 +75,7 @@ namespace Snarl50.Extensions
 
             _config = new IniFile(SnarlGlobals.GetSettingsPath() + "external_ip.rc");
             if (!_config.KeyExists("enabled", "daily_reminder")) _config.Write("enabled", "1", "daily_reminder");
+            if (!_config.KeyExists("url", "service")) _config.Write("url", "https://ipinfo.io/ip", "service");
 
             _client = new WebClient();
             _client.DownloadStringCompleted += new DownloadStringCompletedEventHandler(clientDownloadStringCompleted);
@@ -225,7 +226,7 @@ namespace Snarl50.Extensions
         void getExternalIP()
         {
             if (_client.IsBusy) return;
-            _client.DownloadStringAsync(new Uri("https://ipinfo.io/ip"));
+            _client.DownloadStringAsync(new Uri(_config.Read("url", "service")));
         }
 
         #endregion IP handling

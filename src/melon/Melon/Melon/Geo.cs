@@ -79,6 +79,31 @@ namespace Melon.JSON
             return placeFromReply(latitude, longitude, query(latitude, longitude));
         }
 
+        /// <summary>
+        /// Asks the service for the place with the name (e.g. a country).  Its name and country
+        /// are "" if the service knows none or can't be reached.
+        /// </summary>
+        public static Place PlaceFromName(string name)
+        {
+            string url = string.Format("{0}/search?format=json&addressdetails=1&limit=1&accept-language=en&q={1}",
+                Host.TrimEnd('/'), Uri.EscapeDataString(name));
+            Web.HttpResponse response = Web.SynchronousGetRequest(url, 5000, "Snarl/5.0");
+
+            Place place = new Place();
+            try
+            {
+                // [{"display_name": "...", "address": {...}, ...}], or [] if nothing is found
+                JObject jo = response.Success ? JArray.Parse(response.Content)[0] as JObject : null;
+                if (jo != null)
+                    readPlace(place, jo);
+            }
+            catch (Exception)
+            {
+            }
+
+            return place;
+        }
+
         private static Web.HttpResponse query(double latitude, double longitude)
         {
             string url = string.Format(CultureInfo.InvariantCulture,
@@ -102,21 +127,25 @@ namespace Melon.JSON
             {
                 // {"display_name": "...", "address": {"country": "...", "country_code": "gb", ...}, ...}
                 // or {"error": "Unable to geocode"} when there's nothing there
-                JObject jo = JObject.Parse(response.Content);
-                place.Name = JsonHelpers.JObjectSafeGetString(jo, "display_name");
-
-                JObject address = jo["address"] as JObject;
-                if (address != null)
-                {
-                    place.Country = JsonHelpers.JObjectSafeGetString(address, "country");
-                    place.CountryCode = JsonHelpers.JObjectSafeGetString(address, "country_code").ToUpperInvariant();
-                }
+                readPlace(place, JObject.Parse(response.Content));
             }
             catch (Exception)
             {
             }
 
             return place;
+        }
+
+        private static void readPlace(Place place, JObject jo)
+        {
+            place.Name = JsonHelpers.JObjectSafeGetString(jo, "display_name");
+
+            JObject address = jo["address"] as JObject;
+            if (address != null)
+            {
+                place.Country = JsonHelpers.JObjectSafeGetString(address, "country");
+                place.CountryCode = JsonHelpers.JObjectSafeGetString(address, "country_code").ToUpperInvariant();
+            }
         }
     }
 }
