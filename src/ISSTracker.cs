@@ -564,10 +564,13 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
 
         private SnarlStatusCodes notify(ISSLocation location, string title, string eventId = LOCATION_CHANGED_EVENT)
         {
-            string iconPath = "http://www.vendor.example/callback/icons/sauce_station/iss.png";
+            // icon service (defaults to the public one)
+            string iconHost = _config.Read("icon_host", "general");
+            if (iconHost == "") iconHost = "http://www.vendor.example";
+            string iconPath = iconHost + "/callback/icons/sauce_station/iss.png";
             if (location.CountryISOCode != "")
             {
-                iconPath = string.Format(@"http://www.vendor.example/callback/icons/country/{0}.png", location.CountryISOCode.ToLower());
+                iconPath = string.Format(iconHost + @"/callback/icons/country/{0}.png", location.CountryISOCode.ToLower());
             }
 
 

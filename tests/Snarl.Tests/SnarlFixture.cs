@@ -30,8 +30,10 @@ namespace Snarl.Tests
             File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
             // the extensions' web look-ups go to the local stand-in (stubs/WebLookups), never outside
             new WebLookups.Lookups(LookupsPort).Start();
-            File.WriteAllText(Path.Combine(SettingsFolder, "external_ip.rc"), "[service]\r\nurl=http://127.0.0.1:" + LookupsPort + "/ip\r\n");
-            File.WriteAllText(Path.Combine(SettingsFolder, "iss_tracker.rc"), "[general]\r\niss_host=http://127.0.0.1:" + LookupsPort + "\r\ngeo_host=http://127.0.0.1:" + LookupsPort + "\r\n[debug]\r\nshow_country_code=1\r\n");
+            string lookups = "http://127.0.0.1:" + LookupsPort;
+            File.WriteAllText(Path.Combine(SettingsFolder, "external_ip.rc"), "[service]\r\nurl=" + lookups + "/ip\r\n");
+            File.WriteAllText(Path.Combine(SettingsFolder, "iss_tracker.rc"), "[general]\r\niss_host=" + lookups + "\r\ngeo_host=" + lookups +
+                "\r\nicon_host=" + lookups + "\r\n[debug]\r\nshow_country_code=1\r\n");
 
             var started = new ManualResetEvent(false);
             _ui = new Thread(() =>
