@@ -197,8 +197,8 @@ namespace Snarl50 {
                     return le.MgmtSaveSettings(uri);
                 case "configure":
                     if (uri.Path.Count >= 4) {
-                        // the command keeps its query (edit?entry=...), as the redirects' pages get it
-                        HtmlContent content = le.DoWebAdminRequest(new WebAdminRequest(uri.Path[3] + (uri.Query.Count > 0 ? "?" + string.Join("&", uri.Query.Select(p => p.Key + "=" + p.Value)) : "")));
+                        // the command takes the page's query with it (e.g. "edit?guid=...")
+                        HtmlContent content = le.DoWebAdminRequest(new WebAdminRequest(uri.Path[3] + "?" + string.Join("&", uri.Query.Select(q => q.Key + "=" + q.Value))));
                         content.DereferenceLinks("/extension/" + le.Guid + "/configure/");
                         return content;
                     }
