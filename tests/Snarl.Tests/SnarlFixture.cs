@@ -17,6 +17,7 @@ namespace Snarl.Tests
     public class SnarlFixture : IDisposable
     {
         public readonly int AdminPort = FreePort();
+        public readonly int LookupsPort = FreePort();
         public readonly string SettingsFolder;
         public readonly string OsdLog = Environment.GetEnvironmentVariable("SNARLOSD_LOG");
         public readonly WebServices.Server Services;
@@ -29,6 +30,12 @@ namespace Snarl.Tests
             Directory.CreateDirectory(SettingsFolder);
             File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
             Services = WebServiceRedirectTests.PointRedirectsAt(SettingsFolder);
+            // the extensions' web look-ups go to the local stand-in (stubs/WebLookups), never outside
+            new WebLookups.Lookups(LookupsPort).Start();
+            string lookups = "http://127.0.0.1:" + LookupsPort;
+            File.WriteAllText(Path.Combine(SettingsFolder, "external_ip.rc"), "[service]\r\nurl=" + lookups + "/ip\r\n");
+            File.WriteAllText(Path.Combine(SettingsFolder, "iss_tracker.rc"), "[general]\r\niss_host=" + lookups + "\r\ngeo_host=" + lookups +
+                "\r\nicon_host=" + lookups + "\r\n[debug]\r\nshow_country_code=1\r\n");
 
             var started = new ManualResetEvent(false);
             _ui = new Thread(() =>
