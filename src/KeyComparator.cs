@@ -65,7 +65,7 @@ namespace Melon
                 return;
             }
             _why = KeyCompareFailures.InvalidSalt;
-            if (String.IsNullOrEmpty(kp2[1]))
+            if (String.IsNullOrEmpty(kp2[1]) || kp2[1].Length % 2 != 0 || !kp2[1].All(Uri.IsHexDigit))
             {
                 return;
             }

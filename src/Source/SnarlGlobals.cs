@@ -249,6 +249,7 @@ namespace Snarl50
             }
             else {
                 subResult = SnarlGlobals.AppRoster.FindByAppId(meta.AppId, meta.Password, out app);
+                if (!subResult.Success) app = null;
             }
 
             if (app != null) {

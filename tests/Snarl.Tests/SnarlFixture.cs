@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -17,6 +19,8 @@ namespace Snarl.Tests
     public class SnarlFixture : IDisposable
     {
         public readonly int AdminPort = FreePort();
+        // a listener per network transport, on its own port (Network.Listeners in settings.json)
+        public readonly Dictionary<string, int> Ports = new[] { "snp1", "snp2", "snp3", "snp31", "gntp", "snphttp" }.ToDictionary(p => p, p => FreePort());
         public readonly string SettingsFolder;
         public readonly string OsdLog = Environment.GetEnvironmentVariable("SNARLOSD_LOG");
         private readonly BootStrap _boot = new BootStrap();
@@ -26,7 +30,8 @@ namespace Snarl.Tests
         {
             SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "full pellario", "snarl 5.0", "etc");
             Directory.CreateDirectory(SettingsFolder);
-            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
+            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}},\"Network\":{\"Listeners\":[" +
+                string.Join(",", Ports.Select(l => "{\"Guid\":\"" + Guid.NewGuid() + "\",\"Protocol\":\"" + l.Key + "\",\"Port\":" + l.Value + ",\"Enabled\":true,\"AllowForwards\":true}")) + "]}}");
 
             var started = new ManualResetEvent(false);
             _ui = new Thread(() =>

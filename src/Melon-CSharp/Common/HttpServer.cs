@@ -181,7 +181,7 @@ namespace syvodex.HttpServer
 
 					// send image
 					context.Response.ContentLength64 = b.Length;
-					context.Response.ContentType = "img/png";
+					context.Response.ContentType = "image/png";
 					context.Response.OutputStream.Write(b, 0, b.Length);
 
 					i.Dispose();
@@ -464,7 +464,7 @@ namespace syvodex.HttpServer
 
 					// send image
 					_context.Response.ContentLength64 = b.Length;
-					_context.Response.ContentType = "img/png";
+					_context.Response.ContentType = "image/png";
 					_context.Response.OutputStream.Write(b, 0, b.Length);
 
 					img.Dispose();

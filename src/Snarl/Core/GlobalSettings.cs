@@ -103,7 +103,7 @@ namespace Snarl50
             else
             {
                 _setValue("require_password", "1");
-                _setValue("network_password", Melon.Crypto.CryptoHelpers.ProtectString(plainText));
+                _setValue("network_password", plainText);
                 SnarlGlobals.DoSnarlNotification("Password test", "Password enabled", "!system-info", "", "");
             }
 

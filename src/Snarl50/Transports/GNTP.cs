@@ -128,6 +128,17 @@ namespace Snarl50.Transports
 			switch (messageType)
 			{
 				case MessageTypes.Response:
+				case MessageTypes.FailureResponse:
+					// a bad request, or a request Snarl refused, is INVALID_REQUEST (300)
+					Result failed = message.Results.Find(r => r.StatusCode < SnarlStatusCodes.Success);
+					SnarlStatusCodes code = failed != null ? failed.StatusCode : message.StatusCode;
+					if (code < SnarlStatusCodes.Success || messageType == MessageTypes.FailureResponse)
+					{
+						retVal.Append("GNTP/1.0 -ERROR NONE\r\n");
+						retVal.Append("Error-Code: 300\r\n");
+						retVal.Append("Error-Description: " + General.StatusName(code) + (message.Hint != "" ? " (" + message.Hint + ")" : "") + "\r\n\r\n");
+						break;
+					}
 					retVal.Append("GNTP/1.0 ");
 					retVal.Append("-OK");
 					retVal.Append(" NONE");
@@ -145,6 +156,9 @@ namespace Snarl50.Transports
 
 			// remove the double-EOL, split it into header and body, then split the header into sections
 			string[] blocks = messageInfo.Content.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			if (blocks.Length == 0)
+				return retVal;
+
 			Block firstBlock = new Block(blocks[0]);
 
 			// get request line (first line of the first block)
@@ -179,7 +193,7 @@ namespace Snarl50.Transports
 						r.Add("app-sig", appSig);
 						int notifyCount = 0;
 						int.TryParse(firstBlock.ValueOf("Notifications-Count"), out notifyCount);
-						if ((notifyCount == 0) || (notifyCount > blocks.Length))
+						if ((notifyCount == 0) || (notifyCount >= blocks.Length))
 						{
 							retVal.ErrorHint = "Zero blocks or block count mismatch";
 							break;
@@ -206,7 +220,7 @@ namespace Snarl50.Transports
 						for (int i = notifyCount + 1; i < blocks.Length; i++)
 						{
 							Block b = new Block(blocks[i]);
-							if (b.Entries[0].Name == "Identifier")
+							if (b.Entries[0].Name == "Identifier" && i + 1 < blocks.Length)
 							{
 								string filename = "c:\\temp\\gntp-" + b.Entries[0].Value + ".png";
 								System.IO.File.WriteAllBytes(filename, Encoding.Default.GetBytes(blocks[i + 1]));
@@ -227,7 +241,7 @@ namespace Snarl50.Transports
 					if (firstBlock.HasEntry("Application-Name") && firstBlock.HasEntry("Notification-Name"))
 					{
 						Request r = new Request("notify");
-						r.Add("app-sig", "gntp/" + firstBlock.ValueOf("Application-Name").Replace(' ', '_'));
+						r.Add("app-sig", "local.protocol.gntp." + firstBlock.ValueOf("Application-Name").Replace(' ', '_'));
 						r.Add("event-id", firstBlock.ValueOf("Notification-Name"));
 						r.Add("title", firstBlock.ValueOf("Notification-Title"));
 						r.Add("text", firstBlock.ValueOf("Notification-Text"));

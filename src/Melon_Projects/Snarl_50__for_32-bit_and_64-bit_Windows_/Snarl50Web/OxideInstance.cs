@@ -27,6 +27,13 @@ namespace Snarl50.OxideWeb
 
         public OxideInstance(Listener listener, Transport us, OxideApiBridge bridge)
         {
+            _transport = us;
+            _listener = listener;
+
+            _v0 = new V0ApiHandler(this, _transport);
+            _v1 = new V1ApiHandler(this, _transport);
+            _v2 = new V2ApiHandler(this, _transport, bridge);
+
             List<string> prefixes = new List<string>();
 
             if (listener.UseSecureConnection)
@@ -70,15 +77,6 @@ namespace Snarl50.OxideWeb
                 _valid = _server.Run();
             }
 
-            if (_valid)
-            {
-                _transport = us;
-                _listener = listener;
-
-                _v0 = new V0ApiHandler(this, _transport);
-                _v1 = new V1ApiHandler(this, _transport);
-                _v2 = new V2ApiHandler(this, _transport, bridge);
-            }
         }
 
         private void handleRequest(HttpServer3 server, HttpListenerContext context)

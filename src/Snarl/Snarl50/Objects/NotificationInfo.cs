@@ -42,15 +42,12 @@ namespace syvodex.Oxide
             _appName = notification.App.Title;
             _appGuid = notification.App.guid;
 
-            // split out the data and custom header entries
-            foreach (Snarl50.Entry entry in notification.Request.ContentUseWithCare)
-            {
-                if (entry.Key.StartsWith("data-"))
-                    _data.Add(entry.Key, entry.Value);
+            // the data and custom header entries (the content holds them for every API version)
+            foreach (KeyValuePair<string, string> entry in notification.ContentPrivate.Data)
+                _data.Add("data-" + entry.Key, entry.Value);
 
-                else if (entry.Key.StartsWith("x-"))
-                    _xHeaders.Add(entry.Key, entry.Value);
-            }
+            foreach (KeyValuePair<string, string> entry in notification.ContentPrivate.Headers)
+                _xHeaders.Add("x-" + entry.Key, entry.Value);
         }
 
         public NotificationInfo(Snarl50.HistoryItem historyItem)
