@@ -166,7 +166,8 @@ namespace Snarl.Tests
             Assert.Contains("app-sig=local.protocol.gntp.Growl_Test&app-icon", _snarl.ReadOsdLog());
             foreach (string bad in new[] { "GNTP/1.0 REGISTER NONE\r\nApplication-Name: Growl Test\r\nNotifications-Count: 1\r\n\r\n", "\r\n\r\n", "GNTP/1.0 NOTIFY NONE\r\nApplication-Name: Nobody\r\nNotification-Name: ev1\r\n\r\n" })
                 Assert.StartsWith("GNTP/1.0 -ERROR NONE\r\nError-Code: 300\r\n", Send("gntp", bad, "\r\n\r\n"));
-            Assert.Equal("GNTP/1.0 -OK NONE\r\n\r\n", Send("gntp", "GNTP/1.0 REGISTER NONE\r\nApplication-Name: Growl Test\r\nNotifications-Count: 1\r\n\r\nNotification-Name: ev1\r\n\r\nIdentifier: abc\r\n\r\n", "\r\n\r\n"));
+            Assert.Equal("GNTP/1.0 -OK NONE\r\n\r\n", Send("gntp", "GNTP/1.0 REGISTER NONE\r\nApplication-Name: Growl Test\r\nNotifications-Count: 1\r\n\r\nNotification-Name: ev1\r\n\r\nIdentifier: abc\r\n\r\nxyz\r\n\r\nIdentifier: def\r\n\r\n", "\r\n\r\n"));
+            Assert.Equal("xyz", File.ReadAllText(Path.Combine(Path.GetTempPath(), "gntp-abc.png")));
         }
 
         private int Http(string method, string path, string body, out string reply, string password = "pw", string type = "application/json")

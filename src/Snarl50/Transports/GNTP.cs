@@ -212,7 +212,7 @@ namespace Snarl50.Transports
 							r2.Add(new Entry("name", b.ValueOf("Notification-Name")));
 							string iconResource = b.ValueOf("Notification-Icon");
 							if (iconResource.StartsWith("x-growl-resource://"))
-								r2.Add("icon", "c:\\temp\\gntp-" + iconResource.Substring(19) + ".png");
+								r2.Add("icon", System.IO.Path.GetTempPath() + "gntp-" + iconResource.Substring(19) + ".png");
 							retVal.Requests.Add(r2.ToString());
 						}
 
@@ -222,7 +222,7 @@ namespace Snarl50.Transports
 							Block b = new Block(blocks[i]);
 							if (b.Entries[0].Name == "Identifier" && i + 1 < blocks.Length)
 							{
-								string filename = "c:\\temp\\gntp-" + b.Entries[0].Value + ".png";
+								string filename = System.IO.Path.GetTempPath() + "gntp-" + b.Entries[0].Value + ".png";
 								System.IO.File.WriteAllBytes(filename, Encoding.Default.GetBytes(blocks[i + 1]));
 								i++;
 							}
