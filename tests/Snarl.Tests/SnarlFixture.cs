@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,6 +20,8 @@ namespace Snarl.Tests
     {
         public readonly int AdminPort = FreePort();
         public readonly int LookupsPort = FreePort();
+        // a listener per network transport, on its own port (Network.Listeners in settings.json)
+        public readonly Dictionary<string, int> Ports = new[] { "snp1", "snp2", "snp3", "snp31", "gntp", "snphttp" }.ToDictionary(p => p, p => FreePort());
         public readonly string SettingsFolder;
         public readonly string OsdLog = Environment.GetEnvironmentVariable("SNARLOSD_LOG");
         public readonly WebServices.Server Services;
@@ -28,7 +32,8 @@ namespace Snarl.Tests
         {
             SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "full pellario", "snarl 5.0", "etc");
             Directory.CreateDirectory(SettingsFolder);
-            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}}}");
+            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}},\"Network\":{\"Listeners\":[" +
+                string.Join(",", Ports.Select(l => "{\"Guid\":\"" + Guid.NewGuid() + "\",\"Protocol\":\"" + l.Key + "\",\"Port\":" + l.Value + ",\"Enabled\":true,\"AllowForwards\":true}")) + "]}}");
             Services = WebServiceRedirectTests.PointRedirectsAt(SettingsFolder);
             // the extensions' web look-ups go to the local stand-in (stubs/WebLookups), never outside
             new WebLookups.Lookups(LookupsPort).Start();
