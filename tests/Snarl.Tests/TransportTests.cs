@@ -73,7 +73,7 @@ namespace Snarl.Tests
         [Fact]
         public void Snp1()
         {
-            Assert.Equal("SNP/1.1/0/SUCCESS\r\n", Send("snp1", "type=SNP#?version=1.1#?action=register#?app=test/snp1\r\n", "\r\n"));
+            Assert.Matches(@"^SNP/1.1/0/SUCCESS/\d+\r\n$", Send("snp1", "type=SNP#?version=1.1#?action=register#?app=test/snp1\r\n", "\r\n"));
             Assert.Equal("SNP/1.1/0/SUCCESS\r\n", Send("snp1", "type=SNP#?version=1.1#?action=add_class#?app=test/snp1#?class=c1#?title=Class 1\r\n", "\r\n"));
             Assert.Matches(@"^SNP/1.1/0/SUCCESS/\d+\r\n$", Send("snp1", "type=SNP#?version=1.1#?action=notification#?app=test/snp1#?class=c1#?title=Snp1Hi#?text=Hello\r\n", "\r\n"));
             Shown("Snp1Hi");
@@ -86,7 +86,7 @@ namespace Snarl.Tests
         public void Snp2()
         {
             string reply = Send("snp2", "SNP#?version=2.0&action=register&app-sig=test/snp2&title=Snp2 app\r\nSNP#?version=2.0&action=notify&app-sig=test/snp2&title=Snp2Hi&text=Tom && Jerry\r\n", "\r\n");
-            Assert.Matches(@"^SNP/2.0/0/SUCCESS\r\nSNP/2.0/0/SUCCESS/\d+\r\n$", reply);
+            Assert.Matches(@"^SNP/2.0/0/SUCCESS/\d+\r\nSNP/2.0/0/SUCCESS/\d+\r\n$", reply);
             Shown("Snp2Hi");
             Assert.Contains(SnarlGlobals.NotificationHistory.AsOxideList, n => n.Text == "Tom & Jerry");
             Assert.Equal("SNP/2.0/112/INVALIDHEADER\r\n", Send("snp2", "GET / HTTP/1.0\r\n", "\r\n"));
@@ -98,7 +98,7 @@ namespace Snarl.Tests
         {
             using (var s = Open(_snarl.Ports["snp3"], "SNP/3.0 NOTIFY\r\nregister?app-sig=test/snp3&title=Snp3 app\r\nnotify?app-sig=test/snp3&title=Snp3Hi\r\nEND\r\n"))
             {
-                var m = Regex.Match(Read(s, "END\r\n"), @"^SNP/3.0 OK\r\n#1: register 0 Success\r\n#2: notify 0 Success (\d+)\r\n");
+                var m = Regex.Match(Read(s, "END\r\n"), @"^SNP/3.0 OK\r\n#1: register 0 Success \d+\r\n#2: notify 0 Success (\d+)\r\n");
                 Assert.True(m.Success);
                 Shown("Snp3Hi");
                 Close(int.Parse(m.Groups[1].Value));
@@ -129,7 +129,7 @@ namespace Snarl.Tests
         [Fact]
         public void Snp31()
         {
-            Assert.Equal("SNP/3.1 SUCCESS\r\nEND\r\n", Send("snp31", "SNP/3.1 REGISTER\r\napp-sig: test/snp31\r\ntitle: Snp31 app\r\n\r\nid: ev1\r\nname: Event 1\r\nEND\r\n", "END\r\n"));
+            Assert.Matches(@"^SNP/3.1 SUCCESS\r\ntoken: \d+\r\nEND\r\n$", Send("snp31", "SNP/3.1 REGISTER\r\napp-sig: test/snp31\r\ntitle: Snp31 app\r\n\r\nid: ev1\r\nname: Event 1\r\nEND\r\n", "END\r\n"));
             Assert.Matches(@"^SNP/3.1 SUCCESS\r\ntoken: \d+\r\nEND\r\n$", Send("snp31", "SNP/3.1 NOTIFY\r\napp-sig: test/snp31\r\nid: ev1\r\ntitle: Snp31Hi\r\ntext: one¬two\r\nEND\r\n", "END\r\n"));
             Shown("Snp31Hi");
             Assert.Contains(SnarlGlobals.NotificationHistory.AsOxideList, n => n.Text == "one\ntwo");
@@ -197,7 +197,7 @@ namespace Snarl.Tests
         {
             string reply;
             Http("GET", "/register?app-sig=test/http&title=Http app", null, out reply);
-            Assert.Equal("SNP/1/0/OK", reply);
+            Assert.Matches(@"^SNP/1/0/OK/\d+$", reply);
             Assert.Equal(200, Http("GET", "/notify?app-sig=test/http&title=HttpHi", null, out reply));
             Assert.StartsWith("SNP/1/0/OK/", reply);
             Shown("HttpHi");
