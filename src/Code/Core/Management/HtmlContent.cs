@@ -1,13 +1,15 @@
+using System.Net;
+
 namespace Snarl50
 {
 	//* HtmlContent
 
 	/// <summary>
-	/// The result of an admin page handler: the page body, an optional URL to
-	/// go on to (sent as a meta refresh) and the HTTP status code to reply with
+	/// The result of an admin page handler: an HttpServerReply (the page body and an optional URL
+	/// to go on to) whose status code the admin server handles as a number
 	/// </summary>
 
-	public class HtmlContent
+	public class HtmlContent : syvodex.HttpServer.HttpServerReply
 	{
 		public enum HttpStatusCodes
 		{
@@ -15,10 +17,6 @@ namespace Snarl50
 			NoContent = 204,
 			NotFound = 404
 		}
-
-		private string _body = "";
-		private string _redirectURL = "";
-		public int StatusCode = 200;
 
 		public HtmlContent( string body ) : this( body, "", 200 )
 		{
@@ -36,36 +34,16 @@ namespace Snarl50
 		{
 		}
 
-		public HtmlContent( string body, string redirectUrl, int statusCode )
+		public HtmlContent( string body, string redirectUrl, int statusCode ) : base( ( HttpStatusCode )statusCode, body ?? "", redirectUrl ?? "" )
 		{
-			_body = body ?? "";
-			_redirectURL = redirectUrl ?? "";
-			StatusCode = statusCode;
 		}
 
-		public string Body
+		public new int StatusCode
 		{
 			get
 			{
-				return _body;
+				return ( int )base.StatusCode;
 			}
-		}
-
-		public string RedirectURL
-		{
-			get
-			{
-				return _redirectURL;
-			}
-		}
-
-		/// <summary>
-		/// Replace the "~" in links and in the redirect URL with the path the page is served from
-		/// </summary>
-		public void DereferenceLinks( string basePath )
-		{
-			_body = _body.Replace( "~", basePath );
-			_redirectURL = _redirectURL.Replace( "~", basePath );
 		}
 	}
 }
