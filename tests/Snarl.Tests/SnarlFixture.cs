@@ -32,7 +32,7 @@ namespace Snarl.Tests
             _ui = new Thread(() =>
             {
                 _boot.Go();
-                started.Set();
+                SnarlGlobals.form.Shown += (s, e) => started.Set();  // Mono under Xvfb: show no other form before this one is up
                 Application.Run(SnarlGlobals.form);
                 _boot.Quit();
             });

@@ -65,6 +65,18 @@ namespace Snarl50
             _commands.Add("bye", "Resets the monitor");
             _commands.Add("clr", "Clears the screen");
             _commands.Add("list", "List available connections");
+            _commands.Add("apps", "List applications with a console");
+            _commands.Add("extensions", "List extensions with a console");
+            _commands.Add("services", "List redirects with a console");
+            _commands.Add("demo", "Shows three demo notifications");
+            _commands.Add("regs", "List registrations");
+            _commands.Add("reg", "reg <signature|title|index> [events] - Show a registration");
+            _commands.Add("net", "net [f|l] [index|name] [sub] - Forwarders and listeners");
+            _commands.Add("subs", "List subscriptions");
+            _commands.Add("sub", "sub <index> - Show a subscription");
+            _commands.Add("welcome_message", "Shows the welcome message");
+            _commands.Add("nightmare", "Enters the Nightmare test console");
+            _commands.Add("<name>", "Enters the console of the named item ('exit' leaves it)");
 
             output("\r\n Snarl Monitor 1.5");
             output("\r\n Copyright © 2005-2017 full pellario products");
@@ -373,8 +385,8 @@ namespace Snarl50
                     int x = 0;
                     foreach (App reg in SnarlGlobals.AppRoster.AppsList)
                     {
-                        x++;
                         output(String.Format("\r\n{0} {1}", x.ToString().PadRight(4), reg.Signature));
+                        x++;
                     }
                     break;
 
@@ -427,7 +439,7 @@ namespace Snarl50
             foreach (KeyValuePair<string, string> pair in allitems)
             {
                 n++;
-                output(String.Format("\r\n{1} {2}", n.ToString().PadRight(4), pair.Value, pair.Key));
+                output(String.Format("\r\n{0} {1} {2}", n.ToString().PadRight(4), pair.Value, pair.Key));
             }
 
             output(String.Format("\r\n{0} listed\r\n", n.ToString()));
@@ -459,7 +471,7 @@ namespace Snarl50
             List<string> apps = monitorBuildAppsList();
             foreach (string app in apps)
             {
-                dict.Add(app, "a");
+                if (!dict.ContainsKey(app)) dict.Add(app, "a");
             }
 
             // add extensions
@@ -467,7 +479,7 @@ namespace Snarl50
             {
                 if (((ext.Info.Flags & ExtensionFlags.SupportsConsole) != 0) && ext.Info.Name.StartsWith("!") == false)
                 {
-                    dict.Add(ext.Info.Name, "x");
+                    if (!dict.ContainsKey(ext.Info.Name)) dict.Add(ext.Info.Name, "x");
                 }
             }
 
@@ -475,7 +487,7 @@ namespace Snarl50
             foreach (LoadedRedirect service in SnarlGlobals.AddOnsRoster.Plugins)
             {
                 if (service.SupportsConsole == true)
-                    dict.Add(service.Info.Name, "s");
+                    if (!dict.ContainsKey(service.Info.Name)) dict.Add(service.Info.Name, "s");
             }
 
             // make at least one last effort to sort it properly

@@ -133,6 +133,12 @@ namespace Snarl50 {
 		}
 
 		public void ChangeIcon() {
+			// called from timer and listener threads too: the icon belongs to the form's thread
+			if (InvokeRequired) {
+				BeginInvoke(new MethodInvoker(ChangeIcon));
+				return;
+			}
+
 			var text = "Snarl";
 			var icon = this.Icon;
 

@@ -920,7 +920,7 @@ namespace Snarl50
                     break;
 
                 case "sticky":
-                    _request.MakeSticky();
+                    _content.Sticky = true;
                     break;
 
                 case "discard":
@@ -928,7 +928,7 @@ namespace Snarl50
                     break;
 
                 case "bump":
-                    _request.SetPriority(1);
+                    _content.Priority = 1;
                     break;
             }
 

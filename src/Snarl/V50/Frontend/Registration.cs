@@ -413,6 +413,8 @@ namespace Snarl50
                 {
 
                     case "events":
+                        foreach (Event e in _events)
+                            SnarlGlobals.Con.Print(e.Id.PadRight(24) + e.Name);
                         break;
 
                     default:

@@ -77,7 +77,7 @@ namespace Snarl50
 
             if ((IsUserAway == false) && (HaveMissedNotifications == true))
             {
-                switch (SnarlGlobals.Settings.ReturnMode)
+                switch (SnarlGlobals.MasterSettings.Config.Presence.IfMissedNotifications)
                 {
                     case "notify":
                         SnarlGlobals.DoSnarlNotification("While you were away...", "You missed " + Formatting.MakePlural(" notification", _transientMissedCount), "!system-info", "", "!missed");
@@ -156,7 +156,7 @@ namespace Snarl50
                 {
                     foreach (Notification n in l)
                     {
-                        sb.AppendFormat("<tr><th colspan='2'><img src='/imx/{0}' width=24px height=24px>&nbsp;{1}</th></tr>", n.App.Icon, n.App.AdminURL, n.AdminEventUrl);
+                        sb.AppendFormat("<tr><th colspan='2'><img src='/imx/{0}' width=24px height=24px>&nbsp;{1}&nbsp;{2}</th></tr>", n.App.Icon, n.App.AdminURL, n.AdminEventUrl);
                         sb.AppendFormat("<tr><td align='center' width='28'>{0}</td><td>{1}</td></tr>", n.AdminIconSmall, n.AdminContent);
 
                         if (!string.IsNullOrEmpty(n.Source))
