@@ -198,7 +198,8 @@ namespace Snarl50
             if (_listener != null)
                 _listener.Stop();
             
-            _status = SubscriptionStatus.NotConnected;
+            if (_status != SubscriptionStatus.Disconnected)
+                _status = SubscriptionStatus.NotConnected;
         }
 
 		private void threadSubscribe(object request)
@@ -471,6 +472,7 @@ namespace Snarl50
                             options.Add(string.Format("<a href='{0}/end'>Unsubscribe</a>", guidUrl));
                             break;
                         case SubscriptionStatus.NotConnected:
+                        case SubscriptionStatus.Disconnected:
 							options.Add(string.Format("<a href='{0}/disable'>Disable</a>", guidUrl));
 							options.Add(string.Format("<a href='{0}/connect'>Retry</a>", guidUrl));
 							break;
@@ -516,7 +518,7 @@ namespace Snarl50
 		{
 			get
 			{
-				return true;
+				return _valid;
 			}
 		}
 

@@ -100,6 +100,8 @@ namespace Snarl50
                 _forwards.Add(new Forwarder(l.Guid));
             }
 
+            SetServiceDiscovery(SnarlGlobals.MasterSettings.Config.Network.AllowServiceDiscovery);
+
             _starting = false;
         }
         public void Stop()
@@ -228,6 +230,7 @@ namespace Snarl50
             if (s != null)
             {
                 SnarlGlobals.MasterSettings.Network.Subscriptions.Remove(s);
+                SnarlGlobals.WriteSettings();
             }
 
             // finally, delete any notifications we still have from it too; it's been removed by the remote user and we don't want to see anything from it
@@ -694,7 +697,7 @@ namespace Snarl50
             // (e.g. using a different remote port number); to combat this, our "unique identifier"
             // combines the user-supplied UID and the remote end point
             string uuid = request.UID;
-            if (request.RemoteEndpoint != null)
+            if (request.RemoteEndpoint != null && !Melon.Network.IsEndpointLocal(request.RemoteEndpoint))
             {
                 uuid += request.RemoteEndpoint.Address.ToString();
             }

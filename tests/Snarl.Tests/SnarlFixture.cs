@@ -33,7 +33,7 @@ namespace Snarl.Tests
             SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "full pellario", "snarl 5.0", "etc");
             Directory.CreateDirectory(SettingsFolder);
             File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), "{\"Config\":{\"Admin\":{\"MgmtServerPort\":" + AdminPort + "}},\"Network\":{\"Listeners\":[" +
-                string.Join(",", Ports.Select(l => "{\"Guid\":\"" + Guid.NewGuid() + "\",\"Protocol\":\"" + l.Key + "\",\"Port\":" + l.Value + ",\"Enabled\":true,\"AllowForwards\":true}")) + "]}}");
+                string.Join(",", Ports.Select(l => "{\"Guid\":\"" + Guid.NewGuid() + "\",\"Protocol\":\"" + l.Key + "\",\"Port\":" + l.Value + ",\"Enabled\":true,\"AllowForwards\":true,\"AllowSubscriptions\":true}")) + "]}}");
             Services = WebServiceRedirectTests.PointRedirectsAt(SettingsFolder);
             // the extensions' web look-ups go to the local stand-in (stubs/WebLookups), never outside
             new WebLookups.Lookups(LookupsPort).Start();

@@ -220,9 +220,13 @@ namespace Snarl50
                             switch (page)
                             {
                                 case "display":
-                                case "network":
                                 case "presence":
                                     update(page, queryString);
+                                    break;
+
+                                case "network":
+                                    update(page, queryString);
+                                    SnarlGlobals.NetworkRoster.SetServiceDiscovery(SnarlGlobals.MasterSettings.Config.Network.AllowServiceDiscovery);
                                     break;
 
                                 case "general":

@@ -226,6 +226,9 @@ namespace Snarl50
 
 		public void Forward(NotificationInfo notification)
 		{
+			if(!Enabled)
+				return;
+
 			_lastForward = DateTime.Now;
 
 			new Thread(new ParameterizedThreadStart(senderThread))

@@ -119,7 +119,10 @@ namespace Snarl50
 
             getFilter(filter);
 
-            _status = SnarlSupport.SnarlStatusCodes.Success;
+            if (_status == SnarlSupport.SnarlStatusCodes.NotInitialised)
+            {
+                _status = SnarlSupport.SnarlStatusCodes.Success;
+            }
         }
 
         public string Guid
@@ -207,6 +210,12 @@ namespace Snarl50
         
         public void Disconnect()
         {
+            if (_destinationEndpoint != null)
+            {
+                MessageContent content = new MessageContent(SnarlSupport.SnarlStatusCodes.Success);
+                content.Add("uid", _uid);
+                Network.SendData(_destinationEndpoint, _transport.CreateMessage(MessageTypes.Goodbye, content));
+            }
         }
 
         void getFilter(string filter)
@@ -237,8 +246,7 @@ namespace Snarl50
             {
                 state = SnarlSupport.SnarlStatusCodes.AccessDenied;
             }
-
-            if (matchesFilter(notification))
+            else if (matchesFilter(notification))
             {
                 send(notification);
                 state = SnarlSupport.SnarlStatusCodes.Success;
@@ -286,7 +294,7 @@ namespace Snarl50
         
         bool matchesFilter(Notification notification)
         {
-            return (_filters.Count == 0) || _filters.Contains(notification.App.Signature);
+            return (_filters.Count == 0) || (_filters.Contains(notification.App.Signature) != (_filterType == SubscriberFilterTypes.Exclusive));
         }
         
         void send(Notification notification)
@@ -366,11 +374,11 @@ namespace Snarl50
                 sb.Append("<td nowrap>");
                 if (_isBlocked)
                 {
-                    sb.Append("<font class='bad'><b>Blocked</b></font> [<a href='subscriber/" + _guid + "/enable'> Enable</a> ]");
+                    sb.Append("<font class='bad'><b>Blocked</b></font> [<a href='/subscriber/" + _guid + "/enable'> Enable</a> ]");
                 }
                 else
                 {
-                    sb.Append("<font class='ok'><b>Enabled</b></font> [<a href='subscriber/" + _guid + "/block'> Block</a> ]");
+                    sb.Append("<font class='ok'><b>Enabled</b></font> [<a href='/subscriber/" + _guid + "/block'> Block</a> ]");
                 }
                 sb.Append("</td>");
 

@@ -145,6 +145,10 @@ namespace Snarl50
 					response = _getEventPage( path );
 					break;
 
+				case "subscriber":
+					response = _getSubscriberPage( path );
+					break;
+
 				case "test":
 
 					// Check if being asked to test a redirect
