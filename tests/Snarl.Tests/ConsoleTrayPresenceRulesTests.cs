@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Snarl50;
 using SnarlSupport;
 using Xunit;
+using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
@@ -54,11 +55,6 @@ namespace Snarl.Tests
         }
 
         private static string Type(string line) { return Key('\r', line); }
-
-        private static SnarlResult Do(string raw)
-        {
-            return SnarlGlobals.DoRequest(new Request(raw, Process.GetCurrentProcess().Id, 5));
-        }
 
         private static string Register()
         {

@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Snarl50;
 using Snarl50.TestExtensions;
 using Xunit;
+using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
@@ -23,11 +24,6 @@ namespace Snarl.Tests
         private readonly SnarlFixture _snarl;
 
         public ExtensionTests(SnarlFixture snarl) { _snarl = snarl; }
-
-        private static LoadedExtension Ext(string name)
-        {
-            return SnarlGlobals.AddOnsRoster.Extensions.Find(e => e.Info.Name == name);
-        }
 
         private static void UI(MethodInvoker a)
         {

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Snarl50;
 using Snarl50.Extensions;
 using Xunit;
+using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
@@ -20,11 +21,6 @@ namespace Snarl.Tests
         private readonly SnarlFixture _snarl;
 
         public MachineAndWebExtensionTests(SnarlFixture snarl) { _snarl = snarl; }
-
-        private static LoadedExtension Ext(string name)
-        {
-            return SnarlGlobals.AddOnsRoster.Extensions.Find(e => e.Info.Name == name);
-        }
 
         // what the extension prints in a console window for one command line
         private static string Console(LoadedExtension le, params string[] argv)

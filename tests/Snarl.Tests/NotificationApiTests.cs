@@ -11,6 +11,7 @@ using Snarl50;
 using Snarl50.Objects;
 using SnarlSupport;
 using Xunit;
+using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
@@ -20,11 +21,6 @@ namespace Snarl.Tests
         private readonly SnarlFixture _snarl;
 
         public NotificationApiTests(SnarlFixture snarl) { _snarl = snarl; }
-
-        internal static SnarlResult Do(string raw, int api = 5)
-        {
-            return SnarlGlobals.DoRequest(new Request(raw, Process.GetCurrentProcess().Id, api));
-        }
 
         // registers a new app "test/<guid>" with password "pw"; returns its signature
         internal static string Register()

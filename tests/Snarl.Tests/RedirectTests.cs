@@ -11,6 +11,7 @@ using Snarl50;
 using Snarl50.Redirects;
 using SnarlSupport;
 using Xunit;
+using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
@@ -38,11 +39,6 @@ namespace Snarl.Tests
         private static string Guid(string html, string key)
         {
             return Regex.Match(html, key + "([0-9a-f-]{36})").Groups[1].Value;
-        }
-
-        private static LoadedRedirect Redirect(string name)
-        {
-            return SnarlGlobals.AddOnsRoster.Plugins.Find(r => r.Info.Name == name);
         }
 
         private string Cfg(string name, string command)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Snarl50;
+using SnarlSupport;
 using Xunit;
 
 namespace Snarl.Tests
@@ -71,6 +73,22 @@ namespace Snarl.Tests
         {
             SnarlGlobals.form.BeginInvoke(new MethodInvoker(Application.Exit));
             _ui.Join(30000);
+        }
+
+        // a request to the engine, as a local Win32 app sends it
+        public static SnarlResult Do(string raw, int api = 5)
+        {
+            return SnarlGlobals.DoRequest(new Request(raw, Process.GetCurrentProcess().Id, api));
+        }
+
+        public static LoadedExtension Ext(string name)
+        {
+            return SnarlGlobals.AddOnsRoster.Extensions.Find(e => e.Info.Name == name);
+        }
+
+        public static LoadedRedirect Redirect(string name)
+        {
+            return SnarlGlobals.AddOnsRoster.Plugins.Find(r => r.Info.Name == name);
         }
 
         public static int FreePort()

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Snarl50;
 using WebServices;
 using Xunit;
+using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
@@ -33,11 +34,6 @@ namespace Snarl.Tests
                 File.WriteAllText(Path.Combine(settingsFolder, rc), "[service]\nbase_url=" + services.Url + "\n");
             File.WriteAllText("etc/nma.conf", "[service]\nbase_url=" + services.Url + "\n");     // read from the current folder
             return services;
-        }
-
-        private static LoadedRedirect Redirect(string name)
-        {
-            return SnarlGlobals.AddOnsRoster.Plugins.Find(r => r.Info.Name == name);
         }
 
         private string Configure(string name, string command)
