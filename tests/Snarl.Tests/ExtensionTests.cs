@@ -90,6 +90,11 @@ namespace Snarl.Tests
             // the chime and the key watcher are driven by Pulse: a timer is running for each
             Assert.NotNull(typeof(LoadedExtension).GetField("_pulseTimer", Hidden).GetValue(Ext("Hourly Chime")));
             Assert.NotNull(typeof(LoadedExtension).GetField("_pulseTimer", Hidden).GetValue(Ext("KeyWatcher")));
+
+            // each registers as an extension: its app page leads to the extension's own settings
+            Registration app;
+            Assert.True(SnarlGlobals.AppRoster.PrivateFindBySignature(Ext("Scheduled Tasks").Info.AppId, out app));
+            Assert.Contains("/extension/" + Ext("Scheduled Tasks").Guid + "/configure", _snarl.Get("/app/" + app.guid + "/show"));
         }
 
         [Fact]

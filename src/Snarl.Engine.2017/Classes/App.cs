@@ -9,8 +9,8 @@ namespace Snarl50
 		{
 		}
 
-		public App(Request request)
-			: base(RegistrationTypes.Application, request)
+		public App(Request request, RegistrationTypes type = RegistrationTypes.Application)
+			: base(type, request)
 		{ }
 
 		public App(SnarlShared.AppSettingsPack settingsPack)

@@ -248,7 +248,7 @@ namespace Snarl50
 
             if (app == null)
             {
-                app = new App(request);
+                app = new App(request, type);
 
                 _appsList.Add(app);
                 app.IsNew = true;
