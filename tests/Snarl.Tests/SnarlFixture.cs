@@ -91,13 +91,17 @@ namespace Snarl.Tests
             return SnarlGlobals.AddOnsRoster.Plugins.Find(r => r.Info.Name == name);
         }
 
+        private static readonly HashSet<int> _given = new HashSet<int>();
+
+        // a free port, never one given before in this run (a port freed again may come back from the system)
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            return port;
+            lock (_given)
+                return _given.Add(port) ? port : FreePort();
         }
     }
 
