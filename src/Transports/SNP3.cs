@@ -81,6 +81,7 @@ namespace Snarl50.Transports
             {
                 // a response to a request - use SNP3Response
                 case MessageTypes.Response:
+                case MessageTypes.FailureResponse:
                     SNP3Response r = new SNP3Response(message);
                     return r.ToString();
 

@@ -109,6 +109,22 @@ namespace Snarl.Tests
         }
 
         [Fact]
+        public void Snp3RefusesAForwardWhereForwardsAreNotAllowed()
+        {
+            var settings = SnarlGlobals.MasterSettings.Network.Listeners.Find(l => l.Port == _snarl.Ports["snp3"]);
+            settings.AllowForwards = false;
+            try
+            {
+                Assert.StartsWith("SNP/3.0 FAILED\r\nerror-code: 121\r\nerror-name: AccessDenied\r\n",
+                    Send("snp3", "SNP/3.0 FORWARD\r\nnotify?title=Snp3Fwd\r\nEND\r\n", "END\r\n"));
+            }
+            finally
+            {
+                settings.AllowForwards = true;
+            }
+        }
+
+        [Fact]
         public void Snp3ChecksTheNetworkPassword()
         {
             SnarlGlobals.Settings.PrivateChangePassword("secret");
@@ -198,9 +214,10 @@ namespace Snarl.Tests
             string reply;
             Http("GET", "/register?app-sig=test/http&title=Http app", null, out reply);
             Assert.Matches(@"^SNP/1/0/OK/\d+$", reply);
-            Assert.Equal(200, Http("GET", "/notify?app-sig=test/http&title=HttpHi", null, out reply));
+            Assert.Equal(200, Http("GET", "/notify?app-sig=test/http&title=Lemon%20curd&text=A%26B", null, out reply));
             Assert.StartsWith("SNP/1/0/OK/", reply);
-            Shown("HttpHi");
+            Shown("Lemon curd");
+            Assert.Contains(SnarlGlobals.NotificationHistory.AsOxideList, n => n.Text == "A&B");
             Assert.Equal(400, Http("GET", "/v1/explode", null, out reply));
             Assert.Contains("\"UnknownCommand\"", reply);
 
@@ -209,7 +226,8 @@ namespace Snarl.Tests
             try
             {
                 Http("GET", "/v1/register?app-sig=test/v1&title=V1 app", null, out reply);
-                Assert.Equal(201, Http("GET", "/v1/notify?app-sig=test/v1&title=HttpV1&reply-port=" + ((IPEndPoint)listener.LocalEndpoint).Port, null, out reply));
+                Assert.Equal(201, Http("GET", "/v1/notify?app-sig=test/v1&title=Http%20V1&reply-port=" + ((IPEndPoint)listener.LocalEndpoint).Port, null, out reply));
+                Shown("Http V1");
                 Close(Newtonsoft.Json.Linq.JObject.Parse(reply)["Content"].Value<int>("Value"));
                 var accept = listener.AcceptTcpClientAsync();
                 Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(10000)));

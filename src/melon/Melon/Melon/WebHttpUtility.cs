@@ -167,11 +167,21 @@ namespace Melon
             }
 
             /// <summary>
-            /// The rest of the path and the raw query, e.g. "notify?title=hi".
+            /// The rest of the path and the query as a Request takes it, e.g. "notify?title=A&&B":
+            /// each value decoded, with '&' and '=' written as Request's "&&" and "==".
             /// </summary>
             public override string ToString()
             {
-                return string.Join("/", _path.ToArray()) + "?" + _query;
+                List<string> items = new List<string>();
+                foreach (KeyValuePair<string, string> kv in splitQuery(_query.Replace("&&", "%26").Replace("==", "%3d")))
+                    items.Add(snpEscape(kv.Key) + "=" + snpEscape(kv.Value));
+
+                return string.Join("/", _path.ToArray()) + "?" + string.Join("&", items.ToArray());
+            }
+
+            private static string snpEscape(string s)
+            {
+                return HttpUtility.UrlDecode(s).Replace("&", "&&").Replace("=", "==");
             }
         }
     }
