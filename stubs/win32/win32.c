@@ -21,7 +21,9 @@
  * notification guids are shown, answers a SnarlStatusCodes value and appends each query
  * as one line to the file named by the environment variable SNARLOSD_LOG (CR and LF in a
  * query are written as \r and \n).  WM_CLOSE is accepted and logged as the line
- * "WM_CLOSE"; the window stays findable.  It sends no callbacks.  Windows made with
+ * "WM_CLOSE"; the window stays findable.  Its one callback is expiry: a notification shown
+ * with timeout=N (N > 0) leaves the shown list N seconds after its last notify?/nu?, and
+ * message 1067 (lParam = its token) is posted to the window that sent it.  Windows made with
  * CreateWindowEx are found by FindWindow; SendMessage to them returns 0 (no call across
  * processes can happen here); PostMessage to them calls their window procedure.
  *
@@ -1135,9 +1137,22 @@ typedef struct {
 	void *lpData;
 } COPYDATASTRUCT;
 
+#define OSD_EXPIRED 1067
+
+typedef struct {
+	char *guid;
+	int token;
+	int timeout;		/* seconds; 0 is sticky */
+	uint64_t due;		/* ms on the monotonic clock */
+	HWND sender;
+} shown_t;
+
 static pthread_mutex_t osd_lock = PTHREAD_MUTEX_INITIALIZER;
-static char **shown;
+static shown_t *shown;
 static int shown_count;
+static int expiry_running;
+
+static BOOL post_message(HWND h, UINT m, WPARAM w, LPARAM l);
 
 static void osd_log(const char *line, size_t len)
 {
@@ -1162,9 +1177,50 @@ static void osd_log(const char *line, size_t len)
 static int shown_index(const char *guid)
 {
 	for (int i = 0; i < shown_count; i++)
-		if (strcmp(shown[i], guid) == 0)
+		if (strcmp(shown[i].guid, guid) == 0)
 			return i;
 	return -1;
+}
+
+static uint64_t now_ms(void)
+{
+	struct timespec t;
+	clock_gettime(CLOCK_MONOTONIC, &t);
+	return (uint64_t)t.tv_sec * 1000 + t.tv_nsec / 1000000;
+}
+
+static void shown_remove(int i)
+{
+	free(shown[i].guid);
+	shown[i] = shown[--shown_count];
+}
+
+/* takes off the notifications whose time is up and posts "expired" for each to its sender;
+   runs while any shown notification has a timeout (a thread left waiting would keep Mono
+   from unloading the app domain that it has called into) */
+static void *expiry_thread(void *arg)
+{
+	for (int more = 1; more; ) {
+		usleep(100000);
+		HWND sender[16];
+		int token[16], n = 0;
+		pthread_mutex_lock(&osd_lock);
+		uint64_t now = now_ms();
+		expiry_running = 0;
+		for (int i = shown_count - 1; i >= 0; i--)
+			if (shown[i].timeout > 0 && now >= shown[i].due && n < 16) {
+				sender[n] = shown[i].sender;
+				token[n++] = shown[i].token;
+				shown_remove(i);
+			} else if (shown[i].timeout > 0) {
+				expiry_running = 1;
+			}
+		more = expiry_running;
+		pthread_mutex_unlock(&osd_lock);
+		for (int i = 0; i < n; i++)
+			post_message(sender[i], OSD_EXPIRED, 0, token[i]);
+	}
+	return NULL;
 }
 
 /* value of "name" in "a=b&c=d" (allocated), or NULL */
@@ -1182,7 +1238,7 @@ static char *query_arg(const char *args, const char *name)
 	return NULL;
 }
 
-static int osd_query(const char *data, size_t len)
+static int osd_query(const char *data, size_t len, HWND sender)
 {
 	char *q = strndup(data, len);
 	char *args = strchr(q, '?');
@@ -1197,9 +1253,8 @@ static int osd_query(const char *data, size_t len)
 	osd_log(data, strnlen(data, len));
 
 	if (strcmp(verb, "xa") == 0) {
-		for (int i = 0; i < shown_count; i++)
-			free(shown[i]);
-		shown_count = 0;
+		while (shown_count > 0)
+			shown_remove(0);
 	} else if (strcmp(verb, "rx") == 0) {
 		/* reload settings: nothing is drawn here */
 	} else if (strcmp(verb, "notify") == 0 || strcmp(verb, "nu") == 0 ||
@@ -1211,15 +1266,30 @@ static int osd_query(const char *data, size_t len)
 			int i = shown_index(guid);
 			if (strcmp(verb, "notify") == 0) {
 				if (i < 0) {
-					shown = realloc(shown, sizeof(char *) * (shown_count + 1));
-					shown[shown_count++] = guid;
+					shown = realloc(shown, sizeof(shown_t) * (shown_count + 1));
+					i = shown_count++;
+					shown[i].guid = guid;
 					guid = NULL;
+				}
+				char *token = query_arg(args, "token"), *timeout = query_arg(args, "timeout");
+				shown[i].token = token ? atoi(token) : 0;
+				shown[i].timeout = timeout ? atoi(timeout) : 0;
+				shown[i].sender = sender;
+				shown[i].due = now_ms() + (uint64_t)shown[i].timeout * 1000;
+				free(token);
+				free(timeout);
+				if (shown[i].timeout > 0 && !expiry_running) {
+					pthread_t t;
+					expiry_running = 1;
+					pthread_create(&t, NULL, expiry_thread, NULL);
+					pthread_detach(t);
 				}
 			} else if (i < 0) {
 				r = SC_NOTIFICATION_NOT_FOUND;
 			} else if (strcmp(verb, "xn") == 0) {
-				free(shown[i]);
-				shown[i] = shown[--shown_count];
+				shown_remove(i);
+			} else if (strcmp(verb, "nu") == 0) {
+				shown[i].due = now_ms() + (uint64_t)shown[i].timeout * 1000;
 			}
 			free(guid);
 		}
@@ -1238,7 +1308,7 @@ static LRESULT send_message(HWND hWnd, UINT msg, WPARAM wParam, LPARAM lParam)
 	if (msg == WM_COPYDATA) {
 		const COPYDATASTRUCT *cds = (const COPYDATASTRUCT *)lParam;
 		if (cds && (DWORD)cds->dwData == OSD_COPYDATA)
-			return osd_query(cds->lpData, cds->cbData);
+			return osd_query(cds->lpData, cds->cbData, (HWND)wParam);
 	} else if (msg == WM_CLOSE) {
 		pthread_mutex_lock(&osd_lock);
 		osd_log("WM_CLOSE", 8);
@@ -1251,8 +1321,9 @@ EXPORT LRESULT SendMessage(HWND h, UINT m, WPARAM w, LPARAM l) { return send_mes
 EXPORT LRESULT SendMessageA(HWND h, UINT m, WPARAM w, LPARAM l) { return send_message(h, m, w, l); }
 EXPORT LRESULT SendMessageW(HWND h, UINT m, WPARAM w, LPARAM l) { return send_message(h, m, w, l); }
 
-/* a message posted to a window made here goes to its window procedure at once (there is no
-   message queue); to SnarlOSD it is dropped; success when the window exists */
+/* a message posted to a window made here goes to its window procedure at once, on the
+   poster's thread (there is no message queue); to SnarlOSD it is dropped; success when the
+   window exists */
 static BOOL post_message(HWND h, UINT m, WPARAM w, LPARAM l)
 {
 	pthread_mutex_lock(&win_lock);

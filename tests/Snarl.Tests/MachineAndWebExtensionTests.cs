@@ -87,6 +87,7 @@ namespace Snarl.Tests
             {
                 speaker.SetMasterVolume(37);
                 Assert.True(WaitFor(() => Count("title=37%&") > 0));
+                Assert.Matches(@"title=37%&icon=[^&]*\\audio-volume-mid\.png&", _snarl.ReadOsdLog());  // the stock icon is there, not the app's in its place
                 speaker.SetMute(true);
                 Assert.True(WaitFor(() => Count("title=Volume muted&") > 0));
                 Assert.EndsWith("X37> ", Console(Ext("AudioBlart"), "help"));

@@ -31,10 +31,10 @@ namespace Snarl.Tests
             return sig;
         }
 
-        // plays SnarlOSD reporting what the user did with a notification
+        // plays SnarlOSD reporting what the user did with a notification, on Snarl's UI thread as the stand-in's expiry is
         internal static void Osd(int msg, Notification n, int extra = 0)
         {
-            SnarlGlobals.mainWindow.CustomWndProc(SnarlGlobals.mainWindow.hWnd, (uint)msg, (IntPtr)extra, (IntPtr)n.Token);
+            SnarlGlobals.form.Invoke(new System.Windows.Forms.MethodInvoker(() => SnarlGlobals.mainWindow.CustomWndProc(SnarlGlobals.mainWindow.hWnd, (uint)msg, (IntPtr)extra, (IntPtr)n.Token)));
         }
 
         internal static Notification Find(SnarlResult r)

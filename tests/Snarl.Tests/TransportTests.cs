@@ -125,6 +125,26 @@ namespace Snarl.Tests
         }
 
         [Fact]
+        public void Snp3NotificationExpiresAfterItsTimeoutAndTheNextOfItsEventIsShownAnew()
+        {
+            SnarlGlobals.MasterSettings.Config.Display.DefaultDuration = 1;
+            try
+            {
+                using (var s = Open(_snarl.Ports["snp3"], "SNP/3.0\r\nregister?app-sig=test/expiry&title=Expiry app\r\nnotify?app-sig=test/expiry&title=Expiry1&callback=@1\r\nEND\r\n"))
+                {
+                    Assert.StartsWith("SNP/3.0 OK\r\n", Read(s, "END\r\n"));
+                    Assert.StartsWith("SNP/3.0 CALLBACK\r\nevent-code: 303\r\n", Read(s, "END\r\n"));
+                }
+                Send("snp3", "SNP/3.0\r\nnotify?app-sig=test/expiry&title=Expiry2\r\nEND\r\n", "END\r\n");
+                Assert.Matches(@"(?m)^notify\?.*&title=Expiry2&", _snarl.ReadOsdLog());
+            }
+            finally
+            {
+                SnarlGlobals.MasterSettings.Config.Display.DefaultDuration = 10;
+            }
+        }
+
+        [Fact]
         public void Snp3ChecksTheNetworkPassword()
         {
             SnarlGlobals.Settings.PrivateChangePassword("secret");

@@ -1,5 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
 
 namespace Snarl50
 {
@@ -50,6 +52,8 @@ namespace Snarl50
 		private WndProc _wndProc;		// held here so the delegate outlives the native window
 		private string _className = "";
 		private IntPtr _hWnd = IntPtr.Zero;
+		private Thread _thread;
+		private WindowsFormsSynchronizationContext _ui;
 
 		/// <summary>
 		/// The window's handle (zero until Go() has created it)
@@ -65,7 +69,9 @@ namespace Snarl50
 		public void Go(string className, string title)
 		{
 			_className = className;
-			_wndProc = new WndProc(CustomWndProc);
+			_thread = Thread.CurrentThread;
+			_ui = SynchronizationContext.Current as WindowsFormsSynchronizationContext;
+			_wndProc = new WndProc(dispatch);
 
 			WNDCLASSEX wc = new WNDCLASSEX();
 			wc.cbSize = (uint)Marshal.SizeOf(typeof(WNDCLASSEX));
@@ -82,6 +88,16 @@ namespace Snarl50
 			_hWnd = CreateWindowExW(0, className, title, 0, 0, 0, 0, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 			if (_hWnd == IntPtr.Zero)
 				throw new Exception("CustomWindow: could not create window '" + title + "' (error " + Marshal.GetLastWin32Error() + ")");
+		}
+
+		// as on Windows, a message posted from another thread is handled on the window's own (UI) thread
+		private IntPtr dispatch(IntPtr hWnd, UInt32 msg, IntPtr wParam, IntPtr lParam)
+		{
+			if (_ui == null || Thread.CurrentThread == _thread)
+				return CustomWndProc(hWnd, msg, wParam, lParam);
+
+			_ui.Post(state => CustomWndProc(hWnd, msg, wParam, lParam), null);
+			return IntPtr.Zero;
 		}
 
 		/// <summary>
