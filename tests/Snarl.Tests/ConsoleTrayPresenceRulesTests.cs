@@ -302,6 +302,27 @@ namespace Snarl.Tests
             }
         }
 
+        [Fact]
+        public void ReplayOfAMissedNotificationShowsItOnceTheUserIsBack()
+        {
+            string sig = Register();
+            string title = "missed" + Guid.NewGuid().ToString("N");
+            string guid = MakeRule(AppId(sig), "ev1", "type=display&action=log_missed", "away");
+            SnarlGlobals.PresenceMonitor.AddPresence(PresenceFlags.AwaySetByUser);
+            try
+            {
+                Notify(sig, title);
+            }
+            finally
+            {
+                SnarlGlobals.PresenceMonitor.RemovePresence(PresenceFlags.AwaySetByUser);
+            }
+            Assert.Null(OsdLine(title));
+            _snarl.Get(Regex.Match(_snarl.Get("/missed"), title + "</b>.*?(/notification/\\d+/replay)", RegexOptions.Singleline).Groups[1].Value);
+            Assert.NotNull(OsdLine(title));
+            _snarl.Get("/rule/" + guid + "/delete");
+        }
+
         [Theory]
         [InlineData("always", (PresenceFlags)0, true)]
         [InlineData("away", (PresenceFlags)0, false)]

@@ -174,6 +174,30 @@ namespace Snarl.Tests
             Assert.Contains(le.Info.Name, Page("/extension/" + le.Guid + "/show"));
         }
 
+        [Fact]
+        public void CreateRuleLinkMakesARuleForThatEventAndAsksForItsAction()
+        {
+            string sig = "test/" + Guid.NewGuid().ToString("N");
+            Assert.True(SnarlFixture.Do("register?app-sig=" + sig + "&title=Tester").Success);
+            Assert.True(SnarlFixture.Do("addevent?app-sig=" + sig + "&id=Location Changed&name=Location Changed").Success);
+            string app = SnarlGlobals.AppRoster.AppsList.Find(r => r.Signature == sig).guid;
+
+            Match next = Regex.Match(Page(Regex.Match(Page("/app/" + app + "/show"), "/add/preconfrule/[^']+Location[^']+").Value), "url=(/rule/([^/]+)/pick_action)");
+            Rule rule;
+            Assert.True(SnarlGlobals.RulesRoster.Find(next.Groups[2].Value, out rule));
+            Assert.Equal((app, "Location Changed"), (rule.Source.AppId, rule.Source.EventId));
+            Assert.Contains("<h2>Choose Action</h2>", Page(next.Groups[1].Value));
+            Assert.Contains("&event=Location+Changed'>Location Changed</a>", Page("/rule/" + rule.Guid + "/pick_event"));
+            Page("/rule/" + rule.Guid + "/delete");
+        }
+
+        [Fact]
+        public void TheSavedSoundStaysChosenOnTheNotificationsPage()
+        {
+            Assert.Equal("Beep", SnarlGlobals.MasterSettings.Config.Display.Sound);
+            Assert.Contains("<option value='beep' selected>", Page("/settings/display"));
+        }
+
         [Theory]
         [InlineData("/app", "InvalidQuery")]
         [InlineData("/app/nope/show", "NotFound")]

@@ -111,6 +111,7 @@ namespace Snarl50
 					response = SnarlGlobals.AppRoster.MgmtAppPage( u );
 					break;
 
+				case "add":
 				case "rule":
 					response = _getRulePage( path );
 					break;
@@ -441,9 +442,9 @@ namespace Snarl50
 		{
 			Rule rule = SnarlGlobals.RulesRoster.CreateNew();
 
-			// if token and event are already known, don't prompt the user; just go straight to the edit page
+			// if token and event are already known, don't prompt the user; just go straight on to the next page
 			if ( token != "" && eventId != "" )
-				return "/rule/" + rule.Guid + "/edit";
+				return rule.GetUpdatePage( "source", "app=" + token + "&event=" + eventId ).RedirectURL;
 
 			return "/rule/" + rule.Guid + "/pick_event";
 		}
@@ -494,6 +495,9 @@ namespace Snarl50
 
 			if ( path[ 1 ] == "create" )
 				return new HtmlContent( "<h2>Creating new rule...</h2>", _addRule( "", "" ), 200 );
+
+			if ( path[ 1 ] == "preconfrule" )
+				return new HtmlContent( "<h2>Creating new rule...</h2>", _addRule( path[ 2 ], path[ 3 ] ), 200 );
 
 			if ( path.Length < 3 )
 				return ManagementServer.OldCreateErrorResponse( "Invalid request!", "" );
@@ -555,7 +559,8 @@ namespace Snarl50
 			if ( token == 0 )
 				return ManagementServer.OldCreateErrorResponse( "Invalid argument.", "" );
 
-			Notification notification = SnarlGlobals.NotificationRoster.Notifications.Find( r => r.Token == token );
+			Notification notification = SnarlGlobals.NotificationRoster.Notifications.Concat( SnarlGlobals.NotificationHistory.Items.Select( r => r.Notification ) )
+				.Concat( SnarlGlobals.PresenceMonitor.Missed ).FirstOrDefault( r => r.Token == token );
 			if ( notification == null )
 				return ManagementServer.OldCreateErrorResponse( "Not found.", "" );
 

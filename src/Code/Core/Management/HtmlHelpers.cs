@@ -145,7 +145,7 @@ namespace Snarl50
 			StringBuilder sb = new StringBuilder();
 			sb.AppendFormat( "<select name='{0}'>", encode( name ) );
 			foreach ( KeyValuePair<string, string> item in list )
-				sb.AppendFormat( "<option value='{0}'{1}>{2}</option>", encode( item.Value ), item.Value == selected ? " selected" : "", encode( item.Key ) );
+				sb.AppendFormat( "<option value='{0}'{1}>{2}</option>", encode( item.Value ), String.Equals( item.Value, selected, StringComparison.OrdinalIgnoreCase ) ? " selected" : "", encode( item.Key ) );
 			sb.Append( "</select>" );
 			return sb.ToString();
 		}

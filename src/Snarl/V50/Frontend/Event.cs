@@ -87,6 +87,11 @@ namespace Snarl50
         /// </summary>
         public string Action { get { return _settingsPack.Action; } }
 
+        /// <summary>
+        /// What the rule wizard offers: the action, or the name when there is none
+        /// </summary>
+        public string Label { get { return Action != "" ? Action : Name; } }
+
         public bool IsEnabled { get { return _settingsPack.Enabled; } }
 
         public bool IsDefaultEvent { get { return _settingsPack.Id == SnarlGlobals.DEFAULT_EVENT_ID; } }

@@ -1019,7 +1019,7 @@ namespace Snarl50
                     if (IsAuthorised)
                         actions.Add(String.Format("[ <a href='/event/{0}/{1}/test'>Test</a> ]", _settingsPack.Guid, e.Guid));
 
-                    actions.Add(String.Format("[ <a href='/add/preconfrule/{0}/{1}'>Create Rule</a> ]", _settingsPack.Guid, e.Id));
+                    actions.Add(String.Format("[ <a href='/add/preconfrule/{0}/{1}'>Create Rule</a> ]", _settingsPack.Guid, System.Web.HttpUtility.UrlEncode(e.Id)));
 
                     StringBuilder sb2 = new StringBuilder();
                     foreach (string s in actions)
@@ -1375,7 +1375,7 @@ namespace Snarl50
                     sb.AppendFormat("<tr><td class='c'><a href='/rule/{0}/update/source/app={1}&event={2}'>{3}</a></td></tr>",
                         ruleGuid,
                         System.Web.HttpUtility.UrlEncode(_settingsPack.Guid), System.Web.HttpUtility.UrlEncode(e.Id),
-                        Melon.Formatting.Capitalise(e.Action, false));
+                        Melon.Formatting.Capitalise(e.Label, false));
                 }
             }
 

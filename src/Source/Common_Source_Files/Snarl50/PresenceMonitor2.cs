@@ -121,6 +121,7 @@ namespace Snarl50
         public bool IsUserBusy { get { return ((_presence & PresenceFlags.BusyMask) != 0); } }
         public bool IsForegroundAppFullscreen { get { return TestPresence(PresenceFlags.BusyFullScreenApp); } }
         public PresenceFlags Flags { get { return _presence; } }
+        public List<Notification> Missed { get { return _missed; } }
 
 		private List<Notification> asReverseOrderList
 		{
