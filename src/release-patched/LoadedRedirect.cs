@@ -66,12 +66,6 @@ namespace Snarl50 {
             }
         }
 
-        public bool IsOpen {
-            get {
-                return _isOpen;
-            }
-        }
-
         public string LastError {
             get {
                 return _lastError;

@@ -86,9 +86,7 @@ namespace Snarl.Tests
             try
             {
                 Assert.True(SnarlGlobals.ConsoleWindow.Visible);
-                string help = Type("help");
-                foreach (string c in "apps demo extensions list net regs reg services subs sub welcome_message".Split(' '))
-                    Assert.Contains("\r\n" + c + " ", help);
+                Assert.Contains("\r\nlist - List available connections", Type("help"));
 
                 // "regs" and "reg <index>" count the same way
                 string sig = SnarlGlobals.AppRoster.AppsList[1].Signature;

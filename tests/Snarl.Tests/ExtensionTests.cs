@@ -136,6 +136,7 @@ namespace Snarl.Tests
             WaitOsd("title=Milk round");
 
             Assert.Contains("Deleted task " + guid, Console("\"scheduled tasks\"", "delete " + guid, "exit"));
+            Assert.DoesNotContain(guid, File.ReadAllText(Path.Combine(_snarl.SettingsFolder, "scheduled_tasks.rc")));
             Assert.DoesNotContain(guid, _snarl.Get(page));
         }
 
@@ -174,15 +175,15 @@ namespace Snarl.Tests
             Assert.True(DateTime.IsLeapYear(Due("0 12 29 2 * *").Year));
             Assert.Equal(DateTime.MinValue, Due("0 12 31 4 * *"));
 
-            // a one-off task is due once, in its minute
+            // a one-off task is due once, in its minute (made and asked well inside one minute)
+            while (DateTime.Now.Second > 55)
+                Thread.Sleep(1000);
+            now = DateTime.Now;
             object oneOff = Task(string.Format("{0} {1} {2} {3} * {4}", now.Minute, now.Hour, now.Day, now.Month, now.Year));
             Assert.Equal("OneOff", Get(oneOff, "Recurrence").ToString());
             MethodInfo dueNow = oneOff.GetType().GetMethod("IsDueNow");
-            if (DateTime.Now.Minute == now.Minute)
-            {
-                Assert.True((bool)dueNow.Invoke(oneOff, null));
-                Assert.False((bool)dueNow.Invoke(oneOff, null));
-            }
+            Assert.True((bool)dueNow.Invoke(oneOff, null));
+            Assert.False((bool)dueNow.Invoke(oneOff, null));
         }
 
         [Fact]

@@ -155,8 +155,8 @@ namespace Snarl.Tests
             string entry = Regex.Match(_snarl.Get(page + "add"), "configure/edit\\?entry=([-0-9a-f]+)").Groups[1].Value;
             Assert.NotEqual("", entry);
             Assert.Contains("name='guid' value='" + entry + "'", _snarl.Get(page + "edit?entry=" + entry));
-            _snarl.Get(page + "update?guid=" + entry + "&name=Texas%2C+United&matches=starts_with");
-            Assert.Contains(entry + ": starts_with('Texas, United')", Console(le, "watch_list"));
+            _snarl.Get(page + "update?guid=" + entry + "&name=Texas%2C+United+%26+Co&matches=starts_with");
+            Assert.Contains(entry + ": starts_with('Texas, United & Co')", Console(le, "watch_list"));
             _snarl.Get(page + "delete?entry=" + entry);
             Assert.DoesNotContain(entry, Console(le, "watch_list"));
         }

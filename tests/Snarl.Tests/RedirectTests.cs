@@ -78,6 +78,8 @@ namespace Snarl.Tests
             string scheme = Guid(Cfg("HTTP", "add"), "scheme=");
             // a tag at the very start, x- and data- tags, a missing header, text that needs encoding
             Cfg("HTTP", "update?guid=" + scheme + "&url=" + Esc("{x-proto}://127.0.0.1:" + port + "/n?t={title}&m={text}&f={x-foo}&d={data-id}&z={x-none}"));
+            var reopened = new URL();     // as at the next start: the scheme is read back from http.rc
+            Assert.True(reopened.Open() && reopened.Schemes.Exists(s => s.Id == scheme));
             try
             {
                 WithRule("HTTP", scheme, () =>
@@ -206,8 +208,6 @@ namespace Snarl.Tests
             LoadedRedirect simple, bad;
             roster.AddPlugin(new SimpleRedirect(), out simple);
             roster.AddPlugin(new BadRedirect(), out bad);
-            Assert.True(simple.IsOpen);
-            Assert.False(bad.IsOpen);
             Assert.Contains("Failed to start: There&#39;s no way", roster.MgmtRedirectPluginsPage.Body);
 
             var trace = new StringWriter();

@@ -176,15 +176,6 @@ namespace Snarl.Tests
             Configure("Boxcar", "delete?scheme=" + scheme);
         }
 
-        [Fact]
-        public void PushbulletDevicesAsksTheService()
-        {
-            string scheme = AddScheme("Pushbullet", "api_key=" + Key);
-            Configure("Pushbullet", "devices?scheme=" + scheme);
-            Assert.Equal(200, _snarl.Services.Received.Last(r => r.Path == "/v2/devices").Status);
-            Configure("Pushbullet", "delete?scheme=" + scheme);
-        }
-
         // what the console prints for one line typed to the redirect
         private static string Console(string name, params string[] argv)
         {

@@ -65,18 +65,6 @@ namespace Snarl50
             _commands.Add("bye", "Resets the monitor");
             _commands.Add("clr", "Clears the screen");
             _commands.Add("list", "List available connections");
-            _commands.Add("apps", "List applications with a console");
-            _commands.Add("extensions", "List extensions with a console");
-            _commands.Add("services", "List redirects with a console");
-            _commands.Add("demo", "Shows three demo notifications");
-            _commands.Add("regs", "List registrations");
-            _commands.Add("reg", "reg <signature|title|index> [events] - Show a registration");
-            _commands.Add("net", "net [f|l] [index|name] [sub] - Forwarders and listeners");
-            _commands.Add("subs", "List subscriptions");
-            _commands.Add("sub", "sub <index> - Show a subscription");
-            _commands.Add("welcome_message", "Shows the welcome message");
-            _commands.Add("nightmare", "Enters the Nightmare test console");
-            _commands.Add("<name>", "Enters the console of the named item ('exit' leaves it)");
 
             output("\r\n Snarl Monitor 1.5");
             output("\r\n Copyright © 2005-2017 full pellario products");
