@@ -532,7 +532,7 @@ static BOOL write_string(const char *section, const char *key, const char *value
 	return ok;
 }
 
-static int get_section(const char *section, char *a, WCHAR *w, DWORD size, const char *file)
+static int get_section(const char *section, char *a, DWORD size, const char *file)
 {
 	char *path = map_path(file ? file : "win.ini");
 	ini_t ini;
@@ -565,16 +565,10 @@ static int get_section(const char *section, char *a, WCHAR *w, DWORD size, const
 	ini_free(&ini);
 	pthread_mutex_unlock(&ini_lock);
 
-	int r = copy_out(out.s, out.len ? out.len - 1 : 0, 1, a, w, size);
+	int r = copy_out(out.s, out.len ? out.len - 1 : 0, 1, a, NULL, size);
 	free(out.s);
 	free(path);
 	return r;
-}
-
-EXPORT DWORD GetPrivateProfileStringA(const char *section, const char *key, const char *def,
-                                      char *ret, DWORD size, const char *file)
-{
-	return get_string(section, key, def, ret, NULL, size, file);
 }
 
 EXPORT DWORD GetPrivateProfileStringW(const WCHAR *section, const WCHAR *key, const WCHAR *def,
@@ -587,12 +581,6 @@ EXPORT DWORD GetPrivateProfileStringW(const WCHAR *section, const WCHAR *key, co
 }
 
 /* long: BOOL widened so callers declaring a 64-bit result read a clean value */
-EXPORT long WritePrivateProfileStringA(const char *section, const char *key, const char *value,
-                                       const char *file)
-{
-	return write_string(section, key, value, file);
-}
-
 EXPORT long WritePrivateProfileStringW(const WCHAR *section, const WCHAR *key, const WCHAR *value,
                                        const WCHAR *file)
 {
@@ -604,28 +592,12 @@ EXPORT long WritePrivateProfileStringW(const WCHAR *section, const WCHAR *key, c
 
 EXPORT DWORD GetPrivateProfileSectionA(const char *section, char *ret, DWORD size, const char *file)
 {
-	return get_section(section, ret, NULL, size, file);
-}
-
-EXPORT DWORD GetPrivateProfileSectionW(const WCHAR *section, WCHAR *ret, DWORD size, const WCHAR *file)
-{
-	char *s = w2u(section), *f = w2u(file);
-	DWORD r = get_section(s, NULL, ret, size, f);
-	free(s); free(f);
-	return r;
+	return get_section(section, ret, size, file);
 }
 
 EXPORT DWORD GetPrivateProfileSectionNamesA(char *ret, DWORD size, const char *file)
 {
 	return get_string(NULL, NULL, NULL, ret, NULL, size, file);
-}
-
-EXPORT DWORD GetPrivateProfileSectionNamesW(WCHAR *ret, DWORD size, const WCHAR *file)
-{
-	char *f = w2u(file);
-	DWORD r = get_string(NULL, NULL, NULL, NULL, ret, size, f);
-	free(f);
-	return r;
 }
 
 /* ------------------------------------------------------------------------------------ */
@@ -790,7 +762,6 @@ static BOOL spi(UINT action, void *pv)
 }
 
 EXPORT BOOL SystemParametersInfoA(UINT action, UINT ui, void *pv, UINT winIni) { return spi(action, pv); }
-EXPORT BOOL SystemParametersInfoW(UINT action, UINT ui, void *pv, UINT winIni) { return spi(action, pv); }
 
 /* ------------------------------------------------------------------------------------ */
 /* Windows: classes and windows made through RegisterClassEx/CreateWindowEx, and the     */
@@ -925,11 +896,6 @@ typedef struct {
 	void *hIconSm;
 } WNDCLASSEX;
 
-EXPORT uint16_t RegisterClassExA(const WNDCLASSEX *wc)
-{
-	return register_class((const char *)wc->lpszClassName, wc->lpfnWndProc);
-}
-
 EXPORT uint16_t RegisterClassExW(const WNDCLASSEX *wc)
 {
 	char *n = w2u(wc->lpszClassName);
@@ -940,11 +906,6 @@ EXPORT uint16_t RegisterClassExW(const WNDCLASSEX *wc)
 	return r;
 }
 
-EXPORT BOOL UnregisterClassA(const char *name, void *hInstance)
-{
-	return unregister_class(name);
-}
-
 EXPORT BOOL UnregisterClassW(const WCHAR *name, void *hInstance)
 {
 	if ((uintptr_t)name < 0x10000)
@@ -953,12 +914,6 @@ EXPORT BOOL UnregisterClassW(const WCHAR *name, void *hInstance)
 	BOOL r = unregister_class(n);
 	free(n);
 	return r;
-}
-
-EXPORT HWND CreateWindowExA(DWORD exStyle, const char *cls, const char *title, DWORD style,
-                            int x, int y, int w, int h, HWND parent, void *menu, void *inst, void *param)
-{
-	return create_window(cls, title, style, x, y, w, h);
 }
 
 EXPORT HWND CreateWindowExW(DWORD exStyle, const WCHAR *cls, const WCHAR *title, DWORD style,
@@ -991,7 +946,6 @@ EXPORT BOOL DestroyWindow(HWND hWnd)
 }
 
 /* the default window procedure has nothing to do here */
-EXPORT LRESULT DefWindowProcA(HWND hWnd, UINT msg, WPARAM wParam, LPARAM lParam) { return 0; }
 EXPORT LRESULT DefWindowProcW(HWND hWnd, UINT msg, WPARAM wParam, LPARAM lParam) { return 0; }
 
 static int title_match(const char *want, const char *have)
@@ -1022,17 +976,6 @@ static HWND find_window(const char *cls, const char *title)
 EXPORT HWND FindWindowA(const char *cls, const char *title)
 {
 	return find_window(cls, title);
-}
-
-EXPORT HWND FindWindowW(const WCHAR *cls, const WCHAR *title)
-{
-	char *c = (uintptr_t)cls < 0x10000 ? (char *)cls : w2u(cls);
-	char *t = w2u(title);
-	HWND r = find_window(c, t);
-	if ((uintptr_t)cls >= 0x10000)
-		free(c);
-	free(t);
-	return r;
 }
 
 EXPORT BOOL IsWindow(HWND hWnd)
@@ -1103,16 +1046,11 @@ EXPORT DWORD GetWindowThreadProcessId(HWND hWnd, DWORD *pid)
 EXPORT BOOL CreateCaret(HWND hWnd, void *bitmap, int w, int h) { return 1; }
 EXPORT BOOL ShowCaret(HWND hWnd) { return 1; }
 
-EXPORT unsigned ExtractIconExA(const char *file, int index, void **large, void **small, unsigned n)
+EXPORT unsigned ExtractIconExW(const WCHAR *file, int index, void **large, void **small, unsigned n)
 {
 	if (large) *large = NULL;
 	if (small) *small = NULL;
 	return 0;
-}
-
-EXPORT unsigned ExtractIconExW(const WCHAR *file, int index, void **large, void **small, unsigned n)
-{
-	return ExtractIconExA(NULL, index, large, small, n);
 }
 
 /* ------------------------------------------------------------------------------------ */
