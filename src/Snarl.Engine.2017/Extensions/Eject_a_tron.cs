@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Melon;
@@ -21,9 +19,6 @@ namespace Snarl50.Extensions
 		private const string CLASS_FAILED = "eject_failed";
 
 		private ExtensionInfo _info;
-
-		[DllImport("winmm.dll", CharSet = CharSet.Auto)]
-		private static extern int mciSendString(string command, StringBuilder returnValue, int returnLength, IntPtr hwndCallback);
 
 		#region base overrides
 		public override void Initialise(ExtensionInfo extensionInfo)
@@ -189,34 +184,17 @@ namespace Snarl50.Extensions
 			error = "";
 			try
 			{
-				if (Environment.OSVersion.Platform == PlatformID.Unix)
+				// nothing in the framework ejects media here: the eject command does
+				ProcessStartInfo psi = new ProcessStartInfo("eject", drive == "" ? "" : "\"" + drive + "\"");
+				psi.UseShellExecute = false;
+				psi.CreateNoWindow = true;
+				psi.RedirectStandardError = true;
+				using (Process p = Process.Start(psi))
 				{
-					// nothing in the framework ejects media here: the eject command does
-					ProcessStartInfo psi = new ProcessStartInfo("eject", drive == "" ? "" : "\"" + drive + "\"");
-					psi.UseShellExecute = false;
-					psi.CreateNoWindow = true;
-					psi.RedirectStandardError = true;
-					using (Process p = Process.Start(psi))
-					{
-						error = p.StandardError.ReadToEnd().Trim();
-						p.WaitForExit();
-						return p.ExitCode == 0;
-					}
+					error = p.StandardError.ReadToEnd().Trim();
+					p.WaitForExit();
+					return p.ExitCode == 0;
 				}
-
-				// Windows: open the drive's door through the MCI CD audio device
-				string open = drive == "" ? "open cdaudio alias ejectatron" : "open " + drive.TrimEnd('\\') + " type cdaudio alias ejectatron";
-				int result = mciSendString(open, null, 0, IntPtr.Zero);
-				if (result == 0)
-				{
-					result = mciSendString("set ejectatron door open", null, 0, IntPtr.Zero);
-					mciSendString("close ejectatron", null, 0, IntPtr.Zero);
-				}
-				if (result != 0)
-				{
-					error = "MCI error " + result.ToString();
-				}
-				return result == 0;
 			}
 			catch (Exception e)
 			{
