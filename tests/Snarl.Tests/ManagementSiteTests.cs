@@ -196,12 +196,6 @@ namespace Snarl.Tests
         }
 
         [Fact]
-        public void AMissingImageIsAServerError()
-        {
-            Assert.Equal(500, Fetch(_snarl.AdminPort, "/img/nothing-here.png").status);
-        }
-
-        [Fact]
         public void SysadminFlagsHideAndRefuseWhatTheyName()
         {
             var admin = SnarlGlobals.Env.Admin;

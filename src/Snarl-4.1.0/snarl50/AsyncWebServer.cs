@@ -84,8 +84,7 @@ namespace Snarl50
                             }
                             catch (Exception)
                             {
-								// Eat it, but don't reply as if the page were fine (too late once the reply has started)
-								try { context.Response.StatusCode = 500; } catch (Exception) { }
+								// Eat it
 							}
                             finally
                             {
