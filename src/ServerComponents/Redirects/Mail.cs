@@ -5,14 +5,11 @@ using System.Text;
 using System.Web;
 using SnarlSupport;
 
-namespace Snarl50.Redirects
-{
-    /// <summary>
-    /// Sends notifications as email.  Schemes (who to send to, and how) are the sections of mail.rc;
-    /// the SMTP hosts they send through are the sections of mail-hosts.rc, which a scheme names by its hostguid.
-    /// </summary>
-    public class Mail : Redirect
-    {
+namespace Snarl50.Redirects {
+
+    // schemes are the sections of mail.rc; the SMTP hosts they name by hostguid are the sections of mail-hosts.rc
+    public class Mail : Redirect {
+
         private RedirectInfo _info;
         private IniFile _config;
         private List<MailScheme> _schemes;
@@ -20,8 +17,7 @@ namespace Snarl50.Redirects
         private List<MailHost> _hosts;
         private string _lastError = "";
 
-        public override bool Open()
-        {
+        public override bool Open() {
             _info = new RedirectInfo();
             _info.Name = "Email";
             _info.Summary = "Sends notifications as email messages via an SMTP server";
@@ -35,35 +31,27 @@ namespace Snarl50.Redirects
 
             _hosts = new List<MailHost>();
             _hostConfig = new IniFile(SnarlGlobals.GetSettingsPath() + "mail-hosts.rc");
-            foreach (string section in _hostConfig.GetSections())
-            {
-                _hosts.Add(new MailHost(_hostConfig.Section(section)));
-            }
+            foreach (string section in _hostConfig.GetSections()) _hosts.Add(new MailHost(_hostConfig.Section(section)));
 
             _schemes = new List<MailScheme>();
             _config = new IniFile(SnarlGlobals.GetSettingsPath() + "mail.rc");
-            foreach (string section in _config.GetSections())
-            {
-                _schemes.Add(new MailScheme(_config.Section(section), section));
-            }
+            foreach (string section in _config.GetSections()) _schemes.Add(new MailScheme(_config.Section(section), section));
 
             return true;
         }
 
-        public override void Close()
-        {
+        public override void Close() {
             base.Close();
         }
 
-        public override RedirectInfo Info
-        {
-            get { return _info; }
+        public override RedirectInfo Info {
+            get {
+                return _info;
+            }
         }
 
-        public override void ArgsReceived(string[] argv, StdOut stdOut)
-        {
-            if (argv.Length == 0)
-            {
+        public override void ArgsReceived(string[] argv, StdOut stdOut) {
+            if (argv.Length == 0) {
                 stdOut.SetColours(Color.FromArgb(0, 84, 147), Color.White);
                 stdOut.Print(string.Format("\r\n\r\n{0} Redirect {1:0.00}", _info.Name, _info.Version));
                 stdOut.Print(string.Format("\r\nBuilt on: {0:dd MMM yy}", _info.BuildDate));
@@ -73,35 +61,22 @@ namespace Snarl50.Redirects
             stdOut.Print("\r\n$ ");
         }
 
-        public override List<Scheme> Schemes
-        {
-            get
-            {
+        public override List<Scheme> Schemes {
+            get {
                 List<Scheme> schemes = new List<Scheme>();
-                foreach (MailScheme scheme in _schemes)
-                {
-                    schemes.Add(new Scheme(scheme.guid, scheme.Name, "Email " + scheme.Recipient));
-                }
+                foreach (MailScheme scheme in _schemes) schemes.Add(new Scheme(scheme.guid, scheme.Name, "Email " + scheme.Recipient));
                 return schemes;
             }
         }
 
-        public override SnarlStatusCodes Send(NotificationInfo notification, string schemeId)
-        {
-            if (schemeId == "___test___")
-            {
-                return SnarlStatusCodes.NotImplemented;
-            }
+        public override SnarlStatusCodes Send(NotificationInfo notification, string schemeId) {
+            if (schemeId == "___test___") return SnarlStatusCodes.NotImplemented;
 
             MailScheme scheme = _schemes.Find(r => r.guid == schemeId);
-            if (scheme == null)
-            {
-                return SnarlStatusCodes.SchemeNotFound;
-            }
+            if (scheme == null) return SnarlStatusCodes.SchemeNotFound;
 
             MailHost host = _hosts.Find(r => r.Guid == scheme.HostGuid);
-            if ((!scheme.IsValid) || (host == null))
-            {
+            if ((!scheme.IsValid) || (host == null)) {
                 _lastError = "Check the scheme's recipient, sender and SMTP server";
                 return SnarlStatusCodes.Failed;
             }
@@ -109,13 +84,10 @@ namespace Snarl50.Redirects
             string subject = notification.DecodeTagTemplate(scheme.SubjectTemplate == "" ? "{title}" : scheme.SubjectTemplate);
             string body = notification.DecodeTagTemplate(scheme.BodyTemplate == "" ? "{text}" : scheme.BodyTemplate);
 
-            try
-            {
+            try {
                 Melon.MailHelpers.SendEmail(scheme.Recipient, body, subject, scheme.SenderEmail, scheme.SenderFriendly,
                     host.Host, host.Username, host.Password, notification.Priority, null);
-            }
-            catch (Exception e)
-            {
+            } catch (Exception e) {
                 _lastError = e.GetBaseException().Message;
                 System.Diagnostics.Trace.WriteLine("Mail: " + e.Message + " (" + _lastError + ")");
                 return SnarlStatusCodes.Failed;
@@ -124,14 +96,11 @@ namespace Snarl50.Redirects
             return SnarlStatusCodes.Success;
         }
 
-        public override HtmlContent HandleWebAdminRequest(WebAdminRequest request)
-        {
+        public override HtmlContent HandleWebAdminRequest(WebAdminRequest request) {
             Dictionary<string, string> parameters = request.Parameters;
 
-            switch (request.Command)
-            {
-                case "add":
-                {
+            switch (request.Command) {
+                case "add": {
                     string guid = Guid.NewGuid().ToString();
                     MailScheme scheme = new MailScheme(_config.Section(guid), guid);
                     scheme.Update(_newSchemeSettings());
@@ -139,13 +108,9 @@ namespace Snarl50.Redirects
                     return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + scheme.guid, 200);
                 }
 
-                case "duplicate":
-                {
+                case "duplicate": {
                     MailScheme scheme = _findScheme(parameters);
-                    if (scheme == null)
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-                    }
+                    if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     string guid = Guid.NewGuid().ToString();
                     MailScheme copy = new MailScheme(_config.Section(guid), guid);
@@ -157,53 +122,34 @@ namespace Snarl50.Redirects
                 case "edit":
                     return _getEditSchemePage(parameters);
 
-                case "update":
-                {
-                    if (!parameters.ContainsKey("guid"))
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
-                    }
+                case "update": {
+                    if (!parameters.ContainsKey("guid")) return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
 
                     MailScheme scheme = _schemes.Find(r => r.guid == parameters["guid"]);
-                    if (scheme == null)
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-                    }
+                    if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     scheme.Update(parameters);
                     return new HtmlContent("<h2>Saving...</h2>", "~", 200);
                 }
 
-                case "delete":
-                {
+                case "delete": {
                     MailScheme scheme = _findScheme(parameters);
-                    if (scheme == null)
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-                    }
+                    if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     _config.DeleteSection(scheme.guid);
                     _schemes.Remove(scheme);
                     return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
                 }
 
-                case "test":
-                {
+                case "test": {
                     MailScheme scheme = _findScheme(parameters);
-                    if (scheme == null)
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-                    }
+                    if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
-                    if (Send(new NotificationInfo(SnarlGlobals.CreateTestNotification("This is a test of the " + scheme.Name + " scheme")), scheme.guid) == SnarlStatusCodes.Success)
-                    {
-                        return new HtmlContent(204);
-                    }
+                    if (Send(new NotificationInfo(SnarlGlobals.CreateTestNotification("This is a test of the " + scheme.Name + " scheme")), scheme.guid) == SnarlStatusCodes.Success) return new HtmlContent(204);
                     return ManagementServer.ErrorResponse(AdminServerErrors.RedirectFailure, _lastError, "");
                 }
 
-                case "addhost":
-                {
+                case "addhost": {
                     string guid = Guid.NewGuid().ToString();
                     _hostConfig.Write("name", "New SMTP server", guid);
                     _hostConfig.Write("host", "(enter host name or host:port here)", guid);
@@ -214,30 +160,19 @@ namespace Snarl50.Redirects
                 case "edithost":
                     return _getEditHostPage(parameters);
 
-                case "updatehost":
-                {
-                    if (!parameters.ContainsKey("guid"))
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
-                    }
+                case "updatehost": {
+                    if (!parameters.ContainsKey("guid")) return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
 
                     MailHost host = _hosts.Find(r => r.Guid == parameters["guid"]);
-                    if (host == null)
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-                    }
+                    if (host == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     host.Update(parameters);
                     return new HtmlContent("<h2>Saving...</h2>", "~", 200);
                 }
 
-                case "deletehost":
-                {
+                case "deletehost": {
                     MailHost host = _findHost(parameters);
-                    if (host == null)
-                    {
-                        return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-                    }
+                    if (host == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     _hostConfig.DeleteSection(host.Guid);
                     _hosts.Remove(host);
@@ -248,8 +183,7 @@ namespace Snarl50.Redirects
             return _getHomePage();
         }
 
-        private Dictionary<string, string> _newSchemeSettings()
-        {
+        private Dictionary<string, string> _newSchemeSettings() {
             Dictionary<string, string> settings = new Dictionary<string, string>();
             settings.Add("name", "New scheme");
             settings.Add("recipient", "");
@@ -261,37 +195,26 @@ namespace Snarl50.Redirects
             return settings;
         }
 
-        private MailScheme _findScheme(Dictionary<string, string> parameters)
-        {
-            if (!parameters.ContainsKey("scheme"))
-            {
-                return null;
-            }
+        private MailScheme _findScheme(Dictionary<string, string> parameters) {
+            if (!parameters.ContainsKey("scheme")) return null;
             return _schemes.Find(r => r.guid == parameters["scheme"]);
         }
 
-        private MailHost _findHost(Dictionary<string, string> parameters)
-        {
-            if (!parameters.ContainsKey("host"))
-            {
-                return null;
-            }
+        private MailHost _findHost(Dictionary<string, string> parameters) {
+            if (!parameters.ContainsKey("host")) return null;
             return _hosts.Find(r => r.Guid == parameters["host"]);
         }
 
-        private string _hostName(string guid)
-        {
+        private string _hostName(string guid) {
             MailHost host = _hosts.Find(r => r.Guid == guid);
             return host == null ? "(none)" : host.SafeName;
         }
 
-        private static string _attr(string value)
-        {
+        private static string _attr(string value) {
             return HttpUtility.HtmlAttributeEncode(value);
         }
 
-        private HtmlContent _getHomePage()
-        {
+        private HtmlContent _getHomePage() {
             StringBuilder html = new StringBuilder();
             html.Append("<h2>Email Settings</h2>");
             html.Append("<p>Sends the notification as an email.  Each scheme says who the email goes to, who it's from and which SMTP server sends it.  ");
@@ -300,8 +223,7 @@ namespace Snarl50.Redirects
             html.Append("<h2>Schemes</h2>");
             html.Append("<table width='90%'><tr><th>Name</th><th>Recipient</th><th>SMTP server</th><th>Options</th></tr>");
             html.Append("<tr><td colspan='4'><a href='~add'><img src='/img/add.png' width='24' height='24'> <b>Add new scheme...</b></a></td></tr>");
-            foreach (MailScheme scheme in _schemes)
-            {
+            foreach (MailScheme scheme in _schemes) {
                 html.Append("<tr>");
                 html.Append("<td><img src='/imx/" + _info.IconPath + "' width='24' height='24'> <a href='~edit?scheme=" + scheme.guid + "'>" + (scheme.Name == "" ? "(no name)" : HttpUtility.HtmlEncode(scheme.Name)) + "</a></td>");
                 html.Append("<td nowrap>" + HttpUtility.HtmlEncode(scheme.Recipient) + "</td>");
@@ -314,8 +236,7 @@ namespace Snarl50.Redirects
             html.Append("<h2>SMTP Servers</h2>");
             html.Append("<table width='90%'><tr><th>Name</th><th>Server</th><th>Options</th></tr>");
             html.Append("<tr><td colspan='3'><a href='~addhost'><img src='/img/add.png' width='24' height='24'> <b>Add new SMTP server...</b></a></td></tr>");
-            foreach (MailHost host in _hosts)
-            {
+            foreach (MailHost host in _hosts) {
                 html.Append("<tr>");
                 html.Append("<td><a href='~edithost?host=" + host.Guid + "'>" + HttpUtility.HtmlEncode(host.SafeName) + "</a></td>");
                 html.Append("<td nowrap>" + HttpUtility.HtmlEncode(host.Host) + "</td>");
@@ -327,24 +248,14 @@ namespace Snarl50.Redirects
             return new HtmlContent(html.ToString(), "", 200);
         }
 
-        private HtmlContent _getEditSchemePage(Dictionary<string, string> parameters)
-        {
-            if (!parameters.ContainsKey("scheme"))
-            {
-                return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
-            }
+        private HtmlContent _getEditSchemePage(Dictionary<string, string> parameters) {
+            if (!parameters.ContainsKey("scheme")) return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
 
             MailScheme scheme = _schemes.Find(r => r.guid == parameters["scheme"]);
-            if (scheme == null)
-            {
-                return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-            }
+            if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
             StringBuilder hosts = new StringBuilder();
-            foreach (MailHost host in _hosts)
-            {
-                hosts.AppendFormat("{0}={1}|", host.SafeName, host.Guid);
-            }
+            foreach (MailHost host in _hosts) hosts.AppendFormat("{0}={1}|", host.SafeName, host.Guid);
 
             StringBuilder html = new StringBuilder();
             html.Append("<h2>Edit Scheme</h2><form action='~update'>");
@@ -363,18 +274,11 @@ namespace Snarl50.Redirects
             return new HtmlContent(html.ToString(), "", 200);
         }
 
-        private HtmlContent _getEditHostPage(Dictionary<string, string> parameters)
-        {
-            if (!parameters.ContainsKey("host"))
-            {
-                return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
-            }
+        private HtmlContent _getEditHostPage(Dictionary<string, string> parameters) {
+            if (!parameters.ContainsKey("host")) return ManagementServer.ErrorResponse(AdminServerErrors.RequiredArgumentMissing, "", "");
 
             MailHost host = _hosts.Find(r => r.Guid == parameters["host"]);
-            if (host == null)
-            {
-                return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
-            }
+            if (host == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
             StringBuilder html = new StringBuilder();
             html.Append("<h2>Edit SMTP Server</h2><form action='~updatehost'>");
@@ -390,15 +294,12 @@ namespace Snarl50.Redirects
             return new HtmlContent(html.ToString(), "", 200);
         }
 
-        /// <summary>
-        /// An SMTP server that schemes send through: what MailHelpers.SendEmail needs besides the message
-        /// </summary>
-        internal class MailHost
-        {
+        // an SMTP server the schemes send through
+        internal class MailHost {
+
             private INISection _config;
 
-            public MailHost(INISection config)
-            {
+            public MailHost(INISection config) {
                 _config = config;
             }
 
@@ -409,10 +310,8 @@ namespace Snarl50.Redirects
             public string Username { get { return _config.Read("username"); } }
             public string Password { get { return _config.Read("password"); } }
 
-            public void Update(Dictionary<string, string> parameters)
-            {
-                foreach (KeyValuePair<string, string> pair in parameters)
-                {
+            public void Update(Dictionary<string, string> parameters) {
+                foreach (KeyValuePair<string, string> pair in parameters) {
                     if (pair.Key != "guid") _config.Write(HttpUtility.UrlDecode(pair.Key), HttpUtility.UrlDecode(pair.Value));
                 }
             }
