@@ -3,8 +3,7 @@ namespace Snarl50
 	//* ManualHtmlHelpers
 
 	/// <summary>
-	/// Two-cell form rows (label and hint, then the control), for tables whose headers are
-	/// &lt;tr&gt;&lt;th colspan='2'&gt;...&lt;/th&gt;&lt;/tr&gt;.  Lists are given as "Label=value|Label=value|..."
+	/// Two-cell form rows: label and hint, then the control
 	/// </summary>
 
 	public static class ManualHtmlHelpers
