@@ -82,7 +82,7 @@ namespace Snarl50.Redirects
 
 namespace SnarlOSD
 {
-    /// <summary>Window messages SnarlOSD posts back to Snarl (lParam = token, wParam = extra).</summary>
+    // window messages SnarlOSD posts back to Snarl (lParam = token, wParam = extra)
     public enum OSDNotificationCodes
     {
         Gone = 1065, Clicked, Expired, Invoked, Menu, ExClicked, Closed, ActionSelected, Snoozed

@@ -1,10 +1,6 @@
 namespace SnarlSupport
 {
-    /// <summary>
-    /// Result of a Snarl request.  Success is zero, every failure or event is negative
-    /// (a positive result is a token).  The magnitudes follow the public Snarl API numbering:
-    /// 1xx general errors, 2xx registration and notification errors, 3xx notification events.
-    /// </summary>
+    // success is zero, failures and events negative (a positive result is a token)
     public enum SnarlStatusCodes
     {
         Success = 0,
@@ -71,7 +67,7 @@ namespace SnarlSupport
 
 namespace syvodex.libSnarl
 {
-    /// <summary>The positive twin of SnarlSupport.SnarlStatusCodes (same magnitudes).</summary>
+    // the positive twin of SnarlSupport.SnarlStatusCodes
     public enum StatusCodes
     {
         Success = 0,

@@ -3,9 +3,6 @@ using System.Drawing;
 
 namespace Snarl50
 {
-	/// <summary>
-	/// An entry an extension offers for its submenu in the tray icon's Addons menu.
-	/// </summary>
 	public class AddOnMenuItem
 	{
 		public AddOnMenuItem(string text, Image image, EventHandler handler, string name)
@@ -22,9 +19,7 @@ namespace Snarl50
 
 		public EventHandler Handler { get; private set; }
 
-		/// <summary>
-		/// The extension's own name for the item, read back from the menu item's Tag when it is clicked
-		/// </summary>
+		// the extension's own name for the item, read back when it is clicked
 		public string Name { get; private set; }
 	}
 }

@@ -9,10 +9,7 @@ using SnarlSupport;
 
 namespace Snarl50 {
 
-    //  A rule watches for notifications from one source (an application's event, all of an
-    //  application's events, or anything) and hands them to a target: either the display itself
-    //  (shown normally, sticky, high priority, logged as missed or discarded), or a scheme of a
-    //  redirect plugin.  Its settings are a RuleSettingsPack in MasterSettings.Rules.
+    //  hands the notifications of one source to a target: the display, or a redirect's scheme
 
     public class Rule {
 
@@ -72,8 +69,6 @@ namespace Snarl50 {
             }
         }
 
-        //  true if the rule is on, complete, applies at the moment, and the notification comes from its source
-
         public bool Matches(Notification n) {
             if ((!this.IsEnabled) || (!this.IsValid)) return false;
 
@@ -100,15 +95,12 @@ namespace Snarl50 {
             return true;
         }
 
-        //  called for every notification before anything else happens: a matching display rule
-        //  changes how the notification will be shown; false means the notification is discarded
+        //  false means the notification is discarded
 
         public bool PreProcess(Notification n) {
             if ((!this.Target.IsDisplay) || (!this.Matches(n))) return true;
             return applyDisplayAction(n);
         }
-
-        //  hands a matching notification to a redirect target
 
         public void Process(Notification n) {
             this.Target.Redirect.SendAsync(n, _settings.Destination.Scheme, false);
@@ -338,9 +330,7 @@ namespace Snarl50 {
 
     }
 
-    //  what a rule hands its notifications to, from its RuleDestinationSettingsPack: Type "display"
-    //  (Action is how: normal, sticky, bump, log_missed, discard) or "redirect" (Action is the
-    //  redirect's guid, Scheme the scheme's Id)
+    //  Type "display" (Action is how) or "redirect" (Action is the redirect's guid, Scheme the scheme's Id)
 
     public class RuleTarget {
 
@@ -427,8 +417,7 @@ namespace Snarl50 {
 
 namespace SnarlShared {
 
-    //  the source of a rule's notifications: AppId is the registration's guid, EventId the id of
-    //  one of its events; "*" is any, "" is not chosen yet
+    //  "*" is any, "" is not chosen yet
 
     public class RuleSource {
         public string AppId = "";

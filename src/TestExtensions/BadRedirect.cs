@@ -2,9 +2,7 @@ using System;
 
 namespace Snarl50.Redirects
 {
-    /// <summary>
-    /// Test redirect (debug builds only): it never manages to open
-    /// </summary>
+    // test redirect (debug builds only): never opens
     public class BadRedirect : Redirect
     {
         private RedirectInfo _info;

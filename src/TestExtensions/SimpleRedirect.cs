@@ -5,9 +5,7 @@ using SnarlSupport;
 
 namespace Snarl50.Redirects
 {
-    /// <summary>
-    /// Test redirect (debug builds only): passes each notification on to the debug log
-    /// </summary>
+    // test redirect (debug builds only): passes each notification on to the debug log
     public class SimpleRedirect : Redirect
     {
         private RedirectInfo _info;

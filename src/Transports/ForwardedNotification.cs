@@ -6,15 +6,9 @@ using SnarlSupport;
 
 namespace Snarl50.Transports
 {
-    /// <summary>
-    /// The content of a notification that's forwarded to another computer. The receiving end
-    /// handles it as a "notify" request, and "source" marks it as forwarded (Request.SetAsForward)
-    /// </summary>
+    // the receiving end handles it as a "notify" request; "source" marks it as forwarded
     static class ForwardedNotification
     {
-        /// <summary>
-        /// The notification as a list of request keys and values; empty values are left out
-        /// </summary>
         public static List<KeyValuePair<string, string>> Entries(NotificationInfo info)
         {
             List<KeyValuePair<string, string>> entries = new List<KeyValuePair<string, string>>();
@@ -40,9 +34,6 @@ namespace Snarl50.Transports
         }
 
 
-        /// <summary>
-        /// The notification as a single "notify?key=value&amp;..." request line
-        /// </summary>
         public static string AsRequest(NotificationInfo info)
         {
             StringBuilder sb = new StringBuilder("notify");

@@ -6,10 +6,7 @@ using SnarlSupport;
 
 namespace Snarl50.Transports
 {
-    /// <summary>
-    /// SNP 2.0: one request per line, "SNP#?version=2.0&amp;action=&lt;command&gt;&amp;key=value&amp;...",
-    /// answered with one "SNP/2.0/&lt;code&gt;/&lt;NAME&gt;[/&lt;data&gt;]" line per request
-    /// </summary>
+    // one request per line, "SNP#?version=2.0&action=<command>&key=value&...", one "SNP/2.0/<code>/<NAME>[/<data>]" line back for each
     class SNP2 : Transport
     {
         private const string PREFIX = "SNP#?";
@@ -103,10 +100,7 @@ namespace Snarl50.Transports
         }
 
 
-        /// <summary>
-        /// Turn "SNP#?version=2.0&amp;action=notify&amp;title=Hi" into "notify?title=Hi". Escaped
-        /// ampersands ("&amp;&amp;", "\&amp;") are left for the Request to decode
-        /// </summary>
+        // escaped ampersands ("&&", "\&") are left for the Request to decode
         private SnarlStatusCodes _decodeLine(string line, out string request)
         {
             request = "";

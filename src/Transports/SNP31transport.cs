@@ -9,12 +9,8 @@ using libSNP31X;
 
 namespace Snarl50.Transports
 {
-	/// <summary>
-	/// SNP 3.1: one message per connection. A message is a header line
-	/// "SNP/3.1 &lt;ACTION&gt; [&lt;HASH&gt;:&lt;keyhash&gt;.&lt;salt&gt; [AES:&lt;iv&gt;]]", then "key: value" lines,
-	/// then "END". In NOTIFY, FORWARD and REGISTER a blank line starts another notification
-	/// (or, after REGISTER, an event); line breaks inside values are sent as '¬'
-	/// </summary>
+	// one message per connection: "SNP/3.1 <ACTION> [<HASH>:<keyhash>.<salt> [AES:<iv>]]", "key: value" lines, "END";
+	// a blank line starts another notification (or, after REGISTER, an event); line breaks in values are sent as '¬'
 	class SNP31transport : Transport
 	{
 		private const string END = "END";
@@ -88,9 +84,7 @@ namespace Snarl50.Transports
 			return "SNP/3.1 " + action + (message.KeyTypeHashAndSalt != "" ? " " + message.KeyTypeHashAndSalt : "") + "\r\n";
 		}
 
-		/// <summary>
-		/// SUCCESS (with the token, if any) or FAILED (with the code of the first request that failed)
-		/// </summary>
+		// SUCCESS (with the token, if any) or FAILED (with the code of the first request that failed)
 		private string createResponse(MessageContent message)
 		{
 			SnarlStatusCodes code = message.StatusCode;
@@ -251,9 +245,6 @@ namespace Snarl50.Transports
 			return ex;
 		}
 
-		/// <summary>
-		/// Build a "command?key=value&amp;..." request as Request parses it
-		/// </summary>
 		private string toRequest(string command, List<Entry> entries)
 		{
 			StringBuilder sb = new StringBuilder(command);
@@ -266,9 +257,6 @@ namespace Snarl50.Transports
 			return sb.ToString();
 		}
 
-		/// <summary>
-		/// A value on one line: each line break becomes a single '¬'
-		/// </summary>
 		private string swizle(string value)
 		{
 			return SNP31X.SwizleCRLFs(value.Replace("\r\n", "\n"));

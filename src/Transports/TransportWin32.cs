@@ -5,10 +5,7 @@ using SnarlSupport;
 
 namespace Snarl50.Transports
 {
-    /// <summary>
-    /// The built-in transport: requests arrive as WM_COPYDATA messages sent to Snarl's
-    /// window by applications on this computer, and callbacks go back as window messages.
-    /// </summary>
+    // requests arrive as WM_COPYDATA sent to Snarl's window; callbacks go back as window messages
     public class TransportWin32 : Transport
     {
         public override string Name
@@ -31,15 +28,7 @@ namespace Snarl50.Transports
             get { return TransportFlags.SupportsCallbacks; }
         }
 
-        /// <summary>
-        /// Sends a callback to a V5 Win32 client: the notification's reply-with message is posted to
-        /// its reply-to window with the callback code in the low word of wParam, the selected action's
-        /// identifier (if any) in the high word and the notification token in lParam.
-        /// </summary>
-        /// <param name="statusCode">Callback raised by the OSD</param>
-        /// <param name="notification">Notification the callback is for</param>
-        /// <param name="action">Action selected, if the callback is ActionSelected</param>
-        /// <returns>True if the message was posted</returns>
+        // reply-with is posted to reply-to: the callback in the low word of wParam, the action id in the high word, the token in lParam
         public bool SendV5Callback(SnarlStatusCodes statusCode, Notification notification, Action action)
         {
             if (notification.ReplyTo == 0 || notification.ReplyWith == 0)

@@ -3,15 +3,10 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace Snarl50 {
-    /// <summary>
-    /// Anything the console can hand its input to: a loaded extension or a loaded redirect.
-    /// </summary>
     public abstract class ConsoleHandler {
         public abstract void ArgsReceived(string[] argv, StdOut stdOut);
 
-        /// <summary>
-        /// A guid that is the same on every run for the same name.
-        /// </summary>
+        // the same on every run for the same name
         protected static string StableGuid(string name) {
             using (MD5 md5 = MD5.Create()) {
                 return new System.Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(name))).ToString();

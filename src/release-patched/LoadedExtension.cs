@@ -9,11 +9,6 @@ using SnarlShared;
 using SnarlSupport;
 
 namespace Snarl50 {
-    /// <summary>
-    /// An extension as the roster holds it.  Runs it through its life: Initialise, registration with
-    /// Snarl, Open (if enabled), ReadyToRun, Pulse, SettingsUpdated and finally Close and Tidyup.
-    /// Its state lives in an ExtensionSettingsPack in the master settings.
-    /// </summary>
     public class LoadedExtension : ConsoleHandler {
         private const int PULSE_INTERVAL = 250;
         private const int HYPERFAST_PULSE_INTERVAL = 50;
@@ -125,9 +120,7 @@ namespace Snarl50 {
             }
         }
 
-        /// <summary>
-        /// Called by the roster once every extension has been loaded
-        /// </summary>
+        // called by the roster once every extension has been loaded
         public void ReadyToRun() {
             _isReady = true;
             if (_isOpen) {
@@ -203,9 +196,7 @@ namespace Snarl50 {
             }
         }
 
-        /// <summary>
-        /// Adds the extension's own items to its submenu; each item's Tag is the AddOnMenuItem it came from
-        /// </summary>
+        // each item's Tag is the AddOnMenuItem it came from
         public void BuildMenu(MenuItem parent) {
             foreach (AddOnMenuItem item in _extension.Menu) {
                 MenuItem mi = new MenuItem(item.Text, item.Handler);

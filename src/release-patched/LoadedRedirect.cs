@@ -8,10 +8,6 @@ using Melon;
 using SnarlSupport;
 
 namespace Snarl50 {
-    /// <summary>
-    /// A redirect as the roster holds it: opens it, keeps whether that worked, and gives it its
-    /// console, admin pages and notifications.
-    /// </summary>
     public class LoadedRedirect : ConsoleHandler {
         private Redirect _redirect;
         private bool _isOpen = false;
@@ -98,9 +94,7 @@ namespace Snarl50 {
             _redirect.ArgsReceived(argv, stdOut);
         }
 
-        /// <summary>
-        /// Hands the notification to the redirect on a thread of its own, so a slow service doesn't hold up the caller.
-        /// </summary>
+        // on a thread of its own, so a slow service doesn't hold up the caller
         public void SendAsync(Notification notification, string schemeId, bool isTest) {
             if (!_isOpen) {
                 return;

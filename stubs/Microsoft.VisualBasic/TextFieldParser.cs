@@ -11,9 +11,6 @@ using System.Text;
 
 namespace Microsoft.VisualBasic.FileIO
 {
-	/// <summary>
-	/// Thrown when a line can't be parsed into fields (a quoted field not closed properly)
-	/// </summary>
 	public class MalformedLineException : Exception
 	{
 		public MalformedLineException(string message, long lineNumber) : base(message)
@@ -24,9 +21,6 @@ namespace Microsoft.VisualBasic.FileIO
 		public long LineNumber { get; private set; }
 	}
 
-	/// <summary>
-	/// Reads delimited text one record at a time
-	/// </summary>
 	public class TextFieldParser : IDisposable
 	{
 		private TextReader _reader;
@@ -46,9 +40,7 @@ namespace Microsoft.VisualBasic.FileIO
 
 		public bool HasFieldsEnclosedInQuotes { get; set; } = true;
 
-		/// <summary>
-		/// Reads the next non-blank line and returns its fields, or null at the end of the text
-		/// </summary>
+		// null at the end of the text
 		public string[] ReadFields()
 		{
 			string line;

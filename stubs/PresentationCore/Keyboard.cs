@@ -7,9 +7,7 @@ using System.Runtime.InteropServices;
 
 namespace System.Windows.Input
 {
-	/// <summary>
-	/// Keys (WPF numbering)
-	/// </summary>
+	// WPF numbering
 	public enum Key
 	{
 		Escape = 13,

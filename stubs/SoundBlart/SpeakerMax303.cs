@@ -17,9 +17,6 @@ namespace SoundBlart
 		private static bool _muted = false;
 		private static float _volume = 100f;
 
-		/// <summary>
-		/// Raised when the mute state or the volume changes
-		/// </summary>
 		public event SpeakerNotifyDelegate OnNotify;
 
 		public SpeakerMax303()
@@ -34,9 +31,6 @@ namespace SoundBlart
 				isMuted = _muted;
 		}
 
-		/// <summary>
-		/// Volume in percent (0 to 100)
-		/// </summary>
 		public void GetMasterVolume(out float volumePercent)
 		{
 			lock (_lock)
@@ -54,9 +48,6 @@ namespace SoundBlart
 			notify();
 		}
 
-		/// <summary>
-		/// Set the volume in percent (clamped to 0..100)
-		/// </summary>
 		public void SetMasterVolume(float volumePercent)
 		{
 			volumePercent = Math.Max(0f, Math.Min(100f, volumePercent));
@@ -69,9 +60,6 @@ namespace SoundBlart
 			notify();
 		}
 
-		/// <summary>
-		/// Stop reporting changes to this instance
-		/// </summary>
 		public void Tidyup()
 		{
 			lock (_lock)

@@ -13,9 +13,6 @@ using System.Threading;
 
 namespace System.Speech.Synthesis
 {
-	/// <summary>
-	/// Something queued to be spoken
-	/// </summary>
 	public class Prompt
 	{
 		internal readonly string Text;
@@ -37,9 +34,6 @@ namespace System.Speech.Synthesis
 		public Prompt Prompt { get; private set; }
 	}
 
-	/// <summary>
-	/// Speaks text through espeak-ng
-	/// </summary>
 	public class SpeechSynthesizer
 	{
 		private const string SPEAKER = "espeak-ng";
@@ -50,9 +44,6 @@ namespace System.Speech.Synthesis
 
 		public event EventHandler<SpeakCompletedEventArgs> SpeakCompleted;
 
-		/// <summary>
-		/// Queue the text to be spoken and return at once
-		/// </summary>
 		public Prompt SpeakAsync(string textToSpeak)
 		{
 			Prompt prompt = new Prompt(textToSpeak);

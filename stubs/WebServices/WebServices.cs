@@ -20,10 +20,7 @@ using Newtonsoft.Json.Linq;
 
 namespace WebServices
 {
-	/// <summary>
-	/// One request as the stand-in took it: the form or JSON fields (JSON objects flattened as
-	/// "trackers.title"), the headers, and the status it answered
-	/// </summary>
+	// one request as the stand-in took it (JSON objects flattened as "trackers.title")
 	public class Received
 	{
 		public string Method, Path;
@@ -63,9 +60,6 @@ namespace WebServices
 			_listener.BeginGetContext(take, null);
 		}
 
-		/// <summary>
-		/// Every request taken so far, oldest first
-		/// </summary>
 		public List<Received> Received
 		{
 			get { lock (_received) return _received.ToList(); }

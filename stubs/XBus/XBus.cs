@@ -14,9 +14,6 @@ namespace syvodex.XBus.Shared
 		ServerNotFound,
 	}
 
-	/// <summary>
-	/// The answer to an XBusRequest
-	/// </summary>
 	public class XBusReply
 	{
 		private readonly string _content;
@@ -29,18 +26,12 @@ namespace syvodex.XBus.Shared
 
 		public XBusStatus StatusCode { get; private set; }
 
-		/// <summary>
-		/// The reply's content
-		/// </summary>
 		public override string ToString()
 		{
 			return _content;
 		}
 	}
 
-	/// <summary>
-	/// A command (with an optional payload object) for an XBus server
-	/// </summary>
 	public class XBusRequest
 	{
 		private readonly string _command;
@@ -56,9 +47,6 @@ namespace syvodex.XBus.Shared
 			_payload = payload;
 		}
 
-		/// <summary>
-		/// Send the request to the named server and wait for its reply
-		/// </summary>
 		public XBusReply SendTo(string server)
 		{
 			return new XBusReply(XBusStatus.ServerNotFound,
@@ -68,9 +56,6 @@ namespace syvodex.XBus.Shared
 
 	public static class XBus
 	{
-		/// <summary>
-		/// Names of the XBus servers that are running: none
-		/// </summary>
 		public static List<string> EnumServers()
 		{
 			return new List<string>();

@@ -2,9 +2,6 @@ using System;
 
 namespace Snarl50.Objects
 {
-    /// <summary>
-    /// Definition of an event (notification class) an application can raise
-    /// </summary>
     public class OxideEventContent : OxideContent
     {
         public string Id;
@@ -16,9 +13,6 @@ namespace Snarl50.Objects
         {
         }
 
-        /// <param name="id">Event identifier</param>
-        /// <param name="name">Friendly name</param>
-        /// <param name="action">What happens, as in "when [action]"</param>
         public OxideEventContent(string id, string name, string action)
         {
             this.Id = id;
@@ -26,10 +20,7 @@ namespace Snarl50.Objects
             this.Action = action;
         }
 
-        /// <summary>
-        /// Builds the event from an "addclass" request; any title, text, icon etc. it carries
-        /// become the event's defaults
-        /// </summary>
+        // from an "addclass" request: its title, text, icon etc. become the defaults
         public OxideEventContent(Request request)
         {
             this.Id = request.EventId;
@@ -43,9 +34,6 @@ namespace Snarl50.Objects
             get { return !String.IsNullOrEmpty(Id); }
         }
 
-        /// <summary>
-        /// True for the application's default event
-        /// </summary>
         public bool IsDefault
         {
             get { return Id == "*"; }

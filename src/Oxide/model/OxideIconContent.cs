@@ -4,10 +4,7 @@ using System.IO;
 
 namespace Snarl50
 {
-    /// <summary>
-    /// The ways an icon can be given to Snarl.  File is what gets displayed; the others
-    /// are resolved into it by Rebuild().
-    /// </summary>
+    // File is what gets displayed; Rebuild() resolves the others into it
     public class OxideIconContent
     {
         public string File;
@@ -19,11 +16,7 @@ namespace Snarl50
         {
         }
 
-        /// <summary>
-        /// Takes a legacy icon specification ("!stock-name", ".name", a URL, "file:", "stock:",
-        /// "url:", "pid:", "%hicon", "resource,index" or a path), replacing the current set when
-        /// it resolves to anything.
-        /// </summary>
+        // a legacy icon: "!stock-name", ".name", a URL, "file:", "stock:", "url:", "pid:", "%hicon", "resource,index" or a path
         public void UpdateFrom(string icon)
         {
             if (String.IsNullOrEmpty(icon)) return;
@@ -37,9 +30,6 @@ namespace Snarl50
             this.Encoded = null;
         }
 
-        /// <summary>
-        /// Takes the "icon-file", "icon-url", "icon-stock" and "icon-pellario64" entries of a request
-        /// </summary>
         public void UpdateFrom(Request request)
         {
             bool found = false;
@@ -74,9 +64,6 @@ namespace Snarl50
                 UpdateFrom(icons);
         }
 
-        /// <summary>
-        /// Takes another icon set, replacing the current one when it holds anything
-        /// </summary>
         public void UpdateFrom(OxideIconContent icons)
         {
             if (icons == null || icons.isEmpty) return;
@@ -89,9 +76,6 @@ namespace Snarl50
             Rebuild();
         }
 
-        /// <summary>
-        /// Works out File from the stock name, encoded image or URL when it isn't set
-        /// </summary>
         public void Rebuild()
         {
             if (!String.IsNullOrEmpty(this.File)) return;

@@ -4,9 +4,6 @@ using System.Text;
 
 namespace Snarl50
 {
-    /// <summary>
-    /// The console's list of commands and what each does
-    /// </summary>
     public class HelpPack
     {
         private List<KeyValuePair<string, string>> _items = new List<KeyValuePair<string, string>>();

@@ -4,11 +4,7 @@ using Newtonsoft.Json;
 
 namespace Snarl.CoreServices
 {
-	/// <summary>
-	/// The environment Snarl runs in as set by the system administrator: the sysadmin
-	/// settings are read from etc\sysadmin.json in the program folder; without that
-	/// file (or if it can't be read) nothing is locked down
-	/// </summary>
+	// sysadmin settings from etc\sysadmin.json in the program folder; without it nothing is locked down
 	public class EnvManager
 	{
 		public SysAdminSettingsPack Admin = new SysAdminSettingsPack();

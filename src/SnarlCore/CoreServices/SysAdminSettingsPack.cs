@@ -1,9 +1,5 @@
 namespace Snarl.CoreServices
 {
-	/// <summary>
-	/// What the system administrator has locked down or hidden (read from etc\sysadmin.json in
-	/// the program folder by EnvManager); anything not set is false or ""
-	/// </summary>
 	public class SysAdminSettingsPack
 	{
 		// admin pages and links not shown

@@ -5,10 +5,7 @@ namespace Snarl.CoreServices
 {
 	public static class Utility
 	{
-		/// <summary>
-		/// Put the environment in force: log what the sysadmin settings lock down and
-		/// publish where Snarl's settings are to come from in the telemetry
-		/// </summary>
+		// logs what the sysadmin settings lock down; the telemetry says where the settings come from
 		public static void StartService(EnvManager env)
 		{
 			SnarlGlobals.InternalSettings.SettingsUrl = env.Admin.ConfigurationFileUrl;

@@ -5,8 +5,7 @@ namespace Snarl50
 	//* HtmlContent
 
 	/// <summary>
-	/// The result of an admin page handler: an HttpServerReply (the page body and an optional URL
-	/// to go on to) whose status code the admin server handles as a number
+	/// The result of an admin page handler
 	/// </summary>
 
 	public class HtmlContent : syvodex.HttpServer.HttpServerReply

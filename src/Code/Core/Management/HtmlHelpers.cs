@@ -8,15 +8,13 @@ namespace Snarl50
 	//* HtmlHelpers
 
 	/// <summary>
-	/// Builds the form rows and controls of the admin pages.
-	/// Lists are given as "Label=value|Label=value|..." or as a Dictionary of label -> value.
-	/// Labels and hints are HTML; values are encoded.
+	/// Form rows and controls of the admin pages; labels and hints are HTML, values are encoded
 	/// </summary>
 
 	public static class HtmlHelpers
 	{
 		/// <summary>
-		/// One-column rows (one cell each), for tables whose headers are &lt;tr&gt;&lt;th&gt;...&lt;/th&gt;&lt;/tr&gt;
+		/// Rows of one cell each
 		/// </summary>
 		public static class Mk2
 		{
@@ -51,8 +49,7 @@ namespace Snarl50
 			}
 
 			/// <summary>
-			/// A checkbox posts "1" when checked; the hidden field before it posts "0" so that an
-			/// unchecked box still sends its name (the later value wins when both are sent)
+			/// The hidden field posts "0" for an unchecked box; a checked box's later "1" wins
 			/// </summary>
 			public static string Checkbox( string name, string label, bool value, string hint )
 			{
@@ -80,9 +77,6 @@ namespace Snarl50
 				return "<tr><td class='warn'>" + label + ( value != "" ? "<br>" + value : "" ) + small( hint ) + "</td></tr>";
 			}
 
-			/// <summary>
-			/// Links shown as "[ a ] [ b ]"
-			/// </summary>
 			public static string OptionsList( List<string> options )
 			{
 				List<string> items = new List<string>();
@@ -107,25 +101,16 @@ namespace Snarl50
 			}
 		}
 
-		/// <summary>
-		/// Two-cell row: label, then the dropdown
-		/// </summary>
 		public static string DropdownListManual( string name, string list, string label, string selected )
 		{
 			return "<tr><td>" + label + "</td><td>" + DropdownListRaw( name, list, selected ) + "</td></tr>";
 		}
 
-		/// <summary>
-		/// The &lt;select&gt; element alone
-		/// </summary>
 		public static string DropdownListRaw( string name, string list, string selected )
 		{
 			return select( name, SplitList( list ), selected );
 		}
 
-		/// <summary>
-		/// "Label=value|Label=value" to label -> value, in order; an entry without "=" is its own value
-		/// </summary>
 		private static Dictionary<string, string> SplitList( string list )
 		{
 			Dictionary<string, string> items = new Dictionary<string, string>();

@@ -9,11 +9,6 @@ using Snarl50.Objects;
 
 namespace Snarl50
 {
-    /// <summary>
-    /// A class of notification an application can raise.  Its settings (name, action, whether the
-    /// user has muted it, default content) live in an EventSettingsPack inside the application's
-    /// AppSettingsPack.
-    /// </summary>
     public class Event
     {
         #region Private data
@@ -25,11 +20,6 @@ namespace Snarl50
         #endregion
 
         #region Constructors
-        /// <summary>
-        /// Constructor taking an existing EventSettingsPack
-        /// </summary>
-        /// <param name="app">Owning application</param>
-        /// <param name="settingsPack">Saved settings</param>
         public Event(Registration app, EventSettingsPack settingsPack)
         {
             _app = app;
@@ -41,12 +31,6 @@ namespace Snarl50
             _settingsPack.Defaults.Rebuild();
         }
 
-        /// <summary>
-        /// Constructor - creates a new EventSettingsPack from the content, adds it to the
-        /// application's settings and saves them.
-        /// </summary>
-        /// <param name="app">Owning application</param>
-        /// <param name="content">Event definition</param>
         public Event(Registration app, OxideEventContent content)
         {
             _app = app;
@@ -68,9 +52,6 @@ namespace Snarl50
 
         public string Guid { get { return _settingsPack.Guid; } }
 
-        /// <summary>
-        /// Friendly name; falls back to the id (or "(Default)" for the default event)
-        /// </summary>
         public string Name
         {
             get
@@ -91,9 +72,6 @@ namespace Snarl50
 
         public bool IsDefaultEvent { get { return _settingsPack.Id == SnarlGlobals.DEFAULT_EVENT_ID; } }
 
-        /// <summary>
-        /// True for the events Snarl raises on behalf of anonymous and forwarded notifications
-        /// </summary>
         public bool IsAnonymous
         {
             get
@@ -105,14 +83,8 @@ namespace Snarl50
             }
         }
 
-        /// <summary>
-        /// Default content used for anything a notification of this event leaves out
-        /// </summary>
         public OxideNotificationContent Defaults { get { return _settingsPack.Defaults; } }
 
-        /// <summary>
-        /// Icon shown for this event on the management pages
-        /// </summary>
         public string adminIcon
         {
             get
@@ -128,10 +100,6 @@ namespace Snarl50
         #endregion
 
         #region Settings
-        /// <summary>
-        /// Mutes or unmutes this event
-        /// </summary>
-        /// <param name="enabled">True to allow notifications of this event</param>
         public void SetEnabled(bool enabled)
         {
             _settingsPack.Enabled = enabled;
@@ -139,10 +107,8 @@ namespace Snarl50
         }
 
         /// <summary>
-        /// Updates the event from a new definition, as sent when an application re-registers
-        /// or adds an event that already exists.
+        /// Called when an application re-registers or adds an event that already exists
         /// </summary>
-        /// <param name="content">Event definition</param>
         public void Update(OxideEventContent content)
         {
             if (content.Name != null)
@@ -158,12 +124,6 @@ namespace Snarl50
         #endregion
 
         #region Notify
-        /// <summary>
-        /// Raises a notification of this event from a request
-        /// </summary>
-        /// <param name="request">Notification request</param>
-        /// <param name="isTest">True when the user asked for a test; the event is shown even if muted</param>
-        /// <returns>SnarlResult object</returns>
         public SnarlResult Notify(Request request, bool isTest)
         {
             if (!IsEnabled && !isTest)
@@ -172,12 +132,6 @@ namespace Snarl50
             return SnarlGlobals.RulesRoster.Process(new Notification(_app, this, request));
         }
 
-        /// <summary>
-        /// Raises a notification of this event from Oxide content
-        /// </summary>
-        /// <param name="content">Notification content</param>
-        /// <param name="meta">Where the notification came from</param>
-        /// <returns>SnarlResult object</returns>
         public SnarlResult Notify(OxideNotificationContent content, NotificationMetadata meta)
         {
             if (!IsEnabled)
@@ -186,10 +140,6 @@ namespace Snarl50
             return SnarlGlobals.RulesRoster.Process(new Notification(_app, this, content, meta));
         }
 
-        /// <summary>
-        /// Shows a test notification of this event
-        /// </summary>
-        /// <returns>Outcome</returns>
         public SnarlStatusCodes DoTestNotification()
         {
             Request request = new Request(
@@ -202,10 +152,6 @@ namespace Snarl50
         #endregion
 
         #region Missed (coalesced) notifications
-        /// <summary>
-        /// Records a notification that was coalesced into one of this event's notifications
-        /// that was still on-screen.
-        /// </summary>
         public void AddMissed(Notification n)
         {
             _missed.Add(n);
@@ -219,8 +165,7 @@ namespace Snarl50
         }
 
         /// <summary>
-        /// Shows each of the coalesced notifications in turn.  Called when the user clicks the
-        /// summary notification that replaced them.
+        /// Called when the user clicks the summary notification that replaced them
         /// </summary>
         public void ExpandCoalesced()
         {

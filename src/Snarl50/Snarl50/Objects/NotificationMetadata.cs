@@ -3,9 +3,6 @@ using System.Net;
 
 namespace Snarl50.Objects
 {
-    /// <summary>
-    /// Who sent a notification, for which application and event, and how it arrived
-    /// </summary>
     public class NotificationMetadata : RequestMetadata
     {
         public NotificationMetadata(string appId, string eventId, string uid, Transport transport, int transportVersion, IPEndPoint endPoint, int pid, string password, bool echoToSamePort)
@@ -21,9 +18,7 @@ namespace Snarl50.Objects
         public string EventId { get; set; }
         public string Uid { get; set; }
 
-        /// <summary>
-        /// True when callbacks go back through the port the notification came in on ("reply-port=*")
-        /// </summary>
+        // callbacks go back through the port the notification came in on ("reply-port=*")
         public bool ReplyToSendingPort { get; private set; }
 
         public bool IsAppIdMissing
@@ -31,10 +26,6 @@ namespace Snarl50.Objects
             get { return String.IsNullOrEmpty(AppId); }
         }
 
-        /// <summary>
-        /// Marks the notification as forwarded to us by another computer
-        /// </summary>
-        /// <param name="source">Where it was originally raised</param>
         public void SetAsForward(string source)
         {
             IsForwardedNotification = true;
@@ -43,9 +34,6 @@ namespace Snarl50.Objects
 
         public bool IsForwardedNotification { get; private set; }
 
-        /// <summary>
-        /// Original source of a forwarded notification, otherwise an empty string
-        /// </summary>
         public string Source { get; private set; } = "";
     }
 }

@@ -3,9 +3,6 @@ using System.Net;
 
 namespace Snarl50.Objects
 {
-    /// <summary>
-    /// Who registered an application and how to reach it
-    /// </summary>
     public class RegistrationMetadata : RequestMetadata
     {
         public RegistrationMetadata() { }
@@ -26,14 +23,8 @@ namespace Snarl50.Objects
 
         public string AppId { get; private set; } = "";
 
-        /// <summary>
-        /// Window that Win32 callbacks are posted to (0 if none)
-        /// </summary>
         public int ReplyTo { get; private set; }
 
-        /// <summary>
-        /// Message that Win32 callbacks are posted with (0 if none)
-        /// </summary>
         public int ReplyWith { get; private set; }
     }
 }

@@ -3,10 +3,7 @@ using System.Net;
 
 namespace Snarl50.Objects
 {
-    /// <summary>
-    /// Holds the details of where a request came from and how it arrived, as opposed to
-    /// what it asked for (which lives in the Oxide...Content objects)
-    /// </summary>
+    // where a request came from and how, not what it asked for (the Oxide...Content objects)
     public class RequestMetadata
     {
         public RequestMetadata() { }
@@ -37,16 +34,11 @@ namespace Snarl50.Objects
         public int SenderPid { get; private set; }
         public string Password { get; private set; } = "";
 
-        /// <summary>
-        /// True when the request used an API that supports all current Snarl requests
-        /// </summary>
+        // came through an API that supports all current requests
         public bool IsNewAPI { get; private set; }
 
         public bool IsFromRemoteHost { get; private set; }
 
-        /// <summary>
-        /// The sending computer's address, or an empty string if there's no endpoint
-        /// </summary>
         public string RemoteHost
         {
             get { return EndPoint == null ? "" : EndPoint.Address.ToString(); }

@@ -4,20 +4,11 @@ using Newtonsoft.Json.Linq;
 
 namespace Melon.JSON
 {
-    /// <summary>
-    /// Reverse geocoding: what place is at a latitude and longitude.  Uses the Nominatim
-    /// (OpenStreetMap) reverse-geocoding API at <see cref="Host"/>.
-    /// </summary>
+    // reverse geocoding through Nominatim (OpenStreetMap)
     public static class Geo
     {
-        /// <summary>
-        /// Base URL of the reverse-geocoding service (scheme, host and optional port).
-        /// </summary>
         public static string Host = "https://nominatim.openstreetmap.org";
 
-        /// <summary>
-        /// A place on Earth.  <see cref="Name"/> is "" if there's nothing there (e.g. open sea).
-        /// </summary>
         public class Place
         {
             public string Name { get; set; }
@@ -33,17 +24,11 @@ namespace Melon.JSON
                 CountryCode = "";
             }
 
-            /// <summary>
-            /// The latitude as text, e.g. "51.5074° N".
-            /// </summary>
             public string FormattedLatitude
             {
                 get { return formatCoordinate(Latitude, "N", "S"); }
             }
 
-            /// <summary>
-            /// The longitude as text, e.g. "0.1278° W".
-            /// </summary>
             public string FormattedLongitude
             {
                 get { return formatCoordinate(Longitude, "E", "W"); }
@@ -55,11 +40,7 @@ namespace Melon.JSON
             }
         }
 
-        /// <summary>
-        /// Asks the service what is at the coordinates.  Returns the service's reply as it came
-        /// (<paramref name="raw"/> true; the error text if the request failed) or the place name
-        /// ("" if there's none).
-        /// </summary>
+        // raw: the service's reply as it came (the error text if the request failed)
         public static string PlaceFromCoordinates(double latitude, double longitude, bool raw)
         {
             Web.HttpResponse response = query(latitude, longitude);
@@ -70,19 +51,11 @@ namespace Melon.JSON
             return placeFromReply(latitude, longitude, response).Name;
         }
 
-        /// <summary>
-        /// Asks the service what is at the coordinates.  The place always carries the coordinates;
-        /// its name and country are "" if nothing is there or the service can't be reached.
-        /// </summary>
         public static Place PlaceFromCoordinates2(double latitude, double longitude)
         {
             return placeFromReply(latitude, longitude, query(latitude, longitude));
         }
 
-        /// <summary>
-        /// Asks the service for the place with the name (e.g. a country).  Its name and country
-        /// are "" if the service knows none or can't be reached.
-        /// </summary>
         public static Place PlaceFromName(string name)
         {
             string url = string.Format("{0}/search?format=json&addressdetails=1&limit=1&accept-language=en&q={1}",

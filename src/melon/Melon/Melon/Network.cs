@@ -8,25 +8,16 @@ using System.Threading;
 
 namespace Melon
 {
-    /// <summary>
-    /// Simple TCP and addressing helpers.
-    /// </summary>
     public static class Network
     {
         // how long to wait for a reply, in milliseconds
         private const int ReplyTimeout = 5000;
 
-        /// <summary>
-        /// Sends the text (UTF-8) to the endpoint over TCP and closes the connection.
-        /// </summary>
         public static bool SendData(IPEndPoint endPoint, string data)
         {
             return SendData(endPoint.Address.ToString(), endPoint.Port, data);
         }
 
-        /// <summary>
-        /// Sends the text (UTF-8) to the host and port over TCP and closes the connection.
-        /// </summary>
         public static bool SendData(string host, int port, string data)
         {
             try
@@ -47,18 +38,11 @@ namespace Melon
             }
         }
 
-        /// <summary>
-        /// Sends the text (UTF-8) to the endpoint over TCP and returns the reply ("" if none came).
-        /// </summary>
         public static string SendDataAndGetReply(IPEndPoint endPoint, string data)
         {
             return SendDataAndGetReply(endPoint.Address.ToString(), endPoint.Port, data);
         }
 
-        /// <summary>
-        /// Sends the text (UTF-8) to the host and port over TCP and returns the reply ("" if none came).
-        /// The reply is what arrives until the other end closes the connection or stops sending.
-        /// </summary>
         public static string SendDataAndGetReply(string host, int port, string data)
         {
             StringBuilder reply = new StringBuilder();
@@ -100,9 +84,6 @@ namespace Melon
             return reply.ToString();
         }
 
-        /// <summary>
-        /// Returns the first address of the host (IPv4 preferred), or null if it can't be resolved.
-        /// </summary>
         public static IPAddress ResolveHostname(string hostname)
         {
             try
@@ -124,9 +105,6 @@ namespace Melon
             return null;
         }
 
-        /// <summary>
-        /// True if the endpoint's address belongs to this computer.
-        /// </summary>
         public static bool IsEndpointLocal(this IPEndPoint endPoint)
         {
             IPAddress address = endPoint.Address;
@@ -136,9 +114,6 @@ namespace Melon
             return IPAddress.IsLoopback(address) || GetLocalIPAddressList().Contains(address.ToString());
         }
 
-        /// <summary>
-        /// Returns the addresses of this computer (loopback included) as text.
-        /// </summary>
         public static List<string> GetLocalIPAddressList()
         {
             List<string> list = new List<string>();

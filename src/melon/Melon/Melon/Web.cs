@@ -6,14 +6,8 @@ using System.Text;
 
 namespace Melon
 {
-    /// <summary>
-    /// Simple synchronous HTTP helpers.
-    /// </summary>
     public static class Web
     {
-        /// <summary>
-        /// The outcome of an HTTP request: the body on success, the reason on failure.
-        /// </summary>
         public class HttpResponse
         {
             public bool Success { get; set; }
@@ -28,9 +22,6 @@ namespace Melon
             }
         }
 
-        /// <summary>
-        /// True if the text is an absolute http:// or https:// URL.
-        /// </summary>
         public static bool IsUrl(string text)
         {
             System.Uri uri;
@@ -40,46 +31,22 @@ namespace Melon
             return (uri.Scheme == System.Uri.UriSchemeHttp || uri.Scheme == System.Uri.UriSchemeHttps);
         }
 
-        /// <summary>
-        /// Downloads the text at the URL, returning "" if that fails.
-        /// </summary>
         public static string DownloadTextFromUrl(string url, int timeoutMs)
         {
             HttpResponse response = SynchronousGetRequest(url, timeoutMs, "");
             return response.Success ? response.Content : "";
         }
 
-        /// <summary>
-        /// GETs the URL.
-        /// </summary>
-        /// <param name="url">The URL</param>
-        /// <param name="timeoutMs">Timeout in milliseconds</param>
-        /// <param name="userAgent">User-Agent header (none if empty)</param>
         public static HttpResponse SynchronousGetRequest(string url, int timeoutMs, string userAgent)
         {
             return send("GET", url, "", null, null, null, timeoutMs, userAgent);
         }
 
-        /// <summary>
-        /// GETs the URL, adding <paramref name="args"/> (URL-encoded) to its query.
-        /// </summary>
-        /// <param name="url">The URL</param>
-        /// <param name="contentType">Content-Type header (none if empty)</param>
-        /// <param name="args">Query arguments, or null</param>
-        /// <param name="headers">Extra request headers, or null</param>
         public static HttpResponse SynchronousGETRequest(string url, string contentType, Dictionary<string, string> args, Dictionary<string, string> headers)
         {
             return send("GET", url, contentType, args, headers, null, DefaultTimeout, "");
         }
 
-        /// <summary>
-        /// POSTs <paramref name="content"/> (UTF-8) to the URL.
-        /// </summary>
-        /// <param name="url">The URL</param>
-        /// <param name="contentType">Content-Type header, e.g. "application/json"</param>
-        /// <param name="args">Query arguments, or null</param>
-        /// <param name="headers">Extra request headers, or null</param>
-        /// <param name="content">The request body</param>
         public static HttpResponse SynchronousPOSTRequest(string url, string contentType, Dictionary<string, string> args, Dictionary<string, string> headers, string content)
         {
             return send("POST", url, contentType, args, headers, content ?? "", DefaultTimeout, "");

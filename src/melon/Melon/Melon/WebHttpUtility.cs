@@ -5,16 +5,9 @@ using System.Web;
 
 namespace Melon
 {
-    /// <summary>
-    /// Helpers for taking apart the URLs received by the built-in web servers.
-    /// </summary>
     public static class WebHttpUtility
     {
-        /// <summary>
-        /// Turns a query string ("a=1&amp;b=2", with or without the leading '?') into a dictionary of
-        /// URL-decoded keys and values.  A later duplicate key replaces an earlier one (so a checkbox
-        /// posted after its hidden "0" twin wins).
-        /// </summary>
+        // a later duplicate key replaces an earlier one (a checkbox posted after its hidden "0")
         public static Dictionary<string, string> GetQueryParams(string query)
         {
             Dictionary<string, string> result = new Dictionary<string, string>();
@@ -49,20 +42,13 @@ namespace Melon
             return new List<string>((path ?? "").Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
-        /// <summary>
-        /// A request path that is walked one segment at a time: <see cref="Next"/> is the segment
-        /// being handled, <see cref="Pop"/> moves past it and <see cref="BreadcrumbTrail"/> is the
-        /// path walked so far.
-        /// </summary>
+        // a request path walked one segment at a time
         public class Uri
         {
             private List<string> _path;
             private Dictionary<string, string> _query = new Dictionary<string, string>();
             private int _index = 0;
 
-            /// <summary>
-            /// Creates a Uri from the absolute path ("/network/listeners") and the query ("?a=1", may be empty).
-            /// </summary>
             public Uri(string absolutePath, string query)
             {
                 _path = splitPath(absolutePath);
@@ -71,17 +57,11 @@ namespace Melon
                     _query[kv.Key] = kv.Value;
             }
 
-            /// <summary>
-            /// The segment being handled, or "" when all have been popped.
-            /// </summary>
             public string Next
             {
                 get { return (_index < _path.Count) ? _path[_index] : ""; }
             }
 
-            /// <summary>
-            /// Moves past the segment being handled and returns it ("" when there are none left).
-            /// </summary>
             public string Pop()
             {
                 string s = Next;
@@ -91,35 +71,24 @@ namespace Melon
                 return s;
             }
 
-            /// <summary>
-            /// All the segments of the path.
-            /// </summary>
             public List<string> Path
             {
                 get { return _path; }
             }
 
-            /// <summary>
-            /// The query values, as received (callers URL-decode them).
-            /// </summary>
+            // as received: callers URL-decode them
             public Dictionary<string, string> Query
             {
                 get { return _query; }
             }
 
-            /// <summary>
-            /// The path popped so far, e.g. "/network/forwards".
-            /// </summary>
             public string BreadcrumbTrail
             {
                 get { return "/" + string.Join("/", _path.GetRange(0, _index).ToArray()); }
             }
         }
 
-        /// <summary>
-        /// A raw request URL ("/v1/notify?title=hi") whose path segments are popped off the front
-        /// as each handler takes its part.
-        /// </summary>
+        // a raw request URL whose segments are popped off the front
         public class UriWithPath
         {
             private List<string> _path;
@@ -138,17 +107,11 @@ namespace Melon
                 _path = splitPath(rawUrl);
             }
 
-            /// <summary>
-            /// The first segment not yet popped, or "" when there are none.
-            /// </summary>
             public string Next
             {
                 get { return (_path.Count > 0) ? _path[0] : ""; }
             }
 
-            /// <summary>
-            /// Removes and returns the first segment ("" when there are none).
-            /// </summary>
             public string Pop()
             {
                 string s = Next;
@@ -158,18 +121,12 @@ namespace Melon
                 return s;
             }
 
-            /// <summary>
-            /// The segments not yet popped.
-            /// </summary>
             public List<string> Path
             {
                 get { return _path; }
             }
 
-            /// <summary>
-            /// The rest of the path and the query as a Request takes it, e.g. "notify?title=A&&B":
-            /// each value decoded, with '&' and '=' written as Request's "&&" and "==".
-            /// </summary>
+            // rest of the path and query as a Request takes it: values decoded, & and = written as && and ==
             public override string ToString()
             {
                 List<string> items = new List<string>();

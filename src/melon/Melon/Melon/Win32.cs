@@ -4,9 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace Melon
 {
-    /// <summary>
-    /// Thin wrappers around the Win32 API.
-    /// </summary>
     public static class Win32
     {
         #region Native methods
@@ -59,9 +56,6 @@ namespace Melon
 
         #endregion
 
-        /// <summary>
-        /// How long it is since the user last used the keyboard or mouse.
-        /// </summary>
         public static TimeSpan IdleTime
         {
             get
@@ -76,9 +70,6 @@ namespace Melon
             }
         }
 
-        /// <summary>
-        /// True while the screensaver is running.
-        /// </summary>
         public static bool ScreensaverRunning
         {
             get
@@ -89,25 +80,16 @@ namespace Melon
             }
         }
 
-        /// <summary>
-        /// Sends a message to a window and waits for it to be handled.
-        /// </summary>
         public static int SendMessage(int hWnd, int msg, int wParam, int lParam)
         {
             return unchecked((int)sendMessage(new IntPtr(hWnd), (uint)msg, new IntPtr(wParam), new IntPtr(lParam)).ToInt64());
         }
 
-        /// <summary>
-        /// Posts a message to a window's queue without waiting.
-        /// </summary>
         public static bool PostMessage(int hWnd, int msg, int wParam, int lParam)
         {
             return postMessage(new IntPtr(hWnd), (uint)msg, new IntPtr(wParam), new IntPtr(lParam));
         }
 
-        /// <summary>
-        /// Moves a window to the given screen position, keeping its size.
-        /// </summary>
         public static bool MoveWindow(IntPtr hWnd, int x, int y)
         {
             RECT r;
@@ -117,17 +99,11 @@ namespace Melon
             return moveWindow(hWnd, x, y, r.Right - r.Left, r.Bottom - r.Top, true);
         }
 
-        /// <summary>
-        /// Shows (and restores, if minimised) a window.
-        /// </summary>
         public static bool ShowWindow(IntPtr hWnd)
         {
             return showWindow(hWnd, SW_SHOWNORMAL);
         }
 
-        /// <summary>
-        /// Returns the process that owns a window.
-        /// </summary>
         public static Process GetProcessFromHWND(IntPtr hWnd)
         {
             uint pid = 0;
@@ -135,9 +111,6 @@ namespace Melon
             return Process.GetProcessById((int)pid);
         }
 
-        /// <summary>
-        /// Memory figures from GlobalMemoryStatusEx.
-        /// </summary>
         public static class Memory
         {
             [StructLayout(LayoutKind.Sequential)]
@@ -164,9 +137,6 @@ namespace Melon
                 return globalMemoryStatusEx(ref status);
             }
 
-            /// <summary>
-            /// Percentage of physical memory in use (0..100; 0 if it isn't known).
-            /// </summary>
             public static int UsedPhysicalPercent
             {
                 get
@@ -177,9 +147,6 @@ namespace Melon
                 }
             }
 
-            /// <summary>
-            /// Total and available page file (commit limit) in bytes.
-            /// </summary>
             public static bool GetPageFile(out ulong total, out ulong available)
             {
                 MEMORYSTATUSEX status;
@@ -189,9 +156,6 @@ namespace Melon
                 return ok;
             }
 
-            /// <summary>
-            /// Available and total physical memory in bytes.
-            /// </summary>
             public static bool GetPhysicalMemory(out ulong available, out ulong total)
             {
                 MEMORYSTATUSEX status;
@@ -201,9 +165,6 @@ namespace Melon
                 return ok;
             }
 
-            /// <summary>
-            /// Available and total virtual address space of this process in bytes.
-            /// </summary>
             public static bool GetVirtualMemory(out ulong available, out ulong total)
             {
                 MEMORYSTATUSEX status;
