@@ -14,9 +14,7 @@ using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// Snarl's own extensions as AddOnsRoster loads them, driven through the console, the tray's Addons menu and /extension pages.
-    /// </summary>
+    // Snarl's own extensions as AddOnsRoster loads them, driven through the console, the tray's Addons menu and /extension pages.
     [Collection("snarl")]
     public class ExtensionTests
     {
@@ -32,7 +30,7 @@ namespace Snarl.Tests
             SnarlGlobals.form.Invoke(a);
         }
 
-        /// <summary>Types each line into the console and presses Enter; returns what it printed.</summary>
+        // Types each line into the console and presses Enter; returns what it printed.
         private static string Console(params string[] lines)
         {
             var sb = new StringBuilder();
@@ -52,7 +50,7 @@ namespace Snarl.Tests
             return sb.ToString();
         }
 
-        /// <summary>The tray's Addons submenu, as it pops up.</summary>
+        // The tray's Addons submenu, as it pops up.
         private static MenuItem Addons()
         {
             MenuItem addons = null;
@@ -140,7 +138,7 @@ namespace Snarl.Tests
             Assert.DoesNotContain(guid, _snarl.Get(page));
         }
 
-        /// <summary>A task in its own section of an .rc file, as ScheduledTasks loads them.</summary>
+        // A task in its own section of an .rc file, as ScheduledTasks loads them.
         private object Task(string entry)
         {
             var ini = new IniFile(Path.Combine(_snarl.SettingsFolder, "i10_tasks.rc"));

@@ -11,10 +11,8 @@ using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// Memory monitor, AudioBlart, External IP and ISS tracker as AddOnsRoster loads them; their web
-    /// look-ups go to the WebLookups stand-in the fixture starts.
-    /// </summary>
+    // Memory monitor, AudioBlart, External IP and ISS tracker as AddOnsRoster loads them; their web
+    // look-ups go to the WebLookups stand-in the fixture starts.
     [Collection("snarl")]
     public class MachineAndWebExtensionTests
     {
@@ -87,7 +85,7 @@ namespace Snarl.Tests
             {
                 speaker.SetMasterVolume(37);
                 Assert.True(WaitFor(() => Count("title=37%&") > 0));
-                Assert.Matches(@"title=37%&icon=[^&]*\\audio-volume-mid\.png&", _snarl.ReadOsdLog());  // the stock icon is there, not the app's in its place
+                Assert.Matches(@"title=37%&icon=[^&]*\\audio-volume-mid\.png&", _snarl.ReadOsdLog());  // the stock icon, not the app's in its place
                 speaker.SetMute(true);
                 Assert.True(WaitFor(() => Count("title=Volume muted&") > 0));
                 Assert.EndsWith("X37> ", Console(Ext("AudioBlart"), "help"));

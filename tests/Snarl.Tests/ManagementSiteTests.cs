@@ -9,9 +9,7 @@ using Xunit;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// The management web site (AsyncWebServer + AdminServerHandler) of the running program, through HTTP.
-    /// </summary>
+    // The management web site (AsyncWebServer + AdminServerHandler) of the running program, through HTTP.
     [Collection("snarl")]
     public class ManagementSiteTests
     {

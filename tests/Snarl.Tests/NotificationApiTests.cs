@@ -31,7 +31,7 @@ namespace Snarl.Tests
             return sig;
         }
 
-        // plays SnarlOSD reporting what the user did with a notification, on Snarl's UI thread as the stand-in's expiry is
+        // plays SnarlOSD reporting what the user did with a notification, on Snarl's UI thread
         internal static void Osd(int msg, Notification n, int extra = 0)
         {
             SnarlGlobals.form.Invoke(new System.Windows.Forms.MethodInvoker(() => SnarlGlobals.mainWindow.CustomWndProc(SnarlGlobals.mainWindow.hWnd, (uint)msg, (IntPtr)extra, (IntPtr)n.Token)));

@@ -15,10 +15,8 @@ using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// The redirects that work on this machine: URL, Email, Event Log, Say, and the debug-only Simple/Bad.
-    /// Each is set up through its admin pages and triggered by a rule (a real notification) or its test.
-    /// </summary>
+    // The redirects that work on this machine: URL, Email, Event Log, Say, and the debug-only Simple/Bad.
+    // Each is set up through its admin pages and triggered by a rule (a real notification) or its test.
     [Collection("snarl")]
     public class RedirectTests
     {

@@ -13,11 +13,9 @@ using Xunit;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// Starts the program once, as Program.Main does (BootStrap.Go, then the tray form's message loop),
-    /// with its settings in the XDG_CONFIG_HOME that test.sh points at a temporary folder, and its own
-    /// management port.  SnarlOSD is the native stand-in, which logs each verb to $SNARLOSD_LOG.
-    /// </summary>
+    // Starts the program once, as Program.Main does (BootStrap.Go, then the tray form's message loop),
+    // with its settings in the XDG_CONFIG_HOME that test.sh points at a temporary folder, and its own
+    // management port.  SnarlOSD is the native stand-in, which logs each verb to $SNARLOSD_LOG.
     public class SnarlFixture : IDisposable
     {
         public readonly int AdminPort = FreePort();

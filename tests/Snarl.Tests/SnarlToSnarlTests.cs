@@ -13,9 +13,7 @@ using Xunit;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// Snarl to Snarl over SNP 3.1 on 127.0.0.1: the test plays the peer with its own sockets
-    /// </summary>
+    // Snarl to Snarl over SNP 3.1 on 127.0.0.1: the test plays the peer with its own sockets
     [Collection("snarl")]
     public class SnarlToSnarlTests
     {

@@ -13,9 +13,7 @@ using Xunit;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// Each network transport through its listener from settings.json, talked to as a client would
-    /// </summary>
+    // Each network transport through its listener from settings.json, talked to as a client would
     [Collection("snarl")]
     public class TransportTests
     {

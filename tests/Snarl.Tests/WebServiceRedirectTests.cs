@@ -11,10 +11,8 @@ using static Snarl.Tests.SnarlFixture;
 
 namespace Snarl.Tests
 {
-    /// <summary>
-    /// The redirects to web services (Pushover, Prowl, Notify My Android, Boxcar, Pushbullet, Instapush),
-    /// configured through their admin pages and sending to the stand-in in stubs/WebServices.
-    /// </summary>
+    // The redirects to web services (Pushover, Prowl, Notify My Android, Boxcar, Pushbullet, Instapush),
+    // configured through their admin pages and sending to the stand-in in stubs/WebServices.
     [Collection("snarl")]
     public class WebServiceRedirectTests
     {
@@ -23,9 +21,7 @@ namespace Snarl.Tests
 
         public WebServiceRedirectTests(SnarlFixture snarl) { _snarl = snarl; }
 
-        /// <summary>
-        /// Starts the stand-in and sets each redirect's base address to it, before the program starts
-        /// </summary>
+        // Starts the stand-in and sets each redirect's base address to it, before the program starts
         internal static Server PointRedirectsAt(string settingsFolder)
         {
             var services = new Server(SnarlFixture.FreePort(), Key);
