@@ -1133,6 +1133,12 @@ static void shown_remove(int i)
 	shown[i] = shown[--shown_count];
 }
 
+/* shown or updated: it leaves its timeout from now */
+static void shown_restart(int i)
+{
+	shown[i].due = now_ms() + (uint64_t)shown[i].timeout * 1000;
+}
+
 /* takes off the notifications whose time is up and posts "expired" for each to its sender;
    runs while any shown notification has a timeout (a thread left waiting would keep Mono
    from unloading the app domain that it has called into) */
@@ -1213,7 +1219,7 @@ static int osd_query(const char *data, size_t len, HWND sender)
 				shown[i].token = token ? atoi(token) : 0;
 				shown[i].timeout = timeout ? atoi(timeout) : 0;
 				shown[i].sender = sender;
-				shown[i].due = now_ms() + (uint64_t)shown[i].timeout * 1000;
+				shown_restart(i);
 				free(token);
 				free(timeout);
 				if (shown[i].timeout > 0 && !expiry_running) {
@@ -1227,7 +1233,7 @@ static int osd_query(const char *data, size_t len, HWND sender)
 			} else if (strcmp(verb, "xn") == 0) {
 				shown_remove(i);
 			} else if (strcmp(verb, "nu") == 0) {
-				shown[i].due = now_ms() + (uint64_t)shown[i].timeout * 1000;
+				shown_restart(i);
 			}
 			free(guid);
 		}
