@@ -60,7 +60,7 @@ namespace Snarl.Tests
         // the user closes the notification, as SnarlOSD reports it to Snarl's window
         private static void Close(int token)
         {
-            SnarlGlobals.form.Invoke(new MethodInvoker(() => SnarlGlobals.mainWindow.CustomWndProc(SnarlGlobals.mainWindow.hWnd, (uint)OSDNotificationCodes.Closed, IntPtr.Zero, (IntPtr)token)));
+            NotificationApiTests.Osd((int)OSDNotificationCodes.Closed, SnarlGlobals.NotificationRoster.Notifications.Find(n => n.Token == token));
         }
 
         private static string Key(string password, string salt = "0A1B2C3D")
