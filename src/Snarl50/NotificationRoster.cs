@@ -725,7 +725,7 @@ namespace Snarl50
             SnarlStatusCodes result = this.Find(request, out notification);
             if (result == SnarlStatusCodes.Success)
             {
-                result = (SnarlStatusCodes)OSD.Send(String.Format("nu?guid={0}&{1}", notification.PrivateGuid, request.RawContent), (int)SnarlGlobals.mainWindow.hWnd);
+                result = (SnarlStatusCodes)OSD.Send(String.Format("nu?guid={0}&{1}", notification.PrivateGuid, String.Join("&", request.ContentUseWithCare.ConvertAll(e => e.Key + "=" + General.MakeSnarlFriendly(e.Value)))), (int)SnarlGlobals.mainWindow.hWnd);
             }
             return result;
         }

@@ -343,10 +343,11 @@ namespace Snarl50
 		{
 			var incoming = (SNARLSTRUCT)Marshal.PtrToStructure(lpStruct, typeof(SNARLSTRUCT));
 			
-			// Tidy the incoming strings (shouldn't be any whitespace at begin and end)
-			incoming.Title = incoming.Title.Trim();
-			incoming.Text = incoming.Text.Trim();
-			incoming.Icon = incoming.Icon.Trim();
+			// Tidy the incoming strings (shouldn't be any whitespace at begin and end) and escape
+			// them for the request built from them, as the message path does
+			incoming.Title = SnarlGlobals.MakeSnarlSafe(incoming.Title.Trim());
+			incoming.Text = SnarlGlobals.MakeSnarlSafe(incoming.Text.Trim());
+			incoming.Icon = SnarlGlobals.MakeSnarlSafe(incoming.Icon.Trim());
 			
 			
 			var reqArgs = new StringBuilder();
@@ -504,11 +505,11 @@ namespace Snarl50
 		{
 			var incoming = (SNARLSTRUCTEX)Marshal.PtrToStructure(lpStruct, typeof(SNARLSTRUCTEX));
 					
-			incoming.Title = incoming.Title.Trim();
-			incoming.Text = incoming.Text.Trim();
-			incoming.Icon = incoming.Icon.Trim();
-			incoming.Class = incoming.Class.Trim();
-			incoming.Extra = incoming.Extra.Trim();
+			incoming.Title = SnarlGlobals.MakeSnarlSafe(incoming.Title.Trim());
+			incoming.Text = SnarlGlobals.MakeSnarlSafe(incoming.Text.Trim());
+			incoming.Icon = SnarlGlobals.MakeSnarlSafe(incoming.Icon.Trim());
+			incoming.Class = SnarlGlobals.MakeSnarlSafe(incoming.Class.Trim());
+			incoming.Extra = SnarlGlobals.MakeSnarlSafe(incoming.Extra.Trim());
 			
 			
 			var reqArgs = new StringBuilder();

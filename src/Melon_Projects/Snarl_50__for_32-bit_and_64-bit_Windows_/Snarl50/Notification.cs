@@ -103,7 +103,7 @@ namespace Snarl50
         void update()
         {
             StringBuilder _u_sb = new StringBuilder();
-            _u_sb.AppendFormat("nu?guid={0}&title={1}&text={2}&icon={3}", _private.PrivateGuid, this.Title, this.Text, displayIcon);
+            _u_sb.AppendFormat("nu?guid={0}&title={1}&text={2}&icon={3}", _private.PrivateGuid, General.MakeSnarlFriendly(this.Title), General.MakeSnarlFriendly(this.Text), General.MakeSnarlFriendly(displayIcon));
 
             SnarlOSD.OSD.Send(_u_sb.ToString(), (int)SnarlGlobals.mainWindow.hWnd);
         }
