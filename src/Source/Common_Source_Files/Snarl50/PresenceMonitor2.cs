@@ -16,6 +16,7 @@ namespace Snarl50
 
 		private System.Timers.Timer _idleTimer;
         private static PresenceFlags _presence = new PresenceFlags();
+        private static readonly object _presenceLock = new object();    // the timer and session-switch threads both change _presence
 		private int _transientMissedCount = 0;
 
         [DllImport("user32.dll")]
@@ -65,13 +66,13 @@ namespace Snarl50
         /// </summary>
         public void AddPresence(PresenceFlags flags)
         {
-            _presence |= flags;
+            lock (_presenceLock) _presence |= flags;
             SnarlGlobals.form.ChangeIcon();
         }
 
         public void RemovePresence(PresenceFlags flags)
         {
-            _presence &= ~flags;
+            lock (_presenceLock) _presence &= ~flags;
 
             SnarlGlobals.form.ChangeIcon();
 
@@ -161,7 +162,7 @@ namespace Snarl50
                         sb.AppendFormat("<tr><td align='center' width='28'>{0}</td><td>{1}</td></tr>", n.AdminIconSmall, n.AdminContent);
 
                         if (!string.IsNullOrEmpty(n.Source))
-                            sb.AppendFormat("<tr><td></td><td><b>Source: </b>{0}</td></tr>", n.Source);
+                            sb.AppendFormat("<tr><td></td><td><b>Source: </b>{0}</td></tr>", System.Net.WebUtility.HtmlEncode(n.Source));
 
                         sb.AppendFormat("<tr><td></td><td align='right'>{0}<br>", n.AdminTimestamp);
                         sb.AppendFormat("[ <a href='/notification/{0}/replay'>Replay</a> ]", n.Token.ToString());
