@@ -95,7 +95,7 @@ namespace Snarl50
 
 			if (this.Data.StartsWith("@")) {
 				this.Type = "dynamic";
-				if (this.Data.Length > 2) {
+				if (this.Data.Length > 1) {
 					this.Data = this.Data.Substring(1);
 				}
 				return;
@@ -155,25 +155,27 @@ namespace Snarl50
 						thread = new System.Threading.Thread(threadTcpSender);
 						thread.IsBackground = true;
 						thread.Start(new OxideTcpCallbackData(response, notification.SenderAddress, notification.ReplyPort));
+						success = true;
 					}
 					break;
 				case "file":
-					Melon.FilesAndFolders.SafeLaunchFile(this.Data, this.Args);
+					success = Melon.FilesAndFolders.SafeLaunchFile(this.Data, this.Args);
 					break;
 				case "get":
 				case "post":
 					thread = new System.Threading.Thread(threadHttpSender);
 					thread.IsBackground = true;
 					thread.Start(new OxideHttpCallbackData(this.Type, this.Data, notification));
+					success = true;
 					break;
 				case "sys":
-					SnarlGlobals.HandleFormattedSystemCallback(this.Data);
+					success = SnarlGlobals.HandleFormattedSystemCallback(this.Data);
 					break;
 				case "url":
 					if (Melon.Web.IsUrl(this.Data) == false) {
 						break;
 					}
-					Melon.FilesAndFolders.SafeLaunchFile(this.Data, "");
+					success = Melon.FilesAndFolders.SafeLaunchFile(this.Data, "");
 					break;
 				case "null":
 				case "":
