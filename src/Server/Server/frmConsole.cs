@@ -123,8 +123,8 @@ namespace Snarl50
                     break;
                 case ((char)13):
 
-                    // get latest line
-                    string line = tbInput.Text.Substring(_lastpos).Trim();
+                    // get latest line (none where the prompt itself was deleted)
+                    string line = tbInput.Text.Substring(Math.Min(_lastpos, tbInput.Text.Length)).Trim();
 
                     // don't handle this bit obviously...
                     e.Handled = true;
@@ -507,7 +507,15 @@ namespace Snarl50
                 {
                     parser.Delimiters = new string[] { " " };
                     parser.HasFieldsEnclosedInQuotes = true;
-                    parsedStrings = parser.ReadFields();
+                    try
+                    {
+                        parsedStrings = parser.ReadFields();
+                    }
+                    catch (MalformedLineException)
+                    {
+                        // an unbalanced quote: take the words as they are
+                        parsedStrings = input.Split(' ');
+                    }
                 }
             }
 
