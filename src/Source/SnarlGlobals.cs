@@ -445,16 +445,19 @@ namespace Snarl50
 
         public static string SaveIconFromPid(int pid)
         {
-            System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById(pid);
+            System.Diagnostics.Process proc = null;
 
             // Some notification sources might lack the required permissions
-            // to access their own modules etc, deep joy
+            // to access their own modules etc, deep joy; or may have gone already
 
             System.Diagnostics.ProcessModule module = null;
             try {
+                proc = System.Diagnostics.Process.GetProcessById(pid);
                 module = proc.MainModule;
             } catch (Exception) {
                 return "";
+            } finally {
+                if (proc != null) proc.Dispose();
             }
 
             // ...and some don't have icons, despite being full GUI flagged...
@@ -473,7 +476,7 @@ namespace Snarl50
 
             string fname = FilesAndFolders.GetTempFolderPath() + "a-" + Guid.NewGuid().ToString() + ".png";
 
-            System.Drawing.Bitmap b;
+            System.Drawing.Bitmap b = null;
 
             try {
                 b = icon.ToBitmap();
@@ -482,6 +485,9 @@ namespace Snarl50
                 return fname;
             } catch (Exception) {
                 return "";
+            } finally {
+                if (b != null) b.Dispose();
+                icon.Dispose();
             }
         }
 

@@ -13,6 +13,9 @@ namespace Melon.Drawing
         [DllImport("shell32.dll", EntryPoint = "ExtractIconExW", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode, ExactSpelling = true)]
         private static extern int ExtractIconEx(string sFile, int iIndex, out IntPtr piLargeVersion, out IntPtr piSmallVersion, int amountIcons);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         public static Image SafeLoadImage(string path)
         {
             Image img = null;
@@ -42,11 +45,17 @@ namespace Melon.Drawing
             ExtractIconEx(file, index, out large, out small, 1);
             try
             {
-                return Icon.FromHandle(largeIcon ? large : small);
+                // a copy owns its handle, so both extracted ones can go
+                return (Icon)Icon.FromHandle(largeIcon ? large : small).Clone();
             }
             catch
             {
                 return null;
+            }
+            finally
+            {
+                if (large != IntPtr.Zero) DestroyIcon(large);
+                if (small != IntPtr.Zero) DestroyIcon(small);
             }
         }
 
@@ -85,11 +94,10 @@ namespace Melon.Drawing
                     path = Path.GetTempPath().TrimEnd(new char[] { '\\' }) + '\\' + Guid.NewGuid().ToString() + ".pgf";
 
                     // save it
-                    Bitmap b;
                     try
                     {
-                        b = icon.ToBitmap();
-                        b.Save(path, ImageFormat.Png);
+                        using (Bitmap b = icon.ToBitmap())
+                            b.Save(path, ImageFormat.Png);
                     }
                     catch (Exception)
                     {
@@ -116,12 +124,17 @@ namespace Melon.Drawing
                 icopath = Path.GetTempPath().TrimEnd(new char[] { '\\' }) + '\\' + Guid.NewGuid().ToString() + ".pgf";
 
                 // save it!
-                Bitmap b = icon.ToBitmap();
-                b.Save(icopath, ImageFormat.Png);
-
-                // ditch it!  task manager was reporting enormous memory usage
-                // on SC2 without this. 
-                icon.Dispose();
+                try
+                {
+                    using (Bitmap b = icon.ToBitmap())
+                        b.Save(icopath, ImageFormat.Png);
+                }
+                finally
+                {
+                    // ditch it!  task manager was reporting enormous memory usage
+                    // on SC2 without this. 
+                    icon.Dispose();
+                }
             }
 
             return icopath;
