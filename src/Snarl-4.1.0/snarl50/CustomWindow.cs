@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -13,6 +14,7 @@ namespace Snarl50
 	public class CustomWindow : IDisposable
 	{
 		private const int ERROR_CLASS_ALREADY_EXISTS = 1410;
+		private const int WM_USER = 0x0400;
 
 		private delegate IntPtr WndProc(IntPtr hWnd, UInt32 msg, IntPtr wParam, IntPtr lParam);
 
@@ -49,7 +51,10 @@ namespace Snarl50
 		[DllImport("user32.dll", SetLastError = true)]
 		private static extern bool DestroyWindow(IntPtr hWnd);
 
-		private WndProc _wndProc;		// held here so the delegate outlives the native window
+		// one procedure for every class registered here, held so it outlives every window; it hands
+		// each message to the object that made its window
+		private static readonly WndProc _wndProc = new WndProc(route);
+		private static readonly Dictionary<IntPtr, CustomWindow> _windows = new Dictionary<IntPtr, CustomWindow>();
 		private string _className = "";
 		private IntPtr _hWnd = IntPtr.Zero;
 		private Thread _thread;
@@ -71,7 +76,6 @@ namespace Snarl50
 			_className = className;
 			_thread = Thread.CurrentThread;
 			_ui = SynchronizationContext.Current as WindowsFormsSynchronizationContext;
-			_wndProc = new WndProc(dispatch);
 
 			WNDCLASSEX wc = new WNDCLASSEX();
 			wc.cbSize = (uint)Marshal.SizeOf(typeof(WNDCLASSEX));
@@ -88,13 +92,32 @@ namespace Snarl50
 			_hWnd = CreateWindowExW(0, className, title, 0, 0, 0, 0, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 			if (_hWnd == IntPtr.Zero)
 				throw new Exception("CustomWindow: could not create window '" + title + "' (error " + Marshal.GetLastWin32Error() + ")");
+			lock (_windows)
+				_windows[_hWnd] = this;
 		}
 
-		// as on Windows, a message posted from another thread is handled on the window's own (UI) thread
+		private static IntPtr route(IntPtr hWnd, UInt32 msg, IntPtr wParam, IntPtr lParam)
+		{
+			CustomWindow window;
+			lock (_windows)
+				_windows.TryGetValue(hWnd, out window);
+			return (window != null) ? window.dispatch(hWnd, msg, wParam, lParam) : DefWindowProcW(hWnd, msg, wParam, lParam);
+		}
+
+		// as on Windows, a message posted from another thread is handled on the window's own (UI) thread;
+		// a system message (below WM_USER: WM_COPYDATA and the others whose pointers hold only for the
+		// call, which Windows only sends) runs there now and its result goes back to the sender
 		private IntPtr dispatch(IntPtr hWnd, UInt32 msg, IntPtr wParam, IntPtr lParam)
 		{
 			if (_ui == null || Thread.CurrentThread == _thread)
 				return CustomWndProc(hWnd, msg, wParam, lParam);
+
+			if (msg < WM_USER)
+			{
+				IntPtr result = IntPtr.Zero;
+				_ui.Send(state => result = CustomWndProc(hWnd, msg, wParam, lParam), null);
+				return result;
+			}
 
 			_ui.Post(state => CustomWndProc(hWnd, msg, wParam, lParam), null);
 			return IntPtr.Zero;
@@ -116,6 +139,8 @@ namespace Snarl50
 			if (_hWnd != IntPtr.Zero)
 			{
 				DestroyWindow(_hWnd);
+				lock (_windows)
+					_windows.Remove(_hWnd);
 				_hWnd = IntPtr.Zero;
 				UnregisterClassW(_className, IntPtr.Zero);
 			}
