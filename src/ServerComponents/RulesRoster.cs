@@ -28,14 +28,16 @@ namespace Snarl50 {
         private void _checkScheduledQueue(object sender,ElapsedEventArgs e) {
             List<Notification>      clear = new List<Notification>();
             TimeSpan                t;
-            foreach (Notification n in _scheduledQueue) {
-                t = n.Due - System.DateTime.Now;
-                if (t.TotalSeconds <= 0) {
-                    this.Process(n);
-                    clear.Add(n);
+            lock (_scheduledQueue) {
+                foreach (Notification n in _scheduledQueue) {
+                    t = n.Due - System.DateTime.Now;
+                    if (t.TotalSeconds <= 0) {
+                        this.Process(n);
+                        clear.Add(n);
+                    }
                 }
+                foreach (Notification n in clear) _scheduledQueue.Remove(n);
             }
-            foreach (Notification n in clear) _scheduledQueue.Remove(n);
  
         }
 
@@ -93,7 +95,7 @@ namespace Snarl50 {
             TimeSpan            t = n.Due - System.DateTime.Now;
 
             if (t.TotalSeconds > 0) {
-                _scheduledQueue.Add(n);
+                lock (_scheduledQueue) _scheduledQueue.Add(n);
                 r = new SnarlResult(SnarlStatusCodes.Scheduled,"Notification scheduled for on or around " + n.Due);
                 r.Token = n.Token;
                 return r;

@@ -39,7 +39,7 @@ namespace syvodex.libSnarl
             if(p.Length != 2)
                 return AuthenticationResults.InvalidHashAlgorithmKeyAndSalt;
 
-            if(p[0] == "" || p[1] == "")
+            if(p[0] == "" || p[1] == "" || p[1].Length % 2 != 0 || !p[1].All(Uri.IsHexDigit))
                 return AuthenticationResults.InvalidHashAlgorithmKeyAndSalt;
 
             // use password, hash algorithm and salt to calculate the key

@@ -269,7 +269,7 @@ namespace Melon.Crypto
             {
                 return AuthenticationResults.InvalidHashAlgorithmKeyAndSalt;
             }
-            if ((keyAndSalt[0] == "") || (keyAndSalt[1] == ""))
+            if ((keyAndSalt[0] == "") || (keyAndSalt[1] == "") || (keyAndSalt[1].Length % 2 != 0) || !keyAndSalt[1].All(Uri.IsHexDigit))
             {
                 return AuthenticationResults.InvalidHashAlgorithmKeyAndSalt;
             }
