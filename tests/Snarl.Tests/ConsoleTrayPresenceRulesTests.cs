@@ -111,6 +111,9 @@ namespace Snarl.Tests
                 Assert.Contains("\r\n0 listed", Type("apps"));
                 Assert.Contains(redirect.Info.Name, Type("services"));
                 Assert.Contains("No subscriptions", Type("subs"));
+                Assert.Contains("UnknownCommand", Type("\"bogus"));
+                OnUi(() => ((TextBox)Field(SnarlGlobals.ConsoleWindow, "tbInput")).Clear());
+                Assert.EndsWith("\r\n* ", Key('\r'));
                 Assert.Contains("UnknownCommand", Type("bogus"));
                 Key((char)27);
                 Assert.Contains("UnknownCommand", Type(""));
@@ -196,6 +199,10 @@ namespace Snarl.Tests
                 string missed = _snarl.Get("/missed");
                 Assert.Contains("<b>" + title + "</b>", missed);
                 Assert.Contains("</a>&nbsp;One</th>", missed);
+                var forward = new Request("notify?title=" + title + "&source=<b>Lab</b>", Process.GetCurrentProcess().Id, 5);
+                forward.SetAsForward();
+                SnarlGlobals.DoRequest(forward);
+                Assert.Contains("<b>Source: </b>&lt;b&gt;Lab&lt;/b&gt;", _snarl.Get("/missed"));
             }
             finally
             {

@@ -79,6 +79,8 @@ namespace Snarl.Tests
             Assert.Equal(SnarlStatusCodes.Success, Do("update?" + id + "&title=After").StatusCode);
             Assert.Contains("nu?guid=" + n.PrivateGuid, _snarl.ReadOsdLog());
             Assert.Contains("title=After", _snarl.ReadOsdLog());
+            Do("update?" + id + "&text=Fish && Chips");
+            Assert.EndsWith("&text=Fish %26 Chips", _snarl.ReadOsdLog().Split('\n').Last(l => l.StartsWith("nu?guid=" + n.PrivateGuid)));
             Assert.Equal(SnarlStatusCodes.Success, Do("replay?" + id).StatusCode);
             Assert.Equal(SnarlStatusCodes.Success, Do("hide?" + id).StatusCode);
             Assert.Contains("xn?guid=" + n.PrivateGuid, _snarl.ReadOsdLog());
@@ -157,6 +159,8 @@ namespace Snarl.Tests
             Assert.Equal(SnarlStatusCodes.Updated, same.StatusCode);
             Assert.Equal(first.Token, same.Token);
             Assert.Equal("Two", first.Title);
+            Do(app + "uid=a&title=Tom && Jerry");
+            Assert.Contains("nu?guid=" + first.PrivateGuid + "&title=Tom %26 Jerry&", _snarl.ReadOsdLog());
             Assert.Equal(count, SnarlGlobals.NotificationRoster.Notifications.Count);
 
             var second = Find(Do(app + "replace-uid=a&title=Three"));
@@ -248,6 +252,20 @@ namespace Snarl.Tests
         }
 
         [Fact]
+        public void TwoWindowsOfOneClassEachGetTheirOwnMessages()
+        {
+            using (var first = new Recorder())
+            using (var second = new Recorder())
+            {
+                first.Go("test-shared", "first");
+                second.Go("test-shared", "second");
+                Melon.Win32.PostMessage((int)second.hWnd, 1234, 1, 2);
+                Assert.Empty(first.Got);
+                Assert.Equal(new[] { 1234L, 1L, 2L }, second.Got.Single());
+            }
+        }
+
+        [Fact]
         public void HttpCallbacksAndSnoozeRequeue()
         {
             var http = new HttpListener();
@@ -266,6 +284,8 @@ namespace Snarl.Tests
                 var get = http.GetContext();
                 get.Response.Close();
                 Assert.Equal("/cb?k=v", get.Request.RawUrl);
+                Assert.True(new OxideCallback("get:http://127.0.0.1:" + port + "/cb", "").Invoke(n, SnarlStatusCodes.NotificationInvoked));
+                http.GetContext().Response.Close();
 
                 var n2 = Find(Do("notify?app-sig=" + sig + "&password=pw&uid=h2&callback-dismissed=post:http://127.0.0.1:" + port + "/gone"));
                 Osd(1071, n2);
@@ -314,6 +334,7 @@ namespace Snarl.Tests
                 string body = "?app-sig=" + sig + "&password=pw&uid=sec&title=Secured";
                 Assert.Equal((int)SnarlStatusCodes.AuthenticationMismatch, Send(0x534E4C05, Encoding.UTF8.GetBytes("notify" + body), Pid));
                 Assert.Equal((int)SnarlStatusCodes.AuthenticationFailure, Send(0x534E4C05, Encoding.UTF8.GetBytes("notify SHA256:00.00" + body), Pid));
+                Assert.Equal((int)SnarlStatusCodes.InvalidArg, Send(0x534E4C05, Encoding.UTF8.GetBytes("notify SHA256:00.0" + body), Pid));
                 string key = "SHA256:" + CryptoHelpers.CalculateKeyHashAndSalt("secret", "SHA256");
                 Assert.Equal((int)SnarlStatusCodes.Created, Send(0x534E4C05, Encoding.UTF8.GetBytes("notify " + key + body), Pid));
             }
@@ -351,6 +372,15 @@ namespace Snarl.Tests
             Assert.Equal(0, Send(2, classic(0xF, "Classic"), SnarlGlobals.mainWindow.hWnd));
             Assert.True(Send(2, classic(1, "From SNARLSTRUCT"), SnarlGlobals.mainWindow.hWnd) > 0);
             Assert.Contains("title=From SNARLSTRUCT", _snarl.ReadOsdLog());
+            Send(2, classic(1, "Salt & Pepper"), SnarlGlobals.mainWindow.hWnd);
+            Assert.Contains(SnarlGlobals.NotificationHistory.AsOxideList, n => n.Title == "Salt & Pepper");
+
+            // SNARLSTRUCTEX (extended): the same, then class, extra (sound) and extra2 of 1024 chars each and two ints
+            var ex = new byte[16 + 6 * 1024 + 8];
+            classic(0x20, "From SNARLSTRUCTEX").CopyTo(ex, 0);
+            Encoding.ASCII.GetBytes("Bread & Butter").CopyTo(ex, 16 + 1024);
+            Send(2, ex, SnarlGlobals.mainWindow.hWnd);
+            Assert.Contains(SnarlGlobals.NotificationHistory.AsOxideList, n => n.Title == "From SNARLSTRUCTEX" && n.Text == "Bread & Butter");
         }
     }
 }
