@@ -191,7 +191,7 @@ namespace Snarl50.Redirects
 						return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 					}
 
-					resultHtml = "<h2>Deleting " + Melon.Formatting.Quotify(evtScheme.Name) + "...</h2>";
+					resultHtml = "<h2>Deleting " + Melon.Formatting.Quotify(System.Web.HttpUtility.HtmlEncode(evtScheme.Name)) + "...</h2>";
 
 					this._schemes.Remove(evtScheme);
 					this._schemeConfig.DeleteSection(evtScheme.Guid);
@@ -262,7 +262,7 @@ namespace Snarl50.Redirects
 						return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 					}
 
-					resultHtml = "<h2>Deleting " + Melon.Formatting.Quotify(source.Name) + "...</h2>";
+					resultHtml = "<h2>Deleting " + Melon.Formatting.Quotify(System.Web.HttpUtility.HtmlEncode(source.Name)) + "...</h2>";
 
 					this._sources.Remove(source);
 					this._sourceConfig.DeleteSection(source.Guid);
@@ -307,9 +307,9 @@ namespace Snarl50.Redirects
 			htmlOut.Append("<tr><td colspan='3'><a href='~add'><img src='/img/add.png' width='24' height='24'><b>Add new scheme...</b></a></td></tr>");
 			foreach (EventLogScheme evtScheme in this._schemes) {
 				htmlOut.Append("<tr>");
-				htmlOut.Append("<td><a href='~edit?entry=" + evtScheme.Guid + "'>" + (evtScheme.Name == "" ? "(no name)" : evtScheme.Name) + "</a></td>");
-				htmlOut.Append("<td nowrap><a href='~editsource?entry="+ evtScheme.Source +"'>"+this._getSourceName(evtScheme.Source)+"</a></td>");
-				htmlOut.Append("<td nowrap>" + evtScheme.Template + "</td>");
+				htmlOut.Append("<td><a href='~edit?entry=" + evtScheme.Guid + "'>" + (evtScheme.Name == "" ? "(no name)" : System.Web.HttpUtility.HtmlEncode(evtScheme.Name)) + "</a></td>");
+				htmlOut.Append("<td nowrap><a href='~editsource?entry="+ evtScheme.Source +"'>"+System.Web.HttpUtility.HtmlEncode(this._getSourceName(evtScheme.Source))+"</a></td>");
+				htmlOut.Append("<td nowrap>" + System.Web.HttpUtility.HtmlEncode(evtScheme.Template) + "</td>");
 				htmlOut.Append("<td nowrap>[ <a href='~delete?entry=" + evtScheme.Guid+"'>Delete</a> ] [ <a href='~test?entry="+evtScheme.Guid+"'>Test</a> ]</td>");
 				htmlOut.Append("</tr>");
 			}
@@ -321,7 +321,7 @@ namespace Snarl50.Redirects
 			htmlOut.Append("<tr><td colspan='3'><a href='~addsource'><img src='/img/add.png' width='24' height='24'><b>Add new source...</b></a></td></tr>");
 			foreach (EventLogSource source in this._sources) {
 				htmlOut.Append("<tr>");
-				htmlOut.Append("<td><a href='~editsource?entry=" + source.Guid + "'>" + source.SafeName + "</a></td>");
+				htmlOut.Append("<td><a href='~editsource?entry=" + source.Guid + "'>" + System.Web.HttpUtility.HtmlEncode(source.SafeName) + "</a></td>");
 				htmlOut.Append("<td nowrap>"+source.Status()+"</td>");
 				htmlOut.Append("<td nowrap>[ <a href='~deletesource?entry=" + source.Guid + "'>Delete</a> ] [ <a href='~registersource?entry="+ source.Guid+"'>Register</a> ]</td>");
 				htmlOut.Append("</tr>");
@@ -347,7 +347,7 @@ namespace Snarl50.Redirects
 			htmlOut.Append("<h2>Edit Source</h2><form action='~updatesource'>");
 			htmlOut.Append("<table width='60%'>");
 			htmlOut.Append("<input type='hidden' name='guid' value='" + source.Guid + "'>");
-			htmlOut.Append("<tr><td><b>Source name:</b></td><td><input type='text' size='60' name='name' value='" + source.Name + "'></td></tr>");
+			htmlOut.Append("<tr><td><b>Source name:</b></td><td><input type='text' size='60' name='name' value='" + System.Web.HttpUtility.HtmlEncode(source.Name) + "'></td></tr>");
 			htmlOut.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
 			htmlOut.Append("</table></form>");
 
@@ -370,11 +370,11 @@ namespace Snarl50.Redirects
 			htmlOut.Append("<h2>Edit Scheme</h2><form action='~update'>");
 			htmlOut.Append("<table width='60%'>");
 			htmlOut.Append("<input type='hidden' name='guid' value='" + evtScheme.Guid + "'>");
-			htmlOut.Append("<tr><td><b>Name:</b></td><td><input type='text' size='60' name='name' value='" + evtScheme.Name + "'></td></tr>");
-			htmlOut.Append("<tr><td><b>Template:</b></td><td><input type='text' size='60' name='template' value='" + evtScheme.Template + "'></td></tr>");
+			htmlOut.Append("<tr><td><b>Name:</b></td><td><input type='text' size='60' name='name' value='" + System.Web.HttpUtility.HtmlEncode(evtScheme.Name) + "'></td></tr>");
+			htmlOut.Append("<tr><td><b>Template:</b></td><td><input type='text' size='60' name='template' value='" + System.Web.HttpUtility.HtmlEncode(evtScheme.Template) + "'></td></tr>");
 			htmlOut.Append(HtmlHelpers.DropdownListManual("source", this._getSourcesComboList(), "<b>Source:</b>", evtScheme.Source));
-			htmlOut.Append("<tr><td><b>Event ID:</b></td><td><input type='text' size='60' name='event_id' value='" + evtScheme.EventId + "'></td></tr>");
-			htmlOut.Append("<tr><td><b>Category:</b></td><td><input type='text' size='60' name='category' value='" + evtScheme.Category + "'></td></tr>");
+			htmlOut.Append("<tr><td><b>Event ID:</b></td><td><input type='text' size='60' name='event_id' value='" + System.Web.HttpUtility.HtmlEncode(evtScheme.EventId) + "'></td></tr>");
+			htmlOut.Append("<tr><td><b>Category:</b></td><td><input type='text' size='60' name='category' value='" + System.Web.HttpUtility.HtmlEncode(evtScheme.Category) + "'></td></tr>");
 			htmlOut.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
 			htmlOut.Append("</table></form>");
 

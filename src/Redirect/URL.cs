@@ -266,7 +266,7 @@ namespace Snarl50.Redirects
           return _deleteScheme( request.Parameters );
       }
 
-      return new HtmlContent( "<h2>" + request.Command + "</h2>", "", 200 );
+      return new HtmlContent( "<h2>" + HttpUtility.HtmlEncode( request.Command ) + "</h2>", "", 200 );
     }
 
     private HtmlContent _updateScheme( Dictionary<string, string> parameters )
@@ -378,8 +378,8 @@ namespace Snarl50.Redirects
       sb.Append( "<h2>Edit Scheme</h2><form action='~update'>" );
       sb.Append( "<table width='60%'>" );
       sb.Append( "<input type='hidden' name='guid' value='" + scheme.guid + "'>" );
-      sb.Append( "<tr><td><b>Scheme name:</b></td><td><input type='text' size='60' name='name' value='" + scheme.Name + "'></td></tr>" );
-      sb.Append( "<tr><td><b>URL:</b></td><td><input type='text' size='60' name='url' value='" + scheme.GetProperty( "url" ) + "'></td></tr>" );
+      sb.Append( "<tr><td><b>Scheme name:</b></td><td><input type='text' size='60' name='name' value='" + HttpUtility.HtmlEncode( scheme.Name ) + "'></td></tr>" );
+      sb.Append( "<tr><td><b>URL:</b></td><td><input type='text' size='60' name='url' value='" + HttpUtility.HtmlEncode( scheme.GetProperty( "url" ) ) + "'></td></tr>" );
       sb.Append( "<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>" );
       sb.Append( "</table></form>" );
 
@@ -392,8 +392,8 @@ namespace Snarl50.Redirects
       foreach ( RedirectScheme scheme in _schemes )
       {
         sb.Append( "<tr>" );
-        sb.Append( "<td><img src='/imx/" + _info.IconPath + "' width='24' height='24'> <a href='~edit?scheme=" + scheme.guid + "'>" + (scheme.Name == "" ? "(no name)" : scheme.Name) + "</a></td>" );
-        sb.Append( "<td nowrap>" + scheme.GetProperty("url") + "</td>" );
+        sb.Append( "<td><img src='/imx/" + _info.IconPath + "' width='24' height='24'> <a href='~edit?scheme=" + scheme.guid + "'>" + (scheme.Name == "" ? "(no name)" : HttpUtility.HtmlEncode( scheme.Name )) + "</a></td>" );
+        sb.Append( "<td nowrap>" + HttpUtility.HtmlEncode( scheme.GetProperty("url") ) + "</td>" );
         sb.Append( "<td nowrap>[ <a href='~delete?scheme=" + scheme.guid + "'>Delete</a> ] [ <a href='~test?scheme=" + scheme.guid + "'>Test</a> ]</td>" );
         sb.Append( "</tr>" );
       }

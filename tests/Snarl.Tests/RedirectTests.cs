@@ -104,6 +104,19 @@ namespace Snarl.Tests
         }
 
         [Fact]
+        public void UrlPagesShowNamesUrlsAndCommandsAsText()
+        {
+            string scheme = Guid(Cfg("HTTP", "add"), "scheme=");
+            Cfg("HTTP", "update?guid=" + scheme + "&name=" + Esc("Tom's <b>hook</b>") + "&url=" + Esc("http://example.invalid/n?t={title}&m={text}"));
+            Assert.Contains(">Tom&#39;s &lt;b&gt;hook&lt;/b&gt;</a></td><td nowrap>http://example.invalid/n?t={title}&amp;m={text}</td>", Cfg("HTTP", ""));
+            string edit = Cfg("HTTP", "edit?scheme=" + scheme);
+            Assert.Contains("value='Tom&#39;s &lt;b&gt;hook&lt;/b&gt;'", edit);
+            Assert.Contains("value='http://example.invalid/n?t={title}&amp;m={text}'", edit);
+            Assert.Contains("<h2>&lt;b&gt;</h2>", Redirect("HTTP").DoWebAdminRequest(new WebAdminRequest("<b>")).Body);
+            Cfg("HTTP", "delete?scheme=" + scheme);
+        }
+
+        [Fact]
         public void MailRuleSendsTheTemplatedMessageThroughSmtp()
         {
             string folder = Path.Combine(Path.GetTempPath(), "smtp-" + System.Guid.NewGuid().ToString("N"));
@@ -152,6 +165,16 @@ namespace Snarl.Tests
             string log = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length) + "/Application";
             string source = Guid(Cfg("Event Log", "addsource"), "entry=");
             string scheme = Guid(Cfg("Event Log", "add"), "entry=");
+            // names and templates show as text on the pages
+            Cfg("Event Log", "updatesource?guid=" + source + "&name=" + Esc("Tom's <b>app</b>"));
+            Assert.Contains("value='Tom&#39;s &lt;b&gt;app&lt;/b&gt;'", Cfg("Event Log", "editsource?entry=" + source));
+            Assert.Contains(">Tom&#39;s &lt;b&gt;app&lt;/b&gt;</a></td><td nowrap><font", Cfg("Event Log", ""));
+            Cfg("Event Log", "update?guid=" + scheme + "&name=" + Esc("Tom's <b>log</b>") + "&source=" + source + "&template=" + Esc("<b>{title}</b>"));
+            Assert.Contains(">Tom&#39;s &lt;b&gt;log&lt;/b&gt;</a></td><td nowrap><a href='/redirect/" + Redirect("Event Log").guid + "/configure/editsource?entry=" + source +
+                "'>Tom&#39;s &lt;b&gt;app&lt;/b&gt;</a></td><td nowrap>&lt;b&gt;{title}&lt;/b&gt;</td>", Cfg("Event Log", ""));
+            string edit = Cfg("Event Log", "edit?entry=" + scheme);
+            Assert.Contains("value='Tom&#39;s &lt;b&gt;log&lt;/b&gt;'", edit);
+            Assert.Contains("value='&lt;b&gt;{title}&lt;/b&gt;'", edit);
             Cfg("Event Log", "updatesource?guid=" + source + "&name=RedirectTests");
             Assert.Contains("Registering", Cfg("Event Log", "registersource?entry=" + source));
             Assert.Contains("RedirectTests</a></td><td nowrap><font class='ok'><b>Registered", Cfg("Event Log", ""));
