@@ -74,6 +74,7 @@ namespace Snarl.Tests
 
         [Theory]
         [InlineData("Pushover", "appToken=wrong&userKey=" + Key)]
+        [InlineData("Prowl", "api_key=wrong")]
         [InlineData("Notify My Android", "api_key=wrong")]
         [InlineData("Pushbullet", "api_key=wrong")]
         public void WrongKeyFailsTheSchemeTest(string name, string keys)

@@ -102,7 +102,7 @@ namespace Snarl50.Redirects
             return _send(scheme.ApiKey, scheme.Sender(notification), notification.Title, notification.Text, notification.Priority, notification.Callback);
 		}
 
-        private SnarlStatusCodes _send(string apiKey, string sender, string title, string text, int priority, string callback)
+        private SnarlStatusCodes _send(string apiKey, string sender, string title, string text, int priority, string callback, bool wait = false)
         {
             Content info = new Content();
             info.apiKey = apiKey;
@@ -116,6 +116,13 @@ namespace Snarl50.Redirects
             Thread t = new Thread(new ParameterizedThreadStart(this.senderThread));
             t.IsBackground = true;
             t.Start(info);
+
+            // a test waits for the service's answer, so that a failure shows on its page
+            if (wait)
+            {
+                t.Join();
+                if (_lastTestError != "") return SnarlStatusCodes.Failed;
+            }
 
             return SnarlStatusCodes.Success;
         }
@@ -134,7 +141,7 @@ namespace Snarl50.Redirects
             string BASE_URL = _baseUrl + "publicapi/";
             string API_METHOD = "add";
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("apikey={0}&application={1}&event={2}&description={3}&priority={4}", info.apiKey, HttpUtility.UrlEncode(info.sender), HttpUtility.UrlEncode(info.title).Replace("\r", ""), HttpUtility.UrlEncode(info.text).Replace("\r", ""), info.priority.ToString());
+            sb.AppendFormat("apikey={0}&application={1}&event={2}&description={3}&priority={4}", info.apiKey, HttpUtility.UrlEncode(info.sender), HttpUtility.UrlEncode(info.title.Replace("\r", "")), HttpUtility.UrlEncode(info.text.Replace("\r", "")), info.priority.ToString());
             if (info.callback != "")
                 sb.Append("&url=" + HttpUtility.UrlEncode(info.callback));
             Byte[] POSTData = Encoding.UTF8.GetBytes(sb.ToString());
@@ -152,7 +159,12 @@ namespace Snarl50.Redirects
                 dataStream.Write(POSTData, 0, POSTData.Length);
                 dataStream.Close();
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                request.Abort();
+                _lastTestError = e.Message;
+                return;
+            }
             WebResponse response = null;
 
             try
@@ -214,7 +226,7 @@ namespace Snarl50.Redirects
             RedirectScheme s = _schemes.Find(r => r.guid == parameters["scheme"]);
             if (s != null)
             {
-                if (_send(s.ApiKey, "Snarl R5.0 on " + Environment.MachineName.ToLower(), "Scheme test", "This is a test of the " + s.Name + " scheme", 0, "") == SnarlStatusCodes.Success)
+                if (_send(s.ApiKey, "Snarl R5.0 on " + Environment.MachineName.ToLower(), "Scheme test", "This is a test of the " + s.Name + " scheme", 0, "", true) == SnarlStatusCodes.Success)
                     return new HtmlContent(204);
 
                 return ManagementServer.ErrorResponse(AdminServerErrors.RedirectFailure, _lastTestError, "");
