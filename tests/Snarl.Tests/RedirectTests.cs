@@ -150,6 +150,9 @@ namespace Snarl.Tests
                 // a send that fails is reported, not hidden
                 smtp.Stop();
                 Assert.Contains("RedirectFailure", Cfg("Email", "test?scheme=" + scheme));
+
+                // an HTML attachment keeps its text
+                Assert.Equal("Café, 5 €", new StreamReader(new Melon.MailAttachment("Café, 5 €", "note.html").Data).ReadToEnd());
             }
             finally
             {

@@ -12,7 +12,7 @@ namespace Melon
         {
             try
             {
-                System.Net.Mail.MailMessage msg = new System.Net.Mail.MailMessage();
+                using System.Net.Mail.MailMessage msg = new System.Net.Mail.MailMessage();
 
                 msg.Body = body;
                 msg.IsBodyHtml = true;
@@ -39,7 +39,7 @@ namespace Melon
                     }
                 }
              
-                System.Net.Mail.SmtpClient c = new System.Net.Mail.SmtpClient();
+                using System.Net.Mail.SmtpClient c = new System.Net.Mail.SmtpClient();
                 c.Credentials = new System.Net.NetworkCredential(credentialUser, credentialPassword);
 
                 // this is processed like the config form to break host name
@@ -118,7 +118,7 @@ namespace Melon
 
             public MailAttachment(string data, string filename)
             {
-                stream = new MemoryStream(System.Text.Encoding.ASCII.GetBytes(data));
+                stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(data));
                 this.filename = filename; 
                 mediaType = "text/html";
                 
