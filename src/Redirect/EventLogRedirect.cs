@@ -458,7 +458,7 @@ namespace Snarl50.Redirects
 
 				try {
 					//	the elevating helper is Windows' own: where it can't be started, the first entry registers the source
-					try { Process.Start(startInfo); } catch (Exception) { }
+					try { Process.Start(startInfo).WaitForExit(); } catch (Exception) { }
 					EventLog log = new EventLog("Application");
 					log.Source = this.Name;
 					log.WriteEntry("New source " + Melon.Formatting.Quotify(this.Name) + " registered", EventLogEntryType.Information);
