@@ -387,7 +387,7 @@ namespace Snarl50.Redirects
 			list.AppendFormat("{0}={1}|", "(Default)", "0");
 			foreach (EventLogSource source in this._sources) {
 				if (source.IsRegistered) {
-					list.AppendFormat("{0}={1}|", source.Name, source.Guid);
+					list.AppendFormat("{0}={1}|", source.Name.Replace('|', ' ').Replace('=', ' '), source.Guid);
 				}
 			}
 			return list.ToString().TrimEnd(new char[] { '|' });

@@ -46,6 +46,9 @@ namespace Snarl50.Redirects
     public override void Close()
     {
       //  Clean up anything
+      _synth.SpeakCompleted -= _synth_SpeakCompleted;
+      _synth.Dispose();
+      _synth = null;
       base.Close();
     }
 

@@ -113,8 +113,8 @@ namespace Snarl50.Redirects
 			StringBuilder sb = new StringBuilder();
 			sb.AppendFormat("apikey={0}&application={1}&event={2}&description={3}&priority={4}",
 				apiKey, HttpUtility.UrlEncode(sender),
-				HttpUtility.UrlEncode(title).Replace("\r", ""),
-				HttpUtility.UrlEncode(text).Replace("\r", ""),
+				HttpUtility.UrlEncode(title.Replace("\r", "")),
+				HttpUtility.UrlEncode(text.Replace("\r", "")),
 				priority.ToString());
 			if(callback != "")
 			{
@@ -145,8 +145,11 @@ namespace Snarl50.Redirects
 				postStream.Write(buffer, 0, buffer.Length);
 				postStream.Close();
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
+				webRequest.Abort();
+				_lastTestError = e.Message;
+				return SnarlSupport.SnarlStatusCodes.Failed;
 			}
 
 			//	Get a reply:

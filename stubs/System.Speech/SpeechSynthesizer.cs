@@ -34,7 +34,7 @@ namespace System.Speech.Synthesis
 		public Prompt Prompt { get; private set; }
 	}
 
-	public class SpeechSynthesizer
+	public class SpeechSynthesizer : IDisposable
 	{
 		private const string SPEAKER = "espeak-ng";
 
@@ -59,6 +59,13 @@ namespace System.Speech.Synthesis
 				}
 			}
 			return prompt;
+		}
+
+		// drops the prompts not yet spoken; the one being spoken ends on its own
+		public void Dispose()
+		{
+			lock (_queue)
+				_queue.Clear();
 		}
 
 		private void speakQueue()

@@ -255,7 +255,7 @@ namespace Snarl50.Redirects {
             if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
             StringBuilder hosts = new StringBuilder();
-            foreach (MailHost host in _hosts) hosts.AppendFormat("{0}={1}|", host.SafeName, host.Guid);
+            foreach (MailHost host in _hosts) hosts.AppendFormat("{0}={1}|", host.SafeName.Replace('|', ' ').Replace('=', ' '), host.Guid);
 
             StringBuilder html = new StringBuilder();
             html.Append("<h2>Edit Scheme</h2><form action='~update'>");

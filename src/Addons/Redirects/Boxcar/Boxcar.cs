@@ -117,7 +117,7 @@ namespace Snarl50.Redirects {
 
 			data.AppendFormat(
 				"user_credentials={0}&notification[title]={1}&notification[long_message]={2}&notification[source_name]={3}",
-				v.ApiKey, HttpUtility.UrlEncode(notification.Title).Replace("\r", ""), HttpUtility.UrlEncode(message).Replace("\r", ""),
+				v.ApiKey, HttpUtility.UrlEncode(notification.Title.Replace("\r", "")), HttpUtility.UrlEncode(message.Replace("\r", "")),
 				HttpUtility.UrlEncode(source)
 			);
 

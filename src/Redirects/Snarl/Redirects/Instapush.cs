@@ -193,7 +193,7 @@ namespace Snarl50.Redirects
                 default:
                     return new Tuple<bool, string>(false, "Unknown command");
             }
-            WebClient w = new WebClient();
+            using WebClient w = new WebClient();
             w.Headers.Add("X-Clacks-Overhead", "GNU Terry Pratchett");
             if (fetchTokenFromUserTokenNotEvent)
             {
@@ -473,7 +473,7 @@ namespace Snarl50.Redirects
 
         private void monSend(string[] argv, StdOut stdOut)
         {
-            if (argv.Length < 5)
+            if (argv.Length < 4)
             {
                 stdOut.Print("\r\nusage: send <app_id> <app_secret> <event_name> [title] [text] [callback]");
                 return;
