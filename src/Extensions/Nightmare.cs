@@ -37,6 +37,7 @@ namespace Snarl50.Extensions
       _addLocation(new Location(7, "Dark Pool", ".", new int[] { 4, 0, 8, 0, 5, 0, 0, 0, 0, 0 }));
       _addLocation(new Location(8, "South Wood", ".", new int[] { 5, 0, 9, 7, 6, 0, 0, 4, 0, 0 }));
       _addLocation(new Location(9, ".", ".", new int[] { 6, 0, 0, 8, 0, 0, 0, 5, 0, 0 }));
+      _currentLocation = _locations.Find(r => r.Id == 5);
     }
 
     /// <summary>

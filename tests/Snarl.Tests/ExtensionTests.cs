@@ -111,6 +111,18 @@ namespace Snarl.Tests
         {
             string game = Console("nightmare", "nw", "ne", "se", "ne", "w", "exit");
             Assert.Matches("NIGHTMARE 6.*Dank Wood.*Clearing.*You can't go that way.*Dank Wood.*Tree.*North Wood", game.Replace("\r\n", " "));
+
+            // a move sent before the empty command that starts a game is made from the start
+            string early = "";
+            UI(() =>
+            {
+                using (var console = new frmConsole())
+                {
+                    new Snarl50.Extensions.Nightmare().ArgsReceived(new[] { "n" }, new StdOut(console));
+                    early = console.Controls.OfType<TextBox>().First().Text;
+                }
+            });
+            Assert.EndsWith(">", early);
         }
 
         [Fact]
