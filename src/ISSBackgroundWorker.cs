@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
@@ -73,7 +74,7 @@ namespace Snarl50.Extensions
                 {
                     // get the coordinates
                     JObject jCoords = (JObject)jResult["iss_position"];
-                    iss = new ISSLocation(double.Parse(((object)jCoords["latitude"]).ToString()), double.Parse(((object)jCoords["longitude"]).ToString()));
+                    iss = new ISSLocation(double.Parse(((object)jCoords["latitude"]).ToString(), CultureInfo.InvariantCulture), double.Parse(((object)jCoords["longitude"]).ToString(), CultureInfo.InvariantCulture));
                     iss.UNIXTimestamp = int.Parse(((object)jResult["timestamp"]).ToString());
                     iss.HasChanged = iss.Text != currentPlace;
                 }

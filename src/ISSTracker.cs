@@ -167,6 +167,7 @@ namespace Snarl50.Extensions
         }
         public override void ReadyToRun()
         {
+            _watchList.Clear();
             List<string> sections = _config.GetSections();
             PlaceToWatch ps2w;
             foreach (string section in sections)
@@ -246,6 +247,8 @@ namespace Snarl50.Extensions
         public override void Close()
         {
             _worker.Stop();
+            _currentLocationTimer.Stop();
+            _currentLocationTimer.Elapsed -= checkLocation;
         }
 
         public override void ArgsReceived(string[] argv, StdOut stdOut)

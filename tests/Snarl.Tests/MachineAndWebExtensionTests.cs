@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -147,6 +148,9 @@ namespace Snarl.Tests
             Assert.Contains("That appears to be \"Queensland, Australia\" (Australia,AU).", Console(le, "translate_coordinates", "-20", "145"));
             Assert.Contains("It may be water", Console(le, "translate_coordinates", "0", "-150"));
             Assert.Contains("Australia (AU)", Console(le, "get_country_info", "Australia"));
+            Melon.JSON.Geo.Place queensland = Melon.JSON.Geo.PlaceFromName("Queensland");
+            Assert.Equal(-19.5, queensland.Latitude);
+            Assert.Equal(146, queensland.Longitude);
             Assert.Contains("\"message\": \"success\"", Console(le, "refresh_location"));
 
             // add leads to the new entry's edit page; update and delete act on it
@@ -158,6 +162,50 @@ namespace Snarl.Tests
             Assert.Contains(entry + ": starts_with('Texas, United & Co')", Console(le, "watch_list"));
             _snarl.Get(page + "delete?entry=" + entry);
             Assert.DoesNotContain(entry, Console(le, "watch_list"));
+        }
+
+        [Fact]
+        public void IssPositionIsReadAlikeWhereCommaIsTheDecimalSeparator()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                var iss = (ISSLocation)typeof(ISSBackgroundWorker).GetMethod("parseData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new ISSBackgroundWorker(),
+                    new object[] { "{\"message\": \"success\", \"timestamp\": 1, \"iss_position\": {\"latitude\": \"-20.5000\", \"longitude\": \"145.2500\"}}", "" });
+                Assert.Equal(-20.5, iss.Latitude);
+                Assert.Equal(145.25, iss.Longitude);
+                Assert.Equal("Queensland, Australia", iss.Text);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void IssTrackerStopsItsTimerWhenDisabledAndTakesItUpOnceWhenEnabled()
+        {
+            LoadedExtension le = Ext("ISS Tracker");
+            string page = "/extension/" + le.Guid + "/";
+            var timer = (System.Timers.Timer)typeof(ISSTracker).GetField("_currentLocationTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Extension(le));
+            Console(le, "add_watch", "Texas", "is");
+            try
+            {
+                _snarl.Get(page + "disable");
+                Assert.False(timer.Enabled);
+                _snarl.Get(page + "enable");
+                Assert.True(timer.Enabled);
+                var elapsed = (Delegate)typeof(System.Timers.Timer).GetField("onIntervalElapsed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timer);
+                Assert.Single(elapsed.GetInvocationList());
+                Assert.Single(Regex.Matches(_snarl.Get(page + "configure"), "Is &quot;Texas&quot;").Cast<Match>());
+            }
+            finally
+            {
+                _snarl.Get(page + "enable");
+                foreach (Match m in Regex.Matches(Console(le, "watch_list"), "([-0-9a-f]{36}): is\\('Texas'\\)"))
+                    Console(le, "remove_watch", m.Groups[1].Value);
+            }
         }
 
         [Fact]

@@ -68,7 +68,11 @@ namespace Melon.JSON
                 // [{"display_name": "...", "address": {...}, ...}], or [] if nothing is found
                 JObject jo = response.Success ? JArray.Parse(response.Content)[0] as JObject : null;
                 if (jo != null)
+                {
                     readPlace(place, jo);
+                    place.Latitude = double.Parse(JsonHelpers.JObjectSafeGetString(jo, "lat"), CultureInfo.InvariantCulture);
+                    place.Longitude = double.Parse(JsonHelpers.JObjectSafeGetString(jo, "lon"), CultureInfo.InvariantCulture);
+                }
             }
             catch (Exception)
             {
