@@ -117,7 +117,7 @@ namespace Snarl50.Extensions
             {
               int seconds = 0;
               int.TryParse( argv[1], out seconds );
-              if ( seconds > 0 )
+              if ( seconds > 0 && seconds <= int.MaxValue / 1000 )
               {
                 _start( seconds );
               }

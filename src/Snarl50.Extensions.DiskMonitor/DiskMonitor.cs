@@ -45,7 +45,7 @@ namespace Snarl50.Extensions
             _scan(null);
 
             _timer = new Timer(60000);
-            _timer.Elapsed += (sender, e) => _refresh(null);
+            _timer.Elapsed += (sender, e) => { lock (_volumes) _refresh(null); };
             _timer.Start();
 
             return true;
@@ -63,13 +63,14 @@ namespace Snarl50.Extensions
                 stdOut.SetColours(Color.FromArgb(29, 43, 83), Color.FromArgb(255, 119, 168));
                 stdOut.Cls();
                 stdOut.Print(string.Format("\r\nDisk Monitor {0}", _info.VersionInfo.ToString()));
-                stdOut.Print(string.Format("\r\n{0}\r\n", _info.Copyright, _info.Author));
+                stdOut.Print(string.Format("\r\n{0}\r\n{1}\r\n", _info.Copyright, _info.Author));
                 stdOut.Print("\r\nA>");
 
                 return;
             }
 
             string str = argv[0].ToLower();
+            lock (_volumes)
             switch (str)
             {
                 case "":

@@ -183,7 +183,7 @@ namespace Snarl50.Extensions
         }
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            foreach( ScheduledTask t in _tasks )
+            foreach( ScheduledTask t in _tasks.ToArray() )
             {
                 if( t.IsDueNow() ) Notify( t );
             }
@@ -208,7 +208,7 @@ namespace Snarl50.Extensions
                 stdOut.SetColours( Color.FromArgb(126,37,83), Color.FromArgb(0,228,54));
                 stdOut.Cls();
                 stdOut.Print(string.Format("\r\n{0} {1}",_info.Name,_info.VersionInfo.ToString()));
-                stdOut.Print(string.Format("\r\n{0}\r\n",_info.Copyright,_info.Author));
+                stdOut.Print(string.Format("\r\n{0}\r\n{1}\r\n",_info.Copyright,_info.Author));
 
             } else {
 
