@@ -82,6 +82,28 @@ namespace Snarl.Tests
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, r.body.Take(4));
         }
 
+        // a file in no folder the site serves from comes back as the missing icon, until an app names it as its icon
+        [Fact]
+        public void ImagesOutsideTheSitesFoldersAreTheMissingIconUntilAnAppNamesThem()
+        {
+            string file = Path.GetFullPath(Path.Combine(Melon.FilesAndFolders.GetCurrentDirectory(), "..", "..", "icon-" + Guid.NewGuid().ToString("N") + ".png"));
+            using (var b = new System.Drawing.Bitmap(3, 3))
+                b.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            try
+            {
+                byte[] missing = Fetch(_snarl.AdminPort, "/imx/no/such/file.png").body;
+                Assert.Equal(missing, Fetch(_snarl.AdminPort, "/imx/" + file).body);
+                Assert.Equal(missing, Fetch(_snarl.AdminPort, "/img/..%2F..%2F..%2F" + Path.GetFileName(file)).body);
+                Assert.True(SnarlFixture.Do("register?app-sig=test/" + Guid.NewGuid().ToString("N") + "&title=Iconic&icon=" + file).Success);
+                Assert.Contains("/imx/" + file, Page("/apps"));
+                Assert.NotEqual(missing, Fetch(_snarl.AdminPort, "/imx/" + file).body);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         [Theory]
         [InlineData("presence", "p.IdleMinutes=13&p.AwayMode=sticky", "Config.Presence.IdleMinutes", "13", "name='p.IdleMinutes' value='13'")]
         [InlineData("general", "AutoUpdate=0&AutoUpdate=1", "Config.General.AutoUpdate", "True", "name='AutoUpdate' value='1' checked")]

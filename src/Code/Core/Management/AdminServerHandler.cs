@@ -216,14 +216,14 @@ namespace Snarl50
 			MemoryStream ms = new MemoryStream();
 			if ( url.StartsWith( "img/" ) )
 			{
-				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "webserver\\" + url.Substring( 4 ) ) )
+				using ( Image imgToReturn = loadImage( inside( FilesAndFolders.GetCurrentDirectory() + "webserver\\", url.Substring( 4 ) ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
 			}
 			else if ( url.StartsWith( "imx/" ) )
 			{
-				string file = File.Exists( url.Substring( 4 ) ) ? url.Substring( 4 ) : FilesAndFolders.GetCurrentDirectory() + "webserver\\missing.png";
+				string file = File.Exists( url.Substring( 4 ) ) && isLinkedIcon( url.Substring( 4 ) ) ? url.Substring( 4 ) : FilesAndFolders.GetCurrentDirectory() + "webserver\\missing.png";
 				using ( Image imgToReturn = loadImage( file ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
@@ -231,21 +231,21 @@ namespace Snarl50
 			}
 			else if ( url.StartsWith( "img:ext/" ) )
 			{
-				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "ext\\" + url.Substring( 8 ) ) )
+				using ( Image imgToReturn = loadImage( inside( FilesAndFolders.GetCurrentDirectory() + "ext\\", url.Substring( 8 ) ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
 			}
 			else if ( url.StartsWith( "img:svc/" ) )
 			{
-				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "redirect\\" + url.Substring( 8 ) ) )
+				using ( Image imgToReturn = loadImage( inside( FilesAndFolders.GetCurrentDirectory() + "redirect\\", url.Substring( 8 ) ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
 			}
 			else if ( url.StartsWith( "img:stk/" ) )
 			{
-				using ( Image imgToReturn = loadImage( FilesAndFolders.GetCurrentDirectory() + "etc\\icons\\stock\\" + url.Substring( 8 ) + ".png" ) )
+				using ( Image imgToReturn = loadImage( inside( FilesAndFolders.GetCurrentDirectory() + "etc\\icons\\stock\\", url.Substring( 8 ) + ".png" ) ) )
 				{
 					imgToReturn.Save( ms, imgToReturn.RawFormat );
 				}
@@ -256,6 +256,32 @@ namespace Snarl50
 			context.Response.ContentLength64 = byte_response.Length;
 			context.Response.ContentType = "image/png";
 			context.Response.OutputStream.Write( byte_response, 0, byte_response.Length );
+		}
+
+
+
+		// The file in the folder, or the missing icon where the file's path leaves the folder
+		private static string inside( string folder, string file )
+		{
+			return isInside( folder, folder + file ) ? folder + file : FilesAndFolders.GetCurrentDirectory() + "webserver\\missing.png";
+		}
+
+
+
+		private static bool isInside( string folder, string file )
+		{
+			// "\" separates folders here too, as the file calls read it
+			return Path.GetFullPath( file.Replace( '\\', Path.DirectorySeparatorChar ) ).StartsWith( Path.GetFullPath( folder.Replace( '\\', Path.DirectorySeparatorChar ) ) );
+		}
+
+
+
+		// The icons the pages link to: Snarl's own (program folder), those it writes (temp folder), and those apps and notifications name
+		private static bool isLinkedIcon( string file )
+		{
+			return isInside( FilesAndFolders.GetCurrentDirectory(), file ) || isInside( FilesAndFolders.GetTempFolderPath(), file ) ||
+				SnarlGlobals.AppRoster.AppsList.Exists( a => a.Icon == file || a.Events.Exists( e => e.adminIcon == file ) ) ||
+				SnarlGlobals.NotificationHistory.Items.Exists( h => h.Notification.IconPrivate == file );
 		}
 
 
