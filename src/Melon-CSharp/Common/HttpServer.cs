@@ -157,7 +157,7 @@ namespace syvodex.HttpServer
 			string localPath = pathToMissingFileIcon;
 
 			// "img." paths are relative to the current directory, "img:" paths are
-			// used as they are if the file exists
+			// used as they are; either must name a file in the current directory
 
 			if (url.StartsWith("img."))
 				localPath = FilesAndFolders.GetCurrentDirectory() + url.Substring(4).TrimStart(new char[] { '/' });
@@ -168,6 +168,9 @@ namespace syvodex.HttpServer
 				if (System.IO.File.Exists(url))
 					localPath = url;
 			}
+
+			if (!System.IO.File.Exists(localPath) || !IsInside(FilesAndFolders.GetCurrentDirectory(), localPath))
+				localPath = pathToMissingFileIcon;
 
 			if (localPath != "")
 			{
@@ -189,6 +192,13 @@ namespace syvodex.HttpServer
 				}
 			}
 			return retVal;
+		}
+
+		// true where the path, with "\" as a separator too, lies in the folder
+		internal static bool IsInside(string folder, string path)
+		{
+			return System.IO.Path.GetFullPath(path.Replace('\\', System.IO.Path.DirectorySeparatorChar)).StartsWith(
+				FilesAndFolders.MakeSafePath(System.IO.Path.GetFullPath(folder.Replace('\\', System.IO.Path.DirectorySeparatorChar))));
 		}
 	}
 
@@ -440,6 +450,9 @@ namespace syvodex.HttpServer
 
 			if (!System.IO.Path.IsPathRooted(path))
 				path = FilesAndFolders.MakeSafePath(_rootPath) + path;
+
+			if (!HttpServer3.IsInside(_rootPath, path))
+				path = "";
 
 			bool retVal = false;
 
