@@ -179,6 +179,21 @@ namespace Snarl.Tests
         }
 
         [Fact]
+        public void AppTextIsShownAsTextOnTheAppPages()
+        {
+            string sig = "test/" + Guid.NewGuid().ToString("N");
+            Assert.True(SnarlFixture.Do("register?app-sig=" + sig + "&title=<b>Bold</b>&hint=1 < 2&config-url=http://localhost/it's").Success);
+            Assert.True(SnarlFixture.Do("addevent?app-sig=" + sig + "&id=ev&name=<i>Leaning</i>").Success);
+            string apps = Page("/apps");
+            Assert.Contains("&lt;b&gt;Bold&lt;/b&gt;", apps);
+            Assert.Contains("1 &lt; 2", apps);
+            string page = Page("/app/" + SnarlGlobals.AppRoster.AppsList.Find(r => r.Signature == sig).guid + "/show");
+            Assert.Contains("<br>&lt;b&gt;Bold&lt;/b&gt;</h2>", page);
+            Assert.Contains("&lt;i&gt;Leaning&lt;/i&gt;", page);
+            Assert.Contains("href='http://localhost/it&#39;s'", page);
+        }
+
+        [Fact]
         public void RulePagesRedirectPagesAndExtensionPagesOpen()
         {
             string created = Page("/rule/create");

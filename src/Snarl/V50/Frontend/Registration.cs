@@ -300,10 +300,10 @@ namespace Snarl50
                 StringBuilder sb = new StringBuilder();
                 string url = String.Format("/app/{0}/show", _settingsPack.Guid);
 
-                sb.AppendFormat("<tr><td class='topc'><a href='{0}'>{1}<br>{2}</a></td><td class='top'>", url, mgmtIcon(48), this.Title);
+                sb.AppendFormat("<tr><td class='topc'><a href='{0}'>{1}<br>{2}</a></td><td class='top'>", url, mgmtIcon(48), System.Web.HttpUtility.HtmlEncode(this.Title));
 
                 if (!string.IsNullOrEmpty(Hint))
-                    sb.AppendFormat("{0}", Hint);
+                    sb.AppendFormat("{0}", System.Web.HttpUtility.HtmlEncode(Hint));
 
                 sb.AppendFormat("<br>{0}{1}", mgmtStatus, mgmtOptions);
 
@@ -316,7 +316,7 @@ namespace Snarl50
         private string mgmtIcon(int size)
         {
             string file = Icon;
-            return String.Format("<img{2} src='/imx/{0}' width='{1}' height='{1}'>", file, size.ToString(), IsAuthorised ? "" : " class='grey'");
+            return String.Format("<img{2} src='/imx/{0}' width='{1}' height='{1}'>", System.Web.HttpUtility.HtmlAttributeEncode(file), size.ToString(), IsAuthorised ? "" : " class='grey'");
         }
 
         private string mgmtStatus
@@ -832,7 +832,7 @@ namespace Snarl50
             {
                 StringBuilder sb = new StringBuilder();
 
-                sb.AppendFormat("<h2>{0}<br>{1}</h2>", mgmtIcon(64), Title);
+                sb.AppendFormat("<h2>{0}<br>{1}</h2>", mgmtIcon(64), System.Web.HttpUtility.HtmlEncode(Title));
                 sb.Append("<center>");
 
                 // left column
@@ -1001,7 +1001,7 @@ namespace Snarl50
                 {
                     if (String.IsNullOrEmpty(e.Id)) continue;
 
-                    sb.AppendFormat("<tr><td class='h' colspan='2'>{0}</td></tr>", Melon.Formatting.Capitalise(e.Name, false));
+                    sb.AppendFormat("<tr><td class='h' colspan='2'>{0}</td></tr>", System.Web.HttpUtility.HtmlEncode(Melon.Formatting.Capitalise(e.Name, false)));
 
                     List<string> actions = new List<string>();
 
@@ -1025,7 +1025,7 @@ namespace Snarl50
                     foreach (string s in actions)
                         sb2.AppendFormat("{0} ", s);
 
-                    sb.AppendFormat("<tr><td width='40px' align='center'><img src='/imx/{0}' width='32' height='32'></td><td>{1}</td></tr>", e.adminIcon, sb2.ToString());
+                    sb.AppendFormat("<tr><td width='40px' align='center'><img src='/imx/{0}' width='32' height='32'></td><td>{1}</td></tr>", System.Web.HttpUtility.HtmlAttributeEncode(e.adminIcon), sb2.ToString());
                 }
 
                 sb.Append("</table>");
@@ -1046,10 +1046,10 @@ namespace Snarl50
                 sb.Append("<tr><th>Overview</th></tr>");
 
                 if (!String.IsNullOrEmpty(Hint))
-                    sb.Append(HtmlHelpers.Mk2.Info("", Hint, ""));
+                    sb.Append(HtmlHelpers.Mk2.Info("", System.Web.HttpUtility.HtmlEncode(Hint), ""));
 
                 if (!String.IsNullOrEmpty(Version))
-                    sb.Append(HtmlHelpers.Mk2.Info("Version", Version, ""));
+                    sb.Append(HtmlHelpers.Mk2.Info("Version", System.Web.HttpUtility.HtmlEncode(Version), ""));
 
                 sb.Append(HtmlHelpers.Mk2.Info("Registered with Snarl", Goodies.DateTimeToTodayOrYesterday(_settingsPack.Registered, false), ""));
 
@@ -1126,7 +1126,7 @@ namespace Snarl50
         {
             get
             {
-                return String.Format("<a href='/app/{0}/show'>{1}</a>", guid, Title);
+                return String.Format("<a href='/app/{0}/show'>{1}</a>", guid, System.Web.HttpUtility.HtmlEncode(Title));
             }
         }
         #endregion
@@ -1149,7 +1149,7 @@ namespace Snarl50
                     {
                         foreach (SnarlShortcut s in shortcuts.Shortcuts)
                         {
-                            options.Add(String.Format("[ <a href='do/{0}'>{1}</a> ]", s.Command, s.Text));
+                            options.Add(String.Format("[ <a href='do/{0}'>{1}</a> ]", System.Web.HttpUtility.HtmlAttributeEncode(s.Command), System.Web.HttpUtility.HtmlEncode(s.Text)));
                         }
                     }
                 }
@@ -1177,12 +1177,12 @@ namespace Snarl50
 
                 if (getSettingsUrl(out url))
                 {
-                    options.Add(String.Format("[ <a href='{0}'>Settings...</a> ]", url));
+                    options.Add(String.Format("[ <a href='{0}'>Settings...</a> ]", System.Web.HttpUtility.HtmlAttributeEncode(url)));
                 }
 
                 if (Supports("can_quit"))
                 {
-                    options.Add(String.Format("[ <a href='/app/{0}/quit'>Quit {1}</a> ]", _settingsPack.Guid, Title));
+                    options.Add(String.Format("[ <a href='/app/{0}/quit'>Quit {1}</a> ]", _settingsPack.Guid, System.Web.HttpUtility.HtmlEncode(Title)));
                 }
 
                 if (_protected == false && SnarlGlobals.Env.Admin.InhibitDeletingRegistrations == false)
@@ -1289,7 +1289,7 @@ namespace Snarl50
                     if (this.IsConfigurable == true)
                     {
                         gotUrl = true;
-                        url = _configUrl != "" ? _configUrl : String.Format("/app/{0}/configure", _settingsPack.Guid);
+                        url = Melon.Web.IsUrl(_configUrl) ? _configUrl : String.Format("/app/{0}/configure", _settingsPack.Guid);
                     }
                     break;
 
@@ -1366,7 +1366,7 @@ namespace Snarl50
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.AppendFormat("<tr><td class='c'><a href='/rule/{0}/update/source/app={1}&event=*'>{2} notifies anything</a></td></tr>", ruleGuid, System.Web.HttpUtility.UrlEncode(_settingsPack.Guid), Title);
+            sb.AppendFormat("<tr><td class='c'><a href='/rule/{0}/update/source/app={1}&event=*'>{2} notifies anything</a></td></tr>", ruleGuid, System.Web.HttpUtility.UrlEncode(_settingsPack.Guid), System.Web.HttpUtility.HtmlEncode(Title));
 
             foreach (Event e in _events)
             {
@@ -1375,7 +1375,7 @@ namespace Snarl50
                     sb.AppendFormat("<tr><td class='c'><a href='/rule/{0}/update/source/app={1}&event={2}'>{3}</a></td></tr>",
                         ruleGuid,
                         System.Web.HttpUtility.UrlEncode(_settingsPack.Guid), System.Web.HttpUtility.UrlEncode(e.Id),
-                        Melon.Formatting.Capitalise(e.Label, false));
+                        System.Web.HttpUtility.HtmlEncode(Melon.Formatting.Capitalise(e.Label, false)));
                 }
             }
 
