@@ -105,6 +105,7 @@ namespace Snarl.Tests
         }
 
         [Theory]
+        [InlineData("presence", "p.IdleMinutes=&p.AwayMode=sticky", "Config.Presence.AwayMode", "sticky", "name='p.IdleMinutes' value='30'")]
         [InlineData("presence", "p.IdleMinutes=13&p.AwayMode=sticky", "Config.Presence.IdleMinutes", "13", "name='p.IdleMinutes' value='13'")]
         [InlineData("general", "AutoUpdate=0&AutoUpdate=1", "Config.General.AutoUpdate", "True", "name='AutoUpdate' value='1' checked")]
         [InlineData("display", "d.CustomSound=%2Ftmp%2Fa+b.wav", "Config.Display.CustomSound", "/tmp/a b.wav", "value='/tmp/a b.wav'")]

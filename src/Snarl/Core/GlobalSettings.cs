@@ -175,7 +175,7 @@ namespace Snarl50
                         break;
 
                     case Newtonsoft.Json.Linq.JTokenType.Integer:
-                        Goodies.SetObjectMember<int>(o, keyParts[1], Int32.Parse(kvp.Value));
+                        Goodies.SetObjectMember<int>(o, keyParts[1], Goodies.StringToNumber(kvp.Value, (int)jm));
                         break;
 
                     case Newtonsoft.Json.Linq.JTokenType.String:
