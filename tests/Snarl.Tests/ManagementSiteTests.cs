@@ -134,6 +134,27 @@ namespace Snarl.Tests
         }
 
         [Fact]
+        public void AServerThatCouldNotStartStartsOnceItsPortIsFree()
+        {
+            int port = SnarlFixture.FreePort();
+            var prefixes = new System.Collections.Generic.List<string> { "http://localhost:" + port + "/" };
+            var server = new AsyncWebServer();
+            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+            taken.Start();
+            Assert.False(server.Start(c => { }, prefixes));
+            taken.Stop();
+            try
+            {
+                Assert.True(server.Start(c => { }, prefixes));
+                Assert.Equal(200, Fetch(port, "/").status);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void AdminPortChangeMovesTheServer()
         {
             int old = _snarl.AdminPort, port = SnarlFixture.FreePort();

@@ -57,10 +57,14 @@ namespace Snarl50
 		    }
 		    catch (UnauthorizedAccessException)
             {
+                _listener.Close();
+                _listener = null;
                 return false;
 		    }
 		    catch (Exception)
 		    {
+		        _listener.Close();
+		        _listener = null;
 		        return false;
 		    }
 
@@ -75,6 +79,17 @@ namespace Snarl50
                 {
                     while (_listener.IsListening)
                     {
+                        HttpListenerContext accepted;
+                        try
+                        {
+                            accepted = _listener.GetContext();
+                        }
+                        catch (HttpListenerException)
+                        {
+                            // A failed accept ends nothing: the next one is awaited while the listener listens
+                            continue;
+                        }
+
                         ThreadPool.QueueUserWorkItem((c) =>
                         {
                             var context = c as HttpListenerContext;
@@ -91,7 +106,7 @@ namespace Snarl50
                                 if (context != null)
                                     context.Response.OutputStream.Close();
                             }
-                        }, _listener.GetContext());
+                        }, accepted);
                     }
                 }
                 catch (Exception)
