@@ -146,7 +146,7 @@ namespace Snarl50.OxideWeb
         private HttpServerReply forward(HttpServerRequest request)
         {
             // we should just be left with the scheme id...
-            if (request.Uri.Path.Count > 2)
+            if (request.Uri.Path.Count > 1)
                 return Response.BadRequest("Use 'POST /v2/forwards[/{Source}]'");
 
             if (request.ContentType != "application/json")
