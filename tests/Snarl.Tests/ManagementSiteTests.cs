@@ -82,7 +82,30 @@ namespace Snarl.Tests
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, r.body.Take(4));
         }
 
+        // a file in no folder the site serves from comes back as the missing icon, until an app names it as its icon
+        [Fact]
+        public void ImagesOutsideTheSitesFoldersAreTheMissingIconUntilAnAppNamesThem()
+        {
+            string file = Path.GetFullPath(Path.Combine(Melon.FilesAndFolders.GetCurrentDirectory(), "..", "..", "icon-" + Guid.NewGuid().ToString("N") + ".png"));
+            using (var b = new System.Drawing.Bitmap(3, 3))
+                b.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            try
+            {
+                byte[] missing = Fetch(_snarl.AdminPort, "/imx/no/such/file.png").body;
+                Assert.Equal(missing, Fetch(_snarl.AdminPort, "/imx/" + file).body);
+                Assert.Equal(missing, Fetch(_snarl.AdminPort, "/img/..%2F..%2F..%2F" + Path.GetFileName(file)).body);
+                Assert.True(SnarlFixture.Do("register?app-sig=test/" + Guid.NewGuid().ToString("N") + "&title=Iconic&icon=" + file).Success);
+                Assert.Contains("/imx/" + file, Page("/apps"));
+                Assert.NotEqual(missing, Fetch(_snarl.AdminPort, "/imx/" + file).body);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         [Theory]
+        [InlineData("presence", "p.IdleMinutes=&p.AwayMode=sticky", "Config.Presence.AwayMode", "sticky", "name='p.IdleMinutes' value='30'")]
         [InlineData("presence", "p.IdleMinutes=13&p.AwayMode=sticky", "Config.Presence.IdleMinutes", "13", "name='p.IdleMinutes' value='13'")]
         [InlineData("general", "AutoUpdate=0&AutoUpdate=1", "Config.General.AutoUpdate", "True", "name='AutoUpdate' value='1' checked")]
         [InlineData("display", "d.CustomSound=%2Ftmp%2Fa+b.wav", "Config.Display.CustomSound", "/tmp/a b.wav", "value='/tmp/a b.wav'")]
@@ -107,6 +130,27 @@ namespace Snarl.Tests
                 SnarlGlobals.MasterSettings.Osd = before["Osd"].ToObject<SnarlShared.OsdSettingsPack>();
                 SnarlGlobals.MasterSettings.OsdContent = before["OsdContent"].ToObject<SnarlShared.OsdContentPack>();
                 SnarlGlobals.WriteSettings();
+            }
+        }
+
+        [Fact]
+        public void AServerThatCouldNotStartStartsOnceItsPortIsFree()
+        {
+            int port = SnarlFixture.FreePort();
+            var prefixes = new System.Collections.Generic.List<string> { "http://localhost:" + port + "/" };
+            var server = new AsyncWebServer();
+            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+            taken.Start();
+            Assert.False(server.Start(c => { }, prefixes));
+            taken.Stop();
+            try
+            {
+                Assert.True(server.Start(c => { }, prefixes));
+                Assert.Equal(200, Fetch(port, "/").status);
+            }
+            finally
+            {
+                server.Stop();
             }
         }
 
@@ -154,6 +198,21 @@ namespace Snarl.Tests
 
             int token = SnarlGlobals.NotificationRoster.Notifications.Last().Token;
             Assert.Equal(204, Fetch(_snarl.AdminPort, "/notification/" + token + "/replay").status);
+        }
+
+        [Fact]
+        public void AppTextIsShownAsTextOnTheAppPages()
+        {
+            string sig = "test/" + Guid.NewGuid().ToString("N");
+            Assert.True(SnarlFixture.Do("register?app-sig=" + sig + "&title=<b>Bold</b>&hint=1 < 2&config-url=http://localhost/it's").Success);
+            Assert.True(SnarlFixture.Do("addevent?app-sig=" + sig + "&id=ev&name=<i>Leaning</i>").Success);
+            string apps = Page("/apps");
+            Assert.Contains("&lt;b&gt;Bold&lt;/b&gt;", apps);
+            Assert.Contains("1 &lt; 2", apps);
+            string page = Page("/app/" + SnarlGlobals.AppRoster.AppsList.Find(r => r.Signature == sig).guid + "/show");
+            Assert.Contains("<br>&lt;b&gt;Bold&lt;/b&gt;</h2>", page);
+            Assert.Contains("&lt;i&gt;Leaning&lt;/i&gt;", page);
+            Assert.Contains("href='http://localhost/it&#39;s'", page);
         }
 
         [Fact]
