@@ -213,6 +213,8 @@ namespace Snarl.Tests
             Assert.Contains("<br>&lt;b&gt;Bold&lt;/b&gt;</h2>", page);
             Assert.Contains("&lt;i&gt;Leaning&lt;/i&gt;", page);
             Assert.Contains("href='http://localhost/it&#39;s'", page);
+            Assert.True(SnarlFixture.Do("notify?app-sig=" + sig + "&id=ev&title=Hi").Success);
+            Assert.Contains("&nbsp;&lt;i&gt;Leaning&lt;/i&gt;</th>", Page("/history"));
         }
 
         [Fact]

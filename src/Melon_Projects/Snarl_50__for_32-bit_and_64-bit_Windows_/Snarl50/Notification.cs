@@ -870,7 +870,7 @@ namespace Snarl50
 
                 if (this.Event != null)
                 {
-                    _e = (this.Event.Id == "*") ? "" : this.Event.Name;
+                    _e = (this.Event.Id == "*") ? "" : System.Net.WebUtility.HtmlEncode(this.Event.Name);
                 }
 
                 return _e;
