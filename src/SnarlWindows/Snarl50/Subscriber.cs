@@ -82,7 +82,15 @@ namespace Snarl50
                 }
                 else
                 {
-                    _subscriberHostname = Dns.GetHostEntry(remoteEndPoint.Address).HostName;
+                    try
+                    {
+                        _subscriberHostname = Dns.GetHostEntry(remoteEndPoint.Address).HostName;
+                    }
+                    catch (SocketException)
+                    {
+                        // no reverse entry: the address stands for the name
+                        _subscriberHostname = remoteEndPoint.Address.ToString();
+                    }
                     _subscriberIpAddress = remoteEndPoint.Address.ToString();
                 }
             }
@@ -368,8 +376,8 @@ namespace Snarl50
                 string prefix = "<tr>";
 
                 sb.Append(prefix);
-                sb.Append("<td align='left'><img src='/imx/"+ _transport.Icon+"' width='48' height='48'>&nbsp;" + Details + "</td>");
-                sb.Append("<td colspan='2' nowrap>"+filterDetails+"</td>");
+                sb.Append("<td align='left'><img src='/imx/"+ _transport.Icon+"' width='48' height='48'>&nbsp;" + WebUtility.HtmlEncode(Details) + "</td>");
+                sb.Append("<td colspan='2' nowrap>"+WebUtility.HtmlEncode(filterDetails)+"</td>");
                 sb.Append("<td nowrap>"+_transport.Protocol+"</td>");
                 sb.Append("<td nowrap>");
                 if (_isBlocked)
