@@ -238,93 +238,101 @@ namespace Snarl50
 				{
 					TcpClient client = _listener.AcceptTcpClient();
 
-					client.SendTimeout = 800;
-					client.ReceiveTimeout = 800;
-
-					IPEndPoint remote = (IPEndPoint)client.Client.RemoteEndPoint;
-
-					NetworkStream stream = client.GetStream();
-
-                    string data = "";
-
-                    bool gotLast = false;
-
-                    while (!gotLast)
-                    {
-                        byte[] receivebuffer = new byte[client.ReceiveBufferSize];
-
-                        int got = stream.Read(receivebuffer, 0, client.ReceiveBufferSize);
-
-                        if (got == 0)
-                            break;
-
-                        data += Encoding.UTF8.GetString(receivebuffer, 0, got);
-
-                        gotLast = _transport.GotMessageEnd(data);
-                    }
-
-					_lastMessageReceived = DateTime.Now;
-
-					DecodedMessage decoded = _transport.DecodeMessage(new MessageInfo(MessageTypes.Unknown, data,""));
-
-					string reply = "";
-
-					if (decoded.MessageType == MessageTypes.Goodbye)
-					{
-						// Remote server has gone away.
-
-						stream.Close();
-						client.Close();
-
-						_status = SubscriptionStatus.Disconnected; // Used to be NotConnected
-
-						Stop(); 
-
-						SnarlGlobals.DoSnarlNotification("Subscription ended", 
-                            string.Format("Snarl is no longer subscribed to {0} because the server disconnected", Melon.Formatting.Quotify(this.Name)), 
-                            "!system-no", 
-                            "", 
-                            ""); 
-
-                        return;
-					}
-					else if (decoded.Requests.Count > 0 && decoded.MessageType == MessageTypes.Forward)
-                    {
-						// Some kind of notification. Send it off for handling, which will verify that the remote
-						// can do things.
-
-                        _goodMessages++;
-                        _lastGoodMessageReceived = DateTime.Now; 
-                        Request request = new Request(decoded.Requests[0], System.Diagnostics.Process.GetCurrentProcess().Id, 
-                            _transport, remote, 
-                            decoded.TransportVersion); // Our PID for proper logging
-
-						request.SetAsForward();
-
-                        SnarlSupport.SnarlStatusCodes status = SnarlGlobals.SubsManagerApp.Notify(Guid, request).LegacyResultAsStatusCode;
-
-						reply = _transport.CreateMessage(MessageTypes.Response, new MessageContent(status));
-                    }
-                    else
-                    {
-                        _badMessages++;
-                        reply = _transport.CreateMessage(MessageTypes.FailureResponse, new MessageContent(SnarlSupport.SnarlStatusCodes.BadPacket));
-                    }
-
-					// Write reply
-					byte[] sendBuffer = System.Text.Encoding.UTF8.GetBytes(reply);
-
 					try
 					{
-						stream.Write(sendBuffer, 0, sendBuffer.Length);
-						stream.Close();
-					}
-					catch (SocketException)
-					{
-						client.Close();
+						client.SendTimeout = 800;
+						client.ReceiveTimeout = 800;
+
+						IPEndPoint remote = (IPEndPoint)client.Client.RemoteEndPoint;
+
+						NetworkStream stream = client.GetStream();
+
+                        string data = "";
+
+                        bool gotLast = false;
+
+                        while (!gotLast)
+                        {
+                            byte[] receivebuffer = new byte[client.ReceiveBufferSize];
+
+                            int got = stream.Read(receivebuffer, 0, client.ReceiveBufferSize);
+
+                            if (got == 0)
+                                break;
+
+                            data += Encoding.UTF8.GetString(receivebuffer, 0, got);
+
+                            gotLast = _transport.GotMessageEnd(data);
+                        }
+
+						_lastMessageReceived = DateTime.Now;
+
+						DecodedMessage decoded = _transport.DecodeMessage(new MessageInfo(MessageTypes.Unknown, data,""));
+
+						string reply = "";
+
+						if (decoded.MessageType == MessageTypes.Goodbye)
+						{
+							// Remote server has gone away.
+
+							stream.Close();
+							client.Close();
+
+							_status = SubscriptionStatus.Disconnected; // Used to be NotConnected
+
+							Stop(); 
+
+							SnarlGlobals.DoSnarlNotification("Subscription ended", 
+                                string.Format("Snarl is no longer subscribed to {0} because the server disconnected", Melon.Formatting.Quotify(this.Name)), 
+                                "!system-no", 
+                                "", 
+                                ""); 
+
+                            return;
+						}
+						else if (decoded.Requests.Count > 0 && decoded.MessageType == MessageTypes.Forward)
+                        {
+							// Some kind of notification. Send it off for handling, which will verify that the remote
+							// can do things.
+
+                            _goodMessages++;
+                            _lastGoodMessageReceived = DateTime.Now; 
+                            Request request = new Request(decoded.Requests[0], System.Diagnostics.Process.GetCurrentProcess().Id, 
+                                _transport, remote, 
+                                decoded.TransportVersion); // Our PID for proper logging
+
+							request.SetAsForward();
+
+                            SnarlSupport.SnarlStatusCodes status = SnarlGlobals.SubsManagerApp.Notify(Guid, request).LegacyResultAsStatusCode;
+
+							reply = _transport.CreateMessage(MessageTypes.Response, new MessageContent(status));
+                        }
+                        else
+                        {
+                            _badMessages++;
+                            reply = _transport.CreateMessage(MessageTypes.FailureResponse, new MessageContent(SnarlSupport.SnarlStatusCodes.BadPacket));
+                        }
+
+						// Write reply
+						byte[] sendBuffer = System.Text.Encoding.UTF8.GetBytes(reply);
+
+						try
+						{
+							stream.Write(sendBuffer, 0, sendBuffer.Length);
+							stream.Close();
+						}
+						catch (SocketException)
+						{
+							client.Close();
+						}
+						catch (Exception)
+						{
+							client.Close();
+						}
 					}
 					catch (Exception)
 					{
+						// a client that sends nothing in time, or a message that can't be read, ends only its own connection
 						client.Close();
 					}
 				}
