@@ -106,6 +106,7 @@ namespace syvodex.ServiceDiscovery
 			/// in the actual request.
 			_info = new List<SnpdDiscoveryInfo>();
 			Socket send = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp );
+			send.EnableBroadcast = true;
 			send.Connect( new IPEndPoint( IPAddress.Broadcast, 9523 ) );
 			send.Send( ASCIIEncoding.UTF8.GetBytes( "SNPD/1.0 DISCOVER\r\nEND\r\n" ) );
 
@@ -131,29 +132,34 @@ namespace syvodex.ServiceDiscovery
 
 		private void listenWorker()
 		{
-			while( _listen == true )
+			try
 			{
-				int size = _listener.Available;
-				if( size > 0 )
+				while( _listen == true )
 				{
-					EndPoint sender = new IPEndPoint( IPAddress.Any, 0 );
-
-					byte[] data = new byte[ size ];
-					_listener.ReceiveFrom( data, 0, size, SocketFlags.None, ref sender );
-					string rawString = ASCIIEncoding.UTF8.GetString( data );
-
-					string content = "";
-					if( isValidResponse( rawString, out content ) == true )
+					int size = _listener.Available;
+					if( size > 0 )
 					{
-						SnpdDiscoveryInfo response;
-						if( decodeReply( content, out response ) == true )
+						EndPoint sender = new IPEndPoint( IPAddress.Any, 0 );
+
+						byte[] data = new byte[ size ];
+						size = _listener.ReceiveFrom( data, 0, size, SocketFlags.None, ref sender );
+						string rawString = ASCIIEncoding.UTF8.GetString( data, 0, size );
+
+						string content = "";
+						if( isValidResponse( rawString, out content ) == true )
 						{
-							_info.Add( response );
-							if( OnDiscoverReply != null ) OnDiscoverReply( response );
+							SnpdDiscoveryInfo response;
+							if( decodeReply( content, out response ) == true )
+							{
+								_info.Add( response );
+								if( OnDiscoverReply != null ) OnDiscoverReply( response );
+							}
 						}
 					}
 				}
 			}
+			// Stop closed the socket while it was polled
+			catch( ObjectDisposedException ) { }
 
 			// shutdown receiver
 			_listener.Close();
@@ -212,10 +218,10 @@ namespace syvodex.ServiceDiscovery
 			if( token != null )
 			{
 				Newtonsoft.Json.Linq.JArray array;
-				try { array = token as Newtonsoft.Json.Linq.JArray; }
+				try { array = (Newtonsoft.Json.Linq.JArray)token; }
 				catch( Exception ) { return false; }
 
-				foreach( Newtonsoft.Json.Linq.JObject o in array )
+				foreach( Newtonsoft.Json.Linq.JToken o in array )
 				{
 					try
 					{
@@ -227,7 +233,7 @@ namespace syvodex.ServiceDiscovery
 			}
 			else return false;
 
-			if( res.HostInfo.Hostname != "" && res.Services.Count > 0 ) { info = res; return true; }
+			if( res.HostInfo != null && res.HostInfo.Hostname != "" && res.Services.Count > 0 ) { info = res; return true; }
 
 			return false;
 		}
