@@ -141,6 +141,8 @@ namespace Snarl.Tests
                 Assert.DoesNotContain(SnarlGlobals.NetworkRoster.Subscribers, s => s.Uid == "s2s-noport");
                 _snarl.Get("/subscriber/" + SnarlGlobals.NetworkRoster.Subscribers.Find(s => s.Uid == "s2s-blocked").Guid + "/block");
                 Assert.Contains("All but test/s2s-a", _snarl.Get("/network/subscribers"));
+                Subscribe(blocked, "s2s-markup", "filter: test/<b>\r\n");
+                Assert.Contains("Only test/&lt;b&gt;", _snarl.Get("/network/subscribers"));
 
                 Notify("test/s2s-a", "S2sFromA");
                 Notify("test/s2s-b", "S2sFromB");
@@ -153,7 +155,7 @@ namespace Snarl.Tests
             }
             finally
             {
-                foreach (string uid in new[] { "s2s-only", "s2s-allbut", "s2s-blocked" }) Unsubscribe(uid);
+                foreach (string uid in new[] { "s2s-only", "s2s-allbut", "s2s-blocked", "s2s-markup" }) Unsubscribe(uid);
                 only.Stop();
                 allBut.Stop();
                 blocked.Stop();
@@ -177,6 +179,8 @@ namespace Snarl.Tests
                 Until(() => sub().Status == SubscriptionStatus.Active);
                 Assert.Matches(guid + " snp31 +Active", SnarlGlobals.NetworkRoster.ConsoleSubscriptions());
 
+                // a peer that connects and sends nothing in time ends only its own connection
+                using (new TcpClient("127.0.0.1", replyPort)) Thread.Sleep(1500);
                 Assert.StartsWith("SNP/3.1 SUCCESS", Send(replyPort, "SNP/3.1 FORWARD\r\nsource: Peer host\r\ntitle: S2sIn\r\nEND\r\n"));
                 ForwardedIn(n => n.Title == "S2sIn");
 
@@ -249,6 +253,43 @@ namespace Snarl.Tests
                 {
                     _snarl.Get("/settings/update/network?n.AllowServiceDiscovery=0");
                 }
+            }
+        }
+
+        [Fact]
+        public void DiscoverFindsThisSnarlPastRepliesItCannotRead()
+        {
+            var found = new List<syvodex.ServiceDiscovery.SnpdDiscoveryInfo>();
+            var done = new ManualResetEvent(false);
+            var discover = new syvodex.ServiceDiscovery.SnpdDiscover();
+            discover.OnDiscoverReply += r => found.Add(r);
+            discover.OnDiscoveryComplete += r => done.Set();
+            _snarl.Get("/settings/update/network?n.AllowServiceDiscovery=1");
+            try
+            {
+                // this Snarl answers the broadcast; replies it can't read are passed over
+                discover.Start(3000);
+                foreach (string json in new[] { "{'host':null,'services':[]}", "{'host':{'Hostname':'h'},'services':{}}", "{'host':{'Hostname':'h'},'services':[1]}" })
+                {
+                    var b = Encoding.UTF8.GetBytes("SNPD/1.0 SERVICES\r\n" + json + "\r\nEND\r\n");
+                    new UdpClient().Send(b, b.Length, "127.0.0.1", 9524);
+                }
+                Assert.True(done.WaitOne(10000));
+                Assert.Contains(found, r => r.Services.Any(l => l.Protocol == "SNP 3.1" && l.Port == Snp31));
+            }
+            finally
+            {
+                discover.Stop();
+                _snarl.Get("/settings/update/network?n.AllowServiceDiscovery=0");
+            }
+
+            // stopped while it polls
+            for (int i = 0; i < 500; i++)
+            {
+                discover = new syvodex.ServiceDiscovery.SnpdDiscover();
+                discover.Start(3000, 0);
+                Thread.Sleep(5);
+                discover.Stop();
             }
         }
     }
