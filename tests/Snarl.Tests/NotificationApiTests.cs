@@ -53,14 +53,14 @@ namespace Snarl.Tests
         public void RegisteredAppsNotificationReachesOsdAndHistoryWithItsFields()
         {
             string sig = Register();
-            Assert.Equal(SnarlStatusCodes.Created, Do("addevent?app-sig=" + sig + "&password=pw&id=mail&name=Mail").StatusCode);
+            Assert.Equal(SnarlStatusCodes.Created, Do("addevent?app-sig=" + sig + "&password=pw&id=mail&name=Mail && News").StatusCode);
 
             var r = Do("notify?app-sig=" + sig + "&password=pw&id=mail&title=Hello&text=World&icon=!system-info&priority=1" +
                 "&uid=u1&callback=@42&callback-label=Open&action=Reply,@7&data-colour=red&x-mailer=me");
             Assert.Equal(SnarlStatusCodes.Created, r.StatusCode);
             var n = Find(r);
             string line = _snarl.ReadOsdLog().Split('\n').Single(l => l.Contains("guid=" + n.PrivateGuid) && l.StartsWith("notify?"));
-            foreach (var field in new[] { "title=Hello", "text=World", "priority=1", "callback-label=Open", "action=Reply", "event-name=Mail", "system-info" })
+            foreach (var field in new[] { "title=Hello", "text=World", "priority=1", "callback-label=Open", "action=Reply", "event-name=Mail %26 News", "system-info" })
                 Assert.Contains(field, line);
             Assert.Equal("red", n.Data["colour"]);
             Assert.Equal("me", n.Headers["mailer"]);

@@ -125,9 +125,9 @@ namespace Snarl50
 
             StringBuilder _c_sb = new StringBuilder();
             _c_sb.AppendFormat("nu?guid={0}&", _private.PrivateGuid);
-            _c_sb.AppendFormat("title={0}&", this._event.Name);
+            _c_sb.AppendFormat("title={0}&", General.MakeSnarlFriendly(this._event.Name));
             _c_sb.AppendFormat("text={0}&", String.Format("{0} new notification{1}", _event.CountMissed, _event.CountMissed == 1 ? "" : "s"));
-            _c_sb.AppendFormat("icon={0}&", _app.Icon);
+            _c_sb.AppendFormat("icon={0}&", General.MakeSnarlFriendly(_app.Icon));
             _c_sb.AppendFormat("flags={0}&", 16384u.ToString());
             _c_sb.AppendFormat("callback-label=View");
 
@@ -979,10 +979,10 @@ namespace Snarl50
             _n_r.Add("flags", ((uint)_f).ToString());
 
             _n_r.Add("app-sig", _app.Signature); // static_data;
-            _n_r.Add("app-icon", (_event.IsAnonymous) ? SnarlGlobals.InternalSettings.AnonymousAppIconPath : _app.Icon); // static_data;
-            _n_r.Add("app-name", (_meta.IsForwardedNotification ? Source : this.App.Title)); // new_name;
+            _n_r.Add("app-icon", General.MakeSnarlFriendly((_event.IsAnonymous) ? SnarlGlobals.InternalSettings.AnonymousAppIconPath : _app.Icon)); // static_data;
+            _n_r.Add("app-name", General.MakeSnarlFriendly(_meta.IsForwardedNotification ? Source : this.App.Title)); // new_name;
 
-            _n_r.Add("event-name", _event.Name);
+            _n_r.Add("event-name", General.MakeSnarlFriendly(_event.Name));
 
             _n_r.Add("guid", _private.PrivateGuid);
             _n_r.Add("token", _private.Token.ToString());
