@@ -184,8 +184,11 @@ namespace Snarl50
             }
             if (!string.IsNullOrEmpty(hostname))
             {
-                _dnsLookup.Remove(ep.Address.ToString());
-                _dnsLookup.Add(ep.Address.ToString(), hostname);
+                lock (_dnsLookup)
+                {
+                    _dnsLookup.Remove(ep.Address.ToString());
+                    _dnsLookup.Add(ep.Address.ToString(), hostname);
+                }
             }
         }
         public string LookupHostname(string ipAddress)
@@ -193,7 +196,10 @@ namespace Snarl50
             string hostname = "";
             try
             {
-                hostname = _dnsLookup[ipAddress];
+                lock (_dnsLookup)
+                {
+                    hostname = _dnsLookup[ipAddress];
+                }
             }
             catch
             {

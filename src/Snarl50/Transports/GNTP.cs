@@ -222,8 +222,10 @@ namespace Snarl50.Transports
 							Block b = new Block(blocks[i]);
 							if (b.Entries[0].Name == "Identifier" && i + 1 < blocks.Length)
 							{
-								string filename = System.IO.Path.GetTempPath() + "gntp-" + b.Entries[0].Value + ".png";
-								System.IO.File.WriteAllBytes(filename, Encoding.Default.GetBytes(blocks[i + 1]));
+								// the resource is kept inside the temp folder
+								string filename = System.IO.Path.GetFullPath(System.IO.Path.GetTempPath() + "gntp-" + b.Entries[0].Value + ".png");
+								if (filename.StartsWith(System.IO.Path.GetFullPath(System.IO.Path.GetTempPath())))
+									System.IO.File.WriteAllBytes(filename, Encoding.Default.GetBytes(blocks[i + 1]));
 								i++;
 							}
 						}

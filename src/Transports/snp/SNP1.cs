@@ -98,7 +98,7 @@ namespace Snarl50.Transports
       }
 
       double Version = 0;
-      double.TryParse( parms["version"], out Version );
+      double.TryParse( parms["version"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Version );
       if ( Version != 1.0 && Version != 1.1 )
       {
         m.StatusCode = SnarlStatusCodes.UnsupportedVersion;

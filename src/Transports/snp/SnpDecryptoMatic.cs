@@ -52,7 +52,8 @@ namespace Snarl50.Transports
           return false;
       }
 
-      cq.Key = key;
+      // AES-256 takes the first 32 bytes of a longer hash (SHA512)
+      cq.Key = key.Take( 32 ).ToArray();
       cq.IV = ConvertFromHexEncodedString( hexEncodedIV );
       cq.Padding = PaddingMode.PKCS7;
       try
