@@ -207,7 +207,7 @@ namespace Snarl50
                 Trace.WriteLine("bootstrap: starting SnarlOSD...");
                 try
                 {
-                    Process.Start(@".\snarlosd.exe");
+                    Process.Start(Melon.FilesAndFolders.GetCurrentDirectory() + "snarlosd.exe");
                 }
                 catch (Exception ex)
                 {
@@ -322,6 +322,7 @@ namespace Snarl50
         private DateTime _created;
         private string _remoteIP = "";
         public StringBuilder sb = new StringBuilder();
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
 
         public ConnectionInstance(Socket socket)
         {
@@ -402,7 +403,10 @@ namespace Snarl50
         {
             string s = "";
             connection.Disconnect(s);
-            _connections.Remove(connection);
+            lock (_connections)
+            {
+                _connections.Remove(connection);
+            }
         }
 
         private void _disconnectAll()
@@ -412,9 +416,12 @@ namespace Snarl50
                 return;
             }
             string s = "";
-            foreach (ConnectionInstance ci in _connections)
+            lock (_connections)
             {
-                ci.Disconnect(s);
+                foreach (ConnectionInstance ci in _connections)
+                {
+                    ci.Disconnect(s);
+                }
             }
         }
 
@@ -510,7 +517,7 @@ namespace Snarl50
         {
             Socket handler;
             Socket listener;
-            ConnectionInstance ci;
+            ConnectionInstance ci = null;
             try
             {
                 listener = (Socket)_listener;
@@ -522,9 +529,24 @@ namespace Snarl50
                 return;
             }
 
-            ci = new ConnectionInstance(handler);
-            _connections.Add(ci);
-            handler.BeginReceive(ci.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(_readCallback), ci);
+            // a client that resets at once is dropped; the next accept is posted all the same
+            try
+            {
+                ci = new ConnectionInstance(handler);
+                lock (_connections)
+                {
+                    _connections.Add(ci);
+                }
+                handler.BeginReceive(ci.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(_readCallback), ci);
+            }
+            catch
+            {
+                lock (_connections)
+                {
+                    _connections.Remove(ci);
+                }
+                handler.Close();
+            }
             _listener.BeginAccept(new AsyncCallback(_acceptCallback), _listener);
         }
 
@@ -547,11 +569,16 @@ namespace Snarl50
                     ci.Socket.Close();
                 }
                 catch { }
-                _connections.Remove(ci);
+                lock (_connections)
+                {
+                    _connections.Remove(ci);
+                }
                 return;
             }
 
-            s2 = Encoding.Default.GetString(ci.buffer, 0, i);
+            // as UTF-8, keeping a character split between reads until its last byte comes
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(i)];
+            s2 = new string(chars, 0, ci.decoder.GetChars(ci.buffer, 0, i, chars, 0));
             ci.sb.Append(s2);
             content = ci.sb.ToString();
             if (GotContentEnd(content) == false)
@@ -563,16 +590,24 @@ namespace Snarl50
                 }
                 catch
                 {
-                    _connections.Remove(ci);
+                    lock (_connections)
+                    {
+                        _connections.Remove(ci);
+                    }
+                    return;
                 }
             }
 
             string s3 = ProcessContent(content);
             if (s3 != "")
             {
-                byte[] d3 = Encoding.Default.GetBytes(s3);
+                byte[] d3 = Encoding.UTF8.GetBytes(s3);
 
-                ci.Socket.Send(d3, 0, d3.Length, SocketFlags.None);
+                try
+                {
+                    ci.Socket.Send(d3, 0, d3.Length, SocketFlags.None);
+                }
+                catch { }
             }
             if (ShouldCloseConnection() == true || s3 == "")
             {
@@ -582,7 +617,10 @@ namespace Snarl50
                     ci.Socket.Close();
                 }
                 catch { }
-                _connections.Remove(ci);
+                lock (_connections)
+                {
+                    _connections.Remove(ci);
+                }
                 return;
             }
             ci.sb.Clear();
@@ -592,7 +630,10 @@ namespace Snarl50
             }
             catch
             {
-                _connections.Remove(ci);
+                lock (_connections)
+                {
+                    _connections.Remove(ci);
+                }
             }
         }
     }

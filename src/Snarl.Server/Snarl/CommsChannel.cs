@@ -54,20 +54,22 @@ namespace Snarl50 {
 
             if (bytesRead < 1) {
                 // client disconnected...
-                this.Disconnected();
+                this.Disconnected?.Invoke();
                 return;
             }
 
             if (bytesRead > 0) {
                 // there might be more data, so we'll probably add it...
                 // convert any data to string and append to our string builder...
-                connection.sb.Append(System.Text.Encoding.Default.GetString(connection.buffer, 0, bytesRead));
+                // as UTF-8 (as Send writes it), keeping a character split between reads until its last byte comes
+                char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(bytesRead)];
+                connection.sb.Append(chars, 0, connection.decoder.GetChars(connection.buffer, 0, bytesRead, chars, 0));
                 // now, see if we've read enough data to form our message...
                 // note, this doesn't actually decode the message, rather we look for our 'message end' tokens... 
                 content = connection.sb.ToString();
                 if (this._transport.GotMessageEnd(content)) {
                     // and send this to anyone interested...
-                    this.DataReceived(content);
+                    this.DataReceived?.Invoke(content);
                     // empty string builder...
                     connection.sb.Clear();
                 }
@@ -76,7 +78,7 @@ namespace Snarl50 {
                     this._socket.BeginReceive(connection.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(this._readCallback), connection);
                 }
                 catch (Exception) {
-                    this.Disconnected();
+                    this.Disconnected?.Invoke();
                 }
             }
         }
