@@ -22,6 +22,7 @@ namespace Snarl50
                 client.Connect(ipAddressOrHost, port);
             }
             catch (SocketException e) {
+                client.Close();
                 switch (e.SocketErrorCode) {
                     case SocketError.ConnectionRefused:
                         return new SnarlResult(

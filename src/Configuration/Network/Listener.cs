@@ -552,12 +552,14 @@ namespace Snarl50
 		/// </summary>
 		private void listenerWorker()
 		{
-			while (_keepListening)
+			// a restart gives _listener2 a new listener, which is not this worker's to stop
+			TcpListener listener = _listener2;
+			while (_keepListening && listener == _listener2)
 			{
 				TcpClient client = null;
 				try
 				{
-					client = _listener2.AcceptTcpClient();
+					client = listener.AcceptTcpClient();
 				}
 				catch (Exception)
 				{
@@ -577,7 +579,7 @@ namespace Snarl50
 					clientThread.Start(client);
 				}
 			}
-			_listener2.Stop();
+			listener.Stop();
 		}
 
 		/// <summary>
@@ -592,6 +594,8 @@ namespace Snarl50
 			NetworkStream stream = client.GetStream();
 
 			byte[] buffer = new byte[4096];
+			// a character split between two reads is kept until its last byte comes
+			Decoder decoder = Encoding.UTF8.GetDecoder();
 			while (keepChecking && _keepListening)
 			{
 				// read the message
@@ -607,7 +611,8 @@ namespace Snarl50
 						{
 							break;
 						}
-						message = message + Encoding.UTF8.GetString(buffer, 0, bytes);
+						char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytes)];
+						message = message + new string(chars, 0, decoder.GetChars(buffer, 0, bytes, chars, 0));
 					}
 					catch (Exception)
 					{
@@ -623,7 +628,7 @@ namespace Snarl50
 				if (result != "")
 				{
 					// respond to request
-					byte[] sendBuffer = Encoding.Default.GetBytes(result);
+					byte[] sendBuffer = Encoding.UTF8.GetBytes(result);
 					try { 
 						stream.Write(sendBuffer, 0, sendBuffer.Length); }
 					catch { }

@@ -643,6 +643,7 @@ namespace Snarl50
 			res.Add( "id", id );
 			res.Add( "name", name );
 			res.Add( "action", action );
+			res.Add( "enabled", enabled ? "1" : "0" );
 			res.Add( "password", password );
 			res.Add( "title", defaultTitle );
 			res.Add( "text", defaultText );
@@ -678,6 +679,7 @@ namespace Snarl50
 			req.Add( "icon", icon );
 			req.Add( "uid", uid );
 			req.Add( "callback", callback );
+			req.Add( "password", password );
 
 			return req;
 		}
