@@ -1,9 +1,13 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Melon;
@@ -63,9 +67,20 @@ namespace Snarl.Tests
             NotificationApiTests.Osd((int)OSDNotificationCodes.Closed, SnarlGlobals.NotificationRoster.Notifications.Find(n => n.Token == token));
         }
 
-        private static string Key(string password, string salt = "0A1B2C3D")
+        private static string Key(string password, string salt = "0A1B2C3D", string hash = "SHA256")
         {
-            return new KeyGenerator("SHA256", password, Melon.Crypto.CryptoHelpers.ConvertFromHexEncodedString(salt)).ToString();
+            return new KeyGenerator(hash, password, Melon.Crypto.CryptoHelpers.ConvertFromHexEncodedString(salt)).ToString();
+        }
+
+        // " AES:<iv>" and the body encrypted as a sender does: the key is SHA512 of password and salt, cut to the 32 bytes AES-256 takes
+        private static string AesBody(string body, string password, string salt = "0A1B2C3D")
+        {
+            using (var aes = new AesManaged())
+            {
+                aes.Key = SHA512.Create().ComputeHash(Encoding.UTF8.GetBytes(password).Concat(Melon.Crypto.CryptoHelpers.ConvertFromHexEncodedString(salt)).ToArray()).Take(32).ToArray();
+                byte[] b = Encoding.UTF8.GetBytes(body);
+                return " AES:" + BitConverter.ToString(aes.IV).Replace("-", "") + "\r\n" + BitConverter.ToString(aes.CreateEncryptor().TransformFinalBlock(b, 0, b.Length)).Replace("-", "");
+            }
         }
 
         [Fact]
@@ -78,6 +93,20 @@ namespace Snarl.Tests
             Assert.StartsWith("SNP/1.1/0/SUCCESS/", Send("snp1", "type=SNP#?version=1.1#?action=version\r\n", "\r\n"));
             Assert.Equal("SNP/1.1/102/UNKNOWNCOMMAND\r\n", Send("snp1", "type=SNP#?version=1.1#?action=explode#?app=test/snp1\r\n", "\r\n"));
             Assert.Equal("SNP/1.1/113/UNSUPPORTEDVERSION\r\n", Send("snp1", "type=SNP#?version=4.2#?action=hello\r\n", "\r\n"));
+
+            // regional settings with a decimal comma read the version as sent
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Transport snp1;
+                SnarlGlobals.NetworkRoster.GetTransport("snp1", out snp1);
+                Assert.Equal(SnarlSupport.SnarlStatusCodes.Success, snp1.DecodeMessage(new MessageInfo(MessageTypes.Request, "type=SNP#?version=1.1#?action=version\r\n", "")).StatusCode);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -184,6 +213,9 @@ namespace Snarl.Tests
                 Assert.StartsWith("SNP/3.1 SUCCESS\r\n", notify(Key("secret")));
                 Assert.Contains("error-name: AuthenticationFailure", notify(Key("wrong")));
                 Assert.Contains("error-name: HashTypeMismatch", notify(""));
+                Assert.StartsWith("SNP/3.1 SUCCESS\r\n", Send("snp31", "SNP/3.1 REGISTER " + Key("secret") + "\r\napp-sig: test/aes\r\ntitle: Aes app\r\nEND\r\n", "END\r\n"));
+                Assert.StartsWith("SNP/3.1 SUCCESS\r\n", Send("snp31", "SNP/3.1 NOTIFY " + Key("secret", hash: "SHA512") + AesBody("app-sig: test/aes\ntitle: Snp31Aes\n", "secret") + "\r\nEND\r\n", "END\r\n"));
+                Shown("Snp31Aes");
             }
             finally
             {
@@ -309,6 +341,74 @@ namespace Snarl.Tests
             Assert.Throws<SocketException>(() => Send(port, "SNP#?version=2.0&action=version\r\n"));
             _snarl.Get("/network/listeners/" + guid + "/delete");
             Assert.DoesNotContain(guid, File.ReadAllText(Path.Combine(_snarl.SettingsFolder, "settings.json")));
+        }
+
+        [Fact]
+        public void CommsChannelReadsUtf8SplitBetweenReadsAndClosesWithNoHandlerAttached()
+        {
+            Transport snp2;
+            SnarlGlobals.NetworkRoster.GetTransport("snp2", out snp2);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+                var got = new TaskCompletionSource<string>();
+                new CommsChannel(listener.AcceptSocket(), snp2).DataReceived += d => got.TrySetResult(d);
+                // the two bytes of the é fall either side of the channel's 1024-byte read
+                byte[] b = Encoding.UTF8.GetBytes(new string('a', 1023) + "é\n");
+                client.GetStream().Write(b, 0, 1024);
+                Thread.Sleep(200);
+                client.GetStream().Write(b, 1024, b.Length - 1024);
+                Assert.True(got.Task.Wait(10000));
+                Assert.EndsWith("aé\n", got.Task.Result);
+                // no one listens for Disconnected
+                client.Close();
+                Thread.Sleep(500);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        // a listener whose reply waits until the client has reset the connection
+        private class LateReplier : AsyncListener
+        {
+            public readonly ManualResetEvent Asked = new ManualResetEvent(false), Gone = new ManualResetEvent(false);
+
+            public LateReplier(int port) : base(port) { }
+
+            public override string ProcessContent(string content)
+            {
+                Asked.Set();
+                Gone.WaitOne(10000);
+                return "late\r\n";
+            }
+        }
+
+        [Fact]
+        public void AsyncListenerDropsAClientThatResetsBeforeTheReply()
+        {
+            var l = new LateReplier(SnarlFixture.FreePort());
+            Assert.True(l.Start());
+            try
+            {
+                var c = new TcpClient("127.0.0.1", l.Port);
+                c.GetStream().Write(Encoding.UTF8.GetBytes("hi"), 0, 2);
+                Assert.True(l.Asked.WaitOne(10000));
+                c.LingerState = new LingerOption(true, 0);
+                c.Close();
+                Thread.Sleep(200);
+                l.Gone.Set();
+                for (int i = 0; i < 50 && l.Connections.Count > 0; i++)
+                    Thread.Sleep(100);
+                Assert.Empty(l.Connections);
+            }
+            finally
+            {
+                l.Stop();
+            }
         }
     }
 }
