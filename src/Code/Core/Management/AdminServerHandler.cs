@@ -276,10 +276,10 @@ namespace Snarl50
 
 
 
-		// The icons the pages link to: Snarl's own (program folder), those it writes (temp folder), and those apps and notifications name
+		// The icons the pages link to: Snarl's own (program folder, unknown-app and anonymous icons), and those apps, events and notifications name
 		private static bool isLinkedIcon( string file )
 		{
-			return isInside( FilesAndFolders.GetCurrentDirectory(), file ) || isInside( FilesAndFolders.GetTempFolderPath(), file ) ||
+			return isInside( FilesAndFolders.GetCurrentDirectory(), file ) || file == SnarlGlobals.InternalSettings.UnknownAppIconPath || file == SnarlGlobals.InternalSettings.AnonymousAppIconPath ||
 				SnarlGlobals.AppRoster.AppsList.Exists( a => a.Icon == file || a.Events.Exists( e => e.adminIcon == file ) ) ||
 				SnarlGlobals.NotificationHistory.Items.Exists( h => h.Notification.IconPrivate == file );
 		}
