@@ -213,7 +213,7 @@ namespace Snarl50
                 string preset = parameters["osd_preset"];
                 string presetFolder = FilesAndFolders.MakeSafePath(this._presetPath);
                 string presetFile = presetFolder + preset;
-                if (!isInsideFolder(presetFolder, presetFile))
+                if (!FilesAndFolders.IsInsideFolder(presetFolder, presetFile))
                 {
                     throw new UnauthorizedAccessException("preset is not in the presets folder");
                 }
@@ -237,13 +237,6 @@ namespace Snarl50
                 SnarlGlobals.Debug(String.Format("NotificationRoster.GuiSelectPreset(): error parsing '{0}': {1}", args, ee.Message));
             }
             return new HtmlContent("<h2>Loading settings...", "/settings/osd", HtmlContent.HttpStatusCodes.Success);
-        }
-
-        private static bool isInsideFolder(string folder, string path)
-        {
-            string root = Path.GetFullPath(String.IsNullOrEmpty(folder) ? "." : folder)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         //----------------------------------------------------------------------

@@ -169,7 +169,7 @@ namespace syvodex.HttpServer
 					localPath = url;
 			}
 
-			if (!System.IO.File.Exists(localPath) || !IsInside(FilesAndFolders.GetCurrentDirectory(), localPath))
+			if (!System.IO.File.Exists(localPath) || !FilesAndFolders.IsInsideFolder(FilesAndFolders.GetCurrentDirectory(), localPath))
 				localPath = pathToMissingFileIcon;
 
 			if (localPath != "")
@@ -192,13 +192,6 @@ namespace syvodex.HttpServer
 				}
 			}
 			return retVal;
-		}
-
-		// true where the path, with "\" as a separator too, lies in the folder
-		internal static bool IsInside(string folder, string path)
-		{
-			return System.IO.Path.GetFullPath(path.Replace('\\', System.IO.Path.DirectorySeparatorChar)).StartsWith(
-				FilesAndFolders.MakeSafePath(System.IO.Path.GetFullPath(folder.Replace('\\', System.IO.Path.DirectorySeparatorChar))));
 		}
 	}
 
@@ -451,7 +444,7 @@ namespace syvodex.HttpServer
 			if (!System.IO.Path.IsPathRooted(path))
 				path = FilesAndFolders.MakeSafePath(_rootPath) + path;
 
-			if (!HttpServer3.IsInside(_rootPath, path))
+			if (!FilesAndFolders.IsInsideFolder(_rootPath, path))
 				path = "";
 
 			bool retVal = false;

@@ -223,8 +223,8 @@ namespace Snarl50.Transports
 							if (b.Entries[0].Name == "Identifier" && i + 1 < blocks.Length)
 							{
 								// the resource is kept inside the temp folder
-								string filename = System.IO.Path.GetFullPath(System.IO.Path.GetTempPath() + "gntp-" + b.Entries[0].Value + ".png");
-								if (filename.StartsWith(System.IO.Path.GetFullPath(System.IO.Path.GetTempPath())))
+								string filename = System.IO.Path.GetTempPath() + "gntp-" + b.Entries[0].Value + ".png";
+								if (Melon.FilesAndFolders.IsInsideFolder(System.IO.Path.GetTempPath(), filename))
 									System.IO.File.WriteAllBytes(filename, Encoding.Default.GetBytes(blocks[i + 1]));
 								i++;
 							}

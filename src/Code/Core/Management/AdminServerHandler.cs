@@ -263,15 +263,7 @@ namespace Snarl50
 		// The file in the folder, or the missing icon where the file's path leaves the folder
 		private static string inside( string folder, string file )
 		{
-			return isInside( folder, folder + file ) ? folder + file : FilesAndFolders.GetCurrentDirectory() + "webserver\\missing.png";
-		}
-
-
-
-		private static bool isInside( string folder, string file )
-		{
-			// "\" separates folders here too, as the file calls read it
-			return Path.GetFullPath( file.Replace( '\\', Path.DirectorySeparatorChar ) ).StartsWith( Path.GetFullPath( folder.Replace( '\\', Path.DirectorySeparatorChar ) ) );
+			return FilesAndFolders.IsInsideFolder( folder, folder + file ) ? folder + file : FilesAndFolders.GetCurrentDirectory() + "webserver\\missing.png";
 		}
 
 
@@ -279,7 +271,7 @@ namespace Snarl50
 		// The icons the pages link to: Snarl's own (program folder, unknown-app and anonymous icons), and those apps, events and notifications name
 		private static bool isLinkedIcon( string file )
 		{
-			return isInside( FilesAndFolders.GetCurrentDirectory(), file ) || file == SnarlGlobals.InternalSettings.UnknownAppIconPath || file == SnarlGlobals.InternalSettings.AnonymousAppIconPath ||
+			return FilesAndFolders.IsInsideFolder( FilesAndFolders.GetCurrentDirectory(), file ) || file == SnarlGlobals.InternalSettings.UnknownAppIconPath || file == SnarlGlobals.InternalSettings.AnonymousAppIconPath ||
 				SnarlGlobals.AppRoster.AppsList.Exists( a => a.Icon == file || a.Events.Exists( e => e.adminIcon == file ) ) ||
 				SnarlGlobals.NotificationHistory.Items.Exists( h => h.Notification.IconPrivate == file );
 		}
