@@ -16,7 +16,7 @@ namespace Snarl50
 		public SnarlStatusCodes StatusCode = SnarlStatusCodes.NotInitialised;
 		public string ErrorHint = "";
 		public List<string> Requests = new List<string>();
-		public Dictionary<string, string> Data2 = new Dictionary<string, string>();
+		public Dictionary<string, string> Data = new Dictionary<string, string>();
 		public string KeyHash = "";
 		public string Salt = "";
 		public HashTypes HashType = HashTypes.None;
@@ -41,15 +41,15 @@ namespace Snarl50
 		public void Add(Entry entry)
 		{
 			// adds a new key-value pair to the request data
-			Data2.Add(entry.Key, entry.Value);
+			Data.Add(entry.Key, entry.Value);
 		}
 
 		public string GetValue(string key, string alt = "")
 		{
 			// returns the value of 'key', or 'alt' if not found
-			if (!Data2.ContainsKey(key))
+			if (!Data.ContainsKey(key))
 				return alt;
-			return Data2[key];
+			return Data[key];
 		}
 
 		public string KeyTypeHashAndSalt

@@ -224,7 +224,7 @@ namespace Snarl50.Transports
 				case "SUCCESS":
 					ex.MessageType = MessageTypes.SuccessResponse;
 					foreach (Entry e in blocks.SelectMany(b => b))
-						if (e.Key.StartsWith("x-") || e.Key.StartsWith("data-")) ex.Data2[e.Key] = e.Value;
+						if (e.Key.StartsWith("x-") || e.Key.StartsWith("data-")) ex.Data[e.Key] = e.Value;
 					break;
 
 				case "FAILED":

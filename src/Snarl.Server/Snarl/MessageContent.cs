@@ -62,7 +62,7 @@ namespace Snarl50 {
             this.StatusCode = decodedMessage.StatusCode;
             this.Hint = decodedMessage.ErrorHint;
             // fill our dictionary...
-            foreach (KeyValuePair<string, string> kvp in decodedMessage.Data2) {
+            foreach (KeyValuePair<string, string> kvp in decodedMessage.Data) {
                 this.Add(kvp.Key, kvp.Value);
             }
         }
