@@ -78,7 +78,7 @@ namespace Snarl50
             reg = new Request(SnarlGlobals.Version.Win32IPCVersion);
 
 
-            reg.Add("app-sig", SpecialSignatures.SubscriptonManager);
+            reg.Add("app-sig", SpecialSignatures.SubscriptionManager);
             reg.Add("app-title", "Subscription Manager");
             reg.Add("password", SnarlGlobals.SubsManagerAppPassword);
             reg.Add("icon", System.IO.Directory.GetCurrentDirectory() + @"\etc\icons\subsmgr.png");

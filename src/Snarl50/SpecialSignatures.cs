@@ -10,7 +10,7 @@ namespace Snarl50
             }
         }
 
-        public static string SubscriptonManager
+        public static string SubscriptionManager
         {
             get
             {

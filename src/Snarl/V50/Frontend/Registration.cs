@@ -241,7 +241,7 @@ namespace Snarl50
         /// True if the application registered with a password.
         /// </summary>
         public bool IsSecure { get { return Password != string.Empty; } }
-        public bool IsProtected { get { return _settingsPack.Signature == SpecialSignatures.Snarl || _settingsPack.Signature == SpecialSignatures.SubscriptonManager; } }
+        public bool IsProtected { get { return _settingsPack.Signature == SpecialSignatures.Snarl || _settingsPack.Signature == SpecialSignatures.SubscriptionManager; } }
         public bool IsComputer { get { return Type == RegistrationTypes.Computer; } }
         /// <summary>
         /// Date/time of first application registration with Snarl
