@@ -248,8 +248,8 @@ namespace Snarl50
         {
             var parameters = new Dictionary<string, string>();
             var fonts = new Dictionary<string, List<string>>();
-            string[] args2 = args.Split(new char[] { '&' });
-            foreach (string arg in args2)
+            string[] pairs = args.Split(new char[] { '&' });
+            foreach (string arg in pairs)
             {
                 KeyValuePair<string,string> kv = Formatting.SplitPair(arg, '=');
                 if (kv.Key == "title-font" || kv.Key == "text-font")
@@ -732,8 +732,7 @@ namespace Snarl50
             SnarlResult result = this.Find(guid, password, out target);
             if (target != null)
             {
-                SnarlStatusCodes code = (SnarlStatusCodes)OSD.Send("xn?guid=" + target.PrivateGuid, (int)SnarlGlobals.mainWindow.hWnd);
-                result.StatusCode = code;
+                result.StatusCode = (SnarlStatusCodes)OSD.Send("xn?guid=" + target.PrivateGuid, (int)SnarlGlobals.mainWindow.hWnd);
             }
             return result;
         }
@@ -743,8 +742,7 @@ namespace Snarl50
             SnarlResult result = this.Find(appId, uid, password, out target);
             if (target != null)
             {
-                SnarlStatusCodes code = (SnarlStatusCodes)OSD.Send("xn?guid=" + target.PrivateGuid, (int)SnarlGlobals.mainWindow.hWnd);
-                result.StatusCode = code;
+                result.StatusCode = (SnarlStatusCodes)OSD.Send("xn?guid=" + target.PrivateGuid, (int)SnarlGlobals.mainWindow.hWnd);
             }
             return result;
         }
@@ -803,7 +801,7 @@ namespace Snarl50
             Notification n = this._notifications.Find(r => r.Token == token);
             if (n != null)
             {
-                n.HandleCallback(OSD.CovertToStatusCode(callback), extra);
+                n.HandleCallback(OSD.ConvertToStatusCode(callback), extra);
             }
         }
     }

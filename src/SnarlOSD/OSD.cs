@@ -91,7 +91,7 @@ namespace SnarlOSD
 			return res;
 		}
 
-		public static SnarlSupport.SnarlStatusCodes CovertToStatusCode(OSDNotificationCodes code)
+		public static SnarlSupport.SnarlStatusCodes ConvertToStatusCode(OSDNotificationCodes code)
 		{
 			int c = (int)code;
 			c = (c - R5_BOOSTER - 1024 + 300);
