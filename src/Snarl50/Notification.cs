@@ -128,7 +128,7 @@ namespace Snarl50
             _c_sb.AppendFormat("title={0}&", General.MakeSnarlFriendly(this._event.Name));
             _c_sb.AppendFormat("text={0}&", String.Format("{0} new notification{1}", _event.CountMissed, _event.CountMissed == 1 ? "" : "s"));
             _c_sb.AppendFormat("icon={0}&", General.MakeSnarlFriendly(_app.Icon));
-            _c_sb.AppendFormat("flags={0}&", 16384u.ToString());
+            _c_sb.AppendFormat("flags={0}&", ((uint)SnarlOSD.OSDNotificationFlags.Coalesced).ToString());
             _c_sb.AppendFormat("callback-label=View");
 
             SnarlOSD.OSD.Send(_c_sb.ToString(), (int)SnarlGlobals.mainWindow.hWnd);
@@ -330,8 +330,7 @@ namespace Snarl50
         {
             _isActive = false;
 
-            SnarlStatusCodes result = (SnarlStatusCodes) SnarlOSD.OSD.Send("xn?guid=" + _private.PrivateGuid, (int)SnarlGlobals.mainWindow.hWnd);
-            return result;
+            return (SnarlStatusCodes) SnarlOSD.OSD.Send("xn?guid=" + _private.PrivateGuid, (int)SnarlGlobals.mainWindow.hWnd);
         }
 
         public List<Action> Actions
@@ -346,17 +345,17 @@ namespace Snarl50
             // as well as newer versions sending "action-x-label=y", etc
             //
 
-            List<string> l = new List<string>();
+            List<string> legacyActions = new List<string>();
 
             foreach (Entry e in request.ContentUseWithCare)
             {
                 if (e.Key == "action")
                 {
-                    l.Add(e.Value);
+                    legacyActions.Add(e.Value);
                 }
             }
 
-            List<string> a = new List<string>();
+            List<string> actionIds = new List<string>();
 
             string key;
             foreach (Entry e in request.ContentUseWithCare)
@@ -373,32 +372,32 @@ namespace Snarl50
                     {
                     }
 
-                    if (key != "" && !a.Contains(key)) a.Add(key);
+                    if (key != "" && !actionIds.Contains(key)) actionIds.Add(key);
                 }
             }
 
-            if ((a.Count + l.Count) == 0) return;
+            if ((actionIds.Count + legacyActions.Count) == 0) return;
 
             _actions = new List<Action>();
 
-            if (a.Count > 0)
+            if (actionIds.Count > 0)
             {
-                Action i;
+                Action action;
 
-                foreach (string s in a)
+                foreach (string s in actionIds)
                 {
-                    i = new Action(
+                    action = new Action(
                         request.SafeGetValue("action-" + s + "-label", ""),
                         request.SafeGetValue("action-" + s + "-callback", ""),
                         request.SafeGetValue("action-" + s + "-args", ""),
                         request.SafeGetValue("action-" + s + "-icon", ""));
 
-                    if (i.IsValid) _actions.Add(i);
+                    if (action.IsValid) _actions.Add(action);
                 }
             }
-            else if (l.Count > 0)
+            else if (legacyActions.Count > 0)
             {
-                foreach (string s in l)
+                foreach (string s in legacyActions)
                 {
                     _actions.Add(new Action(s));
                 }
@@ -964,7 +963,7 @@ namespace Snarl50
                 return new SnarlResult(_result, "Presence");
             }
 
-            SnarlOSD.OSDNotificationFlags _f = (SnarlOSD.OSDNotificationFlags) 0;
+            SnarlOSD.OSDNotificationFlags _f = SnarlOSD.OSDNotificationFlags.None;
 
             if (hasWhenInvoked) _f |= SnarlOSD.OSDNotificationFlags.HasDefaultCallback;
             if (_meta.IsFromRemoteHost) _f |= SnarlOSD.OSDNotificationFlags.ViaNetwork;
