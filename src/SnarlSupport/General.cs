@@ -14,9 +14,7 @@ namespace SnarlSupport
         /// </summary>
         public static string GetPrefixedTempFolderName()
         {
-            string path = Path.GetTempPath().TrimEnd('\\') + "\\snarl-icon-";
-
-            return path;
+            return Path.GetTempPath().TrimEnd('\\') + "\\snarl-icon-";
         }
 
         /// <summary>
@@ -38,20 +36,12 @@ namespace SnarlSupport
         /// </summary>
         public static SnarlStatusCodes ConvertStatus(StatusCodes statusCode)
         {
-            int test = (int)statusCode;
-            int test2 = -test;
-
-            return (SnarlStatusCodes)test2;
+            return (SnarlStatusCodes)(-(int)statusCode);
         }
 
         public static string StatusName(SnarlStatusCodes statusCode)
         {
-            int test = (int)statusCode;
-            int test2 = Math.Abs(test);
-
-            StatusCodes sc = (StatusCodes)test2;
-
-            return sc.ToString();
+            return ((StatusCodes)Math.Abs((int)statusCode)).ToString();
         }
 
         public static string GenericErrorHint(SnarlStatusCodes statusCode)
