@@ -50,7 +50,7 @@ namespace Snarl50
 
 		public static HtmlContent SavingSettingsResponse(string redirectUrl)
 		{
-			return new HtmlContent("<h2>Saving settings...</h2>", redirectUrl, 200);
+			return new HtmlContent("<h2>Saving settings...</h2>", redirectUrl, HtmlContent.HttpStatusCodes.Success);
 		}
 
 		public static HtmlContent ErrorResponse(AdminServerErrors error, string specificDetails = "", string redirectUrl = "")
@@ -62,7 +62,7 @@ namespace Snarl50
 			if (specificDetails != "")
 				retVal.AppendFormat("<tr><td class='c'>{0}</td></tr>", specificDetails);
 			retVal.Append("</table></center>");
-			return new HtmlContent(retVal.ToString(), redirectUrl, 200);
+			return new HtmlContent(retVal.ToString(), redirectUrl, HtmlContent.HttpStatusCodes.Success);
 		}
 
 		public static HtmlContent OldCreateErrorResponse(string errorText, string redirectUrl = "")
@@ -71,7 +71,7 @@ namespace Snarl50
 			retVal.Append("<h2>Request failed</h2><p><font class='bad'><b>");
 			retVal.Append(errorText);
 			retVal.Append("</b></font></p>");
-			return new HtmlContent(retVal.ToString(), redirectUrl, 200);
+			return new HtmlContent(retVal.ToString(), redirectUrl, HtmlContent.HttpStatusCodes.Success);
 		}
 	}
 }
