@@ -575,10 +575,10 @@ namespace Snarl50
             // do *NOT* to a recursive call with what we extract because this could in theory then
             // chain off into a loop if someone decides it suits them to do something stupid
             else if (value.IndexOf(',') > -1) {
-                string[] cheese = value.Split(new char[] { ',' }, 2);
+                string[] parts = value.Split(new char[] { ',' }, 2);
 
-                if (cheese.Length == 2) {
-                    string fname = Melon.Drawing.Images.ExtractIconToTempFolder(cheese[0], Melon.Goodies.StringToNumber(cheese[1], 0), true);
+                if (parts.Length == 2) {
+                    string fname = Melon.Drawing.Images.ExtractIconToTempFolder(parts[0], Melon.Goodies.StringToNumber(parts[1], 0), true);
                     if (fname != "") {
                         rv.Add(IconTypes.File, fname);
                     }
@@ -631,10 +631,10 @@ namespace Snarl50
         {
             IconTypes t = IconTypes.Unknown;
 
-            KeyValuePair<string, string> list = Melon.Formatting.SplitPair(key, '-');
+            KeyValuePair<string, string> pair = Melon.Formatting.SplitPair(key, '-');
 
-            if (list.Key == "icon") {
-                if (Enum.TryParse<IconTypes>(list.Value, true, out t) == false) {
+            if (pair.Key == "icon") {
+                if (Enum.TryParse<IconTypes>(pair.Value, true, out t) == false) {
                     t = IconTypes.Unknown;
                 }
             }
