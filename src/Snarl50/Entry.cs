@@ -25,19 +25,19 @@ namespace Snarl50
 		// converts an HTTP Headeritem in the format "x-foo: y-bar"
 		public Entry(string headerItem, bool useFirst)
 		{
-			var br = headerItem.IndexOf(": ");
-			if(br > 0)
+			var separator = headerItem.IndexOf(": ");
+			if(separator > 0)
 			{
-				_key = headerItem.Substring(0, br);
-				_value = headerItem.Substring(br + 2);
+				_key = headerItem.Substring(0, separator);
+				_value = headerItem.Substring(separator + 2);
 			}
 		}
 
 		public Entry(string keyAndValue)
 		{
-			var p = Lists.SplitEntry(keyAndValue);
-			_key = p.Key.Replace("%3d", "=");
-			_value = p.Value.Replace("%3d", "=");
+			var pair = Lists.SplitEntry(keyAndValue);
+			_key = pair.Key.Replace("%3d", "=");
+			_value = pair.Value.Replace("%3d", "=");
 		}
 
 		public string Key { get { return _key; } }

@@ -33,14 +33,14 @@ namespace Snarl50
 
             if (notification != null)
             {
-                foreach (Entry _e in _notification.Request.ContentUseWithCare)
+                foreach (Entry entry in _notification.Request.ContentUseWithCare)
                 {
-                    if (_e.Key.StartsWith("data-")) _data.Add(_e.Key, _e.Value);
+                    if (entry.Key.StartsWith("data-")) _data.Add(entry.Key, entry.Value);
                 }
 
-                foreach (Entry _e in _notification.Request.ContentUseWithCare)
+                foreach (Entry entry in _notification.Request.ContentUseWithCare)
                 {
-                    if (_e.Key.StartsWith("x-")) _xData.Add(_e.Key, _e.Value);
+                    if (entry.Key.StartsWith("x-")) _xData.Add(entry.Key, entry.Value);
                 }
             }
         }
@@ -74,7 +74,7 @@ namespace Snarl50
         {
             _command = command;
 
-            if (((int)result) > 0)
+            if (result > 0)
             {
                 _result = SnarlStatusCodes.Success;
                 _data = (int)result;

@@ -16,9 +16,9 @@ namespace Snarl50.Objects {
 	    }
 
 	    public string ValueOf(string key,string alt = "") {
-		    string a = alt;
-            if (ContainsKey(key)) a = this[key];
-            return a;
+		    string value = alt;
+            if (ContainsKey(key)) value = this[key];
+            return value;
         }
 
         public void UpdateFrom(object o) {
