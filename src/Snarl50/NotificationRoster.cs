@@ -168,8 +168,7 @@ namespace Snarl50
                         preset = Newtonsoft.Json.JsonConvert.DeserializeObject<OsdPresetPack>(json);
                         if (!String.IsNullOrEmpty(preset.Name))
                         {
-                            string n = String.Format("{0}", preset.Name);
-                            opz.Add(n + "=" + Path.GetFileName(file));
+                            opz.Add(preset.Name + "=" + Path.GetFileName(file));
                             count++;
                         }
                     }
