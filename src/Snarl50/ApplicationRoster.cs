@@ -242,9 +242,9 @@ namespace Snarl50
 
             SnarlResult output = new SnarlResult();
 
-            Registration temp = _appsList.Find(r => r.Signature == request.AppSignature);
+            Registration existing = _appsList.Find(r => r.Signature == request.AppSignature);
 
-            if (temp != null) try { app = temp as App; } catch (Exception) { }
+            if (existing != null) try { app = existing as App; } catch (Exception) { }
 
             if (app == null)
             {
