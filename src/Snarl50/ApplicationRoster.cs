@@ -78,7 +78,7 @@ namespace Snarl50
             reg = new Request(SnarlGlobals.Version.Win32IPCVersion);
 
 
-            reg.Add("app-sig", SpecialSignatures.SubscriptonManager);
+            reg.Add("app-sig", SpecialSignatures.SubscriptionManager);
             reg.Add("app-title", "Subscription Manager");
             reg.Add("password", SnarlGlobals.SubsManagerAppPassword);
             reg.Add("icon", System.IO.Directory.GetCurrentDirectory() + @"\etc\icons\subsmgr.png");
@@ -242,9 +242,9 @@ namespace Snarl50
 
             SnarlResult output = new SnarlResult();
 
-            Registration temp = _appsList.Find(r => r.Signature == request.AppSignature);
+            Registration existing = _appsList.Find(r => r.Signature == request.AppSignature);
 
-            if (temp != null) try { app = temp as App; } catch (Exception) { }
+            if (existing != null) try { app = existing as App; } catch (Exception) { }
 
             if (app == null)
             {
