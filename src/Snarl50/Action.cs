@@ -99,7 +99,7 @@ namespace Snarl50 {
         }
 
 
-        public string Callback2 {
+        public string Callback {
             get {
                 return _callbackPrefix + ":" + _callbackData;
             }
