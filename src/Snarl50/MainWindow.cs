@@ -22,13 +22,13 @@ namespace Snarl50
 				case WM_COPYDATA:
 					COPYDATASTRUCT copyDataStruct = (COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(COPYDATASTRUCT));
 					var retVal = SnarlSupport.SnarlStatusCodes.NotInitialised;
-					switch (((IntPtr)copyDataStruct.dwData).ToInt32())
+					switch (copyDataStruct.dwData.ToInt32())
 					{
 						case 0:
-							return (IntPtr)(-112);
+							return (IntPtr)(int)SnarlSupport.SnarlStatusCodes.InvalidHeader;
 
 						case 1:
-							return (IntPtr)(-112);
+							return (IntPtr)(int)SnarlSupport.SnarlStatusCodes.InvalidHeader;
 
 						case 2:
 							MResult result;
@@ -43,12 +43,10 @@ namespace Snarl50
 								else
 									result = MResult.NotImplemented;
 							}
-							uint res = (UInt32)result;
-							int resInt = Formatting.UIntToInt(res);
-							return (IntPtr)resInt;
+							return (IntPtr)Formatting.UIntToInt((uint)result);
 
 						case 3:
-							return (IntPtr)(-112);
+							return (IntPtr)(int)SnarlSupport.SnarlStatusCodes.InvalidHeader;
 
 						// WIN32 IPC V1.0 / Snarl 3.1
 						case 0x534E4C02:
@@ -79,7 +77,7 @@ namespace Snarl50
 					}
 
 				default:
-					if ((msg > (uint)1064) && (msg < (uint)1074))
+					if ((msg > 1064) && (msg < 1074))
 					{
 						SnarlGlobals.NotificationRoster.HandleOSDCallback((SnarlOSD.OSDNotificationCodes)msg, (int)lParam, (int)wParam);
 						return IntPtr.Zero;
