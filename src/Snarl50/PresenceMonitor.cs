@@ -217,13 +217,13 @@ namespace Snarl50
 
         private string getWindowProcessName(IntPtr hWnd)
         {
-            uint test;
+            uint processId;
 
-            GetWindowThreadProcessId(hWnd, out test);
+            GetWindowThreadProcessId(hWnd, out processId);
 
             try
             {
-                Process p = Process.GetProcessById((int)test);
+                Process p = Process.GetProcessById((int)processId);
 
                 return p.ProcessName;
             }
@@ -263,31 +263,31 @@ namespace Snarl50
 		/// </summary>
 		private void _idleTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
-            bool stuff;
+            bool detected;
 
             // do we want to check for foreground app fullscreen?
             if (SnarlGlobals.MasterSettings.Config.Presence.BusyWhenFullScreenAppRunning)
             {
-                stuff = isForegroundWindowFullScreen(null);
+                detected = isForegroundWindowFullScreen(null);
 
-                if (stuff != TestPresence(PresenceFlags.BusyFullScreenApp))
+                if (detected != TestPresence(PresenceFlags.BusyFullScreenApp))
                 {
-                    if (stuff)
+                    if (detected)
                         AddPresence(PresenceFlags.BusyFullScreenApp);
                     else
                         RemovePresence(PresenceFlags.BusyFullScreenApp);
-                } // if stuff
+                } // if detected
             } // if BusyWhenFullScreenAppRunning
 
 			// do we want to check for screensaver?
 			if (SnarlGlobals.MasterSettings.Config.Presence.AwayWhenScreensaverRunning)
 			{
 				// get screensaver state
-                stuff = Melon.Win32.ScreensaverRunning;
+                detected = Melon.Win32.ScreensaverRunning;
 
-                if (stuff != TestPresence(PresenceFlags.AwayScreensaverActive))
+                if (detected != TestPresence(PresenceFlags.AwayScreensaverActive))
                 {
-                    if (stuff)
+                    if (detected)
                         AddPresence(PresenceFlags.AwayScreensaverActive);
                     else
                         RemovePresence(PresenceFlags.AwayScreensaverActive);
@@ -299,11 +299,11 @@ namespace Snarl50
 
             if (inactivity > 0)
             {
-                stuff = Melon.Win32.IdleTime.TotalMinutes > inactivity;
+                detected = Melon.Win32.IdleTime.TotalMinutes > inactivity;
 
-                if (stuff != TestPresence(PresenceFlags.AwayUserIdle))
+                if (detected != TestPresence(PresenceFlags.AwayUserIdle))
                 {
-                    if (stuff)
+                    if (detected)
                         AddPresence(PresenceFlags.AwayUserIdle);
                     else
                         RemovePresence(PresenceFlags.AwayUserIdle);
