@@ -14,21 +14,21 @@ namespace Melon.Encoders
 		/// <returns>Absolute path to the written file, or an empty string</returns>
 		public static string WriteToTempFolder(string base64)
 		{
-			var data = string.Empty;
+			var file = string.Empty;
 
 			try
 			{
 				var binary = Convert.FromBase64String(base64);
 
-				var path = Path.GetTempPath().TrimEnd('\\');
-				data = path + "\\s-" + Guid.NewGuid().ToString() + ".b64";
+				var folder = Path.GetTempPath().TrimEnd('\\');
+				file = folder + "\\s-" + Guid.NewGuid().ToString() + ".b64";
 
-				File.WriteAllBytes(data, binary);
+				File.WriteAllBytes(file, binary);
 			}
 			catch (Exception ex)
 			{}
 
-			return data;
+			return file;
 		}
 	}
 }

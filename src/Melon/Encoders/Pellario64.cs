@@ -56,9 +56,8 @@ namespace Melon.Encoders
 		{
 			Trace.WriteLine("saving to " + filename);
 			var bytes = System.Text.Encoding.ASCII.GetBytes(binary);
-			var path = filename;
-			File.WriteAllBytes(path, bytes);
-			return path;
+			File.WriteAllBytes(filename, bytes);
+			return filename;
 		}
 
 		public static string WritePellario64ToFile(string pellario64, string path)
