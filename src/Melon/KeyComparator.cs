@@ -47,32 +47,32 @@ namespace Melon
             }
 
             _why = KeyCompareFailures.InvalidKeyHashAndSalt;
-            string[] kp1 = typeKeyHashAndSalt.Split(new char[] { ':' });
-            if (kp1.Length != 2)
+            string[] algorithmAndKeySalt = typeKeyHashAndSalt.Split(new char[] { ':' });
+            if (algorithmAndKeySalt.Length != 2)
             {
                 return;
             }
-            string[] kp2 = kp1[1].Split(new char[] { '.' });
-            if (kp2.Length != 2)
+            string[] keyAndSalt = algorithmAndKeySalt[1].Split(new char[] { '.' });
+            if (keyAndSalt.Length != 2)
             {
                 // We need 2 parts.
                 return;
             }
 
             _why = KeyCompareFailures.InvalidKeyHash;
-            if (String.IsNullOrEmpty(kp2[0]))
+            if (String.IsNullOrEmpty(keyAndSalt[0]))
             {
                 return;
             }
             _why = KeyCompareFailures.InvalidSalt;
-            if (String.IsNullOrEmpty(kp2[1]) || kp2[1].Length % 2 != 0 || !kp2[1].All(Uri.IsHexDigit))
+            if (String.IsNullOrEmpty(keyAndSalt[1]) || keyAndSalt[1].Length % 2 != 0 || !keyAndSalt[1].All(Uri.IsHexDigit))
             {
                 return;
             }
 
             // All valid; store key for comparison and check
-            _expectedKey = kp2[0];
-            KeyGenerator kgen = new KeyGenerator(kp1[0], password, _stringToByteArray(kp2[1]));
+            _expectedKey = keyAndSalt[0];
+            KeyGenerator kgen = new KeyGenerator(algorithmAndKeySalt[0], password, _stringToByteArray(keyAndSalt[1]));
             _isValid = kgen.IsValid;
             _why = kgen.Why;
 

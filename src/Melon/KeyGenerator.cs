@@ -34,13 +34,13 @@ namespace Melon {
                 return;
             }
 
-            byte[] _byteArrayPassword = System.Text.Encoding.UTF8.GetBytes(password);
+            byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(password);
 
             _salt = toHexString(salt);
 
-            byte[] pwAndSalt = new byte[_byteArrayPassword.Length + salt.Length];
-            Buffer.BlockCopy(_byteArrayPassword, 0, pwAndSalt, 0, _byteArrayPassword.Length);
-            Buffer.BlockCopy(salt, 0, pwAndSalt, _byteArrayPassword.Length, salt.Length);
+            byte[] pwAndSalt = new byte[passwordBytes.Length + salt.Length];
+            Buffer.BlockCopy(passwordBytes, 0, pwAndSalt, 0, passwordBytes.Length);
+            Buffer.BlockCopy(salt, 0, pwAndSalt, passwordBytes.Length, salt.Length);
 
             _why = KeyCompareFailures.NoFailure;
 
