@@ -22,7 +22,7 @@ namespace Snarl50
 			if (!String.IsNullOrEmpty(iniPath))
 			{
 				FileInfo fi = new FileInfo(iniPath);
-				_path = fi.FullName.ToString();
+				_path = fi.FullName;
 			}
 		}
 
@@ -84,7 +84,7 @@ namespace Snarl50
 
 			List<string> strings = new List<string>();
 
-			foreach (string section in decode.ToString().Split(new char[] { '\0' }))
+			foreach (string section in decode.Split(new char[] { '\0' }))
 			{
 				if (section != string.Empty) strings.Add(section);
 			}
@@ -108,7 +108,7 @@ namespace Snarl50
 			Dictionary<string, string> strings = new Dictionary<string, string>();
 
 			int sep;
-			foreach (string content in decode.ToString().Split(new char[] { '\0' }))
+			foreach (string content in decode.Split(new char[] { '\0' }))
 			{
 				if (content != string.Empty)
 				{
