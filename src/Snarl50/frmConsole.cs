@@ -329,10 +329,10 @@ namespace Snarl50
             switch (args[0])
             {
                 case "apps":
-                    List<string> xlist = monitorBuildAppsList();
-                    foreach (string xitem in xlist)
+                    List<string> appNames = monitorBuildAppsList();
+                    foreach (string appName in appNames)
                     {
-                        output(String.Format("\r\n{0} {1}", n.ToString(), xitem));
+                        output(String.Format("\r\n{0} {1}", n.ToString(), appName));
                         n++;
                     }
                     output(String.Format("\r\n{0} listed\r\n", n.ToString()));
