@@ -41,7 +41,7 @@ namespace Melon.Crypto
         /// <param name="password"></param>
         /// <param name="algorithm"></param>
         /// <returns></returns>
-        public static string CalculateKeyHashAndSalt2(string password, HashAlgorithms algorithm)
+        public static string CalculateHashAlgorithmKeyAndSalt(string password, HashAlgorithms algorithm)
         {
             string result = CalculateKeyHashAndSalt(password, algorithm.ToString());
             if (result != "")
