@@ -17,7 +17,7 @@ namespace Snarl50.OxideWeb
     {
         Transport _transport;
         Listener _listener;
-        HttpServer3 _server;
+        HttpServer _server;
 
         bool _valid;
 
@@ -45,7 +45,7 @@ namespace Snarl50.OxideWeb
                 prefixes.Add(String.Format("http://+:{0}/", listener.Port.ToString()));
             }
 
-            _server = new HttpServer3(listener.Guid, prefixes);
+            _server = new HttpServer(listener.Guid, prefixes);
             _server.LocalOnly = false; 
 
             _server.HandleRequest += handleRequest;
@@ -70,7 +70,7 @@ namespace Snarl50.OxideWeb
                     prefixes.Add(String.Format("http://localhost:{0}/", listener.Port.ToString()));
                 }
 
-                _server = new HttpServer3(listener.Guid, prefixes);
+                _server = new HttpServer(listener.Guid, prefixes);
                 _server.LocalOnly = true;
 
                 _server.HandleRequest += handleRequest;
@@ -79,7 +79,7 @@ namespace Snarl50.OxideWeb
 
         }
 
-        private void handleRequest(HttpServer3 server, HttpListenerContext context)
+        private void handleRequest(HttpServer server, HttpListenerContext context)
         {
             HttpServerReply reply = null;
             HttpServerRequest request = new HttpServerRequest(context);

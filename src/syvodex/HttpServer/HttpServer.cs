@@ -8,16 +8,16 @@ using Melon;
 
 namespace syvodex.HttpServer
 {
-	public class HttpServer3
+	public class HttpServer
 	{
 		private HttpListener _listener;
 		private string _name;
 		public bool LocalOnly = true;
 
-		public delegate void RequestHandler(HttpServer3 server, HttpListenerContext context);
+		public delegate void RequestHandler(HttpServer server, HttpListenerContext context);
 		public event RequestHandler HandleRequest = null;
 
-		public HttpServer3(string name, List<string> prefixes)
+		public HttpServer(string name, List<string> prefixes)
 		{
 			_name = name;
 			_listener = new HttpListener();
