@@ -25,7 +25,7 @@ namespace Snarl50
 	{
 		public static void HandleRequest( HttpListenerContext request )
 		{
-			string url = request.Request.RawUrl.ToString().TrimStart( new char[] { '/' } );
+			string url = request.Request.RawUrl.TrimStart( new char[] { '/' } );
 			string[] path = url.Split( new char[] { '/' } );
 			Melon.WebHttpUtility.Uri u = new Melon.WebHttpUtility.Uri( request.Request.Url.AbsolutePath, request.Request.Url.Query );
 			HtmlContent response = new HtmlContent( "", "", 200 );

@@ -674,7 +674,7 @@ namespace Snarl50
                 short flags = 0;
                 try
                 {
-                    flags = (short)Math.Abs((short)statusCode);
+                    flags = Math.Abs((short)statusCode);
                 }
                 catch
                 {

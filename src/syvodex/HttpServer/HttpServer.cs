@@ -144,7 +144,7 @@ namespace syvodex.HttpServer
 
 		public void Send404(HttpListenerContext context)
 		{
-			context.Response.StatusCode = (int)404;
+			context.Response.StatusCode = (int)HttpStatusCode.NotFound;
 			context.Response.ContentLength64 = 0;
 		}
 
