@@ -141,7 +141,7 @@ namespace Snarl50
         }
         #endregion
 
-        #region isEqual
+        #region ValidatePassword
         public SnarlResult ValidatePassword(RegistrationMetadata meta)
         {
             string existingPassword = Password;
@@ -649,9 +649,7 @@ namespace Snarl50
         {
             get
             {
-                Event e = _events.Find(r => r.Id == "*");
-
-                return e;
+                return _events.Find(r => r.Id == "*");
             }
         }
 
@@ -939,19 +937,19 @@ namespace Snarl50
 
                 sb.Append("<a name='notifications'><tr><th colspan='4'>Notification History</th></tr></a>");
 
-                int num = 0;
+                int count = 0;
 
                 for (int i = SnarlGlobals.NotificationHistory.Items.Count - 1; i >= 0; i--)
                 {
                     Snarl50.Notification n = SnarlGlobals.NotificationHistory.Items[i].Notification;
                     if (n.App.Signature == this.Signature)
                     {
-                        num++;
+                        count++;
                         sb.AppendFormat("<tr><td width='40px' align='center'>{0}</td><td>{1}</td><td width='25%' align='center'>{2}</td></tr>", n.AdminIcon, n.AdminContent, Goodies.DateTimeToTodayOrYesterday(n.CreatedOn, true));
                     }
                 }
 
-                if (num == 0) return "";
+                if (count == 0) return "";
 
                 sb.Append("</table>");
 
@@ -968,12 +966,12 @@ namespace Snarl50
                 sb.Append("<table>");
 
                 sb.Append("<tr><th colspan='4'>Rules</th></tr>");
-                int num = 0;
+                int count = 0;
                 foreach (Snarl50.Rule r in SnarlGlobals.RulesRoster.Rules)
                 {
                     if (r.Source.AppId == _settingsPack.Guid)
                     {
-                        num++;
+                        count++;
 
                         sb.AppendFormat("<tr><td width='40px' align='center'><a href='/rule/{0}/edit'><img src='{1}' border='0' width='32' height='32'></a></td>", r.Guid, r.Target.Icon);
 
@@ -981,7 +979,7 @@ namespace Snarl50
                         sb.Append("</tr>");
                     }
                 }
-                if (num == 0) return "";
+                if (count == 0) return "";
 
                 sb.Append("</table>");
                 return sb.ToString();
