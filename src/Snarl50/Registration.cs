@@ -1224,7 +1224,7 @@ namespace Snarl50
         }
         #endregion
 
-        public bool SupportsConsole2
+        public bool SupportsConsole
         {
             get
             {
