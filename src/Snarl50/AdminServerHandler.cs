@@ -23,11 +23,11 @@ namespace Snarl50
 
 	public static class AdminServerHandler
 	{
-		public static void HandleRequest( HttpListenerContext request )
+		public static void HandleRequest( HttpListenerContext context )
 		{
-			string url = request.Request.RawUrl.TrimStart( new char[] { '/' } );
+			string url = context.Request.RawUrl.TrimStart( new char[] { '/' } );
 			string[] path = url.Split( new char[] { '/' } );
-			Melon.WebHttpUtility.Uri u = new Melon.WebHttpUtility.Uri( request.Request.Url.AbsolutePath, request.Request.Url.Query );
+			Melon.WebHttpUtility.Uri u = new Melon.WebHttpUtility.Uri( context.Request.Url.AbsolutePath, context.Request.Url.Query );
 			HtmlContent response = new HtmlContent( "", "", 200 );
 
 			switch ( path[ 0 ] )
@@ -40,7 +40,7 @@ namespace Snarl50
 				case "img":
 				case "imx":
 				case "img:ext":
-					sendImage( url, request );
+					sendImage( url, context );
 					return;
 
 				// Regular pages ---------------------------------------------
@@ -186,21 +186,21 @@ namespace Snarl50
 				response = mgmtWelcomePage;
 
 			// Turn it into a byte stream
-			request.Response.StatusCode = response.StatusCode;
+			context.Response.StatusCode = response.StatusCode;
 			switch ( response.StatusCode )
 			{
 				case 204:	// No content
 				case 205:	// Reset content
 				case 304:	// Not modified
-					request.Response.ContentLength64 = 0;
+					context.Response.ContentLength64 = 0;
 					break;
 
 				default:
 					byte[] byte_response = Encoding.UTF8.GetBytes( createResponse( response.Body, response.RedirectURL ) );
 
 					// Send it
-					request.Response.ContentLength64 = byte_response.Length;
-					request.Response.OutputStream.Write( byte_response, 0, byte_response.Length );
+					context.Response.ContentLength64 = byte_response.Length;
+					context.Response.OutputStream.Write( byte_response, 0, byte_response.Length );
 					break;
 			}
 		}
