@@ -46,10 +46,10 @@ namespace Snarl50.OxideWeb
 
 		private string createReply(SnarlResult result)
 		{
-			SnpHttpV1ValueObject quasiRespone = null;
+			SnpHttpV1ValueObject quasiResponse = null;
 			if (result.Success)
-				quasiRespone = new SnpHttpV1ValueObject(result.Token);
-			return (new SnpHttpV1Response(result, quasiRespone)).ToString();
+				quasiResponse = new SnpHttpV1ValueObject(result.Token);
+			return (new SnpHttpV1Response(result, quasiResponse)).ToString();
 		}
 	}
 
