@@ -53,7 +53,7 @@ namespace Snarl50.OxideWeb
             _services.Add(new ForwardsHandler(this));
             _services.Add(new RegistrationsHandler(this));
             _services.Add(new EventsHandler(this));
-            _services.Add(new NotificationsTestHandler(this));            
+            _services.Add(new NotificationsHandler(this));            
 
             _services.Sort(delegate (OxideV2Service x, OxideV2Service y)
             {
@@ -521,9 +521,9 @@ namespace Snarl50.OxideWeb
     }
 
     // test handler for Oxide/Web API
-    public class NotificationsTestHandler : OxideV2Service
+    public class NotificationsHandler : OxideV2Service
     {
-        public NotificationsTestHandler(OxideWebRequestHandler handler) : base("notifications", handler)
+        public NotificationsHandler(OxideWebRequestHandler handler) : base("notifications", handler)
         {
         }
 
