@@ -8,16 +8,16 @@ using Melon;
 
 namespace syvodex.HttpServer
 {
-	public class HttpServer3
+	public class HttpServer
 	{
 		private HttpListener _listener;
 		private string _name;
 		public bool LocalOnly = true;
 
-		public delegate void RequestHandler(HttpServer3 server, HttpListenerContext context);
+		public delegate void RequestHandler(HttpServer server, HttpListenerContext context);
 		public event RequestHandler HandleRequest = null;
 
-		public HttpServer3(string name, List<string> prefixes)
+		public HttpServer(string name, List<string> prefixes)
 		{
 			_name = name;
 			_listener = new HttpListener();
@@ -144,7 +144,7 @@ namespace syvodex.HttpServer
 
 		public void Send404(HttpListenerContext context)
 		{
-			context.Response.StatusCode = (int)404;
+			context.Response.StatusCode = (int)HttpStatusCode.NotFound;
 			context.Response.ContentLength64 = 0;
 		}
 
