@@ -282,25 +282,25 @@ namespace Snarl50
 			if(string.IsNullOrEmpty(message))
 				return new SnarlResult(SnarlStatusCodes.BadPacket, "Transport didn't provide a message");
 
-			string response_;
+			string response;
 			var res = Net.Send(
 				_settingsPack.Hostname, _settingsPack.Port, message,
-				2000, out response_);
+				2000, out response);
 			if(!res.Success)
 				return res;
 
 			// Only attempt to decode the content; this will tell us success or failure in a protocol-correct way
-			var r = _transport.DecodeMessage(new MessageInfo(MessageTypes.Response, response_, ""));
-			if(r == null)
+			var decoded = _transport.DecodeMessage(new MessageInfo(MessageTypes.Response, response, ""));
+			if(decoded == null)
 				return new SnarlResult(SnarlStatusCodes.NotInitialised);
 
-			switch(r.MessageType)
+			switch(decoded.MessageType)
 			{
 				case MessageTypes.SuccessResponse:
 					return new SnarlResult(SnarlStatusCodes.Success);
 
 				case MessageTypes.FailureResponse:
-					return new SnarlResult(r.StatusCode, r.ErrorHint);
+					return new SnarlResult(decoded.StatusCode, decoded.ErrorHint);
 			}
 
 			return new SnarlResult(SnarlStatusCodes.UnknownCommand);
