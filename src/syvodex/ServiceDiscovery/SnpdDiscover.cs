@@ -200,13 +200,13 @@ namespace syvodex.ServiceDiscovery
 		{
 			info = null;
 
-			Newtonsoft.Json.Linq.JObject obj;
-			try { obj = Newtonsoft.Json.Linq.JObject.Parse( content ); }
+			Newtonsoft.Json.Linq.JObject json;
+			try { json = Newtonsoft.Json.Linq.JObject.Parse( content ); }
 			catch( Exception ) { return false; }
 
 			SnpdDiscoveryInfo res = new SnpdDiscoveryInfo();
 
-			Newtonsoft.Json.Linq.JToken token = obj[ "host" ];
+			Newtonsoft.Json.Linq.JToken token = json[ "host" ];
 			if( token != null )
 			{
 				try { res.HostInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<SnpdHostInfo>( token.ToString() ); }
@@ -214,14 +214,14 @@ namespace syvodex.ServiceDiscovery
 			}
 			else return false;
 
-			token = obj[ "services" ];
+			token = json[ "services" ];
 			if( token != null )
 			{
-				Newtonsoft.Json.Linq.JArray array;
-				try { array = (Newtonsoft.Json.Linq.JArray)token; }
+				Newtonsoft.Json.Linq.JArray services;
+				try { services = (Newtonsoft.Json.Linq.JArray)token; }
 				catch( Exception ) { return false; }
 
-				foreach( Newtonsoft.Json.Linq.JToken o in array )
+				foreach( Newtonsoft.Json.Linq.JToken o in services )
 				{
 					try
 					{
