@@ -307,9 +307,9 @@ namespace Snarl50
         
         void send(Notification notification)
         {
-            Thread pingThread = new Thread(new ParameterizedThreadStart(threadSender));
-            pingThread.IsBackground = true;
-            pingThread.Start(notification);
+            Thread senderThread = new Thread(new ParameterizedThreadStart(threadSender));
+            senderThread.IsBackground = true;
+            senderThread.Start(notification);
         }
         
         void threadSender(object o)
@@ -373,9 +373,7 @@ namespace Snarl50
             {
                 StringBuilder sb = new StringBuilder();
 
-                string prefix = "<tr>";
-
-                sb.Append(prefix);
+                sb.Append("<tr>");
                 sb.Append("<td align='left'><img src='/imx/"+ _transport.Icon+"' width='48' height='48'>&nbsp;" + WebUtility.HtmlEncode(Details) + "</td>");
                 sb.Append("<td colspan='2' nowrap>"+WebUtility.HtmlEncode(filterDetails)+"</td>");
                 sb.Append("<td nowrap>"+_transport.Protocol+"</td>");
