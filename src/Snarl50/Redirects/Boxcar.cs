@@ -27,8 +27,8 @@ namespace Snarl50.Redirects {
 			_config = new IniFile(SnarlGlobals.GetSettingsPath() + "boxcar.rc");
 
 			// load in any schemes and for each then add a scheme structure
-			var v = _config.GetSections();
-			foreach (var item in v) {
+			var sections = _config.GetSections();
+			foreach (var item in sections) {
 				if (item != "service") _addScheme(item);
 			}
 
@@ -73,13 +73,13 @@ namespace Snarl50.Redirects {
 
 		public override List<Scheme> Schemes {
 			get {
-				var v = new List<Scheme>();
+				var schemes = new List<Scheme>();
 				foreach (var item in _schemes) {
-					v.Add(
+					schemes.Add(
 						new Scheme(item.guid, item.Name, "Send to my Boxcar " + item.Name + " inbox")
 						);
 				}
-				return v;
+				return schemes;
 			}
 		}
 
@@ -90,8 +90,8 @@ namespace Snarl50.Redirects {
 			}
 
 			// otherwise we need to check that schemeId is valid
-			var v = _schemes.Find(r => r.guid == schemeId);
-			if (v == null) {
+			var scheme = _schemes.Find(r => r.guid == schemeId);
+			if (scheme == null) {
 				return Tuple.Create(SnarlSupport.SnarlStatusCodes.SchemeNotFound, "Scheme \"" + schemeId + "\"wasn't found.");
 			}
 
@@ -100,9 +100,9 @@ namespace Snarl50.Redirects {
 			string message, icon, source;
 			if (!notification.XHeaders.TryGetValue("x-text-html", out message)) message = notification.Text;
 			if (!notification.XHeaders.TryGetValue("x-icon-url", out icon)) icon = notification.Icon(IconTypes.Url);
-			if (!notification.XHeaders.TryGetValue("x-source", out source)) source = notification.DecodeTagTemplate(v.Template);
+			if (!notification.XHeaders.TryGetValue("x-source", out source)) source = notification.DecodeTagTemplate(scheme.Template);
 
-			message = message.Replace("{scheme_name}", v.Name);
+			message = message.Replace("{scheme_name}", scheme.Name);
 
 #region Building the request
 			var data = new StringBuilder();
@@ -117,7 +117,7 @@ namespace Snarl50.Redirects {
 
 			data.AppendFormat(
 				"user_credentials={0}&notification[title]={1}&notification[long_message]={2}&notification[source_name]={3}",
-				v.ApiKey, HttpUtility.UrlEncode(notification.Title.Replace("\r", "")), HttpUtility.UrlEncode(message.Replace("\r", "")),
+				scheme.ApiKey, HttpUtility.UrlEncode(notification.Title.Replace("\r", "")), HttpUtility.UrlEncode(message.Replace("\r", "")),
 				HttpUtility.UrlEncode(source)
 			);
 
@@ -183,12 +183,12 @@ namespace Snarl50.Redirects {
 			}
 
 			// check we can find the command
-			var v = _schemes.Find(r => r.guid == parameters["guid"]);
-			if (v == null) {
+			var scheme = _schemes.Find(r => r.guid == parameters["guid"]);
+			if (scheme == null) {
 				return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
 			}
 
-			v.Update(parameters);
+			scheme.Update(parameters);
 			return new HtmlContent("<h2>Saving...</h2>", "~", 200);
 		}
 
@@ -226,16 +226,16 @@ namespace Snarl50.Redirects {
 			}
 
 			// check we can find the command
-			var v = _schemes.Find(r => r.guid == parameters["scheme"]);
-			if (v == null) {
+			var scheme = _schemes.Find(r => r.guid == parameters["scheme"]);
+			if (scheme == null) {
 				return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
 			}
 
 			// remove the appropriate settings section
-			_config.DeleteSection(v.guid);
+			_config.DeleteSection(scheme.guid);
 
 			// remove this item then go back to the home page
-			_schemes.Remove(v);
+			_schemes.Remove(scheme);
 			return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
 		}
 
@@ -246,44 +246,44 @@ namespace Snarl50.Redirects {
 			}
 
 			// check we can find the command
-			var v = _schemes.Find(r => r.guid == parameters["scheme"]);
-			if (v == null) {
+			var scheme = _schemes.Find(r => r.guid == parameters["scheme"]);
+			if (scheme == null) {
 				return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
 			}
 
-			var y = new StringBuilder();
-			y.Append("<h2>Edit Scheme</h2><form action='~update'>");
-			y.Append("<table width='60%'>");
-			y.Append("<input type='hidden' name='guid' value='" + HttpUtility.HtmlEncode(v.guid) + "'>");
-			y.Append("<tr><td><b>Scheme name:</b></td><td><input type='text' size='60' name='name' value='" + HttpUtility.HtmlEncode(v.Name) + "'></td></tr>");
-			y.Append("<tr><td><b>Access token:</b></td><td><input type='text' size='60' name='api_key' value='" + HttpUtility.HtmlEncode(v.ApiKey) + "'></td></tr>");
-			y.Append("<tr><td><b>Source name:</b></td><td><input type='text' size='60' name='template' value='" + HttpUtility.HtmlEncode(v.Template) + "'></td></tr>");
-			y.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
-			y.Append("</table></form>");
+			var html = new StringBuilder();
+			html.Append("<h2>Edit Scheme</h2><form action='~update'>");
+			html.Append("<table width='60%'>");
+			html.Append("<input type='hidden' name='guid' value='" + HttpUtility.HtmlEncode(scheme.guid) + "'>");
+			html.Append("<tr><td><b>Scheme name:</b></td><td><input type='text' size='60' name='name' value='" + HttpUtility.HtmlEncode(scheme.Name) + "'></td></tr>");
+			html.Append("<tr><td><b>Access token:</b></td><td><input type='text' size='60' name='api_key' value='" + HttpUtility.HtmlEncode(scheme.ApiKey) + "'></td></tr>");
+			html.Append("<tr><td><b>Source name:</b></td><td><input type='text' size='60' name='template' value='" + HttpUtility.HtmlEncode(scheme.Template) + "'></td></tr>");
+			html.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
+			html.Append("</table></form>");
 
-			return new HtmlContent(y.ToString());
+			return new HtmlContent(html.ToString());
 		}
 
 		private HtmlContent _getHomePage() {
-			var v = new StringBuilder();
+			var rows = new StringBuilder();
 			foreach (var item in _schemes) {
-				v.Append("<tr>");
-				v.Append("<td nowrap><img src='/imx/" + _info.IconPath + "' width='24' height='24'> <a href='~edit?scheme=" + HttpUtility.HtmlEncode(item.guid) + "'>" + (item.Name == "" ? "(no name)" : HttpUtility.HtmlEncode(item.Name)) + "</a></td>");
-				v.Append("<td nowrap>" + HttpUtility.HtmlEncode(item.Template) + "</td>");
-				v.Append("<td nowrap>[ <a href='~delete?scheme=" + HttpUtility.HtmlEncode(item.guid) + "'>Delete</a> ] [ <a href='~test?scheme=" + HttpUtility.HtmlEncode(item.guid) + "'>Test</a> ]</td>");
-				v.Append("</tr>");
+				rows.Append("<tr>");
+				rows.Append("<td nowrap><img src='/imx/" + _info.IconPath + "' width='24' height='24'> <a href='~edit?scheme=" + HttpUtility.HtmlEncode(item.guid) + "'>" + (item.Name == "" ? "(no name)" : HttpUtility.HtmlEncode(item.Name)) + "</a></td>");
+				rows.Append("<td nowrap>" + HttpUtility.HtmlEncode(item.Template) + "</td>");
+				rows.Append("<td nowrap>[ <a href='~delete?scheme=" + HttpUtility.HtmlEncode(item.guid) + "'>Delete</a> ] [ <a href='~test?scheme=" + HttpUtility.HtmlEncode(item.guid) + "'>Test</a> ]</td>");
+				rows.Append("</tr>");
 			}
 
-			var x = new StringBuilder();
-			x.Append("<h2>Boxcar Settings</h2>");
-			x.Append("<p>Boxcar is a push service that allows developers to integrate push notifications to their applications. It can be integrated in developer’s applications through the use of a SDK, available for Android, Kindle Fire and iOS.  Push notifications are typically sent to mobile users when some events occurs on the developer servers / back-end. An HTTPS publisher API is available to allow developer to send notification to either a single device, a single user or a group of users.</p>");
+			var html = new StringBuilder();
+			html.Append("<h2>Boxcar Settings</h2>");
+			html.Append("<p>Boxcar is a push service that allows developers to integrate push notifications to their applications. It can be integrated in developer’s applications through the use of a SDK, available for Android, Kindle Fire and iOS.  Push notifications are typically sent to mobile users when some events occurs on the developer servers / back-end. An HTTPS publisher API is available to allow developer to send notification to either a single device, a single user or a group of users.</p>");
 
-			x.Append("<table width='90%'><tr><th>Name</th><th>Source Template</th><th>Options</th></tr>");
-			x.Append("<tr><td colspan='3'><a href='~add'><img src='/img/add.png' width='24' height='24'> <b>Add new scheme...</b></a></td></tr>");
-			x.Append(v.ToString());
-			x.Append("</table>");
+			html.Append("<table width='90%'><tr><th>Name</th><th>Source Template</th><th>Options</th></tr>");
+			html.Append("<tr><td colspan='3'><a href='~add'><img src='/img/add.png' width='24' height='24'> <b>Add new scheme...</b></a></td></tr>");
+			html.Append(rows.ToString());
+			html.Append("</table>");
 
-			return new HtmlContent(x.ToString());
+			return new HtmlContent(html.ToString());
 		}
 
 		private HtmlContent _addNewScheme() {
