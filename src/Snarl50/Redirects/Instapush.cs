@@ -437,8 +437,7 @@ namespace Snarl50.Redirects
                 returnRaw = argv[2].ToLower() == "raw";
             }
 
-            string nfo = argv[1];
-            Tuple<bool, string> r = instapushSend(InstapushCommands.ListApps, nfo, "");
+            Tuple<bool, string> r = instapushSend(InstapushCommands.ListApps, argv[1], "");
             if (!r.Item1)
             {
                 stdOut.Print("\r\nFailed: " + r.Item2);
@@ -479,17 +478,17 @@ namespace Snarl50.Redirects
                 return;
             }
 
-            string cb = "";
-            string t = "";
-            string tx = "";
+            string callback = "";
+            string text = "";
+            string title = "";
             if (argv.Length > 6)
-                cb = argv[6];
+                callback = argv[6];
             if (argv.Length > 5)
-                t = argv[5];
+                text = argv[5];
             if (argv.Length > 4)
-                tx = argv[4];
+                title = argv[4];
 
-            NotificationInfo info = new NotificationInfo("", "", "", tx, t, "", 0, cb, 0);
+            NotificationInfo info = new NotificationInfo("", "", "", title, text, "", 0, callback, 0);
             Tuple<bool, string> r = instapushSendNotification(argv[1], argv[2], argv[3], info);
             if (r.Item1)
                 stdOut.Print("\r\nOk: " + r.Item2);

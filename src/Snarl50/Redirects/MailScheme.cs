@@ -32,8 +32,7 @@ namespace Snarl50.Redirects {
 
         public void DuplicateFrom(MailScheme scheme) {
             if (scheme == null) return;
-            Dictionary<string,string>   s = scheme.Settings;
-            foreach (KeyValuePair<string,string> p in s) _config.Write(p.Key,p.Value);
+            foreach (KeyValuePair<string,string> p in scheme.Settings) _config.Write(p.Key,p.Value);
             _config.Write("name","Copy of " + scheme.Name);
             return;
         }

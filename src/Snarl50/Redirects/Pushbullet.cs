@@ -73,9 +73,8 @@ namespace Snarl50.Redirects
 		{
 			get
 			{
-				var array = (from s in _schemes
+				return (from s in _schemes
 					select new Scheme(s.guid, s.Name, "Send to my " + s.Name + " Pushbullet inbox")).ToList();
-				return array;
 			}
 		}
 

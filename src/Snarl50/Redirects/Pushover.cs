@@ -97,8 +97,7 @@ namespace Snarl50.Redirects
 
             if (schemeId == "___test___")
             {
-                result = SnarlSupport.SnarlStatusCodes.NotImplemented;
-                return result;
+                return SnarlSupport.SnarlStatusCodes.NotImplemented;
             }
 
 
@@ -221,7 +220,7 @@ namespace Snarl50.Redirects
             if (scheme != null)
             {
                 SnarlGlobals.Debug("sending test...");
-                SnarlSupport.SnarlStatusCodes i = scheme.Send(_settings.BaseUrl,
+                SnarlSupport.SnarlStatusCodes result = scheme.Send(_settings.BaseUrl,
                                   scheme.AppToken,
                                   scheme.UserKey,
                                   "Scheme test",
@@ -231,7 +230,7 @@ namespace Snarl50.Redirects
                                   "http://www.syvodex.net/callback/snarl.png",
                                   "[ Snarl ]");
 
-                if (i == SnarlSupport.SnarlStatusCodes.Success)
+                if (result == SnarlSupport.SnarlStatusCodes.Success)
                 {
                     return new HtmlContent(204);
                 }
@@ -342,12 +341,12 @@ namespace Snarl50.Redirects
 
         private HtmlContent mgmtAddNew()
         {
-            PushoverSchemeSettings newDevice = new PushoverSchemeSettings("New scheme", "(enter your application token here)", "(enter your user key here)");
-            _settings.Schemes.Add(newDevice);
+            PushoverSchemeSettings newScheme = new PushoverSchemeSettings("New scheme", "(enter your application token here)", "(enter your user key here)");
+            _settings.Schemes.Add(newScheme);
             writeSettings();
 
 
-            return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + newDevice.Guid, 200);
+            return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + newScheme.Guid, 200);
         }
 
 
