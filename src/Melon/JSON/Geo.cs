@@ -51,7 +51,7 @@ namespace Melon.JSON
             return placeFromReply(latitude, longitude, response).Name;
         }
 
-        public static Place PlaceFromCoordinates2(double latitude, double longitude)
+        public static Place PlaceFromCoordinates(double latitude, double longitude)
         {
             return placeFromReply(latitude, longitude, query(latitude, longitude));
         }

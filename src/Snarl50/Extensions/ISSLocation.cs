@@ -42,7 +42,7 @@ namespace Snarl50.Extensions
         public ISSLocation(double latitude, double longitude) : this()
         {
             // see if we can work out where we are...
-            _place = Melon.JSON.Geo.PlaceFromCoordinates2(latitude, longitude);
+            _place = Melon.JSON.Geo.PlaceFromCoordinates(latitude, longitude);
             Text = _place.Name;
             IsValid = true;
         }
