@@ -69,13 +69,13 @@ namespace Snarl50.Extensions
             {
                 jResult = JObject.Parse(receivedJson);
 
-                string result = ((object)jResult["message"]).ToString();
+                string result = jResult["message"].ToString();
                 if (result == "success")
                 {
                     // get the coordinates
                     JObject jCoords = (JObject)jResult["iss_position"];
-                    iss = new ISSLocation(double.Parse(((object)jCoords["latitude"]).ToString(), CultureInfo.InvariantCulture), double.Parse(((object)jCoords["longitude"]).ToString(), CultureInfo.InvariantCulture));
-                    iss.UNIXTimestamp = int.Parse(((object)jResult["timestamp"]).ToString());
+                    iss = new ISSLocation(double.Parse(jCoords["latitude"].ToString(), CultureInfo.InvariantCulture), double.Parse(jCoords["longitude"].ToString(), CultureInfo.InvariantCulture));
+                    iss.UNIXTimestamp = int.Parse(jResult["timestamp"].ToString());
                     iss.HasChanged = iss.Text != currentPlace;
                 }
             }

@@ -91,21 +91,21 @@ namespace Snarl50.Extensions
             public bool Compare(string compareWith)
             {
                 bool result = false;
-                string cw2 = Name.ToLower();
-                if (cw2 != "")
+                string name = Name.ToLower();
+                if (name != "")
                     switch (MatchCriteria)
                     {
                         case "is":
-                            result = compareWith == cw2;
+                            result = compareWith == name;
                             break;
                         case "contains":
-                            result = compareWith.Contains(cw2);
+                            result = compareWith.Contains(name);
                             break;
                         case "starts_with":
-                            result = compareWith.StartsWith(cw2);
+                            result = compareWith.StartsWith(name);
                             break;
                         case "ends_with":
-                            result = compareWith.EndsWith(cw2);
+                            result = compareWith.EndsWith(name);
                             break;
                     }
                 return result;
@@ -450,9 +450,9 @@ Well human, seems you've broken it.  I hope you're satisfied now.");
                         break;
                     case "get_country_info":
                         if (argv.Length != 2) break;
-                        Melon.JSON.Geo.Place l = Melon.JSON.Geo.PlaceFromName(argv[1].Replace('_', ' '));
+                        Melon.JSON.Geo.Place place = Melon.JSON.Geo.PlaceFromName(argv[1].Replace('_', ' '));
                         stdOut.Print(string.Format(@"
-{0} ({1})", l.Country, l.CountryCode));
+{0} ({1})", place.Country, place.CountryCode));
                         break;
                     case "":
                         shouldAddHr = false;
@@ -501,23 +501,23 @@ Well human, seems you've broken it.  I hope you're satisfied now.");
         {
             if (argv.Length == 3)
             {
-                double tmp1 = 0;
-                double tmp2 = 0;
-                if (!double.TryParse(argv[1], out tmp1))
+                double latitude = 0;
+                double longitude = 0;
+                if (!double.TryParse(argv[1], out latitude))
                 {
                     stdOut.Print(@"
 The first argument needs to be decimal value between -90.0 and +90.0.  Get it right next time.");
                     return;
                 }
 
-                if (!double.TryParse(argv[2], out tmp2))
+                if (!double.TryParse(argv[2], out longitude))
                 {
                     stdOut.Print(@"
 The second argument needs to be decimal value between -180.0 and +180.0.  Try harder.");
                     return;
                 }
 
-                if ((tmp1 < -90 || tmp1 > 90) || (tmp2 < -180 || tmp2 > 180))
+                if ((latitude < -90 || latitude > 90) || (longitude < -180 || longitude > 180))
                 {
                     stdOut.Print(@"
 Sigh... try again.  Or don't.  I don't care...");
@@ -525,14 +525,14 @@ Sigh... try again.  Or don't.  I don't care...");
                 }
                 if (raw)
                 {
-                    string gmr = Melon.JSON.Geo.PlaceFromCoordinates(tmp1, tmp2, true);
+                    string reply = Melon.JSON.Geo.PlaceFromCoordinates(latitude, longitude, true);
                     stdOut.Print(@"
-" + gmr);
+" + reply);
                     return;
                 }
                 else
                 {
-                    ISSLocation iss = new ISSLocation(tmp1, tmp2);
+                    ISSLocation iss = new ISSLocation(latitude, longitude);
                     if (iss.Text != "")
                     {
                         stdOut.Print(@"
