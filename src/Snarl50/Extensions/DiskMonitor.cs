@@ -69,9 +69,9 @@ namespace Snarl50.Extensions
                 return;
             }
 
-            string str = argv[0].ToLower();
+            string command = argv[0].ToLower();
             lock (_volumes)
-            switch (str)
+            switch (command)
             {
                 case "":
                     break;
@@ -143,8 +143,7 @@ namespace Snarl50.Extensions
                         }
                         else
                         {
-                            string i = argv[2];
-                            switch (i)
+                            switch (argv[2])
                             {
                                 case "lowspace":
                                     vol.DoneLowWarning = true;
@@ -166,10 +165,10 @@ namespace Snarl50.Extensions
                     _refresh(stdOut);
                     break;
                 case "reset":
-                    foreach (SimpleVolume item2 in _volumes)
+                    foreach (SimpleVolume item in _volumes)
                     {
-                        item2.DoneVeryLowWarning = false;
-                        item2.DoneLowWarning = false;
+                        item.DoneVeryLowWarning = false;
+                        item.DoneLowWarning = false;
                     }
                     stdOut.Print("\r\nWarnings reset");
                     break;
@@ -178,8 +177,8 @@ namespace Snarl50.Extensions
                     break;
                 case "notify":
                     {
-                        List<SimpleVolume> list2 = _volumes.FindAll(r => r.HasChanged);
-                        if (list2.Count == 0)
+                        List<SimpleVolume> changed = _volumes.FindAll(r => r.HasChanged);
+                        if (changed.Count == 0)
                         {
                             stdOut.Print("\r\nNo volumes have changed");
                             break;
@@ -188,9 +187,9 @@ namespace Snarl50.Extensions
                         break;
                     }
                 case "list":
-                    foreach (SimpleVolume item3 in _volumes)
+                    foreach (SimpleVolume item in _volumes)
                     {
-                        stdOut.Print(string.Format("\r\n{0} {1,6:##0.00}%{2}{3}{4}", item3.Name, item3.FreePercent, item3.HasChanged ? "*" : " ", item3.DoneLowWarning ? "L" : " ", item3.DoneVeryLowWarning ? "V" : " "));
+                        stdOut.Print(string.Format("\r\n{0} {1,6:##0.00}%{2}{3}{4}", item.Name, item.FreePercent, item.HasChanged ? "*" : " ", item.DoneLowWarning ? "L" : " ", item.DoneVeryLowWarning ? "V" : " "));
                     }
                     break;
                 case "unset":
@@ -208,8 +207,7 @@ namespace Snarl50.Extensions
                         }
                         else
                         {
-                            string j = argv[2];
-                            switch (j)
+                            switch (argv[2])
                             {
                                 case "lowspace":
                                     vol.DoneLowWarning = false;
@@ -340,7 +338,7 @@ namespace Snarl50.Extensions
 
         private List<System.IO.DriveInfo> _getVolumes()
         {
-            var temp = new List<System.IO.DriveInfo>();
+            var volumes = new List<System.IO.DriveInfo>();
 
             var drives = System.IO.DriveInfo.GetDrives();
             foreach (var drive in drives)
@@ -351,10 +349,10 @@ namespace Snarl50.Extensions
                 if (!drive.IsReady) continue;
                 if (drive.DriveType == System.IO.DriveType.CDRom) continue;
 
-                temp.Add(drive);
+                volumes.Add(drive);
             }
 
-            return temp;
+            return volumes;
         }
 
         /// <summary>
