@@ -129,7 +129,7 @@ namespace Snarl50 {
                 sb.Append(plugins.ToString());
                 sb.Append("</table>");
                 sb.Append("</center>");
-                return new HtmlContent(sb.ToString(), "", 200);
+                return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
             }
         }
 
@@ -152,7 +152,7 @@ namespace Snarl50 {
                 sb.Append(plugins.ToString());
                 sb.Append("</table>");
                 sb.Append("</center>");
-                return new HtmlContent(sb.ToString(), "", 200);
+                return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
             }
         }
 
@@ -210,10 +210,10 @@ namespace Snarl50 {
 
                 case "enable":
                     le.Enabled = true;
-                    return new HtmlContent(string.Format("<h2>Enabling {0}...</h2>", le.Info.Name), string.Format("/extension/{0}/show", le.Guid), 200);
+                    return new HtmlContent(string.Format("<h2>Enabling {0}...</h2>", le.Info.Name), string.Format("/extension/{0}/show", le.Guid), HtmlContent.HttpStatusCodes.Success);
                 case "disable":
                     le.Enabled = false;
-                    return new HtmlContent(string.Format("<h2>Disabling {0}...</h2>", le.Info.Name), string.Format("/extension/{0}/show", le.Guid), 200);
+                    return new HtmlContent(string.Format("<h2>Disabling {0}...</h2>", le.Info.Name), string.Format("/extension/{0}/show", le.Guid), HtmlContent.HttpStatusCodes.Success);
             }
             return ManagementServer.ErrorResponse(AdminServerErrors.InvalidQuery, "", "");
         }

@@ -246,7 +246,7 @@ namespace Snarl50 {
                 _extension.SettingsUpdated();
             }
 
-            return new HtmlContent(string.Format("<h2>Saving {0}...</h2>", HttpUtility.HtmlEncode(_info.Name)), string.Format("/extension/{0}/show", Guid), 200);
+            return new HtmlContent(string.Format("<h2>Saving {0}...</h2>", HttpUtility.HtmlEncode(_info.Name)), string.Format("/extension/{0}/show", Guid), HtmlContent.HttpStatusCodes.Success);
         }
 
         private string mgmtIcon(int size) {
@@ -367,7 +367,7 @@ namespace Snarl50 {
                 sb.Append("</table>");
                 sb.Append(mgmtSettings);
                 sb.Append("</center>");
-                return new HtmlContent(sb.ToString(), "", 200);
+                return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
             }
         }
     }

@@ -195,7 +195,7 @@ namespace Snarl50.Extensions
                     _watchList.Add(ps2w);
                     _config.Write("name", ps2w.Name, ps2w.guid);
                     _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
-                    return new HtmlContent(@"<h2>Creating new entry...", @"~edit?entry=" + ps2w.guid, 200);
+                    return new HtmlContent(@"<h2>Creating new entry...", @"~edit?entry=" + ps2w.guid, HtmlContent.HttpStatusCodes.Success);
                 // edit
                 case "edit":
                     if (!request.Parameters.ContainsKey("entry"))
@@ -217,7 +217,7 @@ namespace Snarl50.Extensions
                         _config.Write("name", ps2w.Name, ps2w.guid);
                         _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
                         _addEvent(ps2w);
-                        return new HtmlContent(@"<h2>Saving...</h2>", @"~", 200);
+                        return new HtmlContent(@"<h2>Saving...</h2>", @"~", HtmlContent.HttpStatusCodes.Success);
                     }
                     return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
                 // delete
@@ -229,12 +229,12 @@ namespace Snarl50.Extensions
                     {
                         _watchList.Remove(ps2w);
                         _config.DeleteSection(ps2w.guid);
-                        return new HtmlContent(@"<h2>Deleting entry...</h2>", @"~", 200);
+                        return new HtmlContent(@"<h2>Deleting entry...</h2>", @"~", HtmlContent.HttpStatusCodes.Success);
                     }
                     return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
 
             }
-            return new HtmlContent("<h2>" + System.Web.HttpUtility.HtmlEncode(request.Command) + "</h2>", @"", 200);
+            return new HtmlContent("<h2>" + System.Web.HttpUtility.HtmlEncode(request.Command) + "</h2>", @"", HtmlContent.HttpStatusCodes.Success);
         }
         private void checkWatchList(ISSLocation location)
         {
@@ -616,7 +616,7 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             }
             sb.Append(@"</table>");
 
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
         private HtmlContent _getEditPage(PlaceToWatch p2w)
         {
@@ -631,7 +631,7 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             sb.Append(@"<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
             sb.Append(@"</table></form>");
 
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Snarl50.Extensions
                     // add new scheduled task
                 case "add"  :
                     ScheduledTask st = addNew();
-                    return new HtmlContent("<h2>Creating new task..</h2>", "~changetype?guid=" + st.guid, 200);
+                    return new HtmlContent("<h2>Creating new task..</h2>", "~changetype?guid=" + st.guid, HtmlContent.HttpStatusCodes.Success);
 
                     // notify use of scheduled task (?guid=)
                 case "test"     :
@@ -86,7 +86,7 @@ namespace Snarl50.Extensions
                     ScheduledTask deletetask = findTask( request.Parameters["guid"] );
                     if( deletetask == null ) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
                         deleteTask( deletetask );
-                        return new HtmlContent(string.Format("<h2>Deleting {0}...</h2>",HttpUtility.HtmlEncode(deletetask.guiName)), "~", 200);
+                        return new HtmlContent(string.Format("<h2>Deleting {0}...</h2>",HttpUtility.HtmlEncode(deletetask.guiName)), "~", HtmlContent.HttpStatusCodes.Success);
 
                     // edit page (?guid=) - note request could be POST
                 case "edit"         :
@@ -497,7 +497,7 @@ namespace Snarl50.Extensions
             }
             sb.Append("</table>");
 
-            return new HtmlContent( sb.ToString(),"",200);
+            return new HtmlContent( sb.ToString(),"",HtmlContent.HttpStatusCodes.Success);
         }
     }
 }
