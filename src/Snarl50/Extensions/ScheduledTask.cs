@@ -72,35 +72,35 @@ namespace Snarl50.Extensions
         {
             get
             {
-                string o = "n/a";
+                string action = "n/a";
                 if (IsValid)
                 {
                     int m = minute;
                     switch (_recurrence)
                     {
                         case ScheduledTaskRecurrence.Hourly:
-                            o = string.Format("{0} minute{1} past the hour", minute.ToString(), (m == 1) ? "" : "s");
+                            action = string.Format("{0} minute{1} past the hour", minute.ToString(), (m == 1) ? "" : "s");
                             break;
                         case ScheduledTaskRecurrence.Daily:
-                            o = string.Format("{0}:{1}", hour.ToString("00"), minute.ToString("00"));
+                            action = string.Format("{0}:{1}", hour.ToString("00"), minute.ToString("00"));
                             break;
                         case ScheduledTaskRecurrence.Weekly:
                             DayOfWeek dow = (DayOfWeek)dayOfWeek;
-                            o = string.Format("{0}:{1} on {2}", hour.ToString("00"), minute.ToString("00"), dow);
+                            action = string.Format("{0}:{1} on {2}", hour.ToString("00"), minute.ToString("00"), dow);
                             break;
                         case ScheduledTaskRecurrence.Monthly:
-                            o = string.Format("{0}:{1} every {2} of the month", hour.ToString("00"), minute.ToString("00"), addDateSuffix(dayOfMonth));
+                            action = string.Format("{0}:{1} every {2} of the month", hour.ToString("00"), minute.ToString("00"), addDateSuffix(dayOfMonth));
                             break;
                         case ScheduledTaskRecurrence.Yearly:
                             string monthName = (new System.Globalization.DateTimeFormatInfo()).GetMonthName(month);
-                            o = string.Format("{0}:{1} every {2} of {3}", hour.ToString("00"), minute.ToString("00"), addDateSuffix(dayOfMonth), monthName);
+                            action = string.Format("{0}:{1} every {2} of {3}", hour.ToString("00"), minute.ToString("00"), addDateSuffix(dayOfMonth), monthName);
                             break;
                         default:
                             break;
                     }
                 }
 
-                return o;
+                return action;
             }
         }
 

@@ -168,8 +168,6 @@ namespace Snarl50.Extensions
         {
             // Snarl v4x only knows about 16x16 and 32x32 semantics for icons.  If the file is not found, Snarl will
             // just show a blank filled rectangle.  
-            string ic = t.guiIcon;
-
             SnarlGlobals.DoRequest(RequestBuilder.AddEvent( STGlobals.EXTENSION_SIGNATURE, 
                                                             t.guid, 
                                                             t.EventName,
@@ -178,7 +176,7 @@ namespace Snarl50.Extensions
                                                             STGlobals.EXTENSION_PASSWORD,
                                                             "", 
                                                             "",
-                                                            ic ));
+                                                            t.guiIcon ));
 
         }
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
@@ -428,7 +426,7 @@ namespace Snarl50.Extensions
         {
             ScheduledTask t = null;
             if( guidOrIndex.StartsWith(".") ) {
-                int ix = (int)Goodies.StringToNumber(guidOrIndex.Substring(1),-1);
+                int ix = Goodies.StringToNumber(guidOrIndex.Substring(1),-1);
                 if( ix > -1 && ix < _tasks.Count ) t = _tasks[ix];
             } else {
                 t = _tasks.Find( r=>{ return r.guid == guidOrIndex; } );
