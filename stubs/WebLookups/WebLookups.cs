@@ -92,9 +92,8 @@ namespace WebLookups
 		{
 			foreach (TcpListener listener in _listeners)
 			{
-				TcpListener l = listener;
-				l.Start();
-				new Thread(() => { while (true) answer(l.AcceptTcpClient()); }) { IsBackground = true }.Start();
+				listener.Start();
+				new Thread(() => { while (true) answer(listener.AcceptTcpClient()); }) { IsBackground = true }.Start();
 			}
 		}
 
@@ -129,17 +128,17 @@ namespace WebLookups
 						break;
 					case "/reverse":
 						double lat, lon;
-						object[] a = null;
+						object[] area = null;
 						if (double.TryParse(get(query, "lat"), NumberStyles.Float, CultureInfo.InvariantCulture, out lat) &&
 							double.TryParse(get(query, "lon"), NumberStyles.Float, CultureInfo.InvariantCulture, out lon))
-							a = Array.Find(_areas, r => lat >= (double)r[3] && lat <= (double)r[4] && lon >= (double)r[5] && lon <= (double)r[6]);
-						reply = a == null ? "{\"error\":\"Unable to geocode\"}" : place(a);
+							area = Array.Find(_areas, r => lat >= (double)r[3] && lat <= (double)r[4] && lon >= (double)r[5] && lon <= (double)r[6]);
+						reply = area == null ? "{\"error\":\"Unable to geocode\"}" : place(area);
 						break;
 					case "/search":
 						string q = get(query, "q").Trim();
-						object[] s = Array.Find(_areas, r => string.Equals((string)r[0], q, StringComparison.OrdinalIgnoreCase) ||
+						object[] match = Array.Find(_areas, r => string.Equals((string)r[0], q, StringComparison.OrdinalIgnoreCase) ||
 							string.Equals((string)r[1], q, StringComparison.OrdinalIgnoreCase));
-						reply = s == null ? "[]" : "[" + place(s) + "]";
+						reply = match == null ? "[]" : "[" + place(match) + "]";
 						break;
 					default:
 						status = "404 Not Found";
@@ -173,11 +172,11 @@ namespace WebLookups
 				"{{\"message\": \"success\", \"timestamp\": {0}, \"iss_position\": {{\"latitude\": \"{1:0.0000}\", \"longitude\": \"{2:0.0000}\"}}}}", time, lat, lon);
 		}
 
-		private static string place(object[] a)
+		private static string place(object[] area)
 		{
 			return string.Format(CultureInfo.InvariantCulture,
 				"{{\"lat\":\"{0}\",\"lon\":\"{1}\",\"display_name\":\"{2}, {3}\",\"address\":{{\"state\":\"{2}\",\"country\":\"{3}\",\"country_code\":\"{4}\"}}}}",
-				((double)a[3] + (double)a[4]) / 2, ((double)a[5] + (double)a[6]) / 2, a[0], a[1], a[2]);
+				((double)area[3] + (double)area[4]) / 2, ((double)area[5] + (double)area[6]) / 2, area[0], area[1], area[2]);
 		}
 	}
 }
