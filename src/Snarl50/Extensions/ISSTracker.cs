@@ -582,13 +582,13 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             sb.Append(@"The ISS is now over " + location.Text);
             if (_config.Read("show_country_code", "debug") == @"1")
                 sb.AppendFormat(@" [{0}]", location.CountryISOCode);
-            Dictionary<string, string> registry = new Dictionary<string,string>();
-            registry.Add("latitude", location.Latitude.ToString());
-            registry.Add("longitude", location.Longitude.ToString());
-            registry.Add("place", location.Text);
-            registry.Add("country", location.Country);
-            registry.Add("country-iso-3166", location.CountryISOCode);
-            return _info.ShowNotification(eventId, title, sb.ToString(), iconPath, "", registry);
+            Dictionary<string, string> data = new Dictionary<string,string>();
+            data.Add("latitude", location.Latitude.ToString());
+            data.Add("longitude", location.Longitude.ToString());
+            data.Add("place", location.Text);
+            data.Add("country", location.Country);
+            data.Add("country-iso-3166", location.CountryISOCode);
+            return _info.ShowNotification(eventId, title, sb.ToString(), iconPath, "", data);
         }
         private SnarlStatusCodes _addEvent(PlaceToWatch p2w)
         {
