@@ -70,7 +70,7 @@ namespace Snarl50.Extensions
                     // add new scheduled task
                 case "add"  :
                     ScheduledTask st = addNew();
-                    return new HtmlContent("<h2>Creating new task..</h2>", "~changetype?guid=" + st.guid, 200);
+                    return new HtmlContent("<h2>Creating new task..</h2>", "~changetype?guid=" + st.guid, HtmlContent.HttpStatusCodes.Success);
 
                     // notify use of scheduled task (?guid=)
                 case "test"     :
@@ -86,7 +86,7 @@ namespace Snarl50.Extensions
                     ScheduledTask deletetask = findTask( request.Parameters["guid"] );
                     if( deletetask == null ) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
                         deleteTask( deletetask );
-                        return new HtmlContent(string.Format("<h2>Deleting {0}...</h2>",HttpUtility.HtmlEncode(deletetask.guiName)), "~", 200);
+                        return new HtmlContent(string.Format("<h2>Deleting {0}...</h2>",HttpUtility.HtmlEncode(deletetask.guiName)), "~", HtmlContent.HttpStatusCodes.Success);
 
                     // edit page (?guid=) - note request could be POST
                 case "edit"         :
@@ -168,8 +168,6 @@ namespace Snarl50.Extensions
         {
             // Snarl v4x only knows about 16x16 and 32x32 semantics for icons.  If the file is not found, Snarl will
             // just show a blank filled rectangle.  
-            string ic = t.guiIcon;
-
             SnarlGlobals.DoRequest(RequestBuilder.AddEvent( STGlobals.EXTENSION_SIGNATURE, 
                                                             t.guid, 
                                                             t.EventName,
@@ -178,7 +176,7 @@ namespace Snarl50.Extensions
                                                             STGlobals.EXTENSION_PASSWORD,
                                                             "", 
                                                             "",
-                                                            ic ));
+                                                            t.guiIcon ));
 
         }
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
@@ -428,7 +426,7 @@ namespace Snarl50.Extensions
         {
             ScheduledTask t = null;
             if( guidOrIndex.StartsWith(".") ) {
-                int ix = (int)Goodies.StringToNumber(guidOrIndex.Substring(1),-1);
+                int ix = Goodies.StringToNumber(guidOrIndex.Substring(1),-1);
                 if( ix > -1 && ix < _tasks.Count ) t = _tasks[ix];
             } else {
                 t = _tasks.Find( r=>{ return r.guid == guidOrIndex; } );
@@ -497,7 +495,7 @@ namespace Snarl50.Extensions
             }
             sb.Append("</table>");
 
-            return new HtmlContent( sb.ToString(),"",200);
+            return new HtmlContent( sb.ToString(),"",HtmlContent.HttpStatusCodes.Success);
         }
     }
 }

@@ -91,21 +91,21 @@ namespace Snarl50.Extensions
             public bool Compare(string compareWith)
             {
                 bool result = false;
-                string cw2 = Name.ToLower();
-                if (cw2 != "")
+                string name = Name.ToLower();
+                if (name != "")
                     switch (MatchCriteria)
                     {
                         case "is":
-                            result = compareWith == cw2;
+                            result = compareWith == name;
                             break;
                         case "contains":
-                            result = compareWith.Contains(cw2);
+                            result = compareWith.Contains(name);
                             break;
                         case "starts_with":
-                            result = compareWith.StartsWith(cw2);
+                            result = compareWith.StartsWith(name);
                             break;
                         case "ends_with":
-                            result = compareWith.EndsWith(cw2);
+                            result = compareWith.EndsWith(name);
                             break;
                     }
                 return result;
@@ -195,7 +195,7 @@ namespace Snarl50.Extensions
                     _watchList.Add(ps2w);
                     _config.Write("name", ps2w.Name, ps2w.guid);
                     _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
-                    return new HtmlContent(@"<h2>Creating new entry...", @"~edit?entry=" + ps2w.guid, 200);
+                    return new HtmlContent(@"<h2>Creating new entry...", @"~edit?entry=" + ps2w.guid, HtmlContent.HttpStatusCodes.Success);
                 // edit
                 case "edit":
                     if (!request.Parameters.ContainsKey("entry"))
@@ -217,7 +217,7 @@ namespace Snarl50.Extensions
                         _config.Write("name", ps2w.Name, ps2w.guid);
                         _config.Write("matches", ps2w.MatchCriteria, ps2w.guid);
                         _addEvent(ps2w);
-                        return new HtmlContent(@"<h2>Saving...</h2>", @"~", 200);
+                        return new HtmlContent(@"<h2>Saving...</h2>", @"~", HtmlContent.HttpStatusCodes.Success);
                     }
                     return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
                 // delete
@@ -229,12 +229,12 @@ namespace Snarl50.Extensions
                     {
                         _watchList.Remove(ps2w);
                         _config.DeleteSection(ps2w.guid);
-                        return new HtmlContent(@"<h2>Deleting entry...</h2>", @"~", 200);
+                        return new HtmlContent(@"<h2>Deleting entry...</h2>", @"~", HtmlContent.HttpStatusCodes.Success);
                     }
                     return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
 
             }
-            return new HtmlContent("<h2>" + System.Web.HttpUtility.HtmlEncode(request.Command) + "</h2>", @"", 200);
+            return new HtmlContent("<h2>" + System.Web.HttpUtility.HtmlEncode(request.Command) + "</h2>", @"", HtmlContent.HttpStatusCodes.Success);
         }
         private void checkWatchList(ISSLocation location)
         {
@@ -450,9 +450,9 @@ Well human, seems you've broken it.  I hope you're satisfied now.");
                         break;
                     case "get_country_info":
                         if (argv.Length != 2) break;
-                        Melon.JSON.Geo.Place l = Melon.JSON.Geo.PlaceFromName(argv[1].Replace('_', ' '));
+                        Melon.JSON.Geo.Place place = Melon.JSON.Geo.PlaceFromName(argv[1].Replace('_', ' '));
                         stdOut.Print(string.Format(@"
-{0} ({1})", l.Country, l.CountryCode));
+{0} ({1})", place.Country, place.CountryCode));
                         break;
                     case "":
                         shouldAddHr = false;
@@ -501,23 +501,23 @@ Well human, seems you've broken it.  I hope you're satisfied now.");
         {
             if (argv.Length == 3)
             {
-                double tmp1 = 0;
-                double tmp2 = 0;
-                if (!double.TryParse(argv[1], out tmp1))
+                double latitude = 0;
+                double longitude = 0;
+                if (!double.TryParse(argv[1], out latitude))
                 {
                     stdOut.Print(@"
 The first argument needs to be decimal value between -90.0 and +90.0.  Get it right next time.");
                     return;
                 }
 
-                if (!double.TryParse(argv[2], out tmp2))
+                if (!double.TryParse(argv[2], out longitude))
                 {
                     stdOut.Print(@"
 The second argument needs to be decimal value between -180.0 and +180.0.  Try harder.");
                     return;
                 }
 
-                if ((tmp1 < -90 || tmp1 > 90) || (tmp2 < -180 || tmp2 > 180))
+                if ((latitude < -90 || latitude > 90) || (longitude < -180 || longitude > 180))
                 {
                     stdOut.Print(@"
 Sigh... try again.  Or don't.  I don't care...");
@@ -525,14 +525,14 @@ Sigh... try again.  Or don't.  I don't care...");
                 }
                 if (raw)
                 {
-                    string gmr = Melon.JSON.Geo.PlaceFromCoordinates(tmp1, tmp2, true);
+                    string reply = Melon.JSON.Geo.PlaceFromCoordinates(latitude, longitude, true);
                     stdOut.Print(@"
-" + gmr);
+" + reply);
                     return;
                 }
                 else
                 {
-                    ISSLocation iss = new ISSLocation(tmp1, tmp2);
+                    ISSLocation iss = new ISSLocation(latitude, longitude);
                     if (iss.Text != "")
                     {
                         stdOut.Print(@"
@@ -582,13 +582,13 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             sb.Append(@"The ISS is now over " + location.Text);
             if (_config.Read("show_country_code", "debug") == @"1")
                 sb.AppendFormat(@" [{0}]", location.CountryISOCode);
-            Dictionary<string, string> registry = new Dictionary<string,string>();
-            registry.Add("latitude", location.Latitude.ToString());
-            registry.Add("longitude", location.Longitude.ToString());
-            registry.Add("place", location.Text);
-            registry.Add("country", location.Country);
-            registry.Add("country-iso-3166", location.CountryISOCode);
-            return _info.ShowNotification(eventId, title, sb.ToString(), iconPath, "", registry);
+            Dictionary<string, string> data = new Dictionary<string,string>();
+            data.Add("latitude", location.Latitude.ToString());
+            data.Add("longitude", location.Longitude.ToString());
+            data.Add("place", location.Text);
+            data.Add("country", location.Country);
+            data.Add("country-iso-3166", location.CountryISOCode);
+            return _info.ShowNotification(eventId, title, sb.ToString(), iconPath, "", data);
         }
         private SnarlStatusCodes _addEvent(PlaceToWatch p2w)
         {
@@ -616,7 +616,7 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             }
             sb.Append(@"</table>");
 
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
         private HtmlContent _getEditPage(PlaceToWatch p2w)
         {
@@ -631,7 +631,7 @@ Your podgy fingers have caused you to mess up.  Try '<latitude> <longitude>'.");
             sb.Append(@"<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
             sb.Append(@"</table></form>");
 
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
     }
 }
