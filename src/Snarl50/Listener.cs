@@ -33,7 +33,7 @@ namespace Snarl50
 		/// <summary>
 		/// The TcpListener object
 		/// </summary>
-		private TcpListener _listener2;
+		private TcpListener _tcpListener;
 
 		/// <summary>
 		/// Flag that controls the listening thread
@@ -322,7 +322,7 @@ namespace Snarl50
 
 			sb.Append("</table></center>");
 
-			return new HtmlContent(sb.ToString(), "", 200);
+			return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private string adminType
@@ -524,7 +524,7 @@ namespace Snarl50
 				resetTransport();
 			}
 
-			return new HtmlContent("<h2>Saving changes...</h2>", Melon.FilesAndFolders.StripFilename(uri.BreadcrumbTrail), 200);
+			return new HtmlContent("<h2>Saving changes...</h2>", Melon.FilesAndFolders.StripFilename(uri.BreadcrumbTrail), HtmlContent.HttpStatusCodes.Success);
 		}
 		#endregion
 
@@ -552,9 +552,9 @@ namespace Snarl50
 		/// </summary>
 		private void listenerWorker()
 		{
-			// a restart gives _listener2 a new listener, which is not this worker's to stop
-			TcpListener listener = _listener2;
-			while (_keepListening && listener == _listener2)
+			// a restart gives _tcpListener a new listener, which is not this worker's to stop
+			TcpListener listener = _tcpListener;
+			while (_keepListening && listener == _tcpListener)
 			{
 				TcpClient client = null;
 				try
@@ -564,7 +564,7 @@ namespace Snarl50
 				catch (Exception)
 				{
 					// most probably a 'host reset' exception as the
-					// _listener2.Stop() is called
+					// _tcpListener.Stop() is called
 				}
 
 				if (client != null)
@@ -674,25 +674,24 @@ namespace Snarl50
 
 			if (_transport.Flags.HasFlag(TransportFlags.CustomTransport))
 			{
-				bool rr = _transport.AddListener(this);
-				return rr;
+				return _transport.AddListener(this);
 			}
 			else
 			{
 				// create the Tcp listener
-				_listener2 = new TcpListener(new IPEndPoint(IPAddress.Any, this._settingsPack.Port));
+				_tcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, this._settingsPack.Port));
 				try
 				{
-					_listener2.Start();
+					_tcpListener.Start();
 				}
 				catch (SocketException)
 				{
-					_listener2 = null;
+					_tcpListener = null;
 					return false;
 				}
 				catch (Exception)
 				{
-					_listener2 = null;
+					_tcpListener = null;
 					return false;
 				}
 				_keepListening = true;
@@ -733,9 +732,9 @@ namespace Snarl50
 				if (!this._isWin32BuiltIn)
 				{
 					_keepListening = false;
-					if (_listener2 != null)
+					if (_tcpListener != null)
 					{
-						_listener2.Stop();
+						_tcpListener.Stop();
 						Thread.Sleep(100);
 					}
 				}
@@ -948,9 +947,9 @@ namespace Snarl50
 
 			ep = new IPEndPoint(IPAddress.Any, this._settingsPack.Port);
 			// listening?
-			if (this._listener2 != null)
+			if (this._tcpListener != null)
 			{
-				ep = _listener2.LocalEndpoint as IPEndPoint;
+				ep = _tcpListener.LocalEndpoint as IPEndPoint;
 			}
 
 			return new SnpdNetworkService(
@@ -976,7 +975,7 @@ namespace Snarl50
 			SnarlGlobals.Con.Print(String.Format("Valid:      {0}", this.IsValid.ToString()));
 			SnarlGlobals.Con.Print(String.Format("Listening:  {0}", this.IsListening.ToString()));
 			SnarlGlobals.Con.Print(String.Format("Secured:    {0}", this.isPasswordProtected.ToString()));
-			SnarlGlobals.Con.Print(String.Format("Listening:  {0}", _listener2 == null ? "null" : (_listener2.LocalEndpoint as IPEndPoint).Port.ToString()));
+			SnarlGlobals.Con.Print(String.Format("Listening:  {0}", _tcpListener == null ? "null" : (_tcpListener.LocalEndpoint as IPEndPoint).Port.ToString()));
 		}
 
 		public void DoConsole(List<string> args)
