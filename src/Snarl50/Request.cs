@@ -30,7 +30,7 @@ namespace Snarl50
 		private Socket			_socket		= null;
 		private bool			_isForward	= false;
 		private IPEndPoint		_remoteEndpoint;		// information about the remote application
-		private string			_remoteComputerName2	= "";	// resolved hostname of remote application
+		private string			_remoteComputerName	= "";	// resolved hostname of remote application
 		private string			_hashTypeKeyAndSalt		= "";	// signature hash type, public key and salt string
 		private int				_transportVersion		= 0;	// the transport version
 
@@ -175,7 +175,7 @@ namespace Snarl50
 			_socket			= socket;
 			_remoteEndpoint	= endPoint;
 
-			_remoteComputerName2	= "";
+			_remoteComputerName	= "";
 			_remoteIPAddress		= "";
 
 			if( _remoteEndpoint == null && _socket != null ) _remoteEndpoint = ( IPEndPoint )_socket.RemoteEndPoint;
@@ -193,14 +193,14 @@ namespace Snarl50
 		{
 			if( _remoteEndpoint != null )
 			{
-				_remoteComputerName2 = _remoteEndpoint.Address.ToString();
+				_remoteComputerName = _remoteEndpoint.Address.ToString();
 
 				IPHostEntry entry = null;
 				int tick	= Environment.TickCount;
 				try
 				{
 					entry = Dns.GetHostEntry( _remoteEndpoint.Address );
-					if( ( entry != null ) && ( entry.HostName != "UNKNOWN" ) ) _remoteComputerName2 = entry.HostName;
+					if( ( entry != null ) && ( entry.HostName != "UNKNOWN" ) ) _remoteComputerName = entry.HostName;
 				}
 				catch( SocketException ) { }
 				catch( Exception ) { }
@@ -253,7 +253,7 @@ namespace Snarl50
 
 		/// Return the computer name (if resolved) of the remote network peer.  If the name has not yet been
 		/// resolved, this method returns the IP address instead.
-		public string RemoteComputerName { get { return _remoteComputerName2 == "" ? _remoteIPAddress : _remoteComputerName2; } }
+		public string RemoteComputerName { get { return _remoteComputerName == "" ? _remoteIPAddress : _remoteComputerName; } }
 
 
 		//---------------------------------------------------------------------------------------
