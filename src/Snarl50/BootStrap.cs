@@ -153,7 +153,7 @@ namespace Snarl50
             this._tracer = new TextWriterTraceListener("snarl_5_debug.log");
             Trace.Listeners.Add(this._tracer);
             Trace.AutoFlush = true;
-            Trace.WriteLine(string.Format("-=-=- Snarl logging started -=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-", new object[0]));
+            Trace.WriteLine("-=-=- Snarl logging started -=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-=-");
             Trace.WriteLine("bootstrap: " + Melon.Formatting.DateTimeToUniversalTime(DateTime.Now));
             Trace.WriteLine("bootstrap: o/s info follows...");
             Trace.WriteLine(string.Format("  platform: {0}", Environment.OSVersion.Platform.ToString()));
@@ -276,10 +276,10 @@ namespace Snarl50
             string prefix = ((SnarlGlobals.MasterSettings.Config.Admin.UseSslForMgmtServer) ? "https" : "http");
             List<string> prefixes = new List<string>();
             prefixes.Add(string.Format("{0}://+:{1}/", prefix, SnarlGlobals.MasterSettings.Config.Admin.MgmtServerPort.ToString()));
-            bool status_1 = false;
+            bool started = false;
             server = new AsyncWebServer();
-            status_1 = server.Start(new Action<HttpListenerContext>(AdminServerHandler.HandleRequest), prefixes);
-            if (status_1)
+            started = server.Start(new Action<HttpListenerContext>(AdminServerHandler.HandleRequest), prefixes);
+            if (started)
             {
                 Trace.WriteLine("bootstrap: management server started!");
                 ManagementServer = server;
@@ -290,8 +290,8 @@ namespace Snarl50
                 prefixes = new List<string>();
                 prefixes.Add(string.Format("{0}://localhost:{1}/", prefix, SnarlGlobals.MasterSettings.Config.Admin.MgmtServerPort.ToString()));
                 server = new AsyncWebServer();
-                status_1 = server.Start(new Action<HttpListenerContext>(AdminServerHandler.HandleRequest), prefixes);
-                if (status_1)
+                started = server.Start(new Action<HttpListenerContext>(AdminServerHandler.HandleRequest), prefixes);
+                if (started)
                 {
                     Trace.WriteLine("bootstrap: management server started!");
                     ManagementServer = server;
@@ -301,7 +301,7 @@ namespace Snarl50
                     Trace.WriteLine("bootstrap: FAILED: couldn't start management server!");
                 }
             }
-            return status_1;
+            return started;
         }
 
         private void cacheUnknownAppIcon()
@@ -316,7 +316,7 @@ namespace Snarl50
     public class ConnectionInstance
     {
         public const int BufferSize = 1024;
-        public byte[] buffer = new byte[1024];
+        public byte[] buffer = new byte[BufferSize];
         private string _guid = "";
         private Socket _socket;
         private DateTime _created;
@@ -401,8 +401,7 @@ namespace Snarl50
 
         public void Disconnect(ConnectionInstance connection)
         {
-            string s = "";
-            connection.Disconnect(s);
+            connection.Disconnect("");
             lock (_connections)
             {
                 _connections.Remove(connection);
@@ -415,12 +414,11 @@ namespace Snarl50
             {
                 return;
             }
-            string s = "";
             lock (_connections)
             {
                 foreach (ConnectionInstance ci in _connections)
                 {
-                    ci.Disconnect(s);
+                    ci.Disconnect("");
                 }
             }
         }
@@ -520,7 +518,7 @@ namespace Snarl50
             ConnectionInstance ci = null;
             try
             {
-                listener = (Socket)_listener;
+                listener = _listener;
                 handler = listener.EndAccept(ar);
             }
             catch
@@ -537,7 +535,7 @@ namespace Snarl50
                 {
                     _connections.Add(ci);
                 }
-                handler.BeginReceive(ci.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(_readCallback), ci);
+                handler.BeginReceive(ci.buffer, 0, ConnectionInstance.BufferSize, SocketFlags.None, new AsyncCallback(_readCallback), ci);
             }
             catch
             {
@@ -554,14 +552,14 @@ namespace Snarl50
         {
             string content = string.Empty;
             ConnectionInstance ci = (ConnectionInstance)ar.AsyncState;
-            string s2 = "";
-            int i = 0;
+            string received = "";
+            int bytesRead = 0;
             try
             {
-                i = ci.Socket.EndReceive(ar);
+                bytesRead = ci.Socket.EndReceive(ar);
             }
             catch { }
-            if (i == 0)
+            if (bytesRead == 0)
             {
                 try
                 {
@@ -577,9 +575,9 @@ namespace Snarl50
             }
 
             // as UTF-8, keeping a character split between reads until its last byte comes
-            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(i)];
-            s2 = new string(chars, 0, ci.decoder.GetChars(ci.buffer, 0, i, chars, 0));
-            ci.sb.Append(s2);
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+            received = new string(chars, 0, ci.decoder.GetChars(ci.buffer, 0, bytesRead, chars, 0));
+            ci.sb.Append(received);
             content = ci.sb.ToString();
             if (GotContentEnd(content) == false)
             {
@@ -598,18 +596,18 @@ namespace Snarl50
                 }
             }
 
-            string s3 = ProcessContent(content);
-            if (s3 != "")
+            string reply = ProcessContent(content);
+            if (reply != "")
             {
-                byte[] d3 = Encoding.UTF8.GetBytes(s3);
+                byte[] replyBytes = Encoding.UTF8.GetBytes(reply);
 
                 try
                 {
-                    ci.Socket.Send(d3, 0, d3.Length, SocketFlags.None);
+                    ci.Socket.Send(replyBytes, 0, replyBytes.Length, SocketFlags.None);
                 }
                 catch { }
             }
-            if (ShouldCloseConnection() == true || s3 == "")
+            if (ShouldCloseConnection() == true || reply == "")
             {
                 try
                 {
@@ -626,7 +624,7 @@ namespace Snarl50
             ci.sb.Clear();
             try
             {
-                ci.Socket.BeginReceive(ci.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(_readCallback), ci);
+                ci.Socket.BeginReceive(ci.buffer, 0, ConnectionInstance.BufferSize, SocketFlags.None, new AsyncCallback(_readCallback), ci);
             }
             catch
             {

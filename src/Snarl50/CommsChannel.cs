@@ -16,7 +16,7 @@ namespace Snarl50 {
             this._socket = socket;
             if (this.IsValid) {
                 ConnectionInstance connection = new ConnectionInstance(socket);
-                socket.BeginReceive(connection.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(this._readCallback), connection);
+                socket.BeginReceive(connection.buffer, 0, ConnectionInstance.BufferSize, SocketFlags.None, new AsyncCallback(this._readCallback), connection);
             }
         }
 
@@ -75,7 +75,7 @@ namespace Snarl50 {
                 }
                 // and begin another read if the socket is valid...
                 try {
-                    this._socket.BeginReceive(connection.buffer, 0, 1024, SocketFlags.None, new AsyncCallback(this._readCallback), connection);
+                    this._socket.BeginReceive(connection.buffer, 0, ConnectionInstance.BufferSize, SocketFlags.None, new AsyncCallback(this._readCallback), connection);
                 }
                 catch (Exception) {
                     this.Disconnected?.Invoke();
