@@ -59,7 +59,7 @@ namespace Snarl50
 
             // add our static listeners
             Trace.WriteLine("NetworkRoster.Start(): loading listeners...");
-            _listeners.Add(new Listener((Transport)(SnarlGlobals.Win32Transport),true));
+            _listeners.Add(new Listener(SnarlGlobals.Win32Transport,true));
 
             // add any user listeners
             Listener newListener;
