@@ -113,8 +113,8 @@ namespace Snarl50.Transports
 
         public override DecodedMessage DecodeMessage(MessageInfo messageInfo)
         {
-            DecodedMessage ex = new DecodedMessage();
-            ex.MessageType = MessageTypes.Unknown;
+            DecodedMessage decoded = new DecodedMessage();
+            decoded.MessageType = MessageTypes.Unknown;
 
             messageInfo.Content = _buffer + messageInfo.Content;
             _buffer = "";
@@ -123,31 +123,31 @@ namespace Snarl50.Transports
             if (p == -1)
             {
                 System.Diagnostics.Debug.WriteLine("this shouldn't happen");
-                return ex;
+                return decoded;
             }
             if ((p + END.Length) < messageInfo.Content.Length)
             {
                 _buffer = messageInfo.Content.Substring(p + END.Length);
                 messageInfo.Content = messageInfo.Content.Substring(0, p + END.Length);
-                ex.MoreToDo = true;
+                decoded.MoreToDo = true;
             }
 
             messageInfo.Content = messageInfo.Content.Trim();
             if (string.IsNullOrEmpty(messageInfo.Content))
             {
                 System.Diagnostics.Debug.WriteLine("content empty");
-                return ex;
+                return decoded;
             }
 
             // Microsoft's XMLHTTPRequest bundles an update of its own internal string with the \r\nEND\r\n, meaning it ends up being
             // two requests sent as one message. Boo. The fix is to split and drop the second (blank) string
             string[] s = messageInfo.Content.Split(new string[] {"\r\n"}, StringSplitOptions.RemoveEmptyEntries);
             string hdr = s[0].Trim();
-            if (!hdr.StartsWith("SNP/3.0")) return ex;
+            if (!hdr.StartsWith("SNP/3.0")) return decoded;
             if (s.Length < 3)
             {
-                ex.StatusCode = SnarlSupport.SnarlStatusCodes.NoActionsProvided;
-                return ex;
+                decoded.StatusCode = SnarlSupport.SnarlStatusCodes.NoActionsProvided;
+                return decoded;
             }
 
 
@@ -159,41 +159,41 @@ namespace Snarl50.Transports
                 switch (parts[1])
                 {
                     case "NOTIFY":
-                        ex.MessageType = MessageTypes.Request;
+                        decoded.MessageType = MessageTypes.Request;
                         break;
 
                     case "FORWARD":
-                        ex.MessageType = MessageTypes.Forward;
+                        decoded.MessageType = MessageTypes.Forward;
                         break;
 
                     case "OK":
-                        ex.MessageType = MessageTypes.SuccessResponse;
+                        decoded.MessageType = MessageTypes.SuccessResponse;
                         break;
 
 
 
                     case "FAILED":
-                        ex.MessageType = MessageTypes.FailureResponse;
+                        decoded.MessageType = MessageTypes.FailureResponse;
                         break;
 
 
                     default:
-                        ex.StatusCode = SnarlSupport.SnarlStatusCodes.InvalidHeader;
-                        return ex;
+                        decoded.StatusCode = SnarlSupport.SnarlStatusCodes.InvalidHeader;
+                        return decoded;
                 }
             }
             else
-                ex.MessageType = MessageTypes.Request;
+                decoded.MessageType = MessageTypes.Request;
 
 
             // if we have a password set up, check for it if this is a request
-            switch (ex.MessageType)
+            switch (decoded.MessageType)
             {
                 case MessageTypes.Forward:
                 case MessageTypes.Request:
                 case MessageTypes.SubscribeRequest:
-                    ex.StatusCode = _checkAuth( parts);
-                    if (ex.StatusCode != SnarlSupport.SnarlStatusCodes.Success) return ex;
+                    decoded.StatusCode = _checkAuth( parts);
+                    if (decoded.StatusCode != SnarlSupport.SnarlStatusCodes.Success) return decoded;
                     break;
             }
 
@@ -207,14 +207,14 @@ namespace Snarl50.Transports
             for (int i = 1; i < s.Length - 1; i++)
                 lines.Add(s[i]);
 
-            switch (ex.MessageType)
+            switch (decoded.MessageType)
             {
                 // if we have a request, then dump the lines into the request list
                 case MessageTypes.Request:
-                    ex.StatusCode = SnarlSupport.SnarlStatusCodes.Success;
+                    decoded.StatusCode = SnarlSupport.SnarlStatusCodes.Success;
                     foreach (string l in lines)
                     {
-                        ex.Requests.Add(l);
+                        decoded.Requests.Add(l);
                     }
 
 
@@ -225,9 +225,9 @@ namespace Snarl50.Transports
                 case MessageTypes.Forward:
                     foreach (string l in lines)
                     {
-                        if (l.StartsWith("notify?")) ex.Requests.Add(l);
+                        if (l.StartsWith("notify?")) decoded.Requests.Add(l);
                     }
-                    ex.StatusCode = ex.Requests.Count > 0 ? SnarlSupport.SnarlStatusCodes.Success : SnarlSupport.SnarlStatusCodes.BlockedByRedirect;
+                    decoded.StatusCode = decoded.Requests.Count > 0 ? SnarlSupport.SnarlStatusCodes.Success : SnarlSupport.SnarlStatusCodes.BlockedByRedirect;
                     break;
 
 
@@ -238,14 +238,14 @@ namespace Snarl50.Transports
                         if (l.StartsWith("x-") || l.StartsWith("data-"))
                         {
                             Entry en = new Entry(l, true);
-                            ex.Add(en);
+                            decoded.Add(en);
                         }
                     }
-                    ex.StatusCode = SnarlSupport.SnarlStatusCodes.Success;
+                    decoded.StatusCode = SnarlSupport.SnarlStatusCodes.Success;
                     break;
             }
 
-            return ex;
+            return decoded;
         }
 
 
