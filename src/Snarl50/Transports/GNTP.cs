@@ -206,14 +206,14 @@ namespace Snarl50.Transports
 						{
 							Block b = new Block(blocks[i]);
 
-							Request r2 = new Request("addclass");
-							r2.Add("app-sig", appSig);
-							r2.Add(new Entry("id", b.ValueOf("Notification-Name")));
-							r2.Add(new Entry("name", b.ValueOf("Notification-Name")));
+							Request classRequest = new Request("addclass");
+							classRequest.Add("app-sig", appSig);
+							classRequest.Add(new Entry("id", b.ValueOf("Notification-Name")));
+							classRequest.Add(new Entry("name", b.ValueOf("Notification-Name")));
 							string iconResource = b.ValueOf("Notification-Icon");
 							if (iconResource.StartsWith("x-growl-resource://"))
-								r2.Add("icon", System.IO.Path.GetTempPath() + "gntp-" + iconResource.Substring(19) + ".png");
-							retVal.Requests.Add(r2.ToString());
+								classRequest.Add("icon", System.IO.Path.GetTempPath() + "gntp-" + iconResource.Substring(19) + ".png");
+							retVal.Requests.Add(classRequest.ToString());
 						}
 
 						// any remaining blocks should be resources

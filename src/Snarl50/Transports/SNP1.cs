@@ -97,9 +97,9 @@ namespace Snarl50.Transports
         return m;
       }
 
-      double Version = 0;
-      double.TryParse( parms["version"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Version );
-      if ( Version != 1.0 && Version != 1.1 )
+      double version = 0;
+      double.TryParse( parms["version"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out version );
+      if ( version != 1.0 && version != 1.1 )
       {
         m.StatusCode = SnarlStatusCodes.UnsupportedVersion;
         return m;

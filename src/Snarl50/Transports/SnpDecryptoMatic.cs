@@ -41,11 +41,11 @@ namespace Snarl50.Transports
         return false;
       }
 
-      SymmetricAlgorithm cq = null;
+      SymmetricAlgorithm cipher = null;
       switch ( encryptionAlgorithm )
       {
         case syvodex.libSnarl.EncryptionTypes.AES256:
-          cq = new AesManaged();
+          cipher = new AesManaged();
           break;
         
         default:
@@ -53,12 +53,12 @@ namespace Snarl50.Transports
       }
 
       // AES-256 takes the first 32 bytes of a longer hash (SHA512)
-      cq.Key = key.Take( 32 ).ToArray();
-      cq.IV = ConvertFromHexEncodedString( hexEncodedIV );
-      cq.Padding = PaddingMode.PKCS7;
+      cipher.Key = key.Take( 32 ).ToArray();
+      cipher.IV = ConvertFromHexEncodedString( hexEncodedIV );
+      cipher.Padding = PaddingMode.PKCS7;
       try
       {
-        ICryptoTransform ict = cq.CreateDecryptor( cq.Key, cq.IV );
+        ICryptoTransform ict = cipher.CreateDecryptor( cipher.Key, cipher.IV );
         using ( MemoryStream ms = new MemoryStream( ConvertFromHexEncodedString( hexEncodedData ) ) )
         {
           using ( CryptoStream cs = new CryptoStream( ms, ict, CryptoStreamMode.Read ) )
@@ -84,9 +84,9 @@ namespace Snarl50.Transports
 
     private bool calculateKey( HashTypes hashAlgorithm, string password, string salt, out byte[] key )
     {
-      byte[] p0 = Encoding.UTF8.GetBytes( password );
-      byte[] p1 = ConvertFromHexEncodedString( salt );
-      byte[] pc = p0.Concat( p1 ).ToArray();
+      byte[] passwordBytes = Encoding.UTF8.GetBytes( password );
+      byte[] saltBytes = ConvertFromHexEncodedString( salt );
+      byte[] saltedPassword = passwordBytes.Concat( saltBytes ).ToArray();
       HashAlgorithm md = null;
 
       switch ( hashAlgorithm )
@@ -106,7 +106,7 @@ namespace Snarl50.Transports
 
       if ( md != null )
       {
-        key = md.ComputeHash( pc );
+        key = md.ComputeHash( saltedPassword );
         return true;
       }
 
