@@ -48,7 +48,7 @@ namespace Snarl50.Transports
 
         public override bool GotMessageEnd(string message)
         {
-            return message.IndexOf("\r\nEND\r\n") > -1;
+            return message.IndexOf(END) > -1;
         }
 
 
@@ -119,7 +119,7 @@ namespace Snarl50.Transports
             messageInfo.Content = _buffer + messageInfo.Content;
             _buffer = "";
 
-            int p = messageInfo.Content.IndexOf("\r\nEND\r\n");
+            int p = messageInfo.Content.IndexOf(END);
             if (p == -1)
             {
                 System.Diagnostics.Debug.WriteLine("this shouldn't happen");
