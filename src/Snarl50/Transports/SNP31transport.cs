@@ -176,30 +176,30 @@ namespace Snarl50.Transports
 			if (block.Count > 0) blocks.Add(block);
 			if (hdr.IsRequest && blocks.Count == 0) blocks.Add(block);
 
-			DecodedMessage ex = new DecodedMessage();
-			ex.HashType = hdr.HashType;
-			ex.KeyHash = hdr.KeyHash;
-			ex.Salt = hdr.Salt;
-			ex.StatusCode = SnarlSupport.SnarlStatusCodes.Success;
+			DecodedMessage decoded = new DecodedMessage();
+			decoded.HashType = hdr.HashType;
+			decoded.KeyHash = hdr.KeyHash;
+			decoded.Salt = hdr.Salt;
+			decoded.StatusCode = SnarlSupport.SnarlStatusCodes.Success;
 
 			switch (hdr.Action)
 			{
 				case "NOTIFY":
-					ex.MessageType = blocks.Count > 1 ? MessageTypes.Request : MessageTypes.Notify;
+					decoded.MessageType = blocks.Count > 1 ? MessageTypes.Request : MessageTypes.Notify;
 					foreach (List<Entry> b in blocks)
-						ex.Requests.Add(toRequest("notify", b));
+						decoded.Requests.Add(toRequest("notify", b));
 					break;
 
 				case "FORWARD":
-					ex.MessageType = blocks.Count > 1 ? MessageTypes.MultiForward : MessageTypes.Forward;
+					decoded.MessageType = blocks.Count > 1 ? MessageTypes.MultiForward : MessageTypes.Forward;
 					foreach (List<Entry> b in blocks)
-						ex.Requests.Add(toRequest("notify", b));
+						decoded.Requests.Add(toRequest("notify", b));
 					break;
 
 				case "REGISTER":
 					// any further blocks are the application's events
-					ex.MessageType = blocks.Count > 1 ? MessageTypes.Request : MessageTypes.Register;
-					ex.Requests.Add(toRequest("register", blocks[0]));
+					decoded.MessageType = blocks.Count > 1 ? MessageTypes.Request : MessageTypes.Register;
+					decoded.Requests.Add(toRequest("register", blocks[0]));
 					for (int i = 1; i < blocks.Count; i++)
 					{
 						foreach (string key in new string[] { "password", "app-sig" })
@@ -207,42 +207,42 @@ namespace Snarl50.Transports
 							Entry e = blocks[0].Find(r => r.Key == key);
 							if (e != null && !blocks[i].Exists(r => r.Key == key)) blocks[i].Insert(0, e);
 						}
-						ex.Requests.Add(toRequest("addclass", blocks[i]));
+						decoded.Requests.Add(toRequest("addclass", blocks[i]));
 					}
 					break;
 
 				case "SUBSCRIBE":
-					ex.MessageType = MessageTypes.SubscribeRequest;
-					ex.Requests.Add(toRequest("subscribe", blocks[0]));
+					decoded.MessageType = MessageTypes.SubscribeRequest;
+					decoded.Requests.Add(toRequest("subscribe", blocks[0]));
 					break;
 
 				case "UNSUBSCRIBE":
-					ex.MessageType = MessageTypes.UnsubscribeRequest;
-					ex.Requests.Add(toRequest("unsubscribe", blocks[0]));
+					decoded.MessageType = MessageTypes.UnsubscribeRequest;
+					decoded.Requests.Add(toRequest("unsubscribe", blocks[0]));
 					break;
 
 				case "SUCCESS":
-					ex.MessageType = MessageTypes.SuccessResponse;
+					decoded.MessageType = MessageTypes.SuccessResponse;
 					foreach (Entry e in blocks.SelectMany(b => b))
-						if (e.Key.StartsWith("x-") || e.Key.StartsWith("data-")) ex.Data[e.Key] = e.Value;
+						if (e.Key.StartsWith("x-") || e.Key.StartsWith("data-")) decoded.Data[e.Key] = e.Value;
 					break;
 
 				case "FAILED":
-					ex.MessageType = MessageTypes.FailureResponse;
+					decoded.MessageType = MessageTypes.FailureResponse;
 					List<Entry> all = blocks.SelectMany(b => b).ToList();
 					Entry code = all.Find(r => r.Key == "error-code");
 					Entry hint = all.Find(r => r.Key == "error-hint") ?? all.Find(r => r.Key == "error-name");
 					int n = 0;
-					ex.StatusCode = (code != null && int.TryParse(code.Value, out n) && n != 0) ? (SnarlStatusCodes)(-Math.Abs(n)) : SnarlStatusCodes.Failed;
-					ex.ErrorHint = hint != null ? hint.Value : "";
+					decoded.StatusCode = (code != null && int.TryParse(code.Value, out n) && n != 0) ? (SnarlStatusCodes)(-Math.Abs(n)) : SnarlStatusCodes.Failed;
+					decoded.ErrorHint = hint != null ? hint.Value : "";
 					break;
 
 				case "GOODBYE":
-					ex.MessageType = MessageTypes.Goodbye;
+					decoded.MessageType = MessageTypes.Goodbye;
 					break;
 			}
 
-			return ex;
+			return decoded;
 		}
 
 		private string toRequest(string command, List<Entry> entries)
