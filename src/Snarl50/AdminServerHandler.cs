@@ -28,7 +28,7 @@ namespace Snarl50
 			string url = context.Request.RawUrl.TrimStart( new char[] { '/' } );
 			string[] path = url.Split( new char[] { '/' } );
 			Melon.WebHttpUtility.Uri u = new Melon.WebHttpUtility.Uri( context.Request.Url.AbsolutePath, context.Request.Url.Query );
-			HtmlContent response = new HtmlContent( "", "", 200 );
+			HtmlContent response = new HtmlContent( "", "", HtmlContent.HttpStatusCodes.Success );
 
 			switch ( path[ 0 ] )
 			{
@@ -135,7 +135,7 @@ namespace Snarl50
 					// Check plugin page visibility setting
 					if ( SnarlGlobals.Env.Admin.HidePluginsPage )
 					{
-						response = new HtmlContent( "", "/", 200 );
+						response = new HtmlContent( "", "/", HtmlContent.HttpStatusCodes.Success );
 						break;
 					}
 
@@ -351,7 +351,7 @@ namespace Snarl50
 				// Footer
 				sb.Append( "</table></center>" );
 
-				return new HtmlContent( sb.ToString(), "", 200 );
+				return new HtmlContent( sb.ToString(), "", HtmlContent.HttpStatusCodes.Success );
 			}
 		}
 
@@ -375,7 +375,7 @@ namespace Snarl50
 
 				sb.Append( "</center>" );
 
-				return new HtmlContent( sb.ToString(), "", 200 );
+				return new HtmlContent( sb.ToString(), "", HtmlContent.HttpStatusCodes.Success );
 			}
 		}
 
@@ -403,7 +403,7 @@ namespace Snarl50
 
 				sb.Append( "</center>" );
 
-				return new HtmlContent( sb.ToString(), "", 200 );
+				return new HtmlContent( sb.ToString(), "", HtmlContent.HttpStatusCodes.Success );
 			}
 		}
 
@@ -440,15 +440,15 @@ namespace Snarl50
 			{
 				case "test":
 					subscriber.Test();
-					return new HtmlContent( "<h2>Sending test notification...</h2>", "/network", 200 );
+					return new HtmlContent( "<h2>Sending test notification...</h2>", "/network", HtmlContent.HttpStatusCodes.Success );
 
 				case "block":
 					subscriber.IsBlocked = true;
-					return new HtmlContent( "<h2>Updating...</h2>", "/network", 200 );
+					return new HtmlContent( "<h2>Updating...</h2>", "/network", HtmlContent.HttpStatusCodes.Success );
 
 				case "enable":
 					subscriber.IsBlocked = false;
-					return new HtmlContent( "<h2>Updating...</h2>", "/network", 200 );
+					return new HtmlContent( "<h2>Updating...</h2>", "/network", HtmlContent.HttpStatusCodes.Success );
 			}
 
 			return ManagementServer.OldCreateErrorResponse( "Invalid command!", "" );
@@ -491,11 +491,11 @@ namespace Snarl50
 
 				case "block":
 					evt.SetEnabled( false );
-					return new HtmlContent( "<h2>Updating...</h2>", "/app/" + evt.App.guid + "/show", 200 );
+					return new HtmlContent( "<h2>Updating...</h2>", "/app/" + evt.App.guid + "/show", HtmlContent.HttpStatusCodes.Success );
 
 				case "enable":
 					evt.SetEnabled( true );
-					return new HtmlContent( "<h2>Updating...</h2>", "/app/" + evt.App.guid + "/show", 200 );
+					return new HtmlContent( "<h2>Updating...</h2>", "/app/" + evt.App.guid + "/show", HtmlContent.HttpStatusCodes.Success );
 			}
 
 			return ManagementServer.OldCreateErrorResponse( "Unknown command", "" );
@@ -506,16 +506,16 @@ namespace Snarl50
 		private static HtmlContent _getRulePage( string[] path )
 		{
 			if ( SnarlGlobals.Env.Admin.HideRulesPage )
-				return new HtmlContent( "", "/", 200 );
+				return new HtmlContent( "", "/", HtmlContent.HttpStatusCodes.Success );
 
 			if ( path.Length < 2 )
 				return ManagementServer.OldCreateErrorResponse( "Invalid request.", "" );
 
 			if ( path[ 1 ] == "create" )
-				return new HtmlContent( "<h2>Creating new rule...</h2>", _addRule( "", "" ), 200 );
+				return new HtmlContent( "<h2>Creating new rule...</h2>", _addRule( "", "" ), HtmlContent.HttpStatusCodes.Success );
 
 			if ( path[ 1 ] == "preconfrule" )
-				return new HtmlContent( "<h2>Creating new rule...</h2>", _addRule( path[ 2 ], path[ 3 ] ), 200 );
+				return new HtmlContent( "<h2>Creating new rule...</h2>", _addRule( path[ 2 ], path[ 3 ] ), HtmlContent.HttpStatusCodes.Success );
 
 			if ( path.Length < 3 )
 				return ManagementServer.OldCreateErrorResponse( "Invalid request!", "" );
@@ -540,15 +540,15 @@ namespace Snarl50
 
 				case "duplicate":
 					SnarlGlobals.RulesRoster.Rules.Add( rule.Duplicate() );
-					return new HtmlContent( "<h2>Creating duplicate...</h2>", "/rules", 200 );
+					return new HtmlContent( "<h2>Creating duplicate...</h2>", "/rules", HtmlContent.HttpStatusCodes.Success );
 
 				case "enable":
 					rule.IsEnabled = true;
-					return new HtmlContent( "<h2>Enabling...</h2>", "/rules", 200 );
+					return new HtmlContent( "<h2>Enabling...</h2>", "/rules", HtmlContent.HttpStatusCodes.Success );
 
 				case "disable":
 					rule.IsEnabled = false;
-					return new HtmlContent( "<h2>Disabling...</h2>", "/rules", 200 );
+					return new HtmlContent( "<h2>Disabling...</h2>", "/rules", HtmlContent.HttpStatusCodes.Success );
 
 				case "update":
 					if ( path.Length < 5 )

@@ -167,7 +167,7 @@ namespace Snarl50
 				if(!SnarlGlobals.Env.Admin.InhibitDeletingNetworkItems)
 					s.AppendFormat("<tr><td class='warn'>[ <a href='/network/forwards/{0}/delete'>Delete</a> ]</td></tr>", _settingsPack.Guid);
 				s.Append("</table></center>");
-				return new HtmlContent(s.ToString(), "", 200);
+				return new HtmlContent(s.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace Snarl50
 			SnarlGlobals.WriteSettings();
 			setTransport();
 
-			return new HtmlContent("<h2>Saving...</h2>", "/network/forwards", 200);
+			return new HtmlContent("<h2>Saving...</h2>", "/network/forwards", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		void setTransport()

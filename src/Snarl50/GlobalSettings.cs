@@ -191,7 +191,7 @@ namespace Snarl50
 
         public HtmlContent GetSettingsPage(string[] path)
         {
-            var response = new HtmlContent("<h2>Redirecting...</h2>", "/settings/general", 200);
+            var response = new HtmlContent("<h2>Redirecting...</h2>", "/settings/general", HtmlContent.HttpStatusCodes.Success);
 
             if (1 < path.Length)
             {
@@ -215,7 +215,7 @@ namespace Snarl50
                             string page = pageAndQuery[0];
                             string queryString = pageAndQuery.Length > 1 ? pageAndQuery[1] : "";
 
-                            response = new HtmlContent("<h2>Saving settings...</h2>", "/settings/" + page, 200);
+                            response = new HtmlContent("<h2>Saving settings...</h2>", "/settings/" + page, HtmlContent.HttpStatusCodes.Success);
 
                             switch (page)
                             {
@@ -407,7 +407,7 @@ namespace Snarl50
             template.AppendFormat("<h2>{0} Settings</h2><center>", title);
             template.Append(content);
             template.Append("<tr><td class='b'><input type='submit' value='Save'></th></tr></form></table></center>");
-            return new HtmlContent(template.ToString(), "", 200);
+            return new HtmlContent(template.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private string getPresencePage()

@@ -201,7 +201,7 @@ namespace Snarl50 {
                     sb.Append("</table>");
                 }
                 sb.Append("</center>");
-                return new HtmlContent(sb.ToString(), "", 200);
+                return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
             }
         }
     }

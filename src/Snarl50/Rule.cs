@@ -237,7 +237,7 @@ namespace Snarl50 {
             s.Append("<tr><td>&nbsp;</td></tr>");
             s.AppendFormat("<tr><td class='c'>{0} {1}</td></tr>", adminStatus, adminOptions);
             s.Append("</table></center>");
-            return new HtmlContent(s.ToString(), "", 200);
+            return new HtmlContent(s.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         public HtmlContent GetChangeEventPage() {
@@ -251,7 +251,7 @@ namespace Snarl50 {
                 s.Append(app.AdminGetEvents(_settings.Guid));
             }
             s.Append("</table></center>");
-            return new HtmlContent(s.ToString(), "", 200);
+            return new HtmlContent(s.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         public HtmlContent GetChangeActionPage() {
@@ -272,14 +272,14 @@ namespace Snarl50 {
                 }
             }
             s.Append("</table></center>");
-            return new HtmlContent(s.ToString(), "", 200);
+            return new HtmlContent(s.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         public HtmlContent GetDeletePage() {
             SnarlGlobals.RulesRoster.Rules.Remove(this);
             SnarlGlobals.MasterSettings.Rules.Remove(_settings);
             SnarlGlobals.WriteSettings();
-            return new HtmlContent("<h2>Deleting rule...</h2>", "/rules", 200);
+            return new HtmlContent("<h2>Deleting rule...</h2>", "/rules", HtmlContent.HttpStatusCodes.Success);
         }
 
         //  /rule/<guid>/update/<what>/<query>
@@ -319,7 +319,7 @@ namespace Snarl50 {
             }
 
             SnarlGlobals.WriteSettings();
-            return new HtmlContent("<h2>Updating rule...</h2>", next, 200);
+            return new HtmlContent("<h2>Updating rule...</h2>", next, HtmlContent.HttpStatusCodes.Success);
         }
 
         private static string getParam(Dictionary<string,string> p, string name) {

@@ -154,7 +154,7 @@ namespace Snarl50 {
                     if (!r.IsEnabled) content.Append(r.AdminInfo);
                 }
                 content.Append("</table></center>");
-                return new HtmlContent(content.ToString(),"",200);
+                return new HtmlContent(content.ToString(),"",HtmlContent.HttpStatusCodes.Success);
             }
         }
 
@@ -178,7 +178,7 @@ namespace Snarl50 {
                     }
                 }
                 content.Append("</table></center>");
-                return new HtmlContent(content.ToString(),"",200);
+                return new HtmlContent(content.ToString(),"",HtmlContent.HttpStatusCodes.Success);
             }
         }
 

@@ -412,7 +412,7 @@ namespace Snarl50
 
 			validate();
 
-			return new HtmlContent("<h2>Saving...</h2>", "/network/subscriptions", 200);
+			return new HtmlContent("<h2>Saving...</h2>", "/network/subscriptions", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private string guidUrl
@@ -458,7 +458,7 @@ namespace Snarl50
 
 				sb.Append("</table></center>");
 
-				return new HtmlContent(sb.ToString(), "", 200);
+				return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 			}
 		}
 

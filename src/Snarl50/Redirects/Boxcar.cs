@@ -189,7 +189,7 @@ namespace Snarl50.Redirects {
 			}
 
 			scheme.Update(parameters);
-			return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+			return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _testScheme(Dictionary<string, string> parameters) {
@@ -236,7 +236,7 @@ namespace Snarl50.Redirects {
 
 			// remove this item then go back to the home page
 			_schemes.Remove(scheme);
-			return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+			return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _getEditPage(Dictionary<string, string> parameters) {
@@ -292,7 +292,7 @@ namespace Snarl50.Redirects {
 			_config.Write("api_key", "(enter your Boxcar API key here)", item.guid);
 			_config.Write("template", "{app} on {computer}", item.guid);
 			_schemes.Add(item);
-			return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + item.guid, 200);
+			return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + item.guid, HtmlContent.HttpStatusCodes.Success);
 		}
 	}
 }

@@ -149,7 +149,7 @@ namespace Snarl50.Redirects
 					scheme.EventId = "0";
 					scheme.Category = "0";
 					this._schemes.Add(scheme);
-					return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?entry="+scheme.Guid, 200);
+					return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?entry="+scheme.Guid, HtmlContent.HttpStatusCodes.Success);
 				}
 				case "edit":
 				{
@@ -175,7 +175,7 @@ namespace Snarl50.Redirects
 						}
 					}
 
-					return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+					return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 				}
 				case "delete":
 				{
@@ -196,7 +196,7 @@ namespace Snarl50.Redirects
 					this._schemes.Remove(evtScheme);
 					this._schemeConfig.DeleteSection(evtScheme.Guid);
 
-					return new HtmlContent(resultHtml, "~", 200);
+					return new HtmlContent(resultHtml, "~", HtmlContent.HttpStatusCodes.Success);
 				}
 				case "test":
 				{
@@ -223,7 +223,7 @@ namespace Snarl50.Redirects
 					this._sourceConfig.Write("name", name, guid);
 					this._sources.Add(new EventLogSource(guid, name));
 
-					return new HtmlContent("<h2>Creating new event log source...</h2>", "~editsource?entry=" + guid, 200);
+					return new HtmlContent("<h2>Creating new event log source...</h2>", "~editsource?entry=" + guid, HtmlContent.HttpStatusCodes.Success);
 				}
 				case "editsource":
 				{
@@ -246,7 +246,7 @@ namespace Snarl50.Redirects
 					source.Name = System.Web.HttpUtility.UrlDecode(request.Parameters["name"]);
 					this._sourceConfig.Write("name", source.Name, source.Guid);
 
-					return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+					return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 				}
 				case "deletesource":
 				{
@@ -267,7 +267,7 @@ namespace Snarl50.Redirects
 					this._sources.Remove(source);
 					this._sourceConfig.DeleteSection(source.Guid);
 
-					return new HtmlContent(resultHtml, "~", 200);
+					return new HtmlContent(resultHtml, "~", HtmlContent.HttpStatusCodes.Success);
 				}
 				case "registersource":
 				{
@@ -286,7 +286,7 @@ namespace Snarl50.Redirects
 						return ManagementServer.ErrorResponse(AdminServerErrors.GeneralFailure, "", "");
 					}
 
-					return new HtmlContent("<h2>Registering...</h2>", "~", 200);
+					return new HtmlContent("<h2>Registering...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 				}
 				default:
 					break;
@@ -328,7 +328,7 @@ namespace Snarl50.Redirects
 			}
 			htmlOut.Append("</table>");
 
-			return new HtmlContent(htmlOut.ToString(), "", 200);
+			return new HtmlContent(htmlOut.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _getEditSourcePage(Dictionary<string, string> parameters)
@@ -351,7 +351,7 @@ namespace Snarl50.Redirects
 			htmlOut.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
 			htmlOut.Append("</table></form>");
 
-			return new HtmlContent(htmlOut.ToString(), "", 200);
+			return new HtmlContent(htmlOut.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _getEditSchemePage(Dictionary<string, string> parameters)
@@ -378,7 +378,7 @@ namespace Snarl50.Redirects
 			htmlOut.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
 			htmlOut.Append("</table></form>");
 
-			return new HtmlContent(htmlOut.ToString(), "", 200);
+			return new HtmlContent(htmlOut.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private string _getSourcesComboList()

@@ -303,7 +303,7 @@ namespace Snarl50.Redirects
             // pass all parameters to scheme so it can do the necessary...
             s.Update(parameters);
 
-            return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+            return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent testScheme(Dictionary<string, string> parameters)
@@ -340,7 +340,7 @@ namespace Snarl50.Redirects
             _schemes.Remove(s);
 
             // return OS to home page on delete...
-            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent getEditPage(Dictionary<string, string> parameters)
@@ -368,7 +368,7 @@ namespace Snarl50.Redirects
             sb.Append("<tr><td class='x2'><input type='submit' value='Submit'></td></tr>");
             sb.Append("</table></form>");
 
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent getHomePage()
@@ -390,7 +390,7 @@ namespace Snarl50.Redirects
             sb.Append("<tr><td colspan='3'><a href='~add'><img src='/img/add.png' width='24' height='24'> <b>Add new scheme...</b></a></td></tr>");
             sb.Append(rows.ToString());
             sb.Append("</table>");
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent addNewScheme()
@@ -400,7 +400,7 @@ namespace Snarl50.Redirects
             _schemes.Add(s);
 
             // send client to edit page...
-            return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + s.guid, 200);
+            return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + s.guid, HtmlContent.HttpStatusCodes.Success);
         }
 
         private void monCreateApp(string[] argv, StdOut stdOut)

@@ -105,7 +105,7 @@ namespace Snarl50.Redirects {
                     MailScheme scheme = new MailScheme(_config.Section(guid), guid);
                     scheme.Update(_newSchemeSettings());
                     _schemes.Add(scheme);
-                    return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + scheme.guid, 200);
+                    return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + scheme.guid, HtmlContent.HttpStatusCodes.Success);
                 }
 
                 case "duplicate": {
@@ -116,7 +116,7 @@ namespace Snarl50.Redirects {
                     MailScheme copy = new MailScheme(_config.Section(guid), guid);
                     copy.DuplicateFrom(scheme);
                     _schemes.Add(copy);
-                    return new HtmlContent("<h2>Copying scheme...</h2>", "~edit?scheme=" + copy.guid, 200);
+                    return new HtmlContent("<h2>Copying scheme...</h2>", "~edit?scheme=" + copy.guid, HtmlContent.HttpStatusCodes.Success);
                 }
 
                 case "edit":
@@ -129,7 +129,7 @@ namespace Snarl50.Redirects {
                     if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     scheme.Update(parameters);
-                    return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+                    return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
                 }
 
                 case "delete": {
@@ -138,7 +138,7 @@ namespace Snarl50.Redirects {
 
                     _config.DeleteSection(scheme.guid);
                     _schemes.Remove(scheme);
-                    return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+                    return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
                 }
 
                 case "test": {
@@ -154,7 +154,7 @@ namespace Snarl50.Redirects {
                     _hostConfig.Write("name", "New SMTP server", guid);
                     _hostConfig.Write("host", "(enter host name or host:port here)", guid);
                     _hosts.Add(new MailHost(_hostConfig.Section(guid)));
-                    return new HtmlContent("<h2>Creating SMTP server...</h2>", "~edithost?host=" + guid, 200);
+                    return new HtmlContent("<h2>Creating SMTP server...</h2>", "~edithost?host=" + guid, HtmlContent.HttpStatusCodes.Success);
                 }
 
                 case "edithost":
@@ -167,7 +167,7 @@ namespace Snarl50.Redirects {
                     if (host == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound, "", "");
 
                     host.Update(parameters);
-                    return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+                    return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
                 }
 
                 case "deletehost": {
@@ -176,7 +176,7 @@ namespace Snarl50.Redirects {
 
                     _hostConfig.DeleteSection(host.Guid);
                     _hosts.Remove(host);
-                    return new HtmlContent("<h2>Deleting SMTP server...</h2>", "~", 200);
+                    return new HtmlContent("<h2>Deleting SMTP server...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
                 }
             }
 
@@ -245,7 +245,7 @@ namespace Snarl50.Redirects {
             }
             html.Append("</table>");
 
-            return new HtmlContent(html.ToString(), "", 200);
+            return new HtmlContent(html.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _getEditSchemePage(Dictionary<string, string> parameters) {
@@ -271,7 +271,7 @@ namespace Snarl50.Redirects {
             html.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
             html.Append("</table></form>");
 
-            return new HtmlContent(html.ToString(), "", 200);
+            return new HtmlContent(html.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _getEditHostPage(Dictionary<string, string> parameters) {
@@ -291,7 +291,7 @@ namespace Snarl50.Redirects {
             html.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
             html.Append("</table></form>");
 
-            return new HtmlContent(html.ToString(), "", 200);
+            return new HtmlContent(html.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         // an SMTP server the schemes send through

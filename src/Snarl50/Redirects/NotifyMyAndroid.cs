@@ -216,7 +216,7 @@ namespace Snarl50.Redirects
 					return _deleteScheme(request.Parameters);
 
 			}
-				return new HtmlContent("<h2>" + HttpUtility.HtmlEncode(request.Command) + "</h2>", "", 200);
+				return new HtmlContent("<h2>" + HttpUtility.HtmlEncode(request.Command) + "</h2>", "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _updateScheme(Dictionary<string, string> parameters)
@@ -238,7 +238,7 @@ namespace Snarl50.Redirects
 
 			scheme.Update(parameters);
 
-			return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+			return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 		}
 
 
@@ -294,7 +294,7 @@ namespace Snarl50.Redirects
 			_config.DeleteSection(scheme.guid);
 			_schemes.Remove(scheme);
 
-			return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+			return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _getEditPage(Dictionary<string, string> parameters)
@@ -323,7 +323,7 @@ namespace Snarl50.Redirects
 			sb.Append("<tr><td><b>Source name:</b></td><td><input type='text' size='60' name='template' value='" + HttpUtility.HtmlEncode(scheme.Template) + "'></td></tr>");
 			sb.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
 			sb.Append("</table></form>");
-			return new HtmlContent(sb.ToString(), "", 200);
+			return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _getHomePage()
@@ -346,7 +346,7 @@ namespace Snarl50.Redirects
 			content.Append("<tr><td colspan='3'><a href='~add'><b>Add new scheme...</b></a></td></tr>");
 			content.Append(sb.ToString());
 			content.Append("</table>");
-			return new HtmlContent(content.ToString(), "", 200);
+			return new HtmlContent(content.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _addNewScheme()
@@ -357,7 +357,7 @@ namespace Snarl50.Redirects
 			_config.Write("template", "{app} on {computer}", scheme.guid);
 			_schemes.Add(scheme);
 
-			return new HtmlContent("<h2>Creating...</h2>", "~edit?scheme=" + scheme.guid, 200);
+			return new HtmlContent("<h2>Creating...</h2>", "~edit?scheme=" + scheme.guid, HtmlContent.HttpStatusCodes.Success);
 		}
 
 	}

@@ -198,7 +198,7 @@ namespace Snarl50.Redirects
                 case "delete":
                     return _deleteScheme(request.Parameters);
                 default:
-                    return new HtmlContent("<h2>" + HttpUtility.HtmlEncode(request.Command) + "</h2>", "", 200);
+                    return new HtmlContent("<h2>" + HttpUtility.HtmlEncode(request.Command) + "</h2>", "", HtmlContent.HttpStatusCodes.Success);
 
             }
         }
@@ -214,7 +214,7 @@ namespace Snarl50.Redirects
             // pass all parameters to scheme so it can do the necessary...
             s.Update(parameters);
 
-            return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+            return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _testScheme(Dictionary<string, string> parameters)
@@ -246,7 +246,7 @@ namespace Snarl50.Redirects
             _schemes.Remove(s);
 
             // return OS to home page on delete...
-            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _getEditPage(Dictionary<string, string> parameters)
@@ -268,7 +268,7 @@ namespace Snarl50.Redirects
             sb.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
             sb.Append("</table></form>");
 
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _getHomePage()
@@ -292,7 +292,7 @@ namespace Snarl50.Redirects
             sb.Append(rows.ToString());
             sb.Append("</table>");
             
-            return new HtmlContent(sb.ToString(), "", 200);
+            return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _addNewScheme()
@@ -305,7 +305,7 @@ namespace Snarl50.Redirects
             _schemes.Add(s);
 
             // send client to edit page...
-            return new HtmlContent("<h2>Adding new scheme...</h2>", "~edit?scheme=" + s.guid, 200);
+            return new HtmlContent("<h2>Adding new scheme...</h2>", "~edit?scheme=" + s.guid, HtmlContent.HttpStatusCodes.Success);
         }
     }
 

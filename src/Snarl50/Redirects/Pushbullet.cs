@@ -234,7 +234,7 @@ namespace Snarl50.Redirects
 		    var scheme = _schemes.Find(r => r.guid == parameters["guid"]);
 		    if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
 		    scheme.Update(parameters);
-		    return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+		    return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
 		}
 
         private HtmlContent _testScheme(Dictionary<string,string> parameters)
@@ -264,7 +264,7 @@ namespace Snarl50.Redirects
             if (scheme == null) return ManagementServer.ErrorResponse(AdminServerErrors.NotFound);
             _config.DeleteSection(scheme.guid);
             _schemes.Remove(scheme);
-            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
         private HtmlContent _getEditPage(Dictionary<string, string> parameters)
@@ -281,7 +281,7 @@ namespace Snarl50.Redirects
 			sb.Append("<tr><td><b>Source name:</b></td><td><input type='text' size='60' name='template' value='" + WebUtility.HtmlEncode(scheme.Template) + "'></td></tr>");
 			sb.Append("<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>");
 			sb.Append("</table></form>");
-			return new HtmlContent(sb.ToString(), "", 200);
+			return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
 		private HtmlContent _getHomePage()
@@ -311,7 +311,7 @@ namespace Snarl50.Redirects
             sb.Append("<tr><td colspan='3'><a href='~add'><a href='~add'><img src='/img/add.png' width='24' height='24'> <b>Add new scheme...</b></a></td></tr>");
 			sb.Append(stbl.ToString());
 			sb.Append("</table>");
-			return new HtmlContent(sb.ToString(), "", 200);
+			return new HtmlContent(sb.ToString(), "", HtmlContent.HttpStatusCodes.Success);
 		}
 
         private HtmlContent _addNewScheme()
@@ -321,7 +321,7 @@ namespace Snarl50.Redirects
             _config.Write("api_key", "(enter your Pushbullet API key here)", scheme.guid);
             _config.Write("template", "{app} on {computer}", scheme.guid);
             _schemes.Add(scheme);
-            return new HtmlContent("<h2>Add new scheme...</h2>", "~edit?scheme=" + scheme.guid, 200);
+            return new HtmlContent("<h2>Add new scheme...</h2>", "~edit?scheme=" + scheme.guid, HtmlContent.HttpStatusCodes.Success);
         }
 	}
 }

@@ -207,7 +207,7 @@ namespace Snarl50.Redirects
 
             writeSettings();
 
-            return new HtmlContent("<h2>Saving...</h2>", "~", 200);
+            return new HtmlContent("<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
 
@@ -257,7 +257,7 @@ namespace Snarl50.Redirects
             _settings.Schemes.Remove(scheme);
             writeSettings();
 
-            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", 200);
+            return new HtmlContent("<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success);
         }
 
 
@@ -301,7 +301,7 @@ namespace Snarl50.Redirects
 
             html.Append("</table></center>");
 
-            return new HtmlContent(html.ToString(), "", 200);
+            return new HtmlContent(html.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
 
@@ -334,7 +334,7 @@ namespace Snarl50.Redirects
             html.Append("</table></center>");
 
 
-            return new HtmlContent(html.ToString(), "", 200);
+            return new HtmlContent(html.ToString(), "", HtmlContent.HttpStatusCodes.Success);
         }
 
 
@@ -346,7 +346,7 @@ namespace Snarl50.Redirects
             writeSettings();
 
 
-            return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + newScheme.Guid, 200);
+            return new HtmlContent("<h2>Creating scheme...</h2>", "~edit?scheme=" + newScheme.Guid, HtmlContent.HttpStatusCodes.Success);
         }
 
 

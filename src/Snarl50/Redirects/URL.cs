@@ -266,7 +266,7 @@ namespace Snarl50.Redirects
           return _deleteScheme( request.Parameters );
       }
 
-      return new HtmlContent( "<h2>" + HttpUtility.HtmlEncode( request.Command ) + "</h2>", "", 200 );
+      return new HtmlContent( "<h2>" + HttpUtility.HtmlEncode( request.Command ) + "</h2>", "", HtmlContent.HttpStatusCodes.Success );
     }
 
     private HtmlContent _updateScheme( Dictionary<string, string> parameters )
@@ -289,7 +289,7 @@ namespace Snarl50.Redirects
       }
 
       scheme.Update( parameters );
-      return new HtmlContent( "<h2>Saving...</h2>", "~", 200 );
+      return new HtmlContent( "<h2>Saving...</h2>", "~", HtmlContent.HttpStatusCodes.Success );
     }
 
     private HtmlContent _testScheme( Dictionary<string, string> parameters )
@@ -351,7 +351,7 @@ namespace Snarl50.Redirects
       _config.DeleteSection( scheme.guid );
       _schemes.Remove( scheme );
 
-      return new HtmlContent( "<h2>Deleting scheme...</h2>", "~", 200 );
+      return new HtmlContent( "<h2>Deleting scheme...</h2>", "~", HtmlContent.HttpStatusCodes.Success );
     }
 
     private HtmlContent _getEditPage( Dictionary<string, string> parameters )
@@ -383,7 +383,7 @@ namespace Snarl50.Redirects
       sb.Append( "<tr><td colspan='2'><input type='submit' value='Submit'></td></tr>" );
       sb.Append( "</table></form>" );
 
-      return new HtmlContent( sb.ToString(), "", 200 );
+      return new HtmlContent( sb.ToString(), "", HtmlContent.HttpStatusCodes.Success );
     }
 
     private HtmlContent _getHomePage()
@@ -408,7 +408,7 @@ namespace Snarl50.Redirects
       body.Append( sb.ToString() );
       body.Append( "</table>" );
 
-      return new HtmlContent( body.ToString(), "", 200 );
+      return new HtmlContent( body.ToString(), "", HtmlContent.HttpStatusCodes.Success );
     }
 
     private HtmlContent _addNewScheme()
@@ -418,7 +418,7 @@ namespace Snarl50.Redirects
       _config.Write( "name", "New scheme", scheme.guid );
       _config.Write( "url", "(Enter the full URL here)", scheme.guid );
       _schemes.Add( scheme );
-      return new HtmlContent( "<h2>Add new scheme...</h2>", "~edit?scheme=" + scheme.guid, 200 );
+      return new HtmlContent( "<h2>Add new scheme...</h2>", "~edit?scheme=" + scheme.guid, HtmlContent.HttpStatusCodes.Success );
     }
   }
 }
